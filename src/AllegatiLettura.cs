@@ -1,0 +1,146 @@
+namespace PrileRix;
+
+/// <summary>
+/// Lista allegati per il riquadro di lettura e azioni per-allegato, sia
+/// immagine sia generico: salvataggio, apertura e anteprima delle
+/// immagini.
+/// </summary>
+internal static class AllegatiLettura
+{
+    /// <summary>
+    /// Open/closed state of the group for each message id, kept for the process lifetime so a
+    /// redraw keeps the user's choice. Entries are never removed.
+    /// </summary>
+    private static readonly System.Collections.Generic.Dictionary<long, bool> Glogruppoaperto = [];
+
+    /// <summary>
+    /// Anteprima dell'immagine in una finestra modale.
+    /// </summary>
+    private static void Mostraimmaginefnz(System.Windows.Forms.IWin32Window proprietario, string percorso)
+    {
+        // The form is disposed when the dialog closes.
+        using var finestra = new System.Windows.Forms.Form { Text = System.IO.Path.GetFileName(percorso), FormBorderStyle = System.Windows.Forms.FormBorderStyle.Sizable, StartPosition = System.Windows.Forms.FormStartPosition.CenterParent, ShowInTaskbar = false, BackColor = Tema.Glocoloreareascura, Width = 820, Height = 640 };
+        var immagine = new System.Windows.Forms.PictureBox { Dock = System.Windows.Forms.DockStyle.Fill, SizeMode = System.Windows.Forms.PictureBoxSizeMode.Zoom, BackColor = Tema.Glocoloreareascura };
+        // A file that can't be decoded is only logged, and the window still opens with an empty
+        // image.
+        try { immagine.Image = System.Drawing.Image.FromFile(percorso); }
+        catch (Exception eccezione) { Credenziali.Registralogfnz(nameof(AllegatiLettura), "anteprima", "errore", eccezione.GetType().Name); }
+        finestra.Controls.Add(immagine);
+        finestra.ShowDialog(proprietario);
+    }
+
+    /// <summary>
+    /// Ottiene il percorso locale dell'allegato scaricandolo; null se il messaggio
+    /// non esiste o lo scaricamento fallisce.
+    /// </summary>
+    private static async Task<string?> OttienipercorsoAllegatofnz(FormPrincipale host, Allegato al)
+    {
+        // The message is looked up again by id, so a message deleted in the meantime yields null
+        // with no warning to the user.
+        var messaggio = ArchivioAccesso.Archiviofnz().Messaggioperidfnz(al.Messaggioid);
+        if (messaggio == null) return null;
+        // A download failure is logged and shown to the user here, so callers only need to check
+        // for null.
+        try { return await AzioniMessaggio.Scaricaallegatofnz(messaggio, al); }
+        catch (Exception eccezione)
+        {
+            Credenziali.Registralogfnz(nameof(AllegatiLettura), "scarico", "errore", eccezione.GetType().Name);
+            Componenti.Mostraavvisofnz(host, Tema.Titolofnz(), "Impossibile scaricare l'allegato: " + Credenziali.Traducierrorefnz(eccezione));
+            return null;
+        }
+    }
+
+    private static System.Windows.Forms.Control Crearigaallegatofnz(FormPrincipale host, Allegato al)
+    {
+        // Dock Top with a fixed 40 px height lets the rows stack inside the column.
+        var riga = new System.Windows.Forms.Panel { Dock = System.Windows.Forms.DockStyle.Top, Height = 40, Padding = new System.Windows.Forms.Padding(4, 2, 4, 2) };
+        string descrizione = al.Nome + "  (" + Stampa.Formatadimensionefnz(al.Dimensione) + ")";
+        var etichetta = Componenti.Creaetichettafnz(descrizione, null, false, null, System.Windows.Forms.DockStyle.Fill, null, null, System.Drawing.ContentAlignment.MiddleLeft);
+        etichetta.AutoEllipsis = true;
+        etichetta.UseCompatibleTextRendering = true;
+        var pannelloAzioni = new System.Windows.Forms.FlowLayoutPanel { Dock = System.Windows.Forms.DockStyle.Right, FlowDirection = System.Windows.Forms.FlowDirection.RightToLeft, AutoSize = true, WrapContents = false };
+        // The preview button is offered only for MIME types starting with "image/", in any case.
+        bool immagine = al.Tipomime.StartsWith("image/", StringComparison.OrdinalIgnoreCase);
+        // Each action downloads again through the same helper; a null path means the error was
+        // already reported, so the action just returns.
+        var pulsanteSalva = Componenti.Creapulsantetestofnz("Salva", Tema.Glocoloreaccento, () => AzioniMessaggio.Lanciasicurofnz("AllegatiLettura.Salvafnz", async () =>
+        {
+            var percorso = await OttienipercorsoAllegatofnz(host, al);
+            if (percorso == null) return;
+            // A null destination means the user cancelled the save dialog.
+            string? destinazione = SelettoreFile.Salvaconnomefnz(host, al.Nome);
+            if (destinazione != null) SelettoreFile.Copiafilefnz(host, percorso, destinazione);
+        }));
+        var pulsanteApri = Componenti.Creapulsantetestofnz("Apri", Tema.Glocoloretesto, () => AzioniMessaggio.Lanciasicurofnz("AllegatiLettura.Aprifnz", async () =>
+        {
+            var percorso = await OttienipercorsoAllegatofnz(host, al);
+            if (percorso == null) return;
+            // UseShellExecute lets Windows open the file with the program associated with its
+            // type.
+            try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(percorso) { UseShellExecute = true }); }
+            catch (Exception eccezione) { Credenziali.Registralogfnz(nameof(AllegatiLettura), "apri", "errore", eccezione.GetType().Name); }
+        }));
+        // With RightToLeft flow, the first control added appears rightmost, so Salva ends up at
+        // the right edge.
+        pannelloAzioni.Controls.Add(pulsanteSalva);
+        pannelloAzioni.Controls.Add(pulsanteApri);
+        if (immagine)
+        {
+            var pulsanteAnteprima = Componenti.Creapulsantetestofnz("Anteprima", Tema.Glocoloreaccento, () => AzioniMessaggio.Lanciasicurofnz("AllegatiLettura.Anteprimafnz", async () =>
+            {
+                var percorso = await OttienipercorsoAllegatofnz(host, al);
+                if (percorso != null) Mostraimmaginefnz(host, percorso);
+            }));
+            pannelloAzioni.Controls.Add(pulsanteAnteprima);
+        }
+        // The Fill label is added before the Right-docked panel, so the panel claims its width
+        // first and the label takes the rest.
+        riga.Controls.Add(etichetta);
+        riga.Controls.Add(pannelloAzioni);
+        return riga;
+    }
+
+    /// <summary>Link CreaLink nel corpo del testo, ciascuno apre il browser al click.</summary>
+    private static System.Collections.Generic.IEnumerable<System.Windows.Forms.Control> Righelinkcrealinkfnz(string corpotesto)
+    {
+        // Text that isn't recognised produces no rows.
+        if (!Impostazioni.Eunlinkcrealinkfnz(corpotesto)) yield break;
+        var link = Impostazioni.Linkcrealinkfnz(corpotesto);
+        for (int i = 0; i < link.Count; i++)
+        {
+            // The URL is copied into a local variable so each row's click handler opens its own
+            // link.
+            string url = link[i];
+            // Rows are numbered from 1 in display order.
+            yield return Componenti.Crearigaconiconafnz("Link CreaLink " + (i + 1), null, false, null, null, new System.Action(() => Tema.Apriurlfnz(url)));
+        }
+    }
+
+    /// <summary>
+    /// Costruisce il pannello allegati + Link CreaLink del gruppo "a fisarmonica": restituisce
+    /// null se non ci sono né allegati né link, così il chiamante sa quando saltare il
+    /// gruppo.
+    /// </summary>
+    internal static System.Windows.Forms.Control? Costruiscifnz(FormPrincipale host, Messaggio m, System.Action ridisegnasidebarfnz)
+    {
+        var archivio = ArchivioAccesso.Archiviofnz();
+        var allegati = archivio.Elencaallegatifnz(m.Id);
+        // A null body is treated as empty. ToList runs the lazy sequence once, so the count check
+        // and the rows use the same controls.
+        var righelink = Righelinkcrealinkfnz(m.Corpotesto ?? "").ToList();
+        if (allegati.Count == 0 && righelink.Count == 0) return null;
+        // A message with no stored state starts closed.
+        bool aperto = Glogruppoaperto.TryGetValue(m.Id, out bool valore) && valore;
+        // The title always shows the attachment count, including "(0)" when only links exist,
+        // while the badge is null in that case. The toggle stores the inverse of the state
+        // captured at build time, then the sidebar is rebuilt.
+        return Componenti.Creagruppofisarmonicafnz("Allegati (" + allegati.Count + ")", allegati.Count > 0 ? allegati.Count : null, aperto, () => { Glogruppoaperto[m.Id] = !aperto; ridisegnasidebarfnz(); }, () =>
+        {
+            var elementi = new System.Collections.Generic.List<System.Windows.Forms.Control>();
+            // Attachments come first, then the links.
+            elementi.AddRange(allegati.Select(al => Crearigaallegatofnz(host, al)));
+            elementi.AddRange(righelink);
+            return Componenti.Creacolonnafnz(elementi);
+        });
+    }
+}

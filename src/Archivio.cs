@@ -1,0 +1,28 @@
+using Microsoft.Data.Sqlite;
+
+namespace PrileRix;
+
+// Costanti e percorsi dell'archivio locale.
+internal static class Archivio
+{
+    /// <summary>
+    /// Order of the columns used for message lists; readers that go by position depend on this
+    /// order.
+    /// </summary>
+    internal const string Glocolonnelista = "id,contoid,cartellaid,uid,messageid,mittente,destinatari,cc,oggetto,dataora,letto,contrassegnato,conallegati,anteprima,scaricato,dimensione";
+
+    // Cartella dei dati dell'app: %APPDATA%\PrileRix (il profilo utente se APPDATA manca),
+    // creata se non esiste ancora.
+    internal static string Cartelladatifnz()
+    {
+        // APPDATA is read first; the user profile is used only if the variable is not set.
+        string appdata = Environment.GetEnvironmentVariable("APPDATA") ?? Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+        string cartella = Path.Combine(appdata, "PrileRix");
+        // Called on every lookup, so the folder is created again if it has been deleted.
+        if (!Directory.Exists(cartella))
+        {
+            Directory.CreateDirectory(cartella);
+        }
+        return cartella;
+    }
+}

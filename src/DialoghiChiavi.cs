@@ -1,0 +1,74 @@
+namespace PrileRix;
+
+/// <summary>
+/// Dialoghi dell'area chiavi: generazione di una coppia PGP con nome e indirizzo.
+/// </summary>
+internal static class DialoghiChiavi
+{
+    /// <summary>
+    /// Shows a modal dialog for a PGP pair's name and address, pre-filled from the first stored
+    /// account, or empty if there is none.
+    /// </summary>
+    internal static void MostraDialogoGenera(System.Windows.Forms.IWin32Window proprietario, Func<string, string, System.Threading.Tasks.Task> alConferma)
+    {
+        Account? conto = ArchivioAccesso.Archivio().ElencaConti().FirstOrDefault();
+        string nome = conto?.Nome ?? "";
+        string indirizzo = conto?.Indirizzo ?? "";
+        using System.Windows.Forms.Form finestra = new()
+        {
+            Text = "Genera coppia di chiavi PGP",
+            FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedDialog,
+            StartPosition = System.Windows.Forms.FormStartPosition.CenterParent,
+            MaximizeBox = false,
+            MinimizeBox = false,
+            ShowInTaskbar = false,
+            BackColor = Tema.Sfondo,
+            Width = 440,
+            Height = 260
+        };
+        System.Windows.Forms.TableLayoutPanel radice = new()
+        {
+            Dock = System.Windows.Forms.DockStyle.Fill,
+            ColumnCount = 1,
+            RowCount = 3,
+            Padding = new System.Windows.Forms.Padding(16, 16, 16, 0)
+        };
+        radice.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.AutoSize));
+        radice.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.AutoSize));
+        radice.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.AutoSize));
+        radice.Controls.Add(Componenti.CreaCampoTesto("Nome", nome, v => nome = v), 0, 0);
+        radice.Controls.Add(Componenti.CreaCampoTesto("Indirizzo email", indirizzo, v => indirizzo = v), 0, 1);
+        radice.Controls.Add(Componenti.CreaEtichetta("La generazione (RSA 3072 bit) richiede alcuni secondi.",
+            colore: Tema.Attenuato, dock: System.Windows.Forms.DockStyle.Top,
+            margine: new System.Windows.Forms.Padding(0, 10, 0, 0)), 0, 2);
+        System.Windows.Forms.FlowLayoutPanel azioni = new()
+        {
+            Dock = System.Windows.Forms.DockStyle.Bottom,
+            FlowDirection = System.Windows.Forms.FlowDirection.RightToLeft,
+            Height = 48,
+            Padding = new System.Windows.Forms.Padding(8)
+        };
+        // Set only by the Genera button, so closing the window or pressing Annulla never starts
+        // generation.
+        bool confermato = false;
+        azioni.Controls.Add(Componenti.CreaPulsanteTesto("Annulla", Tema.Testo, () => finestra.Close()));
+        azioni.Controls.Add(Componenti.CreaPulsanteTesto("Genera", Tema.Accento, () =>
+        {
+            confermato = true;
+            finestra.Close();
+        }));
+        finestra.Controls.Add(radice);
+        finestra.Controls.Add(azioni);
+        // Blocks until the dialog closes; nome and indirizzo are kept current by the field
+        // callbacks.
+        finestra.ShowDialog(proprietario);
+        // An address that is blank after trimming silently skips generation; an empty name is
+        // still accepted.
+        if (confermato && indirizzo.Trim().Length > 0)
+        {
+            // The returned task is not awaited, so this method returns while generation is still
+            // running and any failure is left to the callback.
+            alConferma(nome.Trim(), indirizzo.Trim());
+        }
+    }
+}

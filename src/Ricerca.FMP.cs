@@ -1,0 +1,205 @@
+using MailKit;
+using MailKit.Net.Imap;
+using MailKit.Search;
+using MimeKit;
+
+namespace PrileRix;
+
+/// Ambito della ricerca: account e cartella, se valorizzati, limitano la ricerca online.
+internal class OpzioneAmbito
+{
+    internal long Contoid;
+    internal long Cartellaid;
+    internal string Etichetta = "";
+}
+
+/// Motore di ricerca: combina testo, mittente, data di inizio e se non lette nella ricerca online su server IMAP.
+internal static class Ricerca
+{
+    /// Cerca online i messaggi corrispondenti ai criteri nelle cartelle degli account selezionati:
+    /// testo (in oggetto, corpo o ovunque secondo l'ambito, parole combinate per AND oppure per OR),
+    /// mittente o destinatari, data di inizio e se non lette,
+    /// inserendo i nuovi risultati nell'archivio locale e restituendone gli identificatori. Le ricerche
+    /// per cartella usano il nome: le cartelle Tutti e Cestino sono escluse con l'ambito generico. La ricerca
+    /// si interrompe al raggiungimento del limite massimo configurato.
+    internal static async Task<List<long>> Cercaonlinefnz(OpzioneAmbito ambito, string testo, string mittente, long dalmillis, bool conallegati, bool nonlette, bool operatoreor = false, bool esatta = false, int ambitotesto = 0, int ambitoindirizzo = 0, Action<long>? alnuovoid = null, Action<int, int, int, int>? alprogresso = null, Func<bool>? continua = null)
+    {
+        // flusso: individua account valido e password, apre la sessione IMAP per ciascun account
+        var trovati = new List<long>();
+        var archivio = ArchivioAccesso.Archiviofnz();
+        // predicati derivati dal testo, combinati con i criteri
+        var predicati = new List<MailKit.Search.SearchQuery>();
+        // Splitting on null separators breaks on any whitespace; empty entries are dropped, so a
+        // blank or whitespace-only text yields no words and adds no text predicate.
+        var parole = testo.Trim().Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries).ToList();
+        if (parole.Count > 0)
+        {
+            // le parole sono combinate per AND, oppure per OR con l'operatore OR
+            var testiparola = parole.Select(parola => ambitotesto switch
+            {
+                // senza ambito il testo va cercato in oggetto, mittente, corpo e destinatari
+                1 => MailKit.Search.SearchQuery.SubjectContains(parola),
+                2 => MailKit.Search.SearchQuery.BodyContains(parola),
+                _ => MailKit.Search.SearchQuery.SubjectContains(parola).Or(MailKit.Search.SearchQuery.FromContains(parola)).Or(MailKit.Search.SearchQuery.BodyContains(parola)).Or(MailKit.Search.SearchQuery.ToContains(parola))
+            }).ToList();
+            // The word list is non-empty here, so index 0 is safe; for words a, b, c with OR the
+            // result is (a OR b) OR c, otherwise (a AND b) AND c.
+            var testo0 = testiparola[0];
+            for (var i = 1; i < testiparola.Count; i++)
+                testo0 = operatoreor ? testo0.Or(testiparola[i]) : testo0.And(testiparola[i]);
+            predicati.Add(testo0);
+        }
+        if (!string.IsNullOrWhiteSpace(mittente))
+        {
+            var m = mittente.Trim();
+            // Values 1 and 2 search only To or Cc, 3 searches From, To and Cc together, and any
+            // other value falls back to From only.
+            var mittenteq = ambitoindirizzo switch
+            {
+                1 => MailKit.Search.SearchQuery.ToContains(m),
+                2 => MailKit.Search.SearchQuery.CcContains(m),
+                3 => MailKit.Search.SearchQuery.FromContains(m).Or(MailKit.Search.SearchQuery.ToContains(m)).Or(MailKit.Search.SearchQuery.CcContains(m)),
+                _ => MailKit.Search.SearchQuery.FromContains(m)
+            };
+            predicati.Add(mittenteq);
+        }
+        // Zero or a negative value means no start date; the milliseconds are read as Unix epoch
+        // time and turned into UTC before the date criterion is built.
+        if (dalmillis > 0)
+            predicati.Add(MailKit.Search.SearchQuery.DeliveredAfter(DateTimeOffset.FromUnixTimeMilliseconds(dalmillis).UtcDateTime));
+        if (nonlette)
+            predicati.Add(MailKit.Search.SearchQuery.NotSeen);
+        // With no text, address, date or unread criterion there is nothing to send, so no account
+        // is contacted and the list is empty; the attachment flag alone never starts a search.
+        if (predicati.Count == 0)
+            return trovati;
+        MailKit.Search.SearchQuery predicato = predicati[0];
+        for (var i = 1; i < predicati.Count; i++)
+            predicato = predicato.And(predicati[i]);
+        // A chosen account id that is not found gives an empty list, so the search ends after
+        // reporting zero total folders.
+        List<Account> conti = ambito.Contoid != 0 ? (archivio.Contoperidfnz(ambito.Contoid) is Account scelto ? [scelto] : []) : archivio.Elencacontifnz();
+        // This filter must match the one applied to each account's folders below, or the progress
+        // total will not agree with the folders actually visited.
+        var paginetotali = conti.Sum(c => archivio.Elencacartellefnz(c.Id).Count(k => k.Tipo != "TUTTI" && (ambito.Cartellaid != 0 ? k.Id == ambito.Cartellaid : k.Tipo != "CESTINO")));
+        var paginefatte = 0;
+        alprogresso?.Invoke(paginefatte, paginetotali, 0, 0);
+        foreach (var conto in conti)
+        {
+            // Both the cancel callback and the result cap are checked before each account and
+            // again before each folder, so the list can pass the cap by at most one folder's
+            // results.
+            if (continua?.Invoke() == false || trovati.Count >= Glolimitemassimoricercaonlinefnz)
+                break;
+            ImapClient? imap = null;
+            try
+            {
+                // flusso: ricerca solo nelle cartelle selezionate (una cartella specifica o tutte tranne Tutti e Cestino), con predicato e intestazioni leggere
+                var password = await Credenziali.Passwordcontofnz(conto);
+                // flusso: connessione online dedicata invece del servizio di sync, non disturbato dalla ricerca
+                imap = await Connessioni.Connettiimapfnz(conto, password);
+                var cartelle = archivio.Elencacartellefnz(conto.Id).Where(k => k.Tipo != "TUTTI" && (ambito.Cartellaid != 0 ? k.Id == ambito.Cartellaid : k.Tipo != "CESTINO")).ToList();
+                foreach (var k in cartelle)
+                {
+                    if (continua?.Invoke() == false || trovati.Count >= Glolimitemassimoricercaonlinefnz)
+                        break;
+                    IMailFolder? cartella = null;
+                    try
+                    {
+                        // The folder is looked up by its stored name, so a folder renamed on the
+                        // server since it was saved fails here and is logged and skipped.
+                        cartella = await ((MailStore)imap).GetFolderAsync(k.Nome);
+                        await cartella.OpenAsync(FolderAccess.ReadOnly);
+                        var uidrisultato = await cartella.SearchAsync(predicato);
+                        // Only the 100 highest UIDs per folder are kept, usually the newest
+                        // messages, whatever the result cap.
+                        var tuttiuid = uidrisultato.OrderByDescending(u => u.Id).Take(100).ToList();
+                        if (tuttiuid.Count > 0)
+                        {
+                            // flusso: solo le intestazioni, senza recuperare il corpo
+                            var importati = await cartella.FetchAsync(tuttiuid, Sincronizzazione.Profilointestazionifnz());
+                            alprogresso?.Invoke(paginefatte, paginetotali, 0, importati.Count);
+                            var completati = 0;
+                            foreach (var riassunto in importati)
+                            {
+                                if (continua?.Invoke() == false)
+                                    break;
+                                completati++;
+                                alprogresso?.Invoke(paginefatte, paginetotali, completati, importati.Count);
+                                // The whole-word check runs only for subject-only searches with at
+                                // least one word; other scopes keep the server's substring
+                                // matches.
+                                if (esatta && ambitotesto == 1 && parole.Count > 0)
+                                {
+                                    // flusso: sul server la ricerca in oggetto è per sottostringa, quindi il confronto
+                                    // esatto deve essere re-filtrato in locale
+                                    var oggetto = riassunto.Envelope?.Subject ?? "";
+                                    // Each word is regex-escaped and wrapped in word boundaries,
+                                    // case-insensitive: "ora" matches "Ora di" but not "ancora".
+                                    // With OR any word is enough, otherwise all are needed.
+                                    if ((operatoreor ? parole.Any(parola => System.Text.RegularExpressions.Regex.IsMatch(oggetto, "\\b" + System.Text.RegularExpressions.Regex.Escape(parola) + "\\b", System.Text.RegularExpressions.RegexOptions.IgnoreCase)) : parole.All(parola => System.Text.RegularExpressions.Regex.IsMatch(oggetto, "\\b" + System.Text.RegularExpressions.Regex.Escape(parola) + "\\b", System.Text.RegularExpressions.RegexOptions.IgnoreCase))) == false)
+                                        continue;
+                                }
+                                try
+                                {
+                                    var uid = (long)riassunto.UniqueId.Id;
+                                    // A message already stored for this folder and UID is reused,
+                                    // not inserted again; its stored attachment flag decides
+                                    // whether it counts.
+                                    if (archivio.Messaggioperuidfnz(k.Id, uid) is Messaggio esistente)
+                                    {
+                                        if (!conallegati || esistente.Conallegati)
+                                        {
+                                            trovati.Add(esistente.Id);
+                                            alnuovoid?.Invoke(esistente.Id);
+                                        }
+                                    }
+                                    else
+                                    {
+                                        var m = Sincronizzazione.Costruiscimessaggiofnz(conto.Id, k.Id, riassunto);
+                                        // con il filtro allegati il messaggio senza allegati non viene importato
+                                        if (conallegati && !m.Conallegati)
+                                            continue;
+                                        var nuovo = archivio.Inseriscimessaggiofnz(m);
+                                        // Only a positive id is counted as inserted; any other
+                                        // return adds nothing.
+                                        if (nuovo > 0)
+                                        {
+                                            trovati.Add(nuovo);
+                                            alnuovoid?.Invoke(nuovo);
+                                        }
+                                    }
+                                }
+                                catch (Exception em) { Credenziali.Registralogfnz("Cercaonlinefnz", "messaggio", "errore", em.GetType().Name); }
+                            }
+                        }
+                    }
+                    catch (Exception ek) { Credenziali.Registralogfnz("Cercaonlinefnz", k.Nome, "errore", ek.GetType().Name); }
+                    finally
+                    {
+                        try { if (cartella is not null && cartella.IsOpen) await cartella.CloseAsync(); }
+                        catch (Exception) { }  // sessione già chiusa o in errore: il conteggio va comunque aggiornato
+                        // The counter goes up even when the folder failed or was cancelled, so
+                        // progress can reach the total.
+                        paginefatte++;
+                        alprogresso?.Invoke(paginefatte, paginetotali, 0, 0);
+                    }
+                }
+            }
+            catch (Exception ekc) { Credenziali.Registralogfnz("Cercaonlinefnz", $"account {conto.Id}", "errore", ekc.GetType().Name); }
+            finally
+            {
+                // Each account gets its own connection, released here even after an error, before
+                // the next account.
+                if (imap is not null) { try { imap.Dispose(); } catch (Exception) { } }
+            }
+        }
+        return trovati;
+    }
+
+    /// <summary>
+    /// This value is not read in this method.
+    /// </summary>
+    internal static int Glodimensioneblocoricercafnz = 50;
+    internal static int Glolimitemassimoricercaonlinefnz = 500;
+}

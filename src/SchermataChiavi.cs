@@ -1,0 +1,201 @@
+namespace PrileRix;
+
+/// <summary>
+/// Schermata Chiavi: elenco delle chiavi (pubbliche e coppie) con generazione e import.
+/// </summary>
+internal static class SchermataChiavi
+{
+    /// <summary>
+    /// Builds the keys screen: a fixed-height header row above a body that is rebuilt from the
+    /// archive every time a key is added, changed or deleted.
+    /// </summary>
+    internal static System.Windows.Forms.Control Costruisci(FormPrincipale host)
+    {
+        System.Windows.Forms.TableLayoutPanel radice = new()
+        {
+            Dock = System.Windows.Forms.DockStyle.Fill,
+            ColumnCount = 1,
+            RowCount = 2,
+            BackColor = Tema.Sfondo
+        };
+        radice.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Absolute, 68f));
+        radice.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Percent, 100f));
+
+        System.Windows.Forms.Panel corpoContenitore = new() { Dock = System.Windows.Forms.DockStyle.Fill, BackColor = Tema.Sfondo };
+        // Declared first and assigned after, so the lambda can pass itself to each row as the
+        // refresh callback.
+        System.Action ridisegna = null!;
+        // Replaces the whole body on each call, so rows never hold stale key state; must run on
+        // the UI thread because it touches controls.
+        ridisegna = () =>
+        {
+            List<ChiaveCritto> chiavi = ArchivioAccesso.Archivio().ElencaChiavi();
+            List<System.Windows.Forms.Control> righe = new();
+            // An empty list shows a hint row instead of a blank body.
+            if (chiavi.Count == 0)
+            {
+                righe.Add(Componenti.CreaRigaConIcona("Nessuna chiave. Genera una coppia o importa una chiave pubblica.",
+                    colore: Tema.Attenuato));
+            }
+            foreach (ChiaveCritto chiave in chiavi)
+            {
+                righe.Add(CreaRigaChiave(host, chiave, ridisegna));
+            }
+            corpoContenitore.Controls.Clear();
+            corpoContenitore.Controls.Add(Componenti.CreaColonnaScorrevole(righe));
+        };
+        ridisegna();
+
+        System.Windows.Forms.Panel intestazione = Componenti.CreaIntestazioneSchermo(
+            "Chiavi di cifratura",
+            () =>
+            {
+                Navigazione.Indietro();
+                host.ApplicaSchermataCorrente();
+            },
+            azioni:
+            [
+                Componenti.CreaPulsanteTesto("+ Genera coppia", Tema.Accento,
+                    () => DialoghiChiavi.MostraDialogoGenera(host, async (nome, indirizzo) =>
+                    {
+                        (ChiaveCritto Pubblica, ChiaveCritto Privata)? coppia =
+                            await MotoreCifratura.GeneraChiaviAsync(nome, indirizzo);
+                        // A null result means generation failed; nothing is saved and the list is
+                        // left as it was.
+                        if (coppia == null)
+                        {
+                            Componenti.MostraAvviso(host, "Genera coppia", "Generazione non riuscita.");
+                            return;
+                        }
+                        ArchivioDb archivio = ArchivioAccesso.Archivio();
+                        // Both halves of the pair are stored as separate keys, so the list shows
+                        // two rows for one generated pair.
+                        archivio.SalvaChiave(coppia.Value.Pubblica);
+                        archivio.SalvaChiave(coppia.Value.Privata);
+                        ridisegna();
+                    })),
+                Componenti.CreaPulsanteTesto("Importa pubblica", Tema.Testo,
+                    () =>
+                    {
+                        using System.Windows.Forms.OpenFileDialog selettore = new()
+                        {
+                            Filter = "Chiave pubblica PGP (*.asc;*.pgp;*.gpg)|*.asc;*.pgp;*.gpg|Tutti i file (*.*)|*.*",
+                            CheckFileExists = true
+                        };
+                        if (selettore.ShowDialog(host) != System.Windows.Forms.DialogResult.OK)
+                        {
+                            return;
+                        }
+                        string percorso = selettore.FileName;
+                        // From here on the work is asynchronous and may resume off the UI thread,
+                        // so every UI update below goes through host.BeginInvoke.
+                        AzioniMessaggio.LanciaSicuro("SchermataChiavi.Importa", async () =>
+                        {
+                            byte[] dati;
+                            // A file that can't be read is only logged by exception type name; the
+                            // user sees no message for this case.
+                            try
+                            {
+                                dati = await System.IO.File.ReadAllBytesAsync(percorso);
+                            }
+                            catch (System.Exception eccezione)
+                            {
+                                Credenziali.RegistraLog("SchermataChiavi.Importa", "lettura file", "errore", eccezione.GetType().Name);
+                                return;
+                            }
+                            // A null result covers both unparseable data and a key that isn't
+                            // recognised; no key is saved then.
+                            ChiaveCritto? chiave = await MotoreCifratura.ImportaChiavePubblicaAsync(dati, "pgp");
+                            if (chiave == null)
+                            {
+                                host.BeginInvoke(new System.Action(() =>
+                                    Componenti.MostraAvviso(host, "Importa chiave", "File non valido o chiave non riconosciuta.")));
+                                return;
+                            }
+                            ArchivioAccesso.Archivio().SalvaChiave(chiave);
+                            // Refreshes on the UI thread only after the key is stored, so the new
+                            // row is included.
+                            host.BeginInvoke(new System.Action(ridisegna));
+                        });
+                    })
+            ]);
+
+        radice.Controls.Add(intestazione, 0, 0);
+        radice.Controls.Add(corpoContenitore, 0, 1);
+        return radice;
+    }
+
+    /// <summary>
+    /// Builds one key's block: a title row, a trust toggle and an export button for public keys
+    /// only, and a delete button for every key.
+    /// </summary>
+    private static System.Windows.Forms.Control CreaRigaChiave(FormPrincipale host, ChiaveCritto chiave, System.Action ridisegna)
+    {
+        ArchivioDb archivio = ArchivioAccesso.Archivio();
+        // Privata is compared with 1 and 0 exactly, so a value outside 0 and 1 shows as "pubblica"
+        // yet gets neither the trust toggle nor the export button.
+        string tipo = chiave.Privata == 1 ? "privata" : "pubblica";
+        // Datascadenza is in Unix milliseconds; zero or a negative value means no expiry suffix.
+        // For example, 1700000000000 is shown as a day in November 2023, in local time.
+        string scade = chiave.Datascadenza > 0
+            ? ", scade " + System.DateTimeOffset.FromUnixTimeMilliseconds(chiave.Datascadenza).ToLocalTime().ToString("dd/MM/yyyy")
+            : "";
+        // Falls back to the address when the name is empty.
+        System.Windows.Forms.Panel intestazione = Componenti.CreaRigaConIcona(
+            (chiave.Nome.Length > 0 ? chiave.Nome : chiave.Indirizzo) + " (" + tipo + scade + ")",
+            chiave.Indirizzo,
+            colore: chiave.Privata == 1 ? Tema.Accento : Tema.Testo);
+        List<System.Windows.Forms.Control> righe = new() { intestazione };
+        if (chiave.Privata == 0)
+        {
+            righe.Add(Componenti.CreaIconaOpzione(
+                chiave.Livellofiducia != 0,
+                "Chiave fidata",
+                () =>
+                {
+                    // Any non-zero trust level counts as trusted, and toggling always writes 0 or
+                    // 1, so other levels are lost on the first click.
+                    chiave.Livellofiducia = chiave.Livellofiducia == 0 ? 1 : 0;
+                    archivio.SalvaChiave(chiave);
+                    ridisegna();
+                },
+                true));
+        }
+        System.Windows.Forms.FlowLayoutPanel azioni = new()
+        {
+            Dock = System.Windows.Forms.DockStyle.Top,
+            FlowDirection = System.Windows.Forms.FlowDirection.LeftToRight,
+            AutoSize = true,
+            BackColor = System.Drawing.Color.Transparent
+        };
+        if (chiave.Privata == 0)
+        {
+            azioni.Controls.Add(Componenti.CreaPulsanteTesto("Esporta", Tema.Testo, () =>
+            {
+                string? destinazione = SelettoreFile.SalvaConNome(host,
+                    (chiave.Indirizzo.Length > 0 ? chiave.Indirizzo : "chiave") + "_pubblica.asc");
+                if (destinazione != null)
+                {
+                    // Writes the stored key material as is, under a default name such as
+                    // "address_pubblica.asc".
+                    SelettoreFile.SalvaByte(host, destinazione, chiave.Materialecifrato);
+                }
+            }));
+        }
+        azioni.Controls.Add(Componenti.CreaPulsanteTesto("Elimina", Tema.Errore, () =>
+        {
+            string messaggio = chiave.Privata == 1
+                ? "La chiave privata di " + chiave.Indirizzo + " sara' eliminata: i messaggi cifrati con la sua chiave pubblica non saranno piu' leggibili."
+                : "La chiave pubblica di " + chiave.Indirizzo + " sara' eliminata.";
+            // Deletion runs only after confirmation, and the warning text differs for private
+            // keys.
+            Componenti.MostraDialogoConferma(host, "Elimina chiave", messaggio, "Elimina", () =>
+            {
+                archivio.EliminaChiave(chiave.Id);
+                ridisegna();
+            });
+        }));
+        righe.Add(azioni);
+        return Componenti.CreaColonna(righe);
+    }
+}
