@@ -332,7 +332,7 @@ internal static class BackupEsportazione
             }
             // Il collegamento resta nel pool del provider: chiuderlo non basta a rilasciare il file, va svuotato il pool
             SqliteConnection.ClearPool(new SqliteConnection("Data Source=" + temporaneo));
-            await using var lettura = File.OpenRead(temporaneo);
+            using var lettura = File.OpenRead(temporaneo);
             await lettura.CopyToAsync(uscita);
         }
         finally

@@ -11,7 +11,7 @@ internal static class DialoghiChiavi
     /// </summary>
     internal static void MostraDialogoGenera(System.Windows.Forms.IWin32Window proprietario, Func<string, string, System.Threading.Tasks.Task> alConferma)
     {
-        Account? conto = ArchivioAccesso.Archivio().ElencaConti().FirstOrDefault();
+        Account? conto = ArchivioAccesso.Archiviofnz().Elencacontifnz().FirstOrDefault();
         string nome = conto?.Nome ?? "";
         string indirizzo = conto?.Indirizzo ?? "";
         using System.Windows.Forms.Form finestra = new()
@@ -22,7 +22,7 @@ internal static class DialoghiChiavi
             MaximizeBox = false,
             MinimizeBox = false,
             ShowInTaskbar = false,
-            BackColor = Tema.Sfondo,
+            BackColor = Tema.Glocoloresfondo,
             Width = 440,
             Height = 260
         };
@@ -36,10 +36,10 @@ internal static class DialoghiChiavi
         radice.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.AutoSize));
         radice.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.AutoSize));
         radice.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.AutoSize));
-        radice.Controls.Add(Componenti.CreaCampoTesto("Nome", nome, v => nome = v), 0, 0);
-        radice.Controls.Add(Componenti.CreaCampoTesto("Indirizzo email", indirizzo, v => indirizzo = v), 0, 1);
-        radice.Controls.Add(Componenti.CreaEtichetta("La generazione (RSA 3072 bit) richiede alcuni secondi.",
-            colore: Tema.Attenuato, dock: System.Windows.Forms.DockStyle.Top,
+        radice.Controls.Add(Componenti.Creacampotestofnz("Nome", nome, v => nome = v), 0, 0);
+        radice.Controls.Add(Componenti.Creacampotestofnz("Indirizzo email", indirizzo, v => indirizzo = v), 0, 1);
+        radice.Controls.Add(Componenti.Creaetichettafnz("La generazione (RSA 3072 bit) richiede alcuni secondi.",
+            colore: Tema.Glocoloretestoattenuato, dock: System.Windows.Forms.DockStyle.Top,
             margine: new System.Windows.Forms.Padding(0, 10, 0, 0)), 0, 2);
         System.Windows.Forms.FlowLayoutPanel azioni = new()
         {
@@ -51,8 +51,8 @@ internal static class DialoghiChiavi
         // Set only by the Genera button, so closing the window or pressing Annulla never starts
         // generation.
         bool confermato = false;
-        azioni.Controls.Add(Componenti.CreaPulsanteTesto("Annulla", Tema.Testo, () => finestra.Close()));
-        azioni.Controls.Add(Componenti.CreaPulsanteTesto("Genera", Tema.Accento, () =>
+        azioni.Controls.Add(Componenti.Creapulsantetestofnz("Annulla", Tema.Glocoloretesto, () => finestra.Close()));
+        azioni.Controls.Add(Componenti.Creapulsantetestofnz("Genera", Tema.Glocoloreaccento, () =>
         {
             confermato = true;
             finestra.Close();

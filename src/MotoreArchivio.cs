@@ -20,7 +20,7 @@ internal static class MotoreArchivio
         // Attivo only becomes true inside the loop, so two calls made in quick succession can both
         // start it.
         if (Gloavanzamentoarchivio.Attivo) return;
-        _ = AzioniMessaggio.Lanciasicurofnz("Avviaarchivioillimitatofnz", Cicloarchivioillimitatofnz);
+        AzioniMessaggio.Lanciasicurofnz("Avviaarchivioillimitatofnz", Cicloarchivioillimitatofnz);
     }
 
     internal static async Task Cicloarchivioillimitatofnz()

@@ -157,7 +157,7 @@ internal static class MotoreRegole
                     bozza.A = az.Valore1;
                     // Sending is fire-and-forget, so send errors are reported by Lanciasicurofnz
                     // and not by the catch below.
-                    _ = AzioniMessaggio.Lanciasicurofnz("Eseguiazioneregolafnz.INOLTRA", async () =>
+                    AzioniMessaggio.Lanciasicurofnz("Eseguiazioneregolafnz.INOLTRA", async () =>
                     {
                         await Invio.Inviamessaggiofnz(a, bozza, null);
                     });

@@ -35,7 +35,7 @@ internal static class Ricerca
         if (parole.Count > 0)
         {
             // le parole sono combinate per AND, oppure per OR con l'operatore OR
-            var testiparola = parole.Select(parola => ambitotesto switch
+            var testiparola = parole.Select<string, MailKit.Search.SearchQuery>(parola => ambitotesto switch
             {
                 // senza ambito il testo va cercato in oggetto, mittente, corpo e destinatari
                 1 => MailKit.Search.SearchQuery.SubjectContains(parola),
@@ -54,7 +54,7 @@ internal static class Ricerca
             var m = mittente.Trim();
             // Values 1 and 2 search only To or Cc, 3 searches From, To and Cc together, and any
             // other value falls back to From only.
-            var mittenteq = ambitoindirizzo switch
+            MailKit.Search.SearchQuery mittenteq = ambitoindirizzo switch
             {
                 1 => MailKit.Search.SearchQuery.ToContains(m),
                 2 => MailKit.Search.SearchQuery.CcContains(m),

@@ -16,12 +16,12 @@ internal static class SchermataChiavi
             Dock = System.Windows.Forms.DockStyle.Fill,
             ColumnCount = 1,
             RowCount = 2,
-            BackColor = Tema.Sfondo
+            BackColor = Tema.Glocoloresfondo
         };
         radice.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Absolute, 68f));
         radice.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Percent, 100f));
 
-        System.Windows.Forms.Panel corpoContenitore = new() { Dock = System.Windows.Forms.DockStyle.Fill, BackColor = Tema.Sfondo };
+        System.Windows.Forms.Panel corpoContenitore = new() { Dock = System.Windows.Forms.DockStyle.Fill, BackColor = Tema.Glocoloresfondo };
         // Declared first and assigned after, so the lambda can pass itself to each row as the
         // refresh callback.
         System.Action ridisegna = null!;
@@ -29,52 +29,52 @@ internal static class SchermataChiavi
         // the UI thread because it touches controls.
         ridisegna = () =>
         {
-            List<ChiaveCritto> chiavi = ArchivioAccesso.Archivio().ElencaChiavi();
+            List<ChiaveCritto> chiavi = ArchivioAccesso.Archiviofnz().Elencachiavifnz();
             List<System.Windows.Forms.Control> righe = new();
             // An empty list shows a hint row instead of a blank body.
             if (chiavi.Count == 0)
             {
-                righe.Add(Componenti.CreaRigaConIcona("Nessuna chiave. Genera una coppia o importa una chiave pubblica.",
-                    colore: Tema.Attenuato));
+                righe.Add(Componenti.Crearigaconiconafnz("Nessuna chiave. Genera una coppia o importa una chiave pubblica.",
+                    colore: Tema.Glocoloretestoattenuato));
             }
             foreach (ChiaveCritto chiave in chiavi)
             {
                 righe.Add(CreaRigaChiave(host, chiave, ridisegna));
             }
             corpoContenitore.Controls.Clear();
-            corpoContenitore.Controls.Add(Componenti.CreaColonnaScorrevole(righe));
+            corpoContenitore.Controls.Add(Componenti.Creacolonnascorrevolefnz(righe));
         };
         ridisegna();
 
-        System.Windows.Forms.Panel intestazione = Componenti.CreaIntestazioneSchermo(
+        System.Windows.Forms.Panel intestazione = Componenti.Creaintestazioneschermofnz(
             "Chiavi di cifratura",
             () =>
             {
-                Navigazione.Indietro();
-                host.ApplicaSchermataCorrente();
+                Navigazione.Indietrofnz();
+                host.Applicaschermatacorrentefnz();
             },
-            azioni:
+            azionidestra:
             [
-                Componenti.CreaPulsanteTesto("+ Genera coppia", Tema.Accento,
+                Componenti.Creapulsantetestofnz("+ Genera coppia", Tema.Glocoloreaccento,
                     () => DialoghiChiavi.MostraDialogoGenera(host, async (nome, indirizzo) =>
                     {
                         (ChiaveCritto Pubblica, ChiaveCritto Privata)? coppia =
-                            await MotoreCifratura.GeneraChiaviAsync(nome, indirizzo);
+                            await MotoreCifratura.Generachiavidfnz(nome, indirizzo);
                         // A null result means generation failed; nothing is saved and the list is
                         // left as it was.
                         if (coppia == null)
                         {
-                            Componenti.MostraAvviso(host, "Genera coppia", "Generazione non riuscita.");
+                            Componenti.Mostraavvisofnz(host, "Genera coppia", "Generazione non riuscita.");
                             return;
                         }
-                        ArchivioDb archivio = ArchivioAccesso.Archivio();
+                        ArchivioDb archivio = ArchivioAccesso.Archiviofnz();
                         // Both halves of the pair are stored as separate keys, so the list shows
                         // two rows for one generated pair.
-                        archivio.SalvaChiave(coppia.Value.Pubblica);
-                        archivio.SalvaChiave(coppia.Value.Privata);
+                        archivio.Salvachiavefnz(coppia.Value.Pubblica);
+                        archivio.Salvachiavefnz(coppia.Value.Privata);
                         ridisegna();
                     })),
-                Componenti.CreaPulsanteTesto("Importa pubblica", Tema.Testo,
+                Componenti.Creapulsantetestofnz("Importa pubblica", Tema.Glocoloretesto,
                     () =>
                     {
                         using System.Windows.Forms.OpenFileDialog selettore = new()
@@ -89,7 +89,7 @@ internal static class SchermataChiavi
                         string percorso = selettore.FileName;
                         // From here on the work is asynchronous and may resume off the UI thread,
                         // so every UI update below goes through host.BeginInvoke.
-                        AzioniMessaggio.LanciaSicuro("SchermataChiavi.Importa", async () =>
+                        AzioniMessaggio.Lanciasicurofnz("SchermataChiavi.Importa", async () =>
                         {
                             byte[] dati;
                             // A file that can't be read is only logged by exception type name; the
@@ -100,19 +100,19 @@ internal static class SchermataChiavi
                             }
                             catch (System.Exception eccezione)
                             {
-                                Credenziali.RegistraLog("SchermataChiavi.Importa", "lettura file", "errore", eccezione.GetType().Name);
+                                Credenziali.Registralogfnz("SchermataChiavi.Importa", "lettura file", "errore", eccezione.GetType().Name);
                                 return;
                             }
                             // A null result covers both unparseable data and a key that isn't
                             // recognised; no key is saved then.
-                            ChiaveCritto? chiave = await MotoreCifratura.ImportaChiavePubblicaAsync(dati, "pgp");
+                            ChiaveCritto? chiave = await MotoreCifratura.Importachiavepubblicafnz(dati, "pgp");
                             if (chiave == null)
                             {
                                 host.BeginInvoke(new System.Action(() =>
-                                    Componenti.MostraAvviso(host, "Importa chiave", "File non valido o chiave non riconosciuta.")));
+                                    Componenti.Mostraavvisofnz(host, "Importa chiave", "File non valido o chiave non riconosciuta.")));
                                 return;
                             }
-                            ArchivioAccesso.Archivio().SalvaChiave(chiave);
+                            ArchivioAccesso.Archiviofnz().Salvachiavefnz(chiave);
                             // Refreshes on the UI thread only after the key is stored, so the new
                             // row is included.
                             host.BeginInvoke(new System.Action(ridisegna));
@@ -131,7 +131,7 @@ internal static class SchermataChiavi
     /// </summary>
     private static System.Windows.Forms.Control CreaRigaChiave(FormPrincipale host, ChiaveCritto chiave, System.Action ridisegna)
     {
-        ArchivioDb archivio = ArchivioAccesso.Archivio();
+        ArchivioDb archivio = ArchivioAccesso.Archiviofnz();
         // Privata is compared with 1 and 0 exactly, so a value outside 0 and 1 shows as "pubblica"
         // yet gets neither the trust toggle nor the export button.
         string tipo = chiave.Privata == 1 ? "privata" : "pubblica";
@@ -141,14 +141,14 @@ internal static class SchermataChiavi
             ? ", scade " + System.DateTimeOffset.FromUnixTimeMilliseconds(chiave.Datascadenza).ToLocalTime().ToString("dd/MM/yyyy")
             : "";
         // Falls back to the address when the name is empty.
-        System.Windows.Forms.Panel intestazione = Componenti.CreaRigaConIcona(
+        System.Windows.Forms.Panel intestazione = Componenti.Crearigaconiconafnz(
             (chiave.Nome.Length > 0 ? chiave.Nome : chiave.Indirizzo) + " (" + tipo + scade + ")",
             chiave.Indirizzo,
-            colore: chiave.Privata == 1 ? Tema.Accento : Tema.Testo);
+            colore: chiave.Privata == 1 ? Tema.Glocoloreaccento : Tema.Glocoloretesto);
         List<System.Windows.Forms.Control> righe = new() { intestazione };
         if (chiave.Privata == 0)
         {
-            righe.Add(Componenti.CreaIconaOpzione(
+            righe.Add(Componenti.Creaiconaopzionefnz(
                 chiave.Livellofiducia != 0,
                 "Chiave fidata",
                 () =>
@@ -156,7 +156,7 @@ internal static class SchermataChiavi
                     // Any non-zero trust level counts as trusted, and toggling always writes 0 or
                     // 1, so other levels are lost on the first click.
                     chiave.Livellofiducia = chiave.Livellofiducia == 0 ? 1 : 0;
-                    archivio.SalvaChiave(chiave);
+                    archivio.Salvachiavefnz(chiave);
                     ridisegna();
                 },
                 true));
@@ -170,32 +170,32 @@ internal static class SchermataChiavi
         };
         if (chiave.Privata == 0)
         {
-            azioni.Controls.Add(Componenti.CreaPulsanteTesto("Esporta", Tema.Testo, () =>
+            azioni.Controls.Add(Componenti.Creapulsantetestofnz("Esporta", Tema.Glocoloretesto, () =>
             {
-                string? destinazione = SelettoreFile.SalvaConNome(host,
+                string? destinazione = SelettoreFile.Salvaconnomefnz(host,
                     (chiave.Indirizzo.Length > 0 ? chiave.Indirizzo : "chiave") + "_pubblica.asc");
                 if (destinazione != null)
                 {
                     // Writes the stored key material as is, under a default name such as
                     // "address_pubblica.asc".
-                    SelettoreFile.SalvaByte(host, destinazione, chiave.Materialecifrato);
+                    SelettoreFile.Salvabytefnz(host, destinazione, chiave.Materialecifrato);
                 }
             }));
         }
-        azioni.Controls.Add(Componenti.CreaPulsanteTesto("Elimina", Tema.Errore, () =>
+        azioni.Controls.Add(Componenti.Creapulsantetestofnz("Elimina", Tema.Glocoloreerrore, () =>
         {
             string messaggio = chiave.Privata == 1
                 ? "La chiave privata di " + chiave.Indirizzo + " sara' eliminata: i messaggi cifrati con la sua chiave pubblica non saranno piu' leggibili."
                 : "La chiave pubblica di " + chiave.Indirizzo + " sara' eliminata.";
             // Deletion runs only after confirmation, and the warning text differs for private
             // keys.
-            Componenti.MostraDialogoConferma(host, "Elimina chiave", messaggio, "Elimina", () =>
+            Componenti.Mostradialogoconfermafnz(host, "Elimina chiave", messaggio, "Elimina", () =>
             {
-                archivio.EliminaChiave(chiave.Id);
+                archivio.Eliminachiavefnz(chiave.Id);
                 ridisegna();
             });
         }));
         righe.Add(azioni);
-        return Componenti.CreaColonna(righe);
+        return Componenti.Creacolonnafnz(righe);
     }
 }

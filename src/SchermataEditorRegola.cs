@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
-using MailuiNet.Archivio;
 
 namespace PrileRix;
 
@@ -56,7 +55,7 @@ internal static class SchermataEditorRegola
             contenuto.Add(Componenti.Creaiconaopzionefnz(fermazione,
                 "Ferma le regole successive se questa scatta", () => { fermazione = !fermazione; ridisegnacorpofnz(); }));
 
-            contenuto.Add(Componenti.Creaetichettafnz("Condizioni", color: Tema.Glocoloreaccento,
+            contenuto.Add(Componenti.Creaetichettafnz("Condizioni", colore: Tema.Glocoloreaccento,
                 dock: DockStyle.Top, margine: new Padding(0, 12, 0, 4)));
             for (int i = 0; i < condizioni.Count; i++)
             {
@@ -83,7 +82,7 @@ internal static class SchermataEditorRegola
                     Componenti.Creapulsantetestofnz("Rimuovi", Tema.Glocoloreerrore,
                         () => { condizioni.RemoveAt(catturato); ridisegnacorpofnz(); }));
                 contenuto.Add(Componenti.Crearigaconiconafnz(EtichetteRegole.Descrizionecondizionefnz(condizioni[i]),
-                    color: Tema.Glocoloretesto, accessorio: pulsanti));
+                    colore: Tema.Glocoloretesto, accessorio: pulsanti));
             }
             contenuto.Add(Componenti.Creapulsantetestofnz("+ Condizione", Tema.Glocoloreaccento,
                 () => EtichetteRegole.Mostradialogocondizionefnz(host, new CondizioneRegola(), nuova =>
@@ -92,7 +91,7 @@ internal static class SchermataEditorRegola
                     ridisegnacorpofnz();
                 })));
 
-            contenuto.Add(Componenti.Creaetichettafnz("Azioni", color: Tema.Glocoloreaccento,
+            contenuto.Add(Componenti.Creaetichettafnz("Azioni", colore: Tema.Glocoloreaccento,
                 dock: DockStyle.Top, margine: new Padding(0, 12, 0, 4)));
             for (int i = 0; i < azioni.Count; i++)
             {
@@ -114,7 +113,7 @@ internal static class SchermataEditorRegola
                     Componenti.Creapulsantetestofnz("Rimuovi", Tema.Glocoloreerrore,
                         () => { azioni.RemoveAt(catturato); ridisegnacorpofnz(); }));
                 contenuto.Add(Componenti.Crearigaconiconafnz(EtichetteRegole.Descrizioneazionefnz(azioni[i]),
-                    color: Tema.Glocoloretesto, accessorio: pulsanti));
+                    colore: Tema.Glocoloretesto, accessorio: pulsanti));
             }
             contenuto.Add(Componenti.Creapulsantetestofnz("+ Azione", Tema.Glocoloreaccento,
                 () => EtichetteRegole.Mostradialogoazionefnz(host, new AzioneRegola(), nuova =>

@@ -51,8 +51,8 @@ internal static class SchermataLista
         }
         int limite = Glolimiteliste[chiavelista];
         List<Messaggio> messaggi = cartellaid == 0
-            ? archivio.Elencamessaggiunificatifnz(limite)
-            : archivio.Elencamessaggifnz(cartellaid, limite);
+            ? archivio.Elencamessaggiunificatifnz(limite, 0)
+            : archivio.Elencamessaggifnz(cartellaid, limite, 0);
         Dictionary<long, int> coloriconti = archivio.Elencacontifnz().ToDictionary(c => c.Id, c => c.Colore);
         // Righe d'anteprima effettive per conto: il valore del conto o, senza,
         // quello globale delle Preferenze.
@@ -135,7 +135,7 @@ internal static class SchermataLista
         List<Control> righe = new List<Control>();
         if (messaggi.Count == 0)
         {
-            righe.Add(Componenti.Crearigaconiconafnz("Nessun messaggio.", null, coloretesto: Tema.Glocoloretestoattenuato));
+            righe.Add(Componenti.Crearigaconiconafnz("Nessun messaggio.", null, colore: Tema.Glocoloretestoattenuato));
         }
         else
         {

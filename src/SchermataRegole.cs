@@ -30,7 +30,7 @@ internal static class SchermataRegole
             // from an empty list.
             if (regole.Count == 0)
                 righe.Add(Componenti.Crearigaconiconafnz("Nessuna regola. Usa \"+ Nuova\" per crearne una.",
-                    color: Tema.Glocoloretestoattenuato));
+                    colore: Tema.Glocoloretestoattenuato));
             foreach (var r in regole)
                 righe.Add(Crearigaregolafnz(host, r, regole, Ricarica));
             // Clearing first replaces the old column instead of stacking a second one under it
@@ -64,8 +64,8 @@ internal static class SchermataRegole
     }
 
     // Riga di una regola: nome + descrizione, interruttore di attivazione, fila di pulsanti.
-    private static Control Crearigaregolafnz(FormPrincipale host, MailuiNet.Archivio.Regola r,
-        List<MailuiNet.Archivio.Regola> tutte, Action ridisegnafnz)
+    private static Control Crearigaregolafnz(FormPrincipale host, Regola r,
+        List<Regola> tutte, Action ridisegnafnz)
     {
         var archivio = ArchivioAccesso.Archiviofnz();
         // An empty name shows as "(senza nome)"; a fixed rule gets " (fissa)" appended, e.g. "Spam
@@ -74,7 +74,7 @@ internal static class SchermataRegole
         var descrizionefnz = $"{r.Condizioni.Count} condiz., {r.Azioni.Count} azioni"
                              + (r.Fermazione ? ", blocca catena" : "");
 
-        var riga1 = Componenti.Crearigaconiconafnz(titolofnz, descrizionefnz, color: Tema.Glocoloretesto);
+        var riga1 = Componenti.Crearigaconiconafnz(titolofnz, descrizionefnz, colore: Tema.Glocoloretesto);
 
         var riga2 = Componenti.Creaiconaopzionefnz(r.Attiva, "Regola attiva", () =>
         {

@@ -1,0 +1,31 @@
+namespace PrileRix;
+
+/// <summary>
+/// Pila delle schermate: la cima e' quella mostrata, la radice Principale non si toglie mai. Registra solo le
+/// destinazioni; chi la cambia chiama poi host.Applicaschermatacorrentefnz().
+/// </summary>
+internal static class Navigazione
+{
+    internal static readonly List<Schermata> Glopilaschemi = new() { new Schermata.Principale() };
+
+    /// <summary>Apre una schermata; una uguale a quella in cima (uguaglianza dei record) non si ripete.</summary>
+    internal static void Vaifnz(Schermata schermata)
+    {
+        lock (Glopilaschemi) if (!Glopilaschemi[^1].Equals(schermata)) Glopilaschemi.Add(schermata);
+    }
+
+    internal static void Indietrofnz()
+    {
+        lock (Glopilaschemi) if (Glopilaschemi.Count > 1) Glopilaschemi.RemoveAt(Glopilaschemi.Count - 1);
+    }
+
+    /// <summary>Sostituisce la cima; sulla sola radice aggiunge, cosi' Principale resta.</summary>
+    internal static void Sostituiscifnz(Schermata schermata)
+    {
+        lock (Glopilaschemi)
+        {
+            if (Glopilaschemi.Count > 1) Glopilaschemi[^1] = schermata;
+            else Glopilaschemi.Add(schermata);
+        }
+    }
+}

@@ -1,0 +1,129 @@
+// Stand-in for the WebView2 runtime (Microsoft.Web.WebView2), a Chromium renderer that only exists on Windows.
+// Not a renderer: it shows the text of the page it is given, raises the navigation events the program waits for,
+// and records the pages it was asked to print. Only the members that ComponenteWebView.cs and Stampa.cs use.
+using System.Text.RegularExpressions;
+
+namespace Microsoft.Web.WebView2.Core
+{
+    public enum CoreWebView2PrintDialogKind { Browser, System }
+
+    public enum CoreWebView2WebErrorStatus { Unknown, ConnectionAborted }
+
+    public class CoreWebView2Environment
+    {
+        public string UserDataFolder { get; private set; } = "";
+
+        public static Task<CoreWebView2Environment> CreateAsync(string? browserExecutableFolder, string userDataFolder) =>
+            Task.FromResult(new CoreWebView2Environment { UserDataFolder = userDataFolder });
+    }
+
+    public class CoreWebView2Settings
+    {
+        public bool IsScriptEnabled { get; set; } = true;
+        public bool IsWebMessageEnabled { get; set; } = true;
+    }
+
+    public class CoreWebView2NewWindowRequestedEventArgs : EventArgs
+    {
+        public string Uri { get; internal set; } = "";
+        public bool Handled { get; set; }
+    }
+
+    public class CoreWebView2NavigationStartingEventArgs : EventArgs
+    {
+        public string Uri { get; internal set; } = "";
+        public bool IsUserInitiated { get; internal set; }
+        public bool Cancel { get; set; }
+    }
+
+    public class CoreWebView2NavigationCompletedEventArgs : EventArgs
+    {
+        public bool IsSuccess { get; internal set; }
+        public CoreWebView2WebErrorStatus WebErrorStatus { get; internal set; }
+    }
+
+    public class CoreWebView2
+    {
+        /// <summary>Pages handed to ShowPrintUI, oldest first (the document's HTML).</summary>
+        public static readonly List<string> Stampate = new();
+
+        private readonly Microsoft.Web.WebView2.WinForms.WebView2 controllo;
+        public CoreWebView2Settings Settings { get; } = new();
+        public string Documento { get; private set; } = "";
+        public event EventHandler<CoreWebView2NewWindowRequestedEventArgs>? NewWindowRequested;
+        public event EventHandler<CoreWebView2NavigationStartingEventArgs>? NavigationStarting;
+        public event EventHandler<CoreWebView2NavigationCompletedEventArgs>? NavigationCompleted;
+
+        internal CoreWebView2(Microsoft.Web.WebView2.WinForms.WebView2 controllo) => this.controllo = controllo;
+
+        public void NavigateToString(string html) => Carica("about:blank", html, false);
+
+        public void Navigate(string uri)
+        {
+            string? html = null;
+            try { html = File.ReadAllText(new Uri(uri).LocalPath); } catch (Exception) { }
+            Carica(uri, html, false);
+        }
+
+        /// <summary>A click on a link of the page, as a user would make it.</summary>
+        public void Clic(string uri, bool nuovafinestra)
+        {
+            if (nuovafinestra)
+            {
+                var richiesta = new CoreWebView2NewWindowRequestedEventArgs { Uri = uri };
+                NewWindowRequested?.Invoke(this, richiesta);
+                if (!richiesta.Handled) Navigate(uri);
+                return;
+            }
+            Carica(uri, null, true);
+        }
+
+        private void Carica(string uri, string? html, bool utente)
+        {
+            var inizio = new CoreWebView2NavigationStartingEventArgs { Uri = uri, IsUserInitiated = utente };
+            NavigationStarting?.Invoke(this, inizio);
+            if (inizio.Cancel) return;
+            if (html != null)
+            {
+                Documento = html;
+                controllo.Mostra(Regex.Replace(Regex.Replace(Regex.Replace(html, "(?is)<(style|script|head)[^>]*>.*?</\\1>", ""), "<[^>]+>", " "), "[ \\t]+", " ").Trim());
+            }
+            var fine = new CoreWebView2NavigationCompletedEventArgs { IsSuccess = html != null, WebErrorStatus = html != null ? CoreWebView2WebErrorStatus.Unknown : CoreWebView2WebErrorStatus.ConnectionAborted };
+            controllo.BeginInvoke(new Action(() => NavigationCompleted?.Invoke(this, fine)));
+        }
+
+        public void ShowPrintUI(CoreWebView2PrintDialogKind tipo)
+        {
+            lock (Stampate) Stampate.Add(Documento);
+            Console.WriteLine("[webview2] stampa di " + Documento.Length + " caratteri");
+        }
+    }
+}
+
+namespace Microsoft.Web.WebView2.WinForms
+{
+    using Microsoft.Web.WebView2.Core;
+
+    public class WebView2 : Control
+    {
+        private readonly TextBox testo = new() { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, BorderStyle = BorderStyle.None, ScrollBars = ScrollBars.Vertical };
+
+        public WebView2() => Controls.Add(testo);
+
+        public Color DefaultBackgroundColor { get => testo.BackColor; set => testo.BackColor = value; }
+        public CoreWebView2? CoreWebView2 { get; private set; }
+
+        public Task EnsureCoreWebView2Async(CoreWebView2Environment? ambiente = null)
+        {
+            CoreWebView2 ??= new CoreWebView2(this);
+            return Task.CompletedTask;
+        }
+
+        internal void Mostra(string contenuto)
+        {
+            if (InvokeRequired) { BeginInvoke(new Action(() => Mostra(contenuto))); return; }
+            testo.ForeColor = ForeColor;
+            testo.Text = contenuto;
+        }
+    }
+}
