@@ -1,0 +1,113 @@
+using System.Reflection;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace PrileRix.Tests;
+
+/// <summary>
+/// Ogni test parte da una cartella dati nuova (APPDATA), con archivio, impostazioni e pila delle schermate da capo.
+/// </summary>
+public abstract class Ambiente : IDisposable
+{
+    private static Dictionary<FieldInfo, object?>? Gloimpostazioniiniziali;
+    protected readonly string Cartella;
+
+    protected Ambiente()
+    {
+        Cartella = Path.Combine(Path.GetTempPath(), "prilerix-test", Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Cartella);
+        Environment.SetEnvironmentVariable("APPDATA", Cartella);
+        const BindingFlags statici = BindingFlags.Static | BindingFlags.NonPublic;
+        var campi = typeof(Impostazioni).GetFields(statici).Where(f => !f.IsInitOnly && !f.IsLiteral).ToList();
+        Gloimpostazioniiniziali ??= campi.ToDictionary(f => f, f => f.GetValue(null));
+        foreach (var coppia in Gloimpostazioniiniziali) coppia.Key.SetValue(null, coppia.Value);
+        FieldInfo archivio = typeof(ArchivioAccesso).GetField("gloarchivio", statici)!;
+        (archivio.GetValue(null) as ArchivioDb)?.Chiudifnz();
+        archivio.SetValue(null, null);
+        Navigazione.Glopilaschemi.RemoveRange(1, Navigazione.Glopilaschemi.Count - 1);
+        CifraturaCredenziali.Inizializzacifraturacredenzialifnz();
+        MotoreRegole.Assicuraregolaspamfnz();
+    }
+
+    public virtual void Dispose() { }
+}
+
+/// <summary>Un solo thread dell'interfaccia per tutti i test che creano controlli, con la sua coda dei messaggi.</summary>
+internal static class Ui
+{
+    private static Form? Gloancora;
+
+    private static Form Ancorafnz()
+    {
+        if (Gloancora != null) return Gloancora;
+        var pronta = new ManualResetEventSlim();
+        var thread = new Thread(() =>
+        {
+            Gloancora = new Form { ShowInTaskbar = false, Opacity = 0 };
+            Gloancora.Load += (_, _) => pronta.Set();
+            Application.Run(Gloancora);
+        }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        pronta.Wait();
+        return Gloancora!;
+    }
+
+    /// <summary>Esegue il corpo del test sul thread dell'interfaccia e ne riporta l'eccezione.</summary>
+    internal static void Esegui(Action corpo)
+    {
+        Exception? errore = null;
+        Ancorafnz().Invoke(new Action(() => { try { corpo(); } catch (Exception e) { errore = e; } }));
+        if (errore != null) throw new Exception(errore.Message, errore);
+    }
+
+    /// <summary>Fa girare i messaggi finche' la condizione non e' vera; fallisce allo scadere.</summary>
+    internal static void Attendi(Func<bool> condizione, int millisecondi = 20000)
+    {
+        var fine = DateTime.UtcNow.AddMilliseconds(millisecondi);
+        while (!condizione())
+        {
+            if (DateTime.UtcNow > fine) throw new TimeoutException("condizione non raggiunta");
+            Application.DoEvents();
+            Thread.Sleep(20);
+        }
+    }
+
+    internal static IEnumerable<Control> Tutti(Control radice) =>
+        radice.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Tutti(c)));
+
+    /// <summary>Il primo controllo del tipo col testo (o nome accessibile) dato.</summary>
+    internal static T Trova<T>(Control radice, string testo) where T : Control =>
+        Tutti(radice).OfType<T>().FirstOrDefault(c => c.Text == testo || c.AccessibleName == testo)
+        ?? throw new InvalidOperationException("nessun " + typeof(T).Name + " \"" + testo + "\"");
+
+    internal static void Clic(Control controllo) =>
+        typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(controllo, new object[] { EventArgs.Empty });
+
+    /// <summary>
+    /// Prepara la risposta al prossimo dialogo modale: quando compare, compila e poi preme il pulsante col testo dato.
+    /// </summary>
+    internal static void Rispondi(string pulsante, Action<Form>? compila = null)
+    {
+        var timer = new System.Windows.Forms.Timer { Interval = 50 };
+        timer.Tick += (_, _) =>
+        {
+            Form? dialogo = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal && f.Visible);
+            if (dialogo == null) return;
+            timer.Stop();
+            timer.Dispose();
+            compila?.Invoke(dialogo);
+            Clic(Trova<Control>(dialogo, pulsante));
+        };
+        timer.Start();
+    }
+
+    /// <summary>La finestra principale come la apre il programma, gia' mostrata.</summary>
+    internal static FormPrincipale Finestra()
+    {
+        var finestra = new FormPrincipale();
+        finestra.Show();
+        Application.DoEvents();
+        return finestra;
+    }
+}

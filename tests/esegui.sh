@@ -1,0 +1,11 @@
+#!/usr/bin/env bash
+# Builds the program and its tests, then runs every test under Mono with a virtual display when none is set.
+set -euo pipefail
+cd "$(dirname "$0")/.."
+dotnet build tests/PrileRix.Tests.csproj -nologo -v q
+runner="$(find "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net472" -name xunit.console.exe | head -1)"
+export APPDATA="$(mktemp -d)"
+if [ -z "${DISPLAY:-}" ]; then
+  exec xvfb-run -a -s "-screen 0 1280x900x24" mono "$runner" tests/bin/Debug/net48/PrileRix.Tests.dll "$@"
+fi
+exec mono "$runner" tests/bin/Debug/net48/PrileRix.Tests.dll "$@"
