@@ -1,5 +1,5 @@
 // Replacements for .NET members that net48 (run under Mono) lacks and the program calls: AesGcm, Rfc2898DeriveBytes.Pbkdf2,
-// StringSplitOptions.TrimEntries and string.Replace with a StringComparison. AES-GCM and PBKDF2 hand on to BouncyCastle.
+// StringSplitOptions.TrimEntries (with a Split that honours it) and string.Replace with a StringComparison. AES-GCM and PBKDF2 hand on to BouncyCastle.
 using System.Text;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Digests;
@@ -78,7 +78,7 @@ namespace System
     {
         extension(StringSplitOptions)
         {
-            /// <summary>Same value as in newer .NET; net48's Split rejects it, so the Split below handles it.</summary>
+            /// <summary>Same value as in newer .NET; net48's Split rejects it, so PrileRix's Split handles it.</summary>
             public static StringSplitOptions TrimEntries => (StringSplitOptions)2;
         }
     }
@@ -96,6 +96,24 @@ namespace System
                 inizio = trovato + vecchio.Length;
             }
             return risultato.Append(testo, inizio, testo.Length - inizio).ToString();
+        }
+    }
+}
+
+namespace PrileRix
+{
+    internal static class SplitConTrim
+    {
+        /// <summary>
+        /// Split on one character that also honours TrimEntries. Declared in the program's namespace, so the callers
+        /// there find it before the one Polyfill adds for net48, which hands TrimEntries to a Split that rejects it.
+        /// </summary>
+        public static string[] Split(this string testo, char separatore, StringSplitOptions opzioni = StringSplitOptions.None)
+        {
+            IEnumerable<string> parti = testo.Split(new[] { separatore });
+            if ((opzioni & StringSplitOptions.TrimEntries) != 0) parti = parti.Select(p => p.Trim());
+            if ((opzioni & StringSplitOptions.RemoveEmptyEntries) != 0) parti = parti.Where(p => p.Length > 0);
+            return parti.ToArray();
         }
     }
 }
