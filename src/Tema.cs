@@ -141,7 +141,9 @@ internal static class Tema
             // UseShellExecute must be true on .NET for a URL to open in the default handler
             // instead of being run as an executable. Failures are logged and swallowed, so the
             // caller never sees an exception.
-            Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
+            try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); }
+            // Mono on Linux does not pass a URL or a document on to xdg-open by itself, so it is asked directly.
+            catch (System.ComponentModel.Win32Exception) when (Environment.OSVersion.Platform == PlatformID.Unix) { Process.Start("xdg-open", "\"" + url + "\""); }
         }
         catch (Exception e)
         {

@@ -524,10 +524,11 @@ internal static class DnsLeggero
     internal static int Glodnstimeoutms = 3000;
 
     /// <summary>Server DNS pubblici aggiunti in coda a quelli di sistema, per quando questi non
-    /// rispondono (per esempio proxy aziendali che bloccano le query UDP verso l'esterno)</summary>
-    internal static string Glodnsserverpubblicoprimario = "1.1.1.1";
+    /// rispondono (per esempio proxy aziendali che bloccano le query UDP verso l'esterno); la variabile
+    /// d'ambiente PRILERIX_DNS, letta all'avvio, li sostituisce entrambi</summary>
+    internal static string Glodnsserverpubblicoprimario = Environment.GetEnvironmentVariable("PRILERIX_DNS") ?? "1.1.1.1";
 
-    internal static string Glodnsserverpubblicosecondario = "8.8.8.8";
+    internal static string Glodnsserverpubblicosecondario = Environment.GetEnvironmentVariable("PRILERIX_DNS") ?? "8.8.8.8";
 
     internal static int Glodnsporta = 53;
 

@@ -291,8 +291,10 @@ internal static class Credenziali
     "00000000-0000-0000-0000-000000000000";
     internal static string Glooauthmsredirecturi = "http://127.0.0.1/";
     internal static string Glooauthmsscopemail = "offline_access https://outlook.office.com/IMAP.AccessAsUser.All https://outlook.office.com/SMTP.Send";
-    internal static string Glooauthmsurlautorizza = "https://login.microsoftonline.com/common/oauth2/v2.0/authorize";
-    internal static string Glooauthmsurltoken = "https://login.microsoftonline.com/common/oauth2/v2.0/token";
+    /// Indirizzo del servizio di accesso Microsoft; la variabile d'ambiente PRILERIX_LOGIN_MS, letta all'avvio, lo sostituisce.
+    static readonly string Glooauthmsservizio = Environment.GetEnvironmentVariable("PRILERIX_LOGIN_MS") ?? "https://login.microsoftonline.com";
+    internal static string Glooauthmsurlautorizza = Glooauthmsservizio + "/common/oauth2/v2.0/authorize";
+    internal static string Glooauthmsurltoken = Glooauthmsservizio + "/common/oauth2/v2.0/token";
     internal static long Gloattesainiziale = 2000L;
     internal static long Gloattesamassima = 20000L;
 }

@@ -30,6 +30,20 @@ public abstract class Ambiente : IDisposable
     }
 
     public virtual void Dispose() { }
+
+    /// <summary>Un account di una casella di posta.test sui server locali, salvato nell'archivio.</summary>
+    internal static Account Conto(string nome, string sicurezza = "SSL")
+    {
+        var conto = new Account
+        {
+            Nome = nome, Indirizzo = nome + "@posta.test", Utente = nome + "@posta.test",
+            Imaphost = "imap.posta.test", Imapporta = sicurezza == "SSL" ? 993 : 143, Imapsicurezza = sicurezza,
+            Smtphost = "smtp.posta.test", Smtpporta = sicurezza == "SSL" ? 465 : 587, Smtpsicurezza = sicurezza,
+            Passwordcifrata = CifraturaAggancio.Glocifrafnz("password-" + nome),
+        };
+        conto.Id = ArchivioAccesso.Archiviofnz().Salvacontofnz(conto);
+        return conto;
+    }
 }
 
 /// <summary>Un solo thread dell'interfaccia per tutti i test che creano controlli, con la sua coda dei messaggi.</summary>

@@ -1,0 +1,82 @@
+namespace PrileRix.Tests;
+
+/// <summary>I lavori che parlano coi server locali avviati da hosts/start.sh.</summary>
+public class HostTest : Ambiente
+{
+    [Fact]
+    public async Task La_prova_di_connessione_riesce_e_legge_il_limite_smtp_e_una_password_errata_e_rifiutata()
+    {
+        Account anna = Conto("anna");
+        var (errore, limite) = await Connessioni.Testaconnessionefnz(anna, "password-anna");
+        Assert.Null(errore);
+        Assert.Equal(26214400L, limite);
+
+        Account starttls = Conto("bruno", "STARTTLS");
+        Assert.Null((await Connessioni.Testaconnessionefnz(starttls, "password-bruno")).erroremesso);
+
+        var (rifiuto, nessuno) = await Connessioni.Testaconnessionefnz(anna, "sbagliata");
+        Assert.StartsWith("Accesso rifiutato", rifiuto);
+        Assert.Equal(0L, nessuno);
+    }
+
+    [Fact]
+    public async Task La_sincronizzazione_porta_in_archivio_cartelle_messaggi_allegati_e_indice()
+    {
+        Account anna = Conto("anna");
+        await Sincronizzazione.Sincronizzaaccountfnz(anna.Id);
+        var archivio = ArchivioAccesso.Archiviofnz();
+
+        var cartelle = archivio.Elencacartellefnz(anna.Id).Select(c => c.Tipo).ToList();
+        Assert.Contains("INBOX", cartelle);
+        Assert.Contains("SENT", cartelle);
+        Assert.Contains("CESTINO", cartelle);
+        Assert.Contains("SPAM", cartelle);
+        Cartella inbox = archivio.Cartellapertipofnz(anna.Id, "INBOX");
+        List<Messaggio> messaggi = archivio.Elencamessaggifnz(inbox.Id, 100, 0);
+        Assert.Contains(messaggi, m => m.Oggetto == "Riunione di lunedi" && m.Mittente.Contains("bruno@posta.test"));
+        Assert.Contains(messaggi, m => m.Oggetto == "Notiziario di dicembre");
+        Messaggio conallegato = Assert.Single(messaggi, m => m.Oggetto == "Documento allegato");
+        Assert.Equal("relazione.txt", Assert.Single(archivio.Elencaallegatifnz(conallegato.Id)).Nome);
+        long trovato = Assert.Single(archivio.Cercaidlocalefnz("girasole", anna.Id, 0L, "", 0L, false, false, false, false, 0, 0, null, null, null));
+        Assert.Equal("Riunione di lunedi", archivio.Messaggioperidfnz(trovato).Oggetto);
+    }
+
+    [Fact]
+    public async Task La_verifica_a_fondo_da_verde_al_dominio_firmato_e_non_a_quello_con_la_chiave_revocata()
+    {
+        Account anna = Conto("anna");
+        await Sincronizzazione.Sincronizzaaccountfnz(anna.Id);
+        var archivio = ArchivioAccesso.Archiviofnz();
+        List<Messaggio> messaggi = archivio.Elencamessaggifnz(archivio.Cartellapertipofnz(anna.Id, "INBOX").Id, 100, 0);
+        Messaggio firmato = messaggi.Single(m => m.Oggetto == "Notizie firmate");
+        Messaggio revocato = messaggi.Single(m => m.Oggetto == "Avviso importante");
+
+        Verdetto buono = await VerificaMittente.Verificaafondofnz(firmato.Mittente, await AzioniMessaggio.Scaricasorgentefnz(firmato, true));
+        Assert.Equal(VerificaMittente.Livelloverde, buono.Livello);
+        Verdetto cattivo = await VerificaMittente.Verificaafondofnz(revocato.Mittente, await AzioniMessaggio.Scaricasorgentefnz(revocato, true));
+        Assert.Equal(VerificaMittente.Livellorosso, cattivo.Livello);
+    }
+
+    [Fact]
+    public async Task L_accesso_microsoft_ottiene_i_token_e_l_account_passa_la_prova_in_xoauth2()
+    {
+        Environment.SetEnvironmentVariable("PRILERIX_MS_UTENTE", "dario@posta.test");
+        EsitoAutenticazioneMs esito = await AutenticazioneMicrosoft.Autenticamicrosoftfnz();
+        var conto = new Account
+        {
+            Nome = "dario", Indirizzo = "dario@posta.test", Utente = "dario@posta.test", Tipoaccesso = "oauth2microsoft",
+            Imaphost = "imap.posta.test", Smtphost = "smtp.posta.test",
+            Tokenaccessocifrato = esito.Tokenaccessocifrato, Tokenrefreshcifrato = esito.Tokenrefreshcifrato, Tokenscadenza = esito.Tokenscadenza,
+        };
+        conto.Id = ArchivioAccesso.Archiviofnz().Salvacontofnz(conto);
+        Assert.Null((await Connessioni.Testaconnessionefnz(conto, await Credenziali.Passwordcontofnz(conto))).erroremesso);
+        Assert.NotNull((await Connessioni.Testaconnessionefnz(conto, "token-mai-emesso")).erroremesso);
+
+        // Scaduto: il conto rinnova col refresh token e il token nuovo vale anch'esso.
+        string vecchio = CifraturaAggancio.Glodecifrafnz(conto.Tokenaccessocifrato);
+        conto.Tokenscadenza = 0;
+        string nuovo = await Credenziali.Passwordcontofnz(conto);
+        Assert.NotEqual(vecchio, nuovo);
+        Assert.Null((await Connessioni.Testaconnessionefnz(conto, nuovo)).erroremesso);
+    }
+}
