@@ -451,29 +451,30 @@ internal static class Componenti
 
     // --- colonne, intestazioni, righe ------------------------------------------------------------------------
 
-    /// <summary>Pila verticale dei controlli, nell'ordine dato, alta quanto il contenuto.</summary>
-    internal static Panel Creacolonnafnz(IEnumerable<Control> controlli)
+    /// <summary>
+    /// Pila verticale dei controlli, nell'ordine dato (quello dei figli: chi sostituisce una riga ne riprende l'indice),
+    /// alta quanto il contenuto.
+    /// </summary>
+    internal static Panel Creacolonnafnz(IEnumerable<Control> controlli) => Pilafnz(controlli, false);
+
+    /// <summary>Corpo scorrevole di una schermata: la stessa pila, che riempie lo spazio e scorre.</summary>
+    internal static Panel Creacolonnascorrevolefnz(IEnumerable<Control> controlli) => Pilafnz(controlli, true);
+
+    private static TableLayoutPanel Pilafnz(IEnumerable<Control> controlli, bool scorrevole)
     {
-        var colonna = new TableLayoutPanel { Dock = DockStyle.Top, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, ColumnCount = 1, BackColor = Color.Transparent, Margin = Padding.Empty };
+        var colonna = new TableLayoutPanel { ColumnCount = 1, GrowStyle = TableLayoutPanelGrowStyle.AddRows, BackColor = scorrevole ? Tema.Glocoloresfondo : Color.Transparent, Margin = Padding.Empty };
+        if (scorrevole) { colonna.Dock = DockStyle.Fill; colonna.AutoScroll = true; colonna.Padding = new Padding(16, 8, 16, 16); }
+        else { colonna.Dock = DockStyle.Top; colonna.AutoSize = true; colonna.AutoSizeMode = AutoSizeMode.GrowAndShrink; }
         colonna.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
         colonna.SuspendLayout();
         foreach (Control controllo in controlli)
         {
             if (controllo.Dock == DockStyle.None && controllo is not Button && controllo is not IconaBottone) controllo.Dock = DockStyle.Top;
-            colonna.RowStyles.Add(new RowStyle(SizeType.AutoSize));
-            colonna.Controls.Add(controllo, 0, colonna.RowCount++);
+            colonna.Controls.Add(controllo);
         }
         colonna.ResumeLayout();
+        Abilitadoppiobufferfnz(colonna);
         return colonna;
-    }
-
-    /// <summary>Corpo scorrevole di una schermata che contiene la colonna dei controlli.</summary>
-    internal static Panel Creacolonnascorrevolefnz(IEnumerable<Control> controlli)
-    {
-        var scorrevole = new Panel { Dock = DockStyle.Fill, AutoScroll = true, BackColor = Tema.Glocoloresfondo, Padding = new Padding(16, 8, 16, 16) };
-        Abilitadoppiobufferfnz(scorrevole);
-        scorrevole.Controls.Add(Creacolonnafnz(controlli));
-        return scorrevole;
     }
 
     /// <summary>Due campi affiancati a meta' larghezza ciascuno.</summary>
@@ -495,7 +496,7 @@ internal static class Componenti
     internal static Panel Creaintestazioneschermofnz(string titolo, Action? indietrofnz = null, Color? accento = null,
         string? sottotitolo = null, IEnumerable<Control>? azionidestra = null)
     {
-        var intestazione = new Panel { Dock = DockStyle.Fill, Height = 68, BackColor = Tema.Glocolorepannello, Margin = Padding.Empty, Padding = new Padding(8, 0, 12, 0) };
+        var intestazione = new Panel { Dock = DockStyle.Top, Height = 68, BackColor = Tema.Glocolorepannello, Margin = Padding.Empty, Padding = new Padding(8, 0, 12, 0) };
         intestazione.Controls.Add(new Panel { Dock = DockStyle.Bottom, Height = 1, BackColor = Tema.Glocoloreseparatore });
         intestazione.Controls.Add(new Panel { Dock = DockStyle.Left, Width = 4, BackColor = accento ?? Tema.Glocoloreaccento });
         var azioni = new FlowLayoutPanel { Dock = DockStyle.Right, AutoSize = true, WrapContents = false, FlowDirection = FlowDirection.LeftToRight, BackColor = Color.Transparent, Padding = new Padding(0, 14, 0, 0) };

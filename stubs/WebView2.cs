@@ -89,7 +89,10 @@ namespace Microsoft.Web.WebView2.Core
                 controllo.Mostra(Regex.Replace(Regex.Replace(Regex.Replace(html, "(?is)<(style|script|head)[^>]*>.*?</\\1>", ""), "<[^>]+>", " "), "[ \\t]+", " ").Trim());
             }
             var fine = new CoreWebView2NavigationCompletedEventArgs { IsSuccess = html != null, WebErrorStatus = html != null ? CoreWebView2WebErrorStatus.Unknown : CoreWebView2WebErrorStatus.ConnectionAborted };
-            controllo.BeginInvoke(new Action(() => NavigationCompleted?.Invoke(this, fine)));
+            // Like the real control, the end of a navigation arrives later, through the thread's message loop.
+            var contesto = SynchronizationContext.Current;
+            if (contesto != null) contesto.Post(_ => NavigationCompleted?.Invoke(this, fine), null);
+            else NavigationCompleted?.Invoke(this, fine);
         }
 
         public void ShowPrintUI(CoreWebView2PrintDialogKind tipo)
@@ -122,7 +125,7 @@ namespace Microsoft.Web.WebView2.WinForms
         internal void Mostra(string contenuto)
         {
             if (InvokeRequired) { BeginInvoke(new Action(() => Mostra(contenuto))); return; }
-            testo.ForeColor = ForeColor;
+            testo.ForeColor = testo.BackColor.GetBrightness() < 0.5f ? Color.Gainsboro : Color.Black;
             testo.Text = contenuto;
         }
     }

@@ -1,0 +1,135 @@
+using System.Reflection;
+
+namespace PrileRix.Tests;
+
+/// <summary>Bozze, risposte e inoltri, invio e invio programmato sui server locali.</summary>
+public class InvioTest : Ambiente
+{
+    private static ArchivioDb Archivio => ArchivioAccesso.Archiviofnz();
+
+    private static List<Messaggio> Arrivati(Account conto, string tipo = "INBOX")
+    {
+        Sincronizzazione.Sincronizzaaccountfnz(conto.Id).Wait();
+        return Archivio.Elencamessaggifnz(Archivio.Cartellapertipofnz(conto.Id, tipo).Id, 500, 0);
+    }
+
+    /// <summary>Apre l'editor sulla bozza nella finestra del programma e preme Invia.</summary>
+    private static void Inviadaleditor(Account conto, long bozzaid, Func<FormPrincipale, bool> finito)
+    {
+        Ui.Esegui(() =>
+        {
+            FormPrincipale finestra = Ui.Finestra();
+            Navigazione.Vaifnz(new Schermata.Editor(bozzaid, conto.Id));
+            finestra.Applicaschermatacorrentefnz();
+            Ui.Clic(Ui.Trova<Button>(finestra, "Invia"));
+            Ui.Attendi(() => finito(finestra), 60000);
+            finestra.Close();
+        });
+    }
+
+    [Fact]
+    public void La_bozza_con_allegato_si_invia_dall_editor_e_arriva_con_la_copia_in_inviata()
+    {
+        Account bruno = Conto("bruno"), carla = Conto("carla");
+        Arrivati(bruno);
+        string oggetto = "Prova invio " + Guid.NewGuid().ToString("N");
+        string file = Path.Combine(Cartella, "nota.txt");
+        File.WriteAllText(file, "contenuto della nota");
+        var bozza = new Bozza { Contoid = bruno.Id, A = "Carla <carla@posta.test>", Oggetto = oggetto, Testo = "Ciao Carla" };
+        bozza.Allegati.Add(Invio.Leggiinfofilefnz(file));
+        long id = Archivio.Salvabozzafnz(0, bruno.Id, Invio.Bozzajsonfnz(bozza));
+
+        Inviadaleditor(bruno, id, _ => Navigazione.Glopilaschemi.Count == 1);
+
+        Assert.Null(Archivio.Bozzaperidfnz(id));
+        Messaggio arrivato = Assert.Single(Arrivati(carla), m => m.Oggetto == oggetto);
+        Assert.Contains("bruno@posta.test", arrivato.Mittente);
+        Assert.Equal("nota.txt", Assert.Single(Archivio.Elencaallegatifnz(arrivato.Id)).Nome);
+        Assert.Contains("Ciao Carla", AzioniMessaggio.Messaggiocompletoperidfnz(arrivato.Id).Result!.Corpotesto);
+        Messaggio copia = Assert.Single(Arrivati(bruno, "SENT"), m => m.Oggetto == oggetto);
+        Assert.Equal(arrivato.Messageid, copia.Messageid);
+        Assert.Contains(Archivio.Indirizzipiuusatifnz(5), c => c.Indirizzo == "carla@posta.test");
+    }
+
+    [Fact]
+    public void Senza_destinatari_validi_l_editor_rifiuta_l_invio_col_suo_messaggio()
+    {
+        Account bruno = Conto("bruno");
+        long id = Archivio.Salvabozzafnz(0, bruno.Id, Invio.Bozzajsonfnz(new Bozza { Contoid = bruno.Id, A = "carla@posta", Oggetto = "x", Testo = "y" }));
+        Inviadaleditor(bruno, id, f => Ui.Tutti(f).Any(c => c is Label && c.Text == "Indirizzo non valido: carla@posta"));
+        var vuota = new Bozza { Contoid = bruno.Id, Oggetto = "x" };
+        Assert.Equal("Inserisci almeno un destinatario.", Invio.Controllabozzafnz(vuota));
+        Assert.NotNull(Archivio.Bozzaperidfnz(id));
+    }
+
+    [Fact]
+    public void Una_bozza_salvata_e_riletta_e_uguale()
+    {
+        var bozza = new Bozza
+        {
+            Id = 7, Contoid = 3, A = "a@posta.test", Cc = "c@posta.test", Ccn = "d@posta.test", Oggetto = "Oggetto", Testo = "Riga 1\nRiga \"2\"",
+            Allegatidaoriginale = 12, Cursorinizio = true, Focoa = true, Inrispostaa = "<x@posta.test>", Riferimenti = "<w@posta.test> <x@posta.test>",
+            Firmapgp = true, Cifrapgp = true,
+        };
+        bozza.Allegati.Add(new AllegatoBozza("/tmp/a b.pdf", "a b.pdf", "application/pdf", 1234));
+        bozza.Inattesalink.Add("grande.zip");
+        Bozza riletta = Invio.Bozzadadbfnz(new BozzaDb { Id = 7, Contoid = 3, Dati = Invio.Bozzajsonfnz(bozza) });
+        foreach (FieldInfo campo in typeof(Bozza).GetFields().Where(f => f.FieldType != typeof(List<AllegatoBozza>)))
+            Assert.Equal(campo.GetValue(bozza), campo.GetValue(riletta));
+        AllegatoBozza allegato = Assert.Single(riletta.Allegati);
+        Assert.Equal(("/tmp/a b.pdf", "a b.pdf", "application/pdf", 1234L), (allegato.Uri, allegato.Nome, allegato.Mime, allegato.Dimensione));
+    }
+
+    [Fact]
+    public void Risposta_e_inoltro_dal_lettore_portano_destinatari_oggetto_citazione_e_allegati()
+    {
+        Account anna = Conto("anna");
+        List<Messaggio> posta = Arrivati(anna);
+        Messaggio riunione = posta.Single(m => m.Oggetto == "Riunione di lunedi");
+        Messaggio documento = posta.Single(m => m.Oggetto == "Documento allegato");
+        Ui.Esegui(() =>
+        {
+            FormPrincipale finestra = Ui.Finestra();
+            Navigazione.Vaifnz(new Schermata.Lettura(riunione.Id));
+            finestra.Applicaschermatacorrentefnz();
+            Ui.Attendi(() => Ui.Tutti(finestra).Any(c => c.AccessibleName == "Rispondi"));
+            Ui.Clic(Ui.Trova<Control>(finestra, "Rispondi"));
+            Navigazione.Indietrofnz();
+            Navigazione.Vaifnz(new Schermata.Lettura(documento.Id));
+            finestra.Applicaschermatacorrentefnz();
+            Ui.Attendi(() => Ui.Tutti(finestra).Any(c => c.AccessibleName == "Inoltra"));
+            Ui.Clic(Ui.Trova<Control>(finestra, "Inoltra"));
+            // L'editor importa gli allegati dell'originale e li salva col salvataggio automatico.
+            Ui.Attendi(() => Archivio.Elencabozzefnz().Select(Invio.Bozzadadbfnz).Any(b => b.Allegati.Count == 1), 30000);
+            finestra.Close();
+        });
+        List<Bozza> bozze = Archivio.Elencabozzefnz().Select(Invio.Bozzadadbfnz).ToList();
+        Bozza risposta = bozze.Single(b => b.Oggetto == "Re: Riunione di lunedi");
+        Assert.Equal("\"Bruno\" <bruno@posta.test>", risposta.A);
+        Assert.Equal(riunione.Messageid, risposta.Inrispostaa);
+        Assert.Contains("> Ciao Anna,", risposta.Testo);
+        Assert.Contains(Invio.Gloattribuzionerisposta, risposta.Testo);
+        Bozza inoltro = bozze.Single(b => b.Oggetto == "Fwd: Documento allegato");
+        Assert.Equal("", inoltro.A);
+        Assert.Contains("Ti mando la relazione.", inoltro.Testo);
+        Assert.Equal("relazione.txt", Assert.Single(inoltro.Allegati).Nome);
+        Assert.Equal("Relazione annuale: tutto bene.\n", File.ReadAllText(inoltro.Allegati[0].Uri));
+    }
+
+    [Fact]
+    public async Task La_mail_programmata_parte_una_volta_sola_anche_se_riprovata()
+    {
+        Account bruno = Conto("bruno"), carla = Conto("carla");
+        Arrivati(bruno);
+        string oggetto = "Programmata " + Guid.NewGuid().ToString("N");
+        InvioProgrammato.Programmamailfnz(new Bozza { Contoid = bruno.Id, A = "carla@posta.test", Oggetto = oggetto, Testo = "a quest'ora" }, 0, DateTimeOffset.Now);
+        Programmata riga = Assert.Single(Archivio.Elencaprogrammatefnz());
+
+        Assert.True(await InvioProgrammato.Inviamailprogrammatafnz(riga));
+        Assert.Equal(InvioProgrammato.Glostatiinviata, Archivio.Programmataperidfnz(riga.Id).Stato);
+        // Come dopo un arresto a meta': la riga torna in attesa col suo Message-Id, ma Inviata lo ha gia'.
+        Programmata ripresa = Archivio.Programmataperidfnz(riga.Id);
+        Assert.True(await InvioProgrammato.Inviamailprogrammatafnz(ripresa));
+        Assert.Single(Arrivati(carla), m => m.Oggetto == oggetto);
+    }
+}
