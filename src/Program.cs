@@ -5,7 +5,7 @@ internal static class Program
     /// <summary>
     /// Avvio: prima gli agganci di cifratura delle credenziali (nessun conto va letto o salvato prima), poi le
     /// impostazioni e il tema (i controlli copiano i colori quando nascono), la regola fissa dello spam e il
-    /// recupero degli invii programmati rimasti a meta'; infine la finestra. All'uscita si chiude l'archivio.
+    /// recupero degli invii programmati rimasti a meta'; infine la finestra col suo lavoro di fondo. All'uscita si chiude l'archivio.
     /// </summary>
     [STAThread]
     internal static void Main()
@@ -17,7 +17,9 @@ internal static class Program
         Tema.Applicapalettefnz(Impostazioni.Glotemachiaro);
         MotoreRegole.Assicuraregolaspamfnz();
         InvioProgrammato.Recuperainvioprogrammatoaavviofnz();
-        Application.Run(new FormPrincipale());
+        var finestra = new FormPrincipale();
+        finestra.Avviafondofnz();
+        Application.Run(finestra);
         ArchivioAccesso.Archiviofnz().Chiudifnz();
     }
 }
