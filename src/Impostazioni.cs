@@ -58,13 +58,14 @@ internal static class Impostazioni
     internal static long Glointervallosorveglianzaminuti = 15;
     internal static long Glosogliabattitofermominuti = 20;
 
-    // Le voci a doppio livello si salvano sotto le chiavi di ImpostazioniDoppioLivello; le altre sotto il nome
-    // del campo senza "Glo".
+    // Le voci a doppio livello si salvano sotto le chiavi di ImpostazioniDoppioLivello, gli ordini delle azioni
+    // per intero; le altre sotto il nome del campo senza "Glo".
     private static readonly Dictionary<string, string> Glochiavidoppie = new()
     {
         ["Glosoglieoutlook"] = "sogliaoutlook", ["Glosoglielibero"] = "sogliolibero", ["Glosoglialtri"] = "sogliaaltri",
         ["Glogiornicopialocale"] = "giornicopia", ["Glombmassimilocali"] = "mbmassimi", ["Glomassimomessaggipercartella"] = "massimomessaggi",
         ["Glocorpoautomatico"] = "corpoauto", ["Gloverificamittenteattiva"] = "verificaattiva", ["Gloverificamodobautomatica"] = "verificamodobauto",
+        ["Glordineazionilettura"] = "ordineazionilettura", ["Glordineazionilista"] = "ordineazionilista",
     };
 
     private static Dictionary<string, string>? Gloproprieta;

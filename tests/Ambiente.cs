@@ -57,9 +57,10 @@ internal static class Ui
         var pronta = new ManualResetEventSlim();
         var thread = new Thread(() =>
         {
-            Gloancora = new Form { ShowInTaskbar = false, Opacity = 0 };
-            Gloancora.Load += (_, _) => pronta.Set();
-            Application.Run(Gloancora);
+            Gloancora = new Form { ShowInTaskbar = false };
+            _ = Gloancora.Handle;
+            pronta.Set();
+            Application.Run();
         }) { IsBackground = true };
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();

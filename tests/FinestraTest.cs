@@ -1,0 +1,115 @@
+using Windows.UI.Notifications;
+
+namespace PrileRix.Tests;
+
+/// <summary>La finestra principale e il lavoro che parte con lei, come li incontra chi usa il programma.</summary>
+public class FinestraTest : Ambiente
+{
+    private static ArchivioDb Archivio => ArchivioAccesso.Archiviofnz();
+
+    [Fact]
+    public void Al_primo_avvio_senza_account_si_apre_la_configurazione_guidata()
+    {
+        Ui.Esegui(() =>
+        {
+            FormPrincipale finestra = Ui.Finestra();
+            finestra.Avviafondofnz();
+            Assert.Equal(new Schermata.ConfigurazioneGuidata(), Navigazione.Glopilaschemi[^1]);
+            Assert.NotNull(Ui.Trova<Label>(finestra, "Benvenuto: qual e' il tuo indirizzo email?"));
+            Ui.Clic(Ui.Trova<Control>(finestra, "Indietro"));
+            Assert.Equal(new Schermata.Principale(), Assert.Single(Navigazione.Glopilaschemi));
+            finestra.Close();
+        });
+    }
+
+    [Fact]
+    public void La_schermata_principale_mostra_le_cartelle_con_le_non_lette_e_apre_la_lista()
+    {
+        Account anna = Conto("anna");
+        Sincronizzazione.Sincronizzaaccountfnz(anna.Id).Wait();
+        Cartella inbox = Archivio.Cartellapertipofnz(anna.Id, "INBOX");
+        int nonlette = Archivio.Contanonlettifnz(inbox.Id);
+        Assert.True(nonlette > 0);
+        Ui.Esegui(() =>
+        {
+            FormPrincipale finestra = Ui.Finestra();
+            Assert.NotNull(Ui.Trova<Label>(finestra, "Posta in arrivo di tutti gli account  (" + nonlette + ")"));
+            Assert.NotNull(Ui.Trova<Label>(finestra, "Cestino"));
+            Ui.Clic(Ui.Trova<Label>(finestra, inbox.Nomevisibile + "  (" + nonlette + ")"));
+            Assert.Equal(new Schermata.Lista(anna.Id, inbox.Id), Navigazione.Glopilaschemi[^1]);
+            Assert.NotNull(Ui.Trova<Label>(finestra, "Riunione di lunedi"));
+            finestra.Close();
+        });
+    }
+
+    [Fact]
+    public async Task Il_battito_prende_la_mail_nuova_la_passa_alle_regole_e_la_notifica_una_volta()
+    {
+        Account bruno = Conto("bruno"), carla = Conto("carla");
+        await Sincronizzazione.Sincronizzaaccountfnz(carla.Id);
+        string oggetto = "Battito " + Guid.NewGuid().ToString("N");
+        var regola = new Regola { Nome = "Al cestino", Attiva = true, Combinazione = "TUTTE", Ordine = 1 };
+        regola.Condizioni.Add(new CondizioneRegola { Campo = "OGGETTO", Operatore = "CONTIENE", Valore = oggetto });
+        regola.Azioni.Add(new AzioneRegola { Tipo = "SPOSTA", Valore1 = "Trash" });
+        Archivio.Salvaregolafnz(regola);
+        await Invio.Inviamessaggiofnz(bruno, new Bozza { A = "carla@posta.test", Oggetto = oggetto, Testo = "nuova" }, null);
+        lock (ToastNotificationManager.Mostrate) ToastNotificationManager.Mostrate.Clear();
+
+        FormPrincipale finestra = null!;
+        Ui.Esegui(() => finestra = Ui.Finestra());
+        await finestra.Battitofnz();
+
+        Messaggio arrivato = Archivio.Elencamessaggifnz(Archivio.Cartellapertipofnz(carla.Id, "CESTINO").Id, 100, 0).Single(m => m.Oggetto == oggetto);
+        ToastNotification toast = Assert.Single(ToastNotificationManager.Mostrate);
+        Assert.Equal(arrivato.Id.ToString(), toast.Tag);
+        Assert.Contains(oggetto, toast.Content.InnerText);
+        await finestra.Battitofnz();
+        Assert.Single(ToastNotificationManager.Mostrate);
+        Ui.Esegui(() =>
+        {
+            toast.Attiva();
+            Ui.Attendi(() => Navigazione.Glopilaschemi[^1] is Schermata.Lettura l && l.Messaggioid == arrivato.Id);
+            finestra.Close();
+        });
+    }
+
+    [Fact]
+    public async Task La_mail_programmata_giunta_all_ora_parte_col_giro_e_lo_si_dice_una_volta()
+    {
+        Account bruno = Conto("bruno"), carla = Conto("carla");
+        string oggetto = "Giro programmato " + Guid.NewGuid().ToString("N");
+        InvioProgrammato.Programmamailfnz(new Bozza { Contoid = bruno.Id, A = "carla@posta.test", Oggetto = oggetto, Testo = "ora" }, 0, DateTimeOffset.Now.AddMinutes(-1));
+        lock (ToastNotificationManager.Mostrate) ToastNotificationManager.Mostrate.Clear();
+        FormPrincipale finestra = null!;
+        Ui.Esegui(() => finestra = Ui.Finestra());
+
+        await finestra.Invioprogrammatofnz();
+        await finestra.Invioprogrammatofnz();
+
+        Programmata riga = Assert.Single(Archivio.Elencaprogrammatefnz());
+        Assert.Equal(InvioProgrammato.Glostatiinviata, riga.Stato);
+        Assert.True(riga.Notificato);
+        Assert.Contains(oggetto, Assert.Single(ToastNotificationManager.Mostrate).Content.InnerText);
+        await Sincronizzazione.Sincronizzaaccountfnz(carla.Id);
+        Assert.Single(Archivio.Elencamessaggifnz(Archivio.Cartellapertipofnz(carla.Id, "INBOX").Id, 500, 0), m => m.Oggetto == oggetto);
+        Ui.Esegui(() => finestra.Close());
+    }
+
+    [Fact]
+    public void Con_l_impostazione_del_tray_la_X_nasconde_la_finestra_ed_Esci_la_chiude()
+    {
+        Impostazioni.Glopulsantechiusuraminimizza = true;
+        Ui.Esegui(() =>
+        {
+            FormPrincipale finestra = Ui.Finestra();
+            finestra.Close();
+            Application.DoEvents();
+            Assert.False(finestra.Visible);
+            Assert.False(finestra.IsDisposed);
+            var menu = (ContextMenuStrip)typeof(FormPrincipale).GetField("menutray", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.GetValue(finestra)!;
+            menu.Items.Cast<ToolStripItem>().Single(v => v.Text == "Esci").PerformClick();
+            Application.DoEvents();
+            Assert.True(finestra.IsDisposed);
+        });
+    }
+}
