@@ -146,10 +146,9 @@ partial class ArchivioDb
         int appo = lista[pos].Ordine;
         lista[pos].Ordine = lista[altro].Ordine;
         lista[altro].Ordine = appo;
-        // Only the two swapped accounts are saved. The others keep their old stored ordine, which
-        // still sorts the same way together with the id tie-break.
-        Salvacontofnz(lista[pos]);
-        Salvacontofnz(lista[altro]);
+        // Every account is saved with its normalised ordine: a stored ordine left as it was (all 0 for accounts added
+        // one by one) would sort the untouched ones before the two that were swapped.
+        foreach (Account conto in lista) Salvacontofnz(conto);
     }
 
     /// <summary>

@@ -112,7 +112,7 @@ internal static class Ui
             timer.Stop();
             timer.Dispose();
             compila?.Invoke(dialogo);
-            Clic(Trova<Control>(dialogo, pulsante));
+            Clic(Trova<Button>(dialogo, pulsante));
         };
         timer.Start();
     }

@@ -1,0 +1,209 @@
+namespace PrileRix.Tests;
+
+/// <summary>I lavori delle schermate, guidati dalla schermata come la monta il programma.</summary>
+public class SchermateTest : Ambiente
+{
+    private static ArchivioDb Archivio => ArchivioAccesso.Archiviofnz();
+
+    /// <summary>Apre la schermata nella finestra del programma ed esegue il corpo sul thread dell'interfaccia.</summary>
+    private static void Sullaschermata(Schermata schermata, Action<FormPrincipale> corpo)
+    {
+        Ui.Esegui(() =>
+        {
+            FormPrincipale finestra = Ui.Finestra();
+            Navigazione.Vaifnz(schermata);
+            finestra.Applicaschermatacorrentefnz();
+            try { corpo(finestra); }
+            finally { finestra.Close(); }
+        });
+    }
+
+    [Fact]
+    public void Gli_account_si_riordinano_e_si_eliminano()
+    {
+        Account a = Conto("anna"), b = Conto("bruno"), c = Conto("carla");
+        Sullaschermata(new Schermata.Account(), finestra =>
+        {
+            var riga = (TableLayoutPanel)Ui.Trova<Label>(finestra, "anna@posta.test").Parent.Parent;
+            var frecce = (TableLayoutPanel)riga.GetControlFromPosition(0, 0);
+            Ui.Clic(frecce.GetControlFromPosition(0, 1));
+            Assert.Equal(new[] { b.Id, a.Id, c.Id }, Archivio.Elencacontifnz().Select(x => x.Id));
+            Ui.Rispondi("Elimina");
+            Ui.Clic(Ui.Trova<Button>((Control)((TableLayoutPanel)Ui.Trova<Label>(finestra, "carla@posta.test").Parent.Parent).GetControlFromPosition(2, 0), "Elimina"));
+        });
+        Assert.Equal(new[] { b.Id, a.Id }, Archivio.Elencacontifnz().Select(x => x.Id));
+        Assert.Null(Archivio.Contoperidfnz(c.Id));
+    }
+
+    [Fact]
+    public void Un_contatto_nuovo_si_salva_in_rubrica()
+    {
+        Conto("anna");
+        Sullaschermata(new Schermata.Rubrica(), finestra =>
+        {
+            Ui.Rispondi("Salva", dialogo =>
+            {
+                Ui.Trova<TextBox>(dialogo, "Nome (facoltativo)").Text = "Dora Neri";
+                Ui.Trova<TextBox>(dialogo, "Indirizzo").Text = " Dora@Posta.test ";
+            });
+            Ui.Clic(Ui.Trova<Button>(finestra, "Nuovo contatto"));
+            var elenco = Ui.Tutti(finestra).OfType<ListView>().Single();
+            Ui.Attendi(() => elenco.VirtualListSize == 1);
+        });
+        Contatto contatto = Assert.Single(Archivio.Elencacontattifnz());
+        Assert.Equal(("dora@posta.test", "Dora Neri", "manuale"), (contatto.Indirizzo, contatto.Nome, contatto.Provenienza));
+    }
+
+    [Fact]
+    public void Una_regola_con_condizione_e_azione_si_salva()
+    {
+        Sullaschermata(new Schermata.Regole(), finestra =>
+        {
+            Ui.Clic(Ui.Trova<Button>(finestra, "+ Nuova"));
+            Ui.Trova<TextBox>(finestra, "Nome regola").Text = "Da Bruno";
+            Ui.Rispondi("OK", d => Ui.Trova<TextBox>(d, "Valore").Text = "bruno@posta.test");
+            Ui.Clic(Ui.Trova<Button>(finestra, "+ Condizione"));
+            Ui.Rispondi("OK", d => Ui.Trova<TextBox>(d, "Nome cartella di destinazione").Text = "Archivio");
+            Ui.Clic(Ui.Trova<Button>(finestra, "+ Azione"));
+            Ui.Clic(Ui.Trova<Button>(finestra, "Salva"));
+            Assert.Equal(new Schermata.Regole(), Navigazione.Glopilaschemi[^1]);
+        });
+        Regola regola = Archivio.Elencoregolefnz().Single(r => r.Nome == "Da Bruno");
+        CondizioneRegola condizione = Assert.Single(regola.Condizioni);
+        Assert.Equal(("MITTENTE", "CONTIENE", "bruno@posta.test"), (condizione.Campo, condizione.Operatore, condizione.Valore));
+        AzioneRegola azione = Assert.Single(regola.Azioni);
+        Assert.Equal(("SPOSTA", "Archivio"), (azione.Tipo, azione.Valore1));
+        Assert.True(regola.Attiva);
+    }
+
+    [Fact]
+    public void Un_mittente_spam_si_aggiunge_e_si_toglie()
+    {
+        Sullaschermata(new Schermata.ElencoSpam(), finestra =>
+        {
+            Ui.Trova<TextBox>(finestra, "Nuovo mittente").Text = "pubblicita@posta.test";
+            Ui.Clic(Ui.Trova<Button>(finestra, "Aggiungi"));
+            Assert.Equal(new[] { "pubblicita@posta.test" }, MotoreRegole.Elencomittentispamfnz());
+            Ui.Rispondi("Rimuovi");
+            Ui.Clic(Ui.Trova<Button>(Ui.Trova<Label>(finestra, "pubblicita@posta.test").Parent.Parent, "Rimuovi"));
+        });
+        Assert.Empty(MotoreRegole.Elencomittentispamfnz());
+    }
+
+    [Fact]
+    public void Una_coppia_di_chiavi_si_genera_e_la_pubblica_si_esporta()
+    {
+        string file = Path.Combine(Cartella, "anna_pubblica.asc");
+        Sullaschermata(new Schermata.Chiavi(), finestra =>
+        {
+            Ui.Rispondi("Genera", d =>
+            {
+                Ui.Trova<TextBox>(d, "Nome").Text = "Anna";
+                Ui.Trova<TextBox>(d, "Indirizzo email").Text = "anna@posta.test";
+            });
+            Ui.Clic(Ui.Trova<Button>(finestra, "+ Genera coppia"));
+            Ui.Attendi(() => Ui.Tutti(finestra).Any(c => c.Text == "Anna (pubblica)"), 120000);
+            Ui.Rispondi("Save", d => Ui.Tutti(d).OfType<ComboBox>().First(c => c.Text == "anna@posta.test_pubblica.asc").Text = file);
+            Ui.Clic(Ui.Trova<Button>(Ui.Trova<Label>(finestra, "Anna (pubblica)").Parent.Parent.Parent, "Esporta"));
+        });
+        List<ChiaveCritto> chiavi = Archivio.Elencachiavifnz();
+        Assert.Equal(new[] { 0, 1 }, chiavi.Select(k => k.Privata).OrderBy(p => p));
+        Assert.Equal(chiavi.Single(k => k.Privata == 0).Materialecifrato, File.ReadAllBytes(file));
+    }
+
+    [Fact]
+    public void Le_impostazioni_generali_e_quelle_di_un_account_si_salvano()
+    {
+        Account anna = Conto("anna");
+        Sullaschermata(new Schermata.Impostazioni(), finestra =>
+        {
+            Ui.Trova<TextBox>(finestra, "Link CreaLink (URL)").Text = "crealink.posta.test";
+            Ui.Clic(Ui.Trova<Label>(finestra, "Eliminazione messaggi"));
+            Ui.Clic(Ui.Trova<CheckBox>(finestra, "Richiedi conferma prima di eliminare"));
+            Ui.Clic(Ui.Trova<Button>(finestra, "Salva"));
+            Assert.NotNull(Ui.Trova<Label>(finestra, "URL corretto automaticamente in: https://crealink.posta.test"));
+
+            Ui.Clic(Ui.Trova<RadioButton>(finestra, "anna"));
+            Ui.Clic(Ui.Trova<Label>(finestra, "Visualizzazione mail"));
+            Ui.Clic(Ui.Trova<CheckBox>(finestra, "Personalizza per questo account: Righe di anteprima nella lista"));
+            Ui.Trova<TextBox>(finestra, "Righe di anteprima nella lista").Text = "3";
+            Ui.Clic(Ui.Trova<Button>(finestra, "Salva"));
+            Assert.NotNull(Ui.Trova<Label>(finestra, "Impostazioni dell'account salvate."));
+        });
+        var salvate = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(Path.Combine(Cartella, "PrileRix", "impostazioni.json")))!;
+        Assert.Equal("https://crealink.posta.test", salvate["urlcrealink"]);
+        Assert.Equal("False", salvate["richiedeconfermaelimina"]);
+        Assert.Equal("3", salvate["righeanteprima_conto" + anna.Id]);
+        Assert.False(salvate.ContainsKey("mostraimmagini_conto" + anna.Id));
+    }
+
+    [Fact]
+    public void Le_statistiche_contano_le_mail_dell_account()
+    {
+        Account anna = Conto("anna");
+        Sincronizzazione.Sincronizzaaccountfnz(anna.Id).Wait();
+        int totale = Archivio.Contamessaggicontofnz(anna.Id);
+        Assert.True(totale >= 5);
+        Sullaschermata(new Schermata.Account(), finestra =>
+        {
+            var riga = (TableLayoutPanel)Ui.Trova<Label>(finestra, "anna@posta.test").Parent.Parent;
+            Ui.Clic(((Control)riga.GetControlFromPosition(2, 0)).Controls.OfType<IconaBottone>().Single());
+            Assert.Equal(new Schermata.Statistiche(anna.Id), Navigazione.Glopilaschemi[^1]);
+            Label valore = Ui.Trova<Label>(finestra, "mail totali").Parent.Controls.OfType<Label>().First();
+            Assert.Equal(totale.ToString(), valore.Text);
+        });
+    }
+
+    [Fact]
+    public void La_configurazione_guidata_collega_il_primo_account_coi_server_indovinati()
+    {
+        Sullaschermata(new Schermata.ConfigurazioneGuidata(), finestra =>
+        {
+            Ui.Trova<TextBox>(finestra, "Indirizzo email").Text = "anna@posta.test";
+            Ui.Clic(Ui.Trova<Button>(finestra, "Avanti"));
+            Ui.Trova<TextBox>(finestra, "Password").Text = "password-anna";
+            Ui.Clic(Ui.Trova<Button>(finestra, "Avanti"));
+            Ui.Attendi(() => Ui.Tutti(finestra).Any(c => c is Button && c.Text == "No"), 60000);
+            Ui.Clic(Ui.Trova<Button>(finestra, "No"));
+            Ui.Clic(Ui.Trova<Button>(finestra, "No"));
+            Ui.Clic(Ui.Trova<Button>(finestra, "Avanti"));
+            Ui.Clic(Ui.Trova<Button>(finestra, "Entra"));
+            Assert.Single(Navigazione.Glopilaschemi);
+            Ui.Attendi(() => !Sincronizzazione.Glosincronizzazioneattiva && Archivio.Cartellapertipofnz(Archivio.Elencacontifnz()[0].Id, "INBOX") != null, 60000);
+        });
+        Account conto = Assert.Single(Archivio.Elencacontifnz());
+        Assert.Equal(("imap.posta.test", 993, "smtp.posta.test", 465), (conto.Imaphost, conto.Imapporta, conto.Smtphost, conto.Smtpporta));
+        Assert.Equal(26214400L, conto.Limiteallegati);
+        Assert.Equal("password-anna", CifraturaAggancio.Glodecifrafnz(conto.Passwordcifrata));
+    }
+
+    [Fact]
+    public void Un_account_nuovo_con_la_password_sbagliata_non_si_salva_e_dice_perche()
+    {
+        Sullaschermata(new Schermata.ModificaAccount(null), finestra =>
+        {
+            Ui.Trova<TextBox>(finestra, "Il tuo nome").Text = "Bruno";
+            Ui.Trova<TextBox>(finestra, "Indirizzo email").Text = "bruno@posta.test";
+            Ui.Clic(Ui.Trova<Button>(finestra, "Avanti"));
+            Ui.Trova<TextBox>(finestra, "Password").Text = "sbagliata";
+            Ui.Clic(Ui.Trova<Button>(finestra, "Testa e salva"));
+            Ui.Attendi(() => Ui.Tutti(finestra).Any(c => c is Label && c.Text.StartsWith("Accesso rifiutato")), 60000);
+        });
+        Assert.Empty(Archivio.Elencacontifnz());
+    }
+
+    [Fact]
+    public void La_ricerca_locale_trova_la_parola_del_corpo()
+    {
+        Account anna = Conto("anna");
+        Sincronizzazione.Sincronizzaaccountfnz(anna.Id).Wait();
+        Sullaschermata(new Schermata.Ricerca(), finestra =>
+        {
+            Ui.Trova<TextBox>(finestra, "Testo da cercare").Text = "girasole";
+            Ui.Clic(Ui.Trova<RadioButton>(finestra, "Solo locale"));
+            Ui.Clic(Ui.Trova<Button>(finestra, "Cerca"));
+            Ui.Attendi(() => Ui.Tutti(finestra).Any(c => c is Label && c.Text == "Riunione di lunedi") && !Ui.Tutti(finestra).Any(c => c is Button && c.Text == "Ferma"));
+            Assert.DoesNotContain(Ui.Tutti(finestra), c => c is Label && c.Text == "Notiziario di dicembre");
+        });
+    }
+}
