@@ -208,6 +208,9 @@ internal static class AzioniMessaggio
         }
 
         Spostamessaggiofnz(m, destinazione);
+        // Il mittente entra nell'elenco dello spam, e ne esce quando la mail torna nella posta in arrivo.
+        if (tipoDestinazione == "SPAM") MotoreRegole.Aggiungimittentespamfnz(Rubrica.Soloindirizzofnz(m.Mittente));
+        else MotoreRegole.Rimuovimittentespamfnz(Rubrica.Soloindirizzofnz(m.Mittente));
         return true;
     }
 

@@ -83,14 +83,17 @@ internal static class ComponenteWebView
         return $"#{c.R:X2}{c.G:X2}{c.B:X2}";
     }
 
+    internal const string Globloccoimmaginiremote = "<meta http-equiv=\"Content-Security-Policy\" content=\"img-src data: cid:\">";
+
     // Prepara il documento da passare a NavigateToString, iniettando lo stile subito dentro l'<head>, o un
     // <head> intero se la pagina non ne aveva uno. Il solo testo va codificato dentro un <pre>.
-    internal static string Preparahtmlfnz(string corpotesto, string? corpohtml, bool chiaro)
+    internal static string Preparahtmlfnz(string corpotesto, string? corpohtml, bool chiaro, bool mostraimmagini = true)
     {
         if (!string.IsNullOrWhiteSpace(corpohtml))
         {
             string documento = corpohtml;
-            string stile = $"<style>{Cssstandardfnz(chiaro)}</style>";
+            // Senza il permesso di mostrare le immagini remote, la pagina carica solo quelle contenute nella mail.
+            string stile = (mostraimmagini ? "" : Globloccoimmaginiremote) + $"<style>{Cssstandardfnz(chiaro)}</style>";
 
             // Only the first need is for a head tag to exist. Replace then puts the style after
             // every matching tag, and the same applies to html below.
@@ -117,9 +120,10 @@ internal static class ComponenteWebView
 
     // Crea il controllo di lettura del messaggio: un contenitore con un'etichetta di caricamento finché il
     // runtime non è pronto, poi la pagina vera e propria.
-    internal static Control Creafnz(string corpotesto, string? corpohtml, bool? overridechiaro = null)
+    internal static Control Creafnz(string corpotesto, string? corpohtml, bool? overridechiaro = null, long contoid = 0)
     {
         bool chiaro = overridechiaro ?? Impostazioni.Glotemachiaro;
+        bool mostraimmagini = Impostazioni.Leggibooldoppiofnz("mostraimmagini", Impostazioni.Glomostraimmagini, contoid);
         var (sfondo, testo, _, _) = Tema.Coloricontenutofnz(chiaro);
 
         Panel contenitore = new Panel { Dock = DockStyle.Fill, BackColor = sfondo };
@@ -136,11 +140,11 @@ internal static class ComponenteWebView
         contenitore.Tag = webview;
         // Started without waiting: the control is returned right away and the loading label stays
         // until the runtime is ready.
-        _ = Inizializzawebviewfnz(webview, caricamento, corpotesto, corpohtml, chiaro);
+        _ = Inizializzawebviewfnz(webview, caricamento, corpotesto, corpohtml, chiaro, mostraimmagini);
         return contenitore;
     }
 
-    private static async Task Inizializzawebviewfnz(WebView2 webview, Label etichettacaricamento, string corpotesto, string? corpohtml, bool chiaro)
+    private static async Task Inizializzawebviewfnz(WebView2 webview, Label etichettacaricamento, string corpotesto, string? corpohtml, bool chiaro, bool mostraimmagini)
     {
         try
         {
@@ -161,7 +165,7 @@ internal static class ComponenteWebView
             webview.CoreWebView2.Settings.IsWebMessageEnabled = false;
 
             // Il corpo passa direttamente con NavigateToString, senza essere scritto su disco.
-            webview.CoreWebView2.NavigateToString(ComponenteWebView.Preparahtmlfnz(corpotesto, corpohtml, chiaro));
+            webview.CoreWebView2.NavigateToString(ComponenteWebView.Preparahtmlfnz(corpotesto, corpohtml, chiaro, mostraimmagini));
 
             // I link del corpo si aprono nel browser di sistema, non dentro il client.
             webview.CoreWebView2.NewWindowRequested += (_, e) =>
@@ -221,7 +225,7 @@ internal static class ComponenteWebView
         {
             // The theme is read again here, so an update uses the current setting unless an
             // override is given.
-            webview.CoreWebView2.NavigateToString(Preparahtmlfnz(corpotesto, corpohtml, overridechiaro ?? Impostazioni.Glotemachiaro));
+            webview.CoreWebView2.NavigateToString(Preparahtmlfnz(corpotesto, corpohtml, overridechiaro ?? Impostazioni.Glotemachiaro, Impostazioni.Glomostraimmagini));
         }
     }
 }

@@ -576,7 +576,17 @@ internal static class Componenti
             if (aperto) Icone.Disegnafrecciafnz(g, a, c, true);
             else Icone.Disegnafrecciafnz(g, a, c, false);
         }, 16) { Colore = colore ?? Tema.Glocoloretesto, Enabled = false, Dock = DockStyle.Right };
-        Panel intestazione = Crearigaconiconafnz(titolo + (contatore.HasValue ? " (" + contatore.Value + ")" : ""), sottotitolo, true, colore, freccia, alcommuta);
+        Control accessorio = freccia;
+        if (contatore.HasValue)
+        {
+            // Il contatore e' un distintivo accanto alla freccia, non parte del titolo.
+            var distintivo = new FlowLayoutPanel { AutoSize = true, WrapContents = false, BackColor = Color.Transparent };
+            distintivo.Controls.Add(new Label { Text = contatore.Value.ToString(), AutoSize = true, BackColor = Tema.Glocoloreaccento, ForeColor = Coloretestosusfondofnz(Tema.Glocoloreaccento), Font = Caratterefnz(Tema.Glotagliafontnota, true), Padding = new Padding(6, 1, 6, 1), Margin = new Padding(0, 8, 4, 0) });
+            freccia.Dock = DockStyle.None;
+            distintivo.Controls.Add(freccia);
+            accessorio = distintivo;
+        }
+        Panel intestazione = Crearigaconiconafnz(titolo, sottotitolo, true, colore, accessorio, alcommuta);
         intestazione.BackColor = Tema.Glocolorepannello;
         intestazione.Margin = new Padding(0, 4, 0, 0);
         gruppo.Add(intestazione);

@@ -56,6 +56,9 @@ internal class IconaBottone : Control
         }
     }
 
+    /// <summary>Lo stesso effetto di un clic, per chi lo richiama da un menu.</summary>
+    internal void Premifnz() => OnClick(EventArgs.Empty);
+
     protected override void OnMouseEnter(EventArgs e) { sopra = true; Invalidate(); base.OnMouseEnter(e); }
     protected override void OnMouseLeave(EventArgs e) { sopra = false; Invalidate(); base.OnMouseLeave(e); }
 

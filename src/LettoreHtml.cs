@@ -206,7 +206,7 @@ internal static class LettoreHtml
         }
         else
         {
-            ragionesinistradx.Controls.Add(ComponenteWebView.Creafnz(corrente.Corpotesto, corrente.Corpohtml, Glooverridetemasessione));
+            ragionesinistradx.Controls.Add(ComponenteWebView.Creafnz(corrente.Corpotesto, corrente.Corpohtml, Glooverridetemasessione, corrente.Contoid));
         }
         ragione.Controls.Add(colonna);
         ragione.Controls.Add(intestazioneschermo);

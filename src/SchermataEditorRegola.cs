@@ -131,7 +131,7 @@ internal static class SchermataEditorRegola
         Button pulsantesalva = Componenti.Creapulsantetestofnz("Salva", Tema.Glocoloreaccento, () =>
         {
             // Active state, order and fixed flag carry over from the stored rule; a new rule
-            // starts active, with order 0 and not fixed.
+            // starts active, last in the order (so Su/Giu can move it) and not fixed.
             var regolafnz = new Regola
             {
                 Id = regolaesistente?.Id ?? 0L,
@@ -139,7 +139,7 @@ internal static class SchermataEditorRegola
                 Attiva = regolaesistente?.Attiva ?? true,
                 Combinazione = combinazioneindice == 1 ? "ALMENO_UNA" : "TUTTE",
                 Fermazione = fermazione,
-                Ordine = regolaesistente?.Ordine ?? 0,
+                Ordine = regolaesistente?.Ordine ?? archivio.Elencoregolefnz().Select(r => r.Ordine + 1).DefaultIfEmpty(0).Max(),
                 Fissa = regolaesistente?.Fissa ?? false,
                 Condizioni = condizioni,
                 Azioni = azioni

@@ -160,6 +160,9 @@ internal static class SchermataImpostazioni
                 Impostazioni.Glorigheanteprima = valoriint.GetValueOrDefault("righeanteprima", Impostazioni.Glorigheanteprima);
                 Impostazioni.Glocorpoautomatico = valoribool.GetValueOrDefault("corpoauto", Impostazioni.Glocorpoautomatico);
                 Impostazioni.Glomostraimmagini = valoribool.GetValueOrDefault("mostraimmagini", Impostazioni.Glomostraimmagini);
+                Impostazioni.Gloverificamittenteattiva = valoribool.GetValueOrDefault("verificaattiva", Impostazioni.Gloverificamittenteattiva);
+                Impostazioni.Gloverificamodobautomatica = valoribool.GetValueOrDefault("verificamodobauto", Impostazioni.Gloverificamodobautomatica);
+                Impostazioni.Gloverificasogliamb = valoriint.GetValueOrDefault("verificasogliamb", Impostazioni.Gloverificasogliamb);
                 // Il tema (chiaro/scuro) e' un solo interruttore per tutti gli account.
                 bool temacambiato = temachiaro != Impostazioni.Glotemachiaro; Impostazioni.Glotemachiaro = temachiaro;
                 // The values are set in memory first and written out once here, so a failure while

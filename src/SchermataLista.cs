@@ -311,11 +311,27 @@ internal static class SchermataLista
             }
             dopoazionefnz();
         };
-        icone.Controls.Add(elimina);
-        icone.Controls.Add(stampa);
-        icone.Controls.Add(spam);
-        icone.Controls.Add(contrassegna);
-        icone.Controls.Add(busta);
+        // Ordine e pulsanti diretti scelti nelle impostazioni, come nella barra di lettura: le altre azioni stanno nel
+        // menu Altro. Il flusso va da destra, quindi si aggiunge dall'ultima.
+        var pulsanti = new Dictionary<string, IconaBottone> { ["elimina"] = elimina, ["stampa"] = stampa, ["spam"] = spam, ["contrassegna"] = contrassegna, ["letto"] = busta };
+        var diretti = new HashSet<string>(Impostazioni.Glopulsantidirettilista.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
+        List<string> ordine = Impostazioni.Analizzaordinefnz(Impostazioni.Glordineazionilista, Impostazioni.Chiaviazionilistafnz());
+        var menu = new ContextMenuStrip();
+        Componenti.Applicatemascuromenufnz(menu);
+        foreach (string chiave in ordine.Where(c => !diretti.Contains(c)))
+            menu.Items.Add(ImpostazioniAzioni.Etichettaazionefnz(chiave, true), null, (_, _) => pulsanti[chiave].Premifnz()).ForeColor = Tema.Glocoloretesto;
+        if (menu.Items.Count > 0)
+        {
+            IconaBottone altro = new IconaBottone(Icone.Disegnaelencofnz, 24) { AccessibleName = "Altro" };
+            Componenti.Applicastileazionefnz(altro, "altro");
+            altro.Click += (_, _) => menu.Show(altro, new Point(0, altro.Height));
+            icone.Controls.Add(altro);
+        }
+        foreach (string chiave in ordine.Where(diretti.Contains).Reverse())
+        {
+            pulsanti[chiave].AccessibleName = ImpostazioniAzioni.Etichettaazionefnz(chiave, true);
+            icone.Controls.Add(pulsanti[chiave]);
+        }
         barra.Controls.Add(sinistra);
         barra.Controls.Add(icone);
         return barra;

@@ -67,7 +67,10 @@ public class SchermateTest : Ambiente
             Ui.Clic(Ui.Trova<Button>(finestra, "+ Azione"));
             Ui.Clic(Ui.Trova<Button>(finestra, "Salva"));
             Assert.Equal(new Schermata.Regole(), Navigazione.Glopilaschemi[^1]);
+            // La regola nuova viene dopo quella fissa dello spam e si puo' spostare sopra.
+            Ui.Clic(Ui.Trova<Button>(Ui.Trova<Label>(finestra, "Da Bruno").Parent.Parent.Parent, "Su"));
         });
+        Assert.Equal("Da Bruno", Archivio.Elencoregolefnz()[0].Nome);
         Regola regola = Archivio.Elencoregolefnz().Single(r => r.Nome == "Da Bruno");
         CondizioneRegola condizione = Assert.Single(regola.Condizioni);
         Assert.Equal(("MITTENTE", "CONTIENE", "bruno@posta.test"), (condizione.Campo, condizione.Operatore, condizione.Valore));
@@ -120,6 +123,8 @@ public class SchermateTest : Ambiente
             Ui.Trova<TextBox>(finestra, "Link CreaLink (URL)").Text = "crealink.posta.test";
             Ui.Clic(Ui.Trova<Label>(finestra, "Eliminazione messaggi"));
             Ui.Clic(Ui.Trova<CheckBox>(finestra, "Richiedi conferma prima di eliminare"));
+            Ui.Clic(Ui.Trova<Label>(finestra, "Sicurezza del mittente"));
+            Ui.Clic(Ui.Trova<CheckBox>(finestra, "Verifica SPF/DKIM/DMARC del mittente"));
             Ui.Clic(Ui.Trova<Button>(finestra, "Salva"));
             Assert.NotNull(Ui.Trova<Label>(finestra, "URL corretto automaticamente in: https://crealink.posta.test"));
 
@@ -133,6 +138,7 @@ public class SchermateTest : Ambiente
         var salvate = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(Path.Combine(Cartella, "PrileRix", "impostazioni.json")))!;
         Assert.Equal("https://crealink.posta.test", salvate["urlcrealink"]);
         Assert.Equal("False", salvate["richiedeconfermaelimina"]);
+        Assert.Equal("False", salvate["verificaattiva"]);
         Assert.Equal("3", salvate["righeanteprima_conto" + anna.Id]);
         Assert.False(salvate.ContainsKey("mostraimmagini_conto" + anna.Id));
     }

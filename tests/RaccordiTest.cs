@@ -1,0 +1,87 @@
+namespace PrileRix.Tests;
+
+/// <summary>Le parti che il programma promette e che ora sono collegate: elenco spam, immagini remote, barra di
+/// selezione, dialoghi aperti dai lavori in background.</summary>
+public class RaccordiTest : Ambiente
+{
+    private static ArchivioDb Archivio => ArchivioAccesso.Archiviofnz();
+
+    [Fact]
+    public void Segnare_spam_mette_il_mittente_in_elenco_e_toglierlo_lo_leva()
+    {
+        // Un account senza server raggiungibile: gli spostamenti restano in coda e la casella vera non si tocca.
+        var anna = new Account { Nome = "anna", Indirizzo = "anna@altrove.test", Imaphost = "127.0.0.1", Imapporta = 1, Smtphost = "127.0.0.1", Smtpporta = 1 };
+        anna.Id = Archivio.Salvacontofnz(anna);
+        var inbox = new Cartella { Contoid = anna.Id, Nome = "INBOX", Nomevisibile = "Posta in arrivo", Tipo = "INBOX" };
+        inbox.Id = Archivio.Salvacartellafnz(inbox);
+        Archivio.Salvacartellafnz(new Cartella { Contoid = anna.Id, Nome = "Junk", Nomevisibile = "Spam", Tipo = "SPAM" });
+        var m = new Messaggio { Contoid = anna.Id, Cartellaid = inbox.Id, Uid = 1, Messageid = "<p1@posta.test>", Mittente = "\"Offerte\" <offerte@posta.test>", Oggetto = "Sconti" };
+        m.Id = Archivio.Inseriscimessaggiofnz(m);
+
+        Assert.True(AzioniMessaggio.Azionespamfnz(m));
+        Assert.Equal(new[] { "offerte@posta.test" }, MotoreRegole.Elencomittentispamfnz());
+        Assert.True(AzioniMessaggio.Azionespamfnz(Archivio.Messaggioperidfnz(m.Id)));
+        Assert.Empty(MotoreRegole.Elencomittentispamfnz());
+        Assert.Equal(inbox.Id, Archivio.Messaggioperidfnz(m.Id).Cartellaid);
+    }
+
+    [Fact]
+    public void Le_immagini_remote_restano_bloccate_se_l_impostazione_o_l_account_non_le_permette()
+    {
+        string html = "<html><head></head><body><img src=\"https://traccia.example/x.png\"></body></html>";
+        Assert.Contains(ComponenteWebView.Globloccoimmaginiremote, ComponenteWebView.Preparahtmlfnz("", html, false, false));
+        Assert.DoesNotContain("Content-Security-Policy", ComponenteWebView.Preparahtmlfnz("", html, false, true));
+        Impostazioni.Salvaoverrideboolfnz("mostraimmagini", true, 4);
+        Ui.Esegui(() =>
+        {
+            var bloccata = (Microsoft.Web.WebView2.WinForms.WebView2)ComponenteWebView.Creafnz("", html, null, 3).Tag!;
+            var permessa = (Microsoft.Web.WebView2.WinForms.WebView2)ComponenteWebView.Creafnz("", html, null, 4).Tag!;
+            Ui.Attendi(() => bloccata.CoreWebView2 != null && permessa.CoreWebView2 != null);
+            Assert.Contains(ComponenteWebView.Globloccoimmaginiremote, bloccata.CoreWebView2!.Documento);
+            Assert.DoesNotContain("Content-Security-Policy", permessa.CoreWebView2!.Documento);
+        });
+    }
+
+    [Fact]
+    public void La_barra_di_selezione_segue_l_ordine_e_i_pulsanti_diretti_scelti()
+    {
+        Impostazioni.Glordineazionilista = "letto,elimina";
+        Impostazioni.Glopulsantidirettilista = "elimina,letto";
+        Ui.Esegui(() =>
+        {
+            FormPrincipale finestra = Ui.Finestra();
+            Control barra = SchermataLista.Creabarraselezionefnz(finestra, new List<Messaggio>(), () => { }, () => { });
+            var icone = (FlowLayoutPanel)barra.Controls.Cast<Control>().Single(c => c.Dock == DockStyle.Right);
+            // Il flusso va da destra: l'ultimo figlio e' il primo a sinistra.
+            Assert.Equal(new[] { "Segna come letto/non letto", "Elimina", "Altro" }, icone.Controls.Cast<Control>().Reverse().Select(c => c.AccessibleName));
+            finestra.Close();
+        });
+    }
+
+    [Fact]
+    public void Dal_lettore_la_mail_si_esporta_in_eml_e_l_allegato_si_salva()
+    {
+        Account anna = Conto("anna");
+        Sincronizzazione.Sincronizzaaccountfnz(anna.Id).Wait();
+        Messaggio documento = Archivio.Elencamessaggifnz(Archivio.Cartellapertipofnz(anna.Id, "INBOX").Id, 100, 0).Single(m => m.Oggetto == "Documento allegato");
+        Impostazioni.Glopulsantidirettilettura = "esportaeml";
+        string eml = Path.Combine(Cartella, "documento.eml"), allegato = Path.Combine(Cartella, "relazione.txt");
+        Ui.Esegui(() =>
+        {
+            FormPrincipale finestra = Ui.Finestra();
+            Navigazione.Vaifnz(new Schermata.Lettura(documento.Id));
+            finestra.Applicaschermatacorrentefnz();
+            Ui.Attendi(() => Ui.Tutti(finestra).Any(c => c.AccessibleName == "Esporta .eml"));
+            Ui.Rispondi("Save", d => Ui.Tutti(d).OfType<ComboBox>().First(c => c.Text == "Documento allegato.eml").Text = eml);
+            Ui.Clic(Ui.Trova<Control>(finestra, "Esporta .eml"));
+            Ui.Attendi(() => File.Exists(eml) && new FileInfo(eml).Length > 0, 30000);
+            Ui.Clic(Ui.Trova<Label>(finestra, "Allegati (1)"));
+            Ui.Rispondi("Save", d => Ui.Tutti(d).OfType<ComboBox>().First(c => c.Text == "relazione.txt").Text = allegato);
+            Ui.Clic(Ui.Trova<Button>(finestra, "Salva"));
+            Ui.Attendi(() => File.Exists(allegato), 30000);
+            finestra.Close();
+        });
+        Assert.Contains("Subject: Documento allegato", File.ReadAllText(eml));
+        Assert.Equal("Relazione annuale: tutto bene.\n", File.ReadAllText(allegato));
+    }
+}
