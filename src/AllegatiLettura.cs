@@ -75,10 +75,9 @@ internal static class AllegatiLettura
         {
             var percorso = await OttienipercorsoAllegatofnz(host, al);
             if (percorso == null) return;
-            // UseShellExecute lets Windows open the file with the program associated with its
-            // type.
-            try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(percorso) { UseShellExecute = true }); }
-            catch (Exception eccezione) { Credenziali.Registralogfnz(nameof(AllegatiLettura), "apri", "errore", eccezione.GetType().Name); }
+            // The file opens with the program associated with its type, through the same opener as links (which also
+            // covers Mono, where shell execution does not reach the desktop's opener); failures are logged there.
+            Tema.Apriurlfnz(percorso);
         }));
         // With RightToLeft flow, the first control added appears rightmost, so Salva ends up at
         // the right edge.

@@ -61,7 +61,8 @@ namespace Microsoft.Web.WebView2.Core
         public void Navigate(string uri)
         {
             string? html = null;
-            try { html = File.ReadAllText(new Uri(uri).LocalPath); } catch (Exception) { }
+            // "file:///" + an absolute path, as the program writes it, is a local file on this machine too.
+            try { html = File.ReadAllText(Uri.UnescapeDataString(Regex.Replace(uri, "^file:/+", "/"))); } catch (Exception) { }
             Carica(uri, html, false);
         }
 

@@ -25,6 +25,7 @@ public abstract class Ambiente : IDisposable
         (archivio.GetValue(null) as ArchivioDb)?.Chiudifnz();
         archivio.SetValue(null, null);
         Navigazione.Glopilaschemi.RemoveRange(1, Navigazione.Glopilaschemi.Count - 1);
+        ((List<long>)typeof(SchermataLista).GetField("Gloselezionati", statici)!.GetValue(null)!).Clear();
         CifraturaCredenziali.Inizializzacifraturacredenzialifnz();
         MotoreRegole.Assicuraregolaspamfnz();
     }

@@ -59,7 +59,7 @@ public class RaccordiTest : Ambiente
     }
 
     [Fact]
-    public void Dal_lettore_la_mail_si_esporta_in_eml_e_l_allegato_si_salva()
+    public void Dal_lettore_la_mail_si_esporta_in_eml_e_l_allegato_si_salva_e_si_apre()
     {
         Account anna = Conto("anna");
         Sincronizzazione.Sincronizzaaccountfnz(anna.Id).Wait();
@@ -79,6 +79,10 @@ public class RaccordiTest : Ambiente
             Ui.Rispondi("Save", d => Ui.Tutti(d).OfType<ComboBox>().First(c => c.Text == "relazione.txt").Text = allegato);
             Ui.Clic(Ui.Trova<Button>(finestra, "Salva"));
             Ui.Attendi(() => File.Exists(allegato), 30000);
+            // "Apri" passa il file all'apertura del desktop (qui il sostituto del browser, che lo annota).
+            string registro = Environment.GetEnvironmentVariable("PRILERIX_BROWSER_LOG")!;
+            Ui.Clic(Ui.Trova<Button>(finestra, "Apri"));
+            Ui.Attendi(() => File.Exists(registro) && File.ReadAllText(registro).Contains(Path.Combine("allegati", documento.Id.ToString(), "relazione.txt")), 30000);
             finestra.Close();
         });
         Assert.Contains("Subject: Documento allegato", File.ReadAllText(eml));

@@ -212,4 +212,44 @@ public class SchermateTest : Ambiente
             Assert.DoesNotContain(Ui.Tutti(finestra), c => c is Label && c.Text == "Notiziario di dicembre");
         });
     }
+
+    [Fact]
+    public void Nella_lista_i_selezionati_si_contrassegnano_e_si_stampano()
+    {
+        Account anna = Conto("anna");
+        Sincronizzazione.Sincronizzaaccountfnz(anna.Id).Wait();
+        Cartella inbox = Archivio.Cartellapertipofnz(anna.Id, "INBOX");
+        Messaggio notiziario = Archivio.Elencamessaggifnz(inbox.Id, 100, 0).Single(m => m.Oggetto == "Notiziario di dicembre");
+        int stampe = Microsoft.Web.WebView2.Core.CoreWebView2.Stampate.Count;
+        Sullaschermata(new Schermata.Lista(anna.Id, inbox.Id), finestra =>
+        {
+            Control riga = Ui.Trova<Label>(finestra, "Notiziario di dicembre").Parent;
+            typeof(Control).GetMethod("OnMouseDown", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!
+                .Invoke(riga, new object[] { new MouseEventArgs(MouseButtons.Right, 1, 5, 5, 0) });
+            Assert.NotNull(Ui.Trova<Label>(finestra, "1 selezionati"));
+            Ui.Clic(Ui.Trova<Control>(finestra, "Stampa"));
+            Ui.Attendi(() => Microsoft.Web.WebView2.Core.CoreWebView2.Stampate.Count > stampe, 30000);
+            Ui.Clic(Ui.Trova<Control>(finestra, "Contrassegna"));
+            Ui.Attendi(() => Archivio.Elencoazionipendentifnz(anna.Id).Count == 0, 30000);
+        });
+        Assert.Contains("Notiziario di dicembre", Microsoft.Web.WebView2.Core.CoreWebView2.Stampate[^1]);
+        Assert.Single(Directory.GetFiles(Path.Combine(Cartella, "PrileRix", "stampa"), "stampa_*.html"));
+        Assert.True(Archivio.Messaggioperidfnz(notiziario.Id).Contrassegnato);
+    }
+
+    [Fact]
+    public void Dal_lettore_la_verifica_a_fondo_da_verde_al_mittente_firmato()
+    {
+        Account anna = Conto("anna");
+        Sincronizzazione.Sincronizzaaccountfnz(anna.Id).Wait();
+        Messaggio firmato = Archivio.Elencamessaggifnz(Archivio.Cartellapertipofnz(anna.Id, "INBOX").Id, 100, 0).Single(m => m.Oggetto == "Notizie firmate");
+        Sullaschermata(new Schermata.Lettura(firmato.Id), finestra =>
+        {
+            Ui.Attendi(() => Archivio.Verdettopermessaggiofnz(firmato.Id) != null && Ui.Tutti(finestra).Any(c => c is Button && c.Text == "Verifica a fondo il mittente" && c.Enabled), 30000);
+            Ui.Clic(Ui.Trova<Button>(finestra, "Verifica a fondo il mittente"));
+            Ui.Attendi(() => Archivio.Verdettopermessaggiofnz(firmato.Id)?.Modalita == "B", 60000);
+            Ui.Attendi(() => Ui.Tutti(finestra).Any(c => c is Label && c.Text == "Mittente verificato"));
+        });
+        Assert.Equal(VerificaMittente.Livelloverde, Archivio.Verdettopermessaggiofnz(firmato.Id).Livello);
+    }
 }
