@@ -73,6 +73,7 @@ internal static class Editor
         {
             b.A = a; b.Cc = cc; b.Ccn = ccn; b.Oggetto = oggetto; b.Testo = testo;
             b.Firmapgp = firmapgp; b.Cifrapgp = cifrapgp;
+            if (indiceconto < conti.Count) b.Contoid = conti[indiceconto].Id;
         }
 
         // Salvataggio automatico silenzioso: la bozza viene memorizzata nell'archivio

@@ -16,7 +16,7 @@ internal class FormPrincipale : Form
     private readonly ContextMenuStrip menutray = new();
     private readonly System.Windows.Forms.Timer battito = new(), sorveglianza = new(), programmate = new() { Interval = 30000 };
     private DateTime ultimobattito = DateTime.Now;
-    private bool uscita;
+    private bool uscita, inviandoprogrammate;
 
     internal FormPrincipale()
     {
@@ -172,7 +172,8 @@ internal class FormPrincipale : Form
                     foreach (Messaggio m in esito.Nuovi)
                     {
                         MotoreRegole.Applicaregolefnz(m, conto);
-                        Notificafnz(m, conto);
+                        // Una mail che una regola ha gia' tolto dalla posta in arrivo non si annuncia.
+                        if (archivio.Cartellaperidfnz(m.Cartellaid)?.Tipo == "INBOX") Notificafnz(m, conto);
                     }
                 }
                 await Arretratofnz(conto);
@@ -236,11 +237,17 @@ internal class FormPrincipale : Form
     /// <summary>Invia le mail programmate giunte all'ora e dice una volta sola com'e' andata ciascuna.</summary>
     internal async Task Invioprogrammatofnz()
     {
-        if (!Impostazioni.Gloinviodifferitoattivo) return;
+        // Un giro alla volta: uno lento non deve trovarsi accanto il successivo sulle stesse righe.
+        if (!Impostazioni.Gloinviodifferitoattivo || inviandoprogrammate) return;
+        inviandoprogrammate = true;
         ArchivioDb archivio = ArchivioAccesso.Archiviofnz();
         long adesso = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-        foreach (Programmata p in archivio.Elencaprogrammatefnz().Where(p => p.Stato == InvioProgrammato.Glostatiinattesa && p.Datainvio <= adesso))
-            await InvioProgrammato.Inviamailprogrammatafnz(p);
+        try
+        {
+            foreach (Programmata p in archivio.Elencaprogrammatefnz().Where(p => p.Stato == InvioProgrammato.Glostatiinattesa && p.Datainvio <= adesso))
+                await InvioProgrammato.Inviamailprogrammatafnz(p);
+        }
+        finally { inviandoprogrammate = false; }
         foreach (Programmata p in archivio.Elencaprogrammatefnz().Where(p => !p.Notificato && (p.Stato == InvioProgrammato.Glostatiinviata || p.Stato == InvioProgrammato.Glostatifallita)))
         {
             string oggetto = Invio.Bozzadadbfnz(new BozzaDb { Contoid = p.Contoid, Dati = p.Dati }).Oggetto;

@@ -85,7 +85,7 @@ internal static class InvioProgrammato
         var da = new Bozza
         {
             Contoid = b.Contoid, A = b.A, Cc = b.Cc, Ccn = b.Ccn, Oggetto = b.Oggetto, Testo = b.Testo,
-            Inrispostaa = b.Inrispostaa, Riferimenti = b.Riferimenti,
+            Inrispostaa = b.Inrispostaa, Riferimenti = b.Riferimenti, Firmapgp = b.Firmapgp, Cifrapgp = b.Cifrapgp,
         };
         da.Allegati.AddRange(Copiaallegatiperprogrammazionefnz(b));
         var adb = ArchivioAccesso.Archiviofnz();

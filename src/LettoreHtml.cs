@@ -529,7 +529,7 @@ internal static class LettoreHtml
                 var blocofirma = testo[fine..];
                 AzioniMessaggio.Lanciasicurofnz("LettoreHtml.Verificafirmapgpfnz", async () =>
                 {
-                    var (stato, motivo) = await MotoreCifratura.Verificafirmaingressofnz(corpofirmato, blocofirma, m.Mittente);
+                    var (stato, motivo) = await MotoreCifratura.Verificafirmaingressofnz(corpofirmato, blocofirma, Rubrica.Soloindirizzofnz(m.Mittente));
                     var esito = (stato, motivo) switch
                     {
                         ("verde", _) => "Firma valida e chiave fidata.",

@@ -811,7 +811,7 @@ internal static class Sincronizzazione
 					}
 				}
 
-				if (Impostazioni.Glocorpoautomatico)
+				if (Impostazioni.Leggibooldoppiofnz("corpoauto", Impostazioni.Glocorpoautomatico, a.Id))
 				{
 					// Seconda fase: i corpi dei messaggi recenti, con la
 					// barra di avanzamento sulla fase corpi.

@@ -43,26 +43,28 @@ public class FinestraTest : Ambiente
     }
 
     [Fact]
-    public async Task Il_battito_prende_la_mail_nuova_la_passa_alle_regole_e_la_notifica_una_volta()
+    public async Task Il_battito_prende_la_posta_nuova_la_passa_alle_regole_e_notifica_una_volta_quella_rimasta()
     {
         Account bruno = Conto("bruno"), carla = Conto("carla");
         await Sincronizzazione.Sincronizzaaccountfnz(carla.Id);
-        string oggetto = "Battito " + Guid.NewGuid().ToString("N");
+        string oggetto = "Battito " + Guid.NewGuid().ToString("N"), resta = "Resta " + Guid.NewGuid().ToString("N");
         var regola = new Regola { Nome = "Al cestino", Attiva = true, Combinazione = "TUTTE", Ordine = 1 };
         regola.Condizioni.Add(new CondizioneRegola { Campo = "OGGETTO", Operatore = "CONTIENE", Valore = oggetto });
         regola.Azioni.Add(new AzioneRegola { Tipo = "SPOSTA", Valore1 = "Trash" });
         Archivio.Salvaregolafnz(regola);
         await Invio.Inviamessaggiofnz(bruno, new Bozza { A = "carla@posta.test", Oggetto = oggetto, Testo = "nuova" }, null);
+        await Invio.Inviamessaggiofnz(bruno, new Bozza { A = "carla@posta.test", Oggetto = resta, Testo = "nuova" }, null);
         lock (ToastNotificationManager.Mostrate) ToastNotificationManager.Mostrate.Clear();
 
         FormPrincipale finestra = null!;
         Ui.Esegui(() => finestra = Ui.Finestra());
         await finestra.Battitofnz();
 
-        Messaggio arrivato = Archivio.Elencamessaggifnz(Archivio.Cartellapertipofnz(carla.Id, "CESTINO").Id, 100, 0).Single(m => m.Oggetto == oggetto);
+        Assert.Single(Archivio.Elencamessaggifnz(Archivio.Cartellapertipofnz(carla.Id, "CESTINO").Id, 100, 0), m => m.Oggetto == oggetto);
+        Messaggio arrivato = Archivio.Elencamessaggifnz(Archivio.Cartellapertipofnz(carla.Id, "INBOX").Id, 100, 0).Single(m => m.Oggetto == resta);
         ToastNotification toast = Assert.Single(ToastNotificationManager.Mostrate);
         Assert.Equal(arrivato.Id.ToString(), toast.Tag);
-        Assert.Contains(oggetto, toast.Content.InnerText);
+        Assert.Contains(resta, toast.Content.InnerText);
         await finestra.Battitofnz();
         Assert.Single(ToastNotificationManager.Mostrate);
         Ui.Esegui(() =>

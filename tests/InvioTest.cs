@@ -132,4 +132,25 @@ public class InvioTest : Ambiente
         Assert.True(await InvioProgrammato.Inviamailprogrammatafnz(ripresa));
         Assert.Single(Arrivati(carla), m => m.Oggetto == oggetto);
     }
+
+    [Fact]
+    public void L_editor_programma_la_mail_dall_account_scelto_in_Da()
+    {
+        Account bruno = Conto("bruno"), carla = Conto("carla");
+        long id = Archivio.Salvabozzafnz(0, bruno.Id, Invio.Bozzajsonfnz(new Bozza { Contoid = bruno.Id, A = "anna@posta.test", Oggetto = "Da Carla", Testo = "ciao" }));
+        Ui.Esegui(() =>
+        {
+            FormPrincipale finestra = Ui.Finestra();
+            Navigazione.Vaifnz(new Schermata.Editor(id, bruno.Id));
+            finestra.Applicaschermatacorrentefnz();
+            Ui.Clic(Ui.Trova<RadioButton>(finestra, "carla"));
+            Ui.Rispondi("Programma");
+            Ui.Clic(Ui.Trova<Button>(finestra, "Programma"));
+            Assert.Single(Navigazione.Glopilaschemi);
+            finestra.Close();
+        });
+        Programmata riga = Assert.Single(Archivio.Elencaprogrammatefnz());
+        Assert.Equal(carla.Id, riga.Contoid);
+        Assert.Null(Archivio.Bozzaperidfnz(id));
+    }
 }

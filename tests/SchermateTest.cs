@@ -221,6 +221,7 @@ public class SchermateTest : Ambiente
         Cartella inbox = Archivio.Cartellapertipofnz(anna.Id, "INBOX");
         Messaggio notiziario = Archivio.Elencamessaggifnz(inbox.Id, 100, 0).Single(m => m.Oggetto == "Notiziario di dicembre");
         int stampe = Microsoft.Web.WebView2.Core.CoreWebView2.Stampate.Count;
+        bool contrassegnato = notiziario.Contrassegnato;
         Sullaschermata(new Schermata.Lista(anna.Id, inbox.Id), finestra =>
         {
             Control riga = Ui.Trova<Label>(finestra, "Notiziario di dicembre").Parent;
@@ -234,7 +235,7 @@ public class SchermateTest : Ambiente
         });
         Assert.Contains("Notiziario di dicembre", Microsoft.Web.WebView2.Core.CoreWebView2.Stampate[^1]);
         Assert.Single(Directory.GetFiles(Path.Combine(Cartella, "PrileRix", "stampa"), "stampa_*.html"));
-        Assert.True(Archivio.Messaggioperidfnz(notiziario.Id).Contrassegnato);
+        Assert.NotEqual(contrassegnato, Archivio.Messaggioperidfnz(notiziario.Id).Contrassegnato);
     }
 
     [Fact]
