@@ -253,4 +253,21 @@ public class SchermateTest : Ambiente
         });
         Assert.Equal(VerificaMittente.Livelloverde, Archivio.Verdettopermessaggiofnz(firmato.Id).Livello);
     }
+
+    [Fact]
+    public void La_ricerca_online_trova_sul_server_la_mail_non_ancora_scaricata()
+    {
+        Account anna = Conto("anna"), bruno = Conto("bruno");
+        Sincronizzazione.Sincronizzaaccountfnz(anna.Id).Wait();
+        string parola = "ricerca" + Guid.NewGuid().ToString("N").Substring(0, 10);
+        Invio.Inviamessaggiofnz(bruno, new Bozza { A = "anna@posta.test", Oggetto = "Solo sul server " + parola, Testo = "testo" }, null).Wait();
+        Sullaschermata(new Schermata.Ricerca(), finestra =>
+        {
+            Ui.Trova<TextBox>(finestra, "Testo da cercare").Text = parola;
+            Ui.Clic(Ui.Trova<RadioButton>(finestra, "Solo online"));
+            Ui.Clic(Ui.Trova<Button>(finestra, "Cerca"));
+            Ui.Attendi(() => Ui.Tutti(finestra).Any(c => c is Label && c.Text == "Solo sul server " + parola) && !Ui.Tutti(finestra).Any(c => c is Button && c.Text == "Ferma"), 60000);
+        });
+        Assert.Contains(Archivio.Elencamessaggifnz(Archivio.Cartellapertipofnz(anna.Id, "INBOX").Id, 500, 0), m => m.Oggetto == "Solo sul server " + parola);
+    }
 }
