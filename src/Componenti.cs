@@ -322,7 +322,6 @@ internal static class Componenti
     {
         var cornice = new Panel { Dock = dock, Margin = margine, Padding = new Padding(8, 6, 8, 4), BackColor = Color.Transparent };
         if (altezza > 0) cornice.Height = altezza;
-        typeof(Panel).GetProperty("DoubleBuffered", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(cornice, true);
         cornice.Paint += (_, e) =>
         {
             e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
@@ -473,7 +472,6 @@ internal static class Componenti
             colonna.Controls.Add(controllo);
         }
         colonna.ResumeLayout();
-        Abilitadoppiobufferfnz(colonna);
         return colonna;
     }
 

@@ -33,7 +33,7 @@ internal class IconaBottone : Control
     {
         this.disegna = disegna;
         this.dimensione = dimensione;
-        SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer | ControlStyles.UserPaint | ControlStyles.SupportsTransparentBackColor, true);
+        SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.UserPaint | ControlStyles.SupportsTransparentBackColor, true);
         BackColor = Color.Transparent;
         Size = new Size(dimensione + 8, dimensione + 8);
         Cursor = Cursors.Hand;
@@ -99,7 +99,7 @@ internal class PulsanteArrotondato : Button
 {
     internal PulsanteArrotondato()
     {
-        SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer | ControlStyles.UserPaint | ControlStyles.SupportsTransparentBackColor, true);
+        SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.UserPaint | ControlStyles.SupportsTransparentBackColor, true);
         FlatStyle = FlatStyle.Flat;
         FlatAppearance.BorderSize = 0;
         Cursor = Cursors.Hand;
@@ -131,7 +131,7 @@ internal class PannelloScheda : Panel
 {
     internal PannelloScheda()
     {
-        SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer | ControlStyles.ResizeRedraw, true);
+        SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.ResizeRedraw, true);
     }
 
     protected override void OnPaintBackground(PaintEventArgs e)
@@ -153,7 +153,7 @@ internal class BarraSincronizzazione : Control
 
     internal BarraSincronizzazione()
     {
-        SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer | ControlStyles.UserPaint, true);
+        SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.UserPaint, true);
         Dock = DockStyle.Fill;
         Margin = Padding.Empty;
         BackColor = Tema.Glocoloresfondo;

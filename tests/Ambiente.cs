@@ -30,7 +30,32 @@ public abstract class Ambiente : IDisposable
         MotoreRegole.Assicuraregolaspamfnz();
     }
 
-    public virtual void Dispose() { }
+    /// <summary>
+    /// I controlli lasciati senza Dispose si finalizzano qui, finche' la connessione al display c'e' ancora: Mono li
+    /// finalizzerebbe all'uscita, dopo averla chiusa.
+    /// </summary>
+    public virtual void Dispose()
+    {
+        GC.Collect();
+        GC.WaitForPendingFinalizers();
+    }
+
+    /// <summary>Aspetta che la mail con quell'oggetto sia arrivata nella posta in arrivo del server.</summary>
+    internal static void Attendiconsegna(Account conto, string oggetto)
+    {
+        var fine = DateTime.UtcNow.AddSeconds(30);
+        while (true)
+        {
+            using (var imap = Connessioni.Connettiimapfnz(conto, CifraturaAggancio.Glodecifrafnz(conto.Passwordcifrata)).Result)
+            {
+                var inbox = imap.Inbox;
+                inbox.Open(MailKit.FolderAccess.ReadOnly);
+                if (inbox.Search(MailKit.Search.SearchQuery.SubjectContains(oggetto)).Count > 0) return;
+            }
+            if (DateTime.UtcNow > fine) throw new TimeoutException("mail non consegnata: " + oggetto);
+            Thread.Sleep(200);
+        }
+    }
 
     /// <summary>Un account di una casella di posta.test sui server locali, salvato nell'archivio.</summary>
     internal static Account Conto(string nome, string sicurezza = "SSL")

@@ -54,6 +54,8 @@ public class FinestraTest : Ambiente
         Archivio.Salvaregolafnz(regola);
         await Invio.Inviamessaggiofnz(bruno, new Bozza { A = "carla@posta.test", Oggetto = oggetto, Testo = "nuova" }, null);
         await Invio.Inviamessaggiofnz(bruno, new Bozza { A = "carla@posta.test", Oggetto = resta, Testo = "nuova" }, null);
+        Attendiconsegna(carla, oggetto);
+        Attendiconsegna(carla, resta);
         lock (ToastNotificationManager.Mostrate) ToastNotificationManager.Mostrate.Clear();
 
         FormPrincipale finestra = null!;
@@ -90,6 +92,7 @@ public class FinestraTest : Ambiente
 
         Programmata riga = Assert.Single(Archivio.Elencaprogrammatefnz());
         Assert.Equal(InvioProgrammato.Glostatiinviata, riga.Stato);
+        Attendiconsegna(carla, oggetto);
         Assert.True(riga.Notificato);
         Assert.Contains(oggetto, Assert.Single(ToastNotificationManager.Mostrate).Content.InnerText);
         await Sincronizzazione.Sincronizzaaccountfnz(carla.Id);

@@ -42,6 +42,7 @@ public class InvioTest : Ambiente
         Inviadaleditor(bruno, id, _ => Navigazione.Glopilaschemi.Count == 1);
 
         Assert.Null(Archivio.Bozzaperidfnz(id));
+        Attendiconsegna(carla, oggetto);
         Messaggio arrivato = Assert.Single(Arrivati(carla), m => m.Oggetto == oggetto);
         Assert.Contains("bruno@posta.test", arrivato.Mittente);
         Assert.Equal("nota.txt", Assert.Single(Archivio.Elencaallegatifnz(arrivato.Id)).Nome);
@@ -130,6 +131,7 @@ public class InvioTest : Ambiente
         // Come dopo un arresto a meta': la riga torna in attesa col suo Message-Id, ma Inviata lo ha gia'.
         Programmata ripresa = Archivio.Programmataperidfnz(riga.Id);
         Assert.True(await InvioProgrammato.Inviamailprogrammatafnz(ripresa));
+        Attendiconsegna(carla, oggetto);
         Assert.Single(Arrivati(carla), m => m.Oggetto == oggetto);
     }
 

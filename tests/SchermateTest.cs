@@ -261,6 +261,7 @@ public class SchermateTest : Ambiente
         Sincronizzazione.Sincronizzaaccountfnz(anna.Id).Wait();
         string parola = "ricerca" + Guid.NewGuid().ToString("N").Substring(0, 10);
         Invio.Inviamessaggiofnz(bruno, new Bozza { A = "anna@posta.test", Oggetto = "Solo sul server " + parola, Testo = "testo" }, null).Wait();
+        Attendiconsegna(anna, parola);
         Sullaschermata(new Schermata.Ricerca(), finestra =>
         {
             Ui.Trova<TextBox>(finestra, "Testo da cercare").Text = parola;
