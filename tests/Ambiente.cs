@@ -36,6 +36,9 @@ public abstract class Ambiente : IDisposable
     /// </summary>
     public virtual void Dispose()
     {
+        // Una finestra rimasta aperta da un test fallito non deve lavorare sull'archivio del test dopo.
+        Impostazioni.Glopulsantechiusuraminimizza = false;
+        Ui.Esegui(() => { foreach (FormPrincipale finestra in Application.OpenForms.OfType<FormPrincipale>().ToList()) finestra.Close(); });
         GC.Collect();
         GC.WaitForPendingFinalizers();
     }

@@ -46,8 +46,11 @@ public class FinestraTest : Ambiente
     public async Task Il_battito_prende_la_posta_nuova_la_passa_alle_regole_e_notifica_una_volta_quella_rimasta()
     {
         Account bruno = Conto("bruno"), carla = Conto("carla");
+        string oggetto = "Battito " + Guid.NewGuid().ToString("N"), resta = "Resta " + Guid.NewGuid().ToString("N"), prima = "Prima " + Guid.NewGuid().ToString("N");
+        // Una posta in arrivo gia' sincronizzata con qualcosa dentro: le mail dopo sono nuove, non la prima copia.
+        await Invio.Inviamessaggiofnz(bruno, new Bozza { A = "carla@posta.test", Oggetto = prima, Testo = "prima" }, null);
+        Attendiconsegna(carla, prima);
         await Sincronizzazione.Sincronizzaaccountfnz(carla.Id);
-        string oggetto = "Battito " + Guid.NewGuid().ToString("N"), resta = "Resta " + Guid.NewGuid().ToString("N");
         var regola = new Regola { Nome = "Al cestino", Attiva = true, Combinazione = "TUTTE", Ordine = 1 };
         regola.Condizioni.Add(new CondizioneRegola { Campo = "OGGETTO", Operatore = "CONTIENE", Valore = oggetto });
         regola.Azioni.Add(new AzioneRegola { Tipo = "SPOSTA", Valore1 = "Trash" });
