@@ -120,4 +120,25 @@ public class FinestraTest : Ambiente
             Assert.True(finestra.IsDisposed);
         });
     }
+
+    [Fact]
+    public async Task Il_battito_toglie_dal_cestino_le_mail_piu_vecchie_del_periodo_di_conservazione()
+    {
+        // Un account senza server raggiungibile: il controllo fallisce, la pulizia del cestino resta locale.
+        var conto = new Account { Nome = "zeta", Indirizzo = "zeta@altrove.test", Imaphost = "127.0.0.1", Imapporta = 1, Smtphost = "127.0.0.1", Smtpporta = 1 };
+        conto.Id = Archivio.Salvacontofnz(conto);
+        long cestino = Archivio.Salvacartellafnz(new Cartella { Contoid = conto.Id, Nome = "Trash", Nomevisibile = "Cestino", Tipo = "CESTINO" });
+        long Messaggiodi(int giorni) => Archivio.Inseriscimessaggiofnz(new Messaggio
+        {
+            Contoid = conto.Id, Cartellaid = cestino, Uid = giorni, Messageid = "<c" + giorni + "@altrove.test>", Oggetto = "Di " + giorni + " giorni",
+            Dataora = DateTimeOffset.UtcNow.AddDays(-giorni).ToUnixTimeMilliseconds(),
+        });
+        Impostazioni.Gloperiodoconservazionecestitogiorni = 30;
+        long vecchio = Messaggiodi(45), recente = Messaggiodi(5);
+        FormPrincipale finestra = null!;
+        Ui.Esegui(() => finestra = Ui.Finestra());
+        await finestra.Battitofnz();
+        Assert.Null(Archivio.Messaggioperidfnz(vecchio));
+        Assert.NotNull(Archivio.Messaggioperidfnz(recente));
+    }
 }
