@@ -200,6 +200,9 @@ internal static class Componenti
         return colonna;
     }
 
+    /// <summary>La casella di testo di un campo fatto da Creacampotestofnz (sta dentro la sua cornice).</summary>
+    private static TextBox Casellafnz(Panel colonna) => colonna.Controls.OfType<Control>().SelectMany(c => c.Controls.OfType<TextBox>()).First();
+
     /// <summary>Campo di testo con etichetta; alcambio riceve il testo a ogni modifica.</summary>
     internal static Control Creacampotestofnz(string etichetta, string valore, Action<string> alcambio,
         bool mascherato = false, bool numerico = false, string? autocompletamento = null)
@@ -227,7 +230,7 @@ internal static class Componenti
     internal static Control Creacampoconautocompletamentofnz(string etichetta, string valore, Action<string> alcambio, bool fuoco = false)
     {
         var colonna = (Panel)Creacampotestofnz(etichetta, valore, alcambio);
-        var campo = colonna.Controls.OfType<Control>().SelectMany(c => c.Controls.OfType<TextBox>()).First();
+        var campo = Casellafnz(colonna);
         var suggerimenti = new ListBox { Dock = DockStyle.Top, Visible = false, BackColor = Tema.Glocolorepannello, ForeColor = Tema.Glocoloretesto, BorderStyle = BorderStyle.None, Font = Caratterefnz(Tema.Glotagliafontnota), IntegralHeight = false };
         colonna.Controls.Add(suggerimenti);
         suggerimenti.BringToFront();
@@ -296,7 +299,7 @@ internal static class Componenti
     internal static Control Creacampoaudiofnz(string etichetta, string valore, Action<string> alcambio)
     {
         var colonna = (Panel)Creacampotestofnz(etichetta, valore, alcambio);
-        var campo = colonna.Controls.OfType<Control>().SelectMany(c => c.Controls.OfType<TextBox>()).First();
+        var campo = Casellafnz(colonna);
         var sfoglia = Creapulsantetestofnz("Sfoglia...", Tema.Glocoloreaccento, () =>
         {
             using var scelta = new OpenFileDialog { Filter = "File audio (*.wav;*.mp3;*.wma)|*.wav;*.mp3;*.wma|Tutti i file (*.*)|*.*", CheckFileExists = true };
@@ -312,7 +315,7 @@ internal static class Componenti
     internal static Control Creacampocercafnz(string ricerca, Action<string> alcambio)
     {
         var colonna = (Panel)Creacampotestofnz("Cerca nelle impostazioni", ricerca, alcambio);
-        var campo = colonna.Controls.OfType<Control>().SelectMany(c => c.Controls.OfType<TextBox>()).First();
+        var campo = Casellafnz(colonna);
         if (ricerca.Length > 0) Forzafococonritentativifnz(campo, ricerca.Length);
         return colonna;
     }

@@ -110,8 +110,7 @@ internal static class Impostazioni
         {
             string filetemp = Percorsofilefnz() + ".tmp";
             File.WriteAllText(filetemp, JsonSerializer.Serialize(Proprietafnz(), new JsonSerializerOptions { WriteIndented = true }), Encoding.UTF8);
-            if (File.Exists(Percorsofilefnz())) File.Delete(Percorsofilefnz());
-            File.Move(filetemp, Percorsofilefnz());
+            File.Move(filetemp, Percorsofilefnz(), true);
         }
     }
 

@@ -189,7 +189,8 @@ internal static class Invio
             corpo.Attachments.Add(al.Nome.Length > 0 ? al.Nome : Path.GetFileName(al.Uri), File.ReadAllBytes(al.Uri),
                 ContentType.TryParse(al.Mime, out ContentType? tipo) ? tipo : new ContentType("application", "octet-stream"));
         messaggio.Body = corpo.ToMessageBody();
-        List<string> destinatari = messaggio.To.Mailboxes.Concat(messaggio.Cc.Mailboxes).Concat(messaggio.Bcc.Mailboxes).Select(d => d.Address.ToLowerInvariant()).ToList();
+        List<MailboxAddress> tutti = messaggio.To.Mailboxes.Concat(messaggio.Cc.Mailboxes).Concat(messaggio.Bcc.Mailboxes).ToList();
+        List<string> destinatari = tutti.Select(d => d.Address.ToLowerInvariant()).ToList();
         if (b.Firmapgp)
             messaggio = await MotoreCifratura.Firmamessaggiofnz(messaggio, conto.Id) ?? throw new InvalidOperationException("Firma PGP non riuscita: controlla la chiave privata dell'account.");
         if (b.Cifrapgp)
@@ -209,7 +210,7 @@ internal static class Invio
             await cartella.AppendAsync(messaggio, MessageFlags.Seen);
             await imap.DisconnectAsync(true);
         }
-        foreach (MailboxAddress d in messaggio.To.Mailboxes.Concat(messaggio.Cc.Mailboxes).Concat(messaggio.Bcc.Mailboxes))
+        foreach (MailboxAddress d in tutti)
             archivio.Incrementafrequenzainviofnz(d.Address.ToLowerInvariant(), d.Name ?? "");
     }
 
