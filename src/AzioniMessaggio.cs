@@ -185,9 +185,9 @@ internal static class AzioniMessaggio
         Componenti.Mostraavvisoannullafnz(host, "Messaggio eliminato.", () =>
         {
             // Undo is a normal move back to the original folder, so the server also gets a queued
-            // move after its queued delete.
+            // move after its queued delete. The move bumps Gloaggiornamento, which redraws the list
+            // on screen; ridisegnafnz is the reader's way back and must not run twice.
             Spostamessaggiofnz(m, cartellaoriginale!);
-            ridisegnafnz();
         }, Impostazioni.Glodurataavvisoannullaeliminazionesec * 1000);
     }
 

@@ -949,6 +949,11 @@ internal static class Sincronizzazione
 			await cartella.OpenAsync(FolderAccess.ReadWrite);
 			// The stored UID is narrowed to the 32-bit IMAP UID.
 			UniqueId identificativo = new UniqueId((uint)uid);
+			// A placeholder (-id of the row moved here locally) is looked up in this folder by the row's Message-Id.
+			string messageid = uid < 0 ? archivio.Messaggioperidfnz(-uid)?.Messageid ?? "" : "";
+			IList<UniqueId> pertestata = messageid.Length == 0 ? new List<UniqueId>()
+				: await cartella.SearchAsync(MailKit.Search.SearchQuery.HeaderContains("Message-ID", messageid));
+			if (pertestata.Count > 0) identificativo = pertestata[^1];
 			IList<IMessageSummary> trovati = await cartella.FetchAsync(
 				new List<UniqueId> { identificativo }, MessageSummaryItems.UniqueId);
 			// This message text is matched in Elaboraazionipendentifnz to drop the queued action.
@@ -1070,13 +1075,18 @@ internal static class Sincronizzazione
 					continue;
 				}
 
-				if (m.Uid < 0)
+				// A row still waiting for its UID where the action points waits; one moved on since
+				// (an undone delete) is looked up there by Message-Id.
+				if (m.Uid < 0 && m.Cartellaid == azione.Cartellaid)
 				{
 					continue;
 				}
 
-				azione.Cartellaid = m.Cartellaid;
-				azione.Uid = m.Uid;
+				if (m.Uid >= 0)
+				{
+					azione.Cartellaid = m.Cartellaid;
+					azione.Uid = m.Uid;
+				}
 			}
 
 			try

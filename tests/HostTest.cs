@@ -79,4 +79,65 @@ public class HostTest : Ambiente
         Assert.NotEqual(vecchio, nuovo);
         Assert.Null((await Connessioni.Testaconnessionefnz(conto, nuovo)).erroremesso);
     }
+
+    /// <summary>Una mail nuova da bruno a carla, gia' sincronizzata nella posta in arrivo di carla.</summary>
+    private static Messaggio Mailacarla(Account bruno, Account carla, string oggetto)
+    {
+        Invio.Inviamessaggiofnz(bruno, new Bozza { A = "carla@posta.test", Oggetto = oggetto, Testo = "ripensamento" }, null).Wait();
+        Attendiconsegna(carla, oggetto);
+        Sincronizzazione.Sincronizzaaccountfnz(carla.Id).Wait();
+        var archivio = ArchivioAccesso.Archiviofnz();
+        return archivio.Elencamessaggifnz(archivio.Cartellapertipofnz(carla.Id, "INBOX").Id, 500, 0).Single(m => m.Oggetto == oggetto);
+    }
+
+    private static int Sulserver(Account conto, string cartella, string oggetto)
+    {
+        using var imap = Connessioni.Connettiimapfnz(conto, "password-" + conto.Nome).Result;
+        var k = imap.GetFolder(cartella);
+        k.Open(MailKit.FolderAccess.ReadOnly);
+        return k.Search(MailKit.Search.SearchQuery.SubjectContains(oggetto)).Count;
+    }
+
+    [Fact]
+    public void Annullare_l_eliminazione_dal_lettore_riporta_la_mail_nella_posta_in_arrivo_del_server_e_resta_sulla_lista()
+    {
+        Account bruno = Conto("bruno"), carla = Conto("carla");
+        string oggetto = "Ripensamento " + Guid.NewGuid().ToString("N");
+        Messaggio m = Mailacarla(bruno, carla, oggetto);
+        var archivio = ArchivioAccesso.Archiviofnz();
+        Impostazioni.Glorichiedeconfermaelimina = false;
+        Impostazioni.Glopulsantidirettilettura = "elimina";
+        Ui.Esegui(() =>
+        {
+            FormPrincipale finestra = Ui.Finestra();
+            Navigazione.Vaifnz(new Schermata.Lista(carla.Id, m.Cartellaid));
+            Navigazione.Vaifnz(new Schermata.Lettura(m.Id));
+            finestra.Applicaschermatacorrentefnz();
+            Ui.Clic(Ui.Trova<Control>(finestra, "Elimina"));
+            Ui.Attendi(() => archivio.Elencoazionipendentifnz(carla.Id).Count == 0);
+            Ui.Clic(Ui.Trova<Button>(finestra, "Annulla"));
+            Ui.Attendi(() => archivio.Elencoazionipendentifnz(carla.Id).Count == 0);
+            Assert.Equal(new Schermata.Lista(carla.Id, m.Cartellaid), Navigazione.Glopilaschemi[^1]);
+            finestra.Close();
+        });
+        Assert.Equal(1, Sulserver(carla, "INBOX", oggetto));
+        Assert.Equal(0, Sulserver(carla, "Trash", oggetto));
+        Sincronizzazione.Sincronizzaaccountfnz(carla.Id).Wait();
+        Assert.Single(archivio.Elencacartellefnz(carla.Id).SelectMany(k => archivio.Elencamessaggifnz(k.Id, 1000, 0)), x => x.Oggetto == oggetto);
+    }
+
+    [Fact]
+    public void Togliere_lo_spam_prima_della_sincronizzazione_riporta_la_mail_nella_posta_in_arrivo_del_server()
+    {
+        Account bruno = Conto("bruno"), carla = Conto("carla");
+        string oggetto = "Non spam " + Guid.NewGuid().ToString("N");
+        Messaggio m = Mailacarla(bruno, carla, oggetto);
+        var archivio = ArchivioAccesso.Archiviofnz();
+        Assert.True(AzioniMessaggio.Azionespamfnz(m));
+        Ui.Attendi(() => archivio.Elencoazionipendentifnz(carla.Id).Count == 0);
+        Assert.True(AzioniMessaggio.Azionespamfnz(archivio.Messaggioperidfnz(m.Id)));
+        Ui.Attendi(() => archivio.Elencoazionipendentifnz(carla.Id).Count == 0);
+        Assert.Equal(1, Sulserver(carla, "INBOX", oggetto));
+        Assert.Equal(0, Sulserver(carla, "Junk", oggetto));
+    }
 }
