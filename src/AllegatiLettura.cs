@@ -18,6 +18,7 @@ internal static class AllegatiLettura
     /// </summary>
     private static void Mostraimmaginefnz(System.Windows.Forms.IWin32Window proprietario, string percorso)
     {
+        if (Componenti.Sulthreaddellafinestrafnz(proprietario, () => Mostraimmaginefnz(proprietario, percorso))) return;
         // The form is disposed when the dialog closes.
         using var finestra = new System.Windows.Forms.Form { Text = System.IO.Path.GetFileName(percorso), FormBorderStyle = System.Windows.Forms.FormBorderStyle.Sizable, StartPosition = System.Windows.Forms.FormStartPosition.CenterParent, ShowInTaskbar = false, BackColor = Tema.Glocoloreareascura, Width = 820, Height = 640 };
         var immagine = new System.Windows.Forms.PictureBox { Dock = System.Windows.Forms.DockStyle.Fill, SizeMode = System.Windows.Forms.PictureBoxSizeMode.Zoom, BackColor = Tema.Glocoloreareascura };

@@ -659,7 +659,7 @@ internal static class Componenti
     // --- finestre di dialogo -----------------------------------------------------------------------------------
 
     /// <summary>Se il proprietario vive su un altro thread, esegue l'azione sul suo e aspetta che finisca.</summary>
-    private static bool Sulthreaddellafinestrafnz(IWin32Window? proprietario, Action azione)
+    internal static bool Sulthreaddellafinestrafnz(IWin32Window? proprietario, Action azione)
     {
         if (proprietario is Control c && !c.IsDisposed && c.InvokeRequired)
         {

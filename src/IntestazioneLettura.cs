@@ -19,6 +19,8 @@ internal static class IntestazioneLettura
 
     internal static void Mostratestofnz(System.Windows.Forms.IWin32Window proprietario, string titolo, string testo)
     {
+        // Opened from background work (the source action), the window is shown on its owner's thread.
+        if (Componenti.Sulthreaddellafinestrafnz(proprietario, () => Mostratestofnz(proprietario, titolo, testo))) return;
         using var finestra = new System.Windows.Forms.Form { Text = titolo, FormBorderStyle = System.Windows.Forms.FormBorderStyle.Sizable, StartPosition = System.Windows.Forms.FormStartPosition.CenterParent, ShowInTaskbar = false, BackColor = Tema.Glocolorepannello, Width = 620, Height = 480, MinimizeBox = false };
         // With WordWrap off and both scroll bars, long lines keep their layout for copying.
         var testoBox = new Testosenzabarre { Text = testo, Multiline = true, ReadOnly = true, ScrollBars = System.Windows.Forms.ScrollBars.Both, WordWrap = false, Dock = System.Windows.Forms.DockStyle.Fill, Font = new System.Drawing.Font("Consolas", Tema.Glotagliafontnormale), BackColor = Tema.Glocoloresfondoinput, ForeColor = Tema.Glocoloretesto };

@@ -7,6 +7,9 @@ internal static class SelettoreFile
     // scelto, o null se l'utente annulla.
     internal static string? Salvaconnomefnz(IWin32Window? proprietario, string nomesuggerito)
     {
+        // Called from background work too: the dialog always opens on its owner's thread.
+        string? scelto = null;
+        if (Componenti.Sulthreaddellafinestrafnz(proprietario, () => scelto = Salvaconnomefnz(proprietario, nomesuggerito))) return scelto;
         using SaveFileDialog finestra = new SaveFileDialog();
         finestra.FileName = nomesuggerito;
         // No type filter: the extension comes only from the suggested name.

@@ -88,4 +88,35 @@ public class RaccordiTest : Ambiente
         Assert.Contains("Subject: Documento allegato", File.ReadAllText(eml));
         Assert.Equal("Relazione annuale: tutto bene.\n", File.ReadAllText(allegato));
     }
+
+    [Fact]
+    public void Il_sorgente_di_una_mail_con_un_allegato_grande_si_vede_e_si_copia()
+    {
+        Account bruno = Conto("bruno"), carla = Conto("carla");
+        string oggetto = "Sorgente grande " + Guid.NewGuid().ToString("N"), file = Path.Combine(Cartella, "dati.bin");
+        var casuale = new byte[50 * 1024];
+        new Random(7).NextBytes(casuale);
+        File.WriteAllBytes(file, casuale);
+        var bozza = new Bozza { A = "carla@posta.test", Oggetto = oggetto, Testo = "in allegato" };
+        bozza.Allegati.Add(Invio.Leggiinfofilefnz(file));
+        Invio.Inviamessaggiofnz(bruno, bozza, null).Wait();
+        Attendiconsegna(carla, oggetto);
+        Sincronizzazione.Sincronizzaaccountfnz(carla.Id).Wait();
+        Messaggio grande = Archivio.Elencamessaggifnz(Archivio.Cartellapertipofnz(carla.Id, "INBOX").Id, 500, 0).Single(m => m.Oggetto == oggetto);
+        Impostazioni.Glopulsantidirettilettura = "sorgente";
+        string copiato = "";
+        Ui.Esegui(() =>
+        {
+            Clipboard.Clear();
+            FormPrincipale finestra = Ui.Finestra();
+            Navigazione.Vaifnz(new Schermata.Lettura(grande.Id));
+            finestra.Applicaschermatacorrentefnz();
+            Ui.Rispondi("Chiudi", d => Ui.Clic(Ui.Trova<Button>(d, "Copia tutto")));
+            Ui.Clic(Ui.Trova<Control>(finestra, "Visualizza sorgente"));
+            Ui.Attendi(() => (copiato = Clipboard.GetText()).Length > 0, 30000);
+            finestra.Close();
+        });
+        Assert.Contains("Subject: " + oggetto, copiato);
+        Assert.Contains(Convert.ToBase64String(casuale, 0, 57), copiato);
+    }
 }
