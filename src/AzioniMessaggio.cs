@@ -233,6 +233,15 @@ internal static class AzioniMessaggio
         // Multipart containers carry no content of their own, so only their children are visited.
         if (p is Multipart mp)
         {
+            // PGP/MIME: the armoured second part of multipart/encrypted is the body the reader's
+            // badge and Decifra look for.
+            if (p is MimeKit.Cryptography.MultipartEncrypted && mp.Count > 1 && mp[1] is MimePart cifrato)
+            {
+                using var armatura = new MemoryStream();
+                cifrato.Content?.DecodeTo(armatura);
+                r.Testo.Append(Encoding.ASCII.GetString(armatura.ToArray()));
+                return;
+            }
             for (int i = 0; i < mp.Count; i++)
             {
                 // The path lists the child indices from the root, joined by dots. For example,

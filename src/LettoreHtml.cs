@@ -523,7 +523,10 @@ internal static class LettoreHtml
                 // at the BEGIN marker itself.
                 var finerighe = testo.IndexOf('\n', testo.IndexOf('\n', inizio) + 1);
                 var partenza = finerighe >= 0 ? finerighe : inizio;
-                var corpofirmato = testo[partenza..fine].Trim();
+                // A cleartext signature covers the text without its dash-escaping ("- " before a line
+                // that starts with "-") and without the spaces at the end of each line.
+                var corpofirmato = string.Join("\n", testo[partenza..fine].Trim().Split('\n')
+                    .Select(riga => (riga.StartsWith("- ") ? riga[2..] : riga).TrimEnd()));
                 // The signature block runs from its BEGIN marker to the end of the text, so any
                 // trailing content after the END marker is passed along too.
                 var blocofirma = testo[fine..];

@@ -170,13 +170,15 @@ internal static class MotoreCifratura
                 PgpSecretKey secKey = secRing.GetSecretKey();
                 PgpPrivateKey priKey = secKey.ExtractPrivateKey(Array.Empty<char>());
 
-                // The signature covers the full serialized message, headers included. The same
-                // bytes become the first part of the signed multipart.
+                // The signature covers the message body exactly as it is sent: made 7-bit safe and
+                // written with CRLF line ends. The same bytes, parsed back, become the first part of
+                // the signed multipart.
                 PgpSignatureGenerator sigGen = new PgpSignatureGenerator(secKey.PublicKey.Algorithm, HashAlgorithmTag.Sha256);
                 sigGen.InitSign(PgpSignature.BinaryDocument, priKey);
 
+                msg.Body.Prepare(EncodingConstraint.SevenBit);
                 using MemoryStream bodyMs = new MemoryStream();
-                msg.WriteTo(bodyMs);
+                msg.Body.WriteTo(new FormatOptions { NewLineFormat = NewLineFormat.Dos }, bodyMs);
                 byte[] msgBytes = bodyMs.ToArray();
                 sigGen.Update(msgBytes);
                 PgpSignature signature = sigGen.Generate();
@@ -202,7 +204,7 @@ internal static class MotoreCifratura
                 signedMp.ContentType.Parameters.Add("protocol", "application/pgp-signature");
                 signedMp.ContentType.Parameters.Add("micalg", "pgp-sha256");
 
-                MimePart bodyPart = new MimePart(msg.Body.ContentType) { Content = new MimeContent(new MemoryStream(msgBytes), ContentEncoding.Default) };
+                MimeEntity bodyPart = MimeEntity.Load(new MemoryStream(msgBytes));
                 MimePart sigPart = new MimePart("application", "pgp-signature")
                 {
                     Content = new MimeContent(new MemoryStream(Encoding.ASCII.GetBytes(signatureAsc)), ContentEncoding.Default),
@@ -254,11 +256,11 @@ internal static class MotoreCifratura
                 foreach (PgpPublicKey pub in chiaviPubbliche) { cifraGen.AddMethod(pub); }
 
                 using MemoryStream encStream = new MemoryStream();
-                using (Stream cifOpnStr = cifraGen.Open(encStream, msgBytes.Length))
+                // The encrypted packet holds the literal packet, header included, so it is written in
+                // partial-length chunks; only the literal packet declares msgBytes.Length.
+                using (Stream cifOpnStr = cifraGen.Open(encStream, new byte[1 << 16]))
                 {
                     PgpLiteralDataGenerator literalGen = new PgpLiteralDataGenerator();
-                    // The declared length must equal the bytes written, since both streams are
-                    // opened with msgBytes.Length.
                     using (Stream litOpnStr = literalGen.Open(cifOpnStr, PgpLiteralData.Binary, "", msgBytes.Length, DateTime.UtcNow))
                     {
                         litOpnStr.Write(msgBytes, 0, msgBytes.Length);
@@ -315,7 +317,8 @@ internal static class MotoreCifratura
                 // Only the first stored PGP public key whose address matches the sender, ignoring
                 // case, is tried. Other keys for the same address are never consulted.
                 ChiaveCritto? chiaveDb = db.Elencachiavifnz().FirstOrDefault(k => string.Equals(k.Indirizzo, mittente, StringComparison.OrdinalIgnoreCase) && k.Tipo == Glostandardpgp && k.Privata == 0);
-                if (chiaveDb == null) return ("giallo", "chiavenonfidata");
+                // Without a stored key of the sender the signature cannot be checked at all.
+                if (chiaveDb == null) return ("giallo", "chiaveassente");
 
                 using MemoryStream firmaIn = new MemoryStream(Encoding.ASCII.GetBytes(firma));
                 using Stream decIn = PgpUtilities.GetDecoderStream(firmaIn);
@@ -403,8 +406,18 @@ internal static class MotoreCifratura
                 if (lit is not PgpLiteralData ld) return null;
 
                 using var lds = ld.GetInputStream();
-                using StreamReader sr = new StreamReader(lds, Encoding.UTF8);
-                return sr.ReadToEnd();
+                using MemoryStream chiaro = new MemoryStream();
+                lds.CopyTo(chiaro);
+                // PGP/MIME (as Ciframessaggiofnz sends it) decrypts to a whole MIME message: its text is
+                // returned, not its source. Inline PGP decrypts to the text itself.
+                chiaro.Position = 0;
+                try
+                {
+                    MimeMessage interno = MimeMessage.Load(chiaro);
+                    if (interno.Body?.Headers.Contains(HeaderId.ContentType) == true) return interno.TextBody ?? interno.HtmlBody ?? "";
+                }
+                catch (FormatException) { }
+                return Encoding.UTF8.GetString(chiaro.ToArray());
             }
             catch (Exception ex)
             {
