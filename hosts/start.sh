@@ -23,13 +23,19 @@ fi
 bash "$QUI/hosts/stop.sh" >/dev/null 2>&1 || true
 mkdir -p "$STATO"
 grep -q "imap.$DOMINIO" /etc/hosts || echo "127.0.0.1 $DOMINIO imap.$DOMINIO smtp.$DOMINIO login.$DOMINIO" >> /etc/hosts
+# The servers the program knows for Microsoft addresses (outlook.com, hotmail.com...) are played here too.
+MICROSOFT="outlook.office365.com smtp-mail.outlook.com"
+grep -q "outlook.office365.com" /etc/hosts || echo "127.0.0.1 $MICROSOFT" >> /etc/hosts
 
-# --- CA made once, trusted by the system and by Mono; a server certificate for the made-up names ----------------
+# --- CA made once, trusted by the system and by Mono; a server certificate for the made-up and Microsoft names ---
 if [ ! -f "$STATO/ca.crt" ]; then
   openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=PrileRix CA di prova" \
     -keyout "$STATO/ca.key" -out "$STATO/ca.crt" 2>/dev/null
+fi
+if ! grep -q "outlook" "$STATO/san.ext" 2>/dev/null; then
   openssl req -newkey rsa:2048 -nodes -subj "/CN=imap.$DOMINIO" -keyout "$STATO/server.key" -out "$STATO/server.csr" 2>/dev/null
-  printf "subjectAltName=DNS:imap.%s,DNS:smtp.%s,DNS:%s\nextendedKeyUsage=serverAuth\n" "$DOMINIO" "$DOMINIO" "$DOMINIO" > "$STATO/san.ext"
+  printf "subjectAltName=DNS:imap.%s,DNS:smtp.%s,DNS:%s,DNS:outlook.office365.com,DNS:smtp-mail.outlook.com\nextendedKeyUsage=serverAuth\n" \
+    "$DOMINIO" "$DOMINIO" "$DOMINIO" > "$STATO/san.ext"
   openssl x509 -req -in "$STATO/server.csr" -CA "$STATO/ca.crt" -CAkey "$STATO/ca.key" -CAcreateserial -days 3650 \
     -extfile "$STATO/san.ext" -out "$STATO/server.crt" 2>/dev/null
   chmod 644 "$STATO/server.key"

@@ -184,6 +184,32 @@ public class SchermateTest : Ambiente
     }
 
     [Fact]
+    public void La_configurazione_guidata_collega_un_indirizzo_microsoft_con_l_accesso_microsoft_e_ne_invia_la_posta()
+    {
+        // Il sostituto del browser entra come la persona che scrive il suo indirizzo nella guidata.
+        Environment.SetEnvironmentVariable("PRILERIX_MS_UTENTE", "franco@outlook.com");
+        Sullaschermata(new Schermata.ConfigurazioneGuidata(), finestra =>
+        {
+            Ui.Trova<TextBox>(finestra, "Indirizzo email").Text = "franco@outlook.com";
+            Ui.Clic(Ui.Trova<Button>(finestra, "Avanti"));
+            Ui.Clic(Ui.Trova<Button>(finestra, "Usa accesso Microsoft (OAuth2) invece della password"));
+            Ui.Attendi(() => Ui.Tutti(finestra).Any(c => c.Text == "Account Microsoft collegato."), 60000);
+            Ui.Clic(Ui.Trova<Button>(finestra, "Avanti"));
+            Ui.Attendi(() => Ui.Tutti(finestra).Any(c => c is Button && c.Text == "No"), 60000);
+            Ui.Clic(Ui.Trova<Button>(finestra, "No"));
+            Ui.Clic(Ui.Trova<Button>(finestra, "No"));
+            Ui.Clic(Ui.Trova<Button>(finestra, "Avanti"));
+            Ui.Clic(Ui.Trova<Button>(finestra, "Entra"));
+            Ui.Attendi(() => !Sincronizzazione.Glosincronizzazioneattiva && Archivio.Cartellapertipofnz(Archivio.Elencacontifnz()[0].Id, "SENT") != null, 60000);
+        });
+        Account franco = Assert.Single(Archivio.Elencacontifnz());
+        Assert.Equal(("oauth2microsoft", "outlook.office365.com", "smtp-mail.outlook.com", 587), (franco.Tipoaccesso, franco.Imaphost, franco.Smtphost, franco.Smtpporta));
+        string oggetto = "Da Outlook " + Guid.NewGuid().ToString("N");
+        Invio.Inviamessaggiofnz(franco, new Bozza { A = "anna@posta.test", Oggetto = oggetto, Testo = "ciao" }, null).Wait();
+        Attendiconsegna(Conto("anna"), oggetto);
+    }
+
+    [Fact]
     public void Un_account_nuovo_con_la_password_sbagliata_non_si_salva_e_dice_perche()
     {
         Sullaschermata(new Schermata.ModificaAccount(null), finestra =>
