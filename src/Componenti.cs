@@ -181,13 +181,33 @@ internal static class Componenti
 
     internal static ToolTip Creasuggerimentofnz() => new ToolTip { BackColor = Tema.Glocolorepannello, ForeColor = Tema.Glocoloretesto, InitialDelay = 400 };
 
-    /// <summary>Il clic su un controllo o su uno qualsiasi dei suoi figli fa la stessa azione; il terzo argomento e' il doppio clic.</summary>
+    /// <summary>
+    /// Il clic sinistro su un controllo o su uno qualsiasi dei suoi figli fa la stessa azione; il terzo argomento e' il
+    /// doppio clic. Il tasto destro non la fa: premuto su un figlio arriva alla radice come suo MouseDown.
+    /// </summary>
     internal static void Collegaclicfnz(Control radice, Action alclic, Action? aldoppioclic = null)
     {
-        radice.Click += (_, _) => { if (!Glotrascinamento) alclic(); };
-        if (aldoppioclic != null) radice.DoubleClick += (_, _) => aldoppioclic();
-        radice.Cursor = Cursors.Hand;
-        foreach (Control figlio in radice.Controls) Collegaclicfnz(figlio, alclic, aldoppioclic);
+        // Il tasto dell'ultimo MouseDown nell'albero: il Click che lo segue arriva anche dal destro.
+        MouseButtons premuto = MouseButtons.None;
+        void Collega(Control c)
+        {
+            c.MouseDown += (_, e) =>
+            {
+                premuto = e.Button;
+                if (c != radice && e.Button == MouseButtons.Right)
+                    typeof(Control).GetMethod("OnMouseDown", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(radice, new object[] { e });
+            };
+            c.Click += (_, _) =>
+            {
+                bool destro = premuto == MouseButtons.Right;
+                premuto = MouseButtons.None;
+                if (!Glotrascinamento && !destro) alclic();
+            };
+            if (aldoppioclic != null) c.DoubleClick += (_, _) => aldoppioclic();
+            c.Cursor = Cursors.Hand;
+            foreach (Control figlio in c.Controls) Collega(figlio);
+        }
+        Collega(radice);
     }
 
     // --- campi -------------------------------------------------------------------------------------------------
@@ -208,6 +228,8 @@ internal static class Componenti
         bool mascherato = false, bool numerico = false, string? autocompletamento = null)
     {
         var colonna = Colonnacampofnz(etichetta);
+        // In un flusso (una riga di controlli) il campo non e' ancorato: la larghezza minima lascia scrivere un indirizzo.
+        colonna.MinimumSize = new Size(280, 0);
         var campo = new Testosenzabarre
         {
             Text = valore ?? "",
@@ -384,6 +406,7 @@ internal static class Componenti
     {
         var colonna = Colonnacampofnz(etichetta);
         var riga = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, WrapContents = true, BackColor = Color.Transparent };
+        Font carattere = Caratterefnz(Tema.Glotagliafontnota);
         for (int i = 0; i < opzioni.Count; i++)
         {
             int indice = i;
@@ -394,11 +417,13 @@ internal static class Componenti
                 Checked = i == selezionato,
                 Appearance = Appearance.Button,
                 FlatStyle = FlatStyle.Flat,
-                AutoSize = true,
+                // Misurate sul testo, le scelte stanno strette: anche le liste lunghe entrano nei dialoghi a misura fissa.
+                Size = TextRenderer.MeasureText(opzioni[i], carattere) + new Size(10, 3),
+                TextAlign = ContentAlignment.MiddleCenter,
                 ForeColor = i == selezionato ? Coloretestosusfondofnz(colore) : colore,
                 BackColor = i == selezionato ? colore : Color.Transparent,
-                Font = Caratterefnz(Tema.Glotagliafontcompatta),
-                Margin = new Padding(0, 0, 6, 4),
+                Font = carattere,
+                Margin = new Padding(0, 0, 3, 1),
                 Cursor = Cursors.Hand,
             };
             scelta.FlatAppearance.BorderColor = colore;
@@ -728,6 +753,8 @@ internal static class Componenti
                 bottone.Click += (_, _) => { scelta = pulsante.Alclic; finestra.Close(); };
                 barra.Controls.Add(bottone);
             }
+            // Tanti pulsanti vanno a capo: la barra cresce quanto le righe, invece di tagliarle.
+            barra.Height = Math.Max(52, barra.GetPreferredSize(new Size(480, 0)).Height);
             finestra.Controls.Add(colonna);
             finestra.Controls.Add(barra);
             finestra.Shown += (_, _) => finestra.ClientSize = new Size(finestra.ClientSize.Width, Math.Min(640, colonna.PreferredSize.Height + barra.Height + 8));

@@ -84,13 +84,34 @@ public class SchermateTest : Ambiente
     {
         Sullaschermata(new Schermata.ElencoSpam(), finestra =>
         {
-            Ui.Trova<TextBox>(finestra, "Nuovo mittente").Text = "pubblicita@posta.test";
+            TextBox campo = Ui.Trova<TextBox>(finestra, "Nuovo mittente");
+            // Largo abbastanza da cliccarci e scriverci un indirizzo.
+            Assert.True(campo.Width >= 200, "largo " + campo.Width);
+            campo.Text = "pubblicita@posta.test";
             Ui.Clic(Ui.Trova<Button>(finestra, "Aggiungi"));
             Assert.Equal(new[] { "pubblicita@posta.test" }, MotoreRegole.Elencomittentispamfnz());
             Ui.Rispondi("Rimuovi");
             Ui.Clic(Ui.Trova<Button>(Ui.Trova<Label>(finestra, "pubblicita@posta.test").Parent.Parent, "Rimuovi"));
         });
         Assert.Empty(MotoreRegole.Elencomittentispamfnz());
+    }
+
+    [Fact]
+    public void Il_tasto_destro_sull_oggetto_di_una_riga_la_seleziona_senza_aprirla()
+    {
+        Account anna = Conto("anna");
+        Sincronizzazione.Sincronizzaaccountfnz(anna.Id).Wait();
+        var lista = new Schermata.Lista(anna.Id, Archivio.Cartellapertipofnz(anna.Id, "INBOX").Id);
+        Sullaschermata(lista, finestra =>
+        {
+            // Come fa il tasto destro: MouseDown del destro, poi Click.
+            Label oggetto = Ui.Trova<Label>(finestra, "Riunione di lunedi");
+            typeof(Control).GetMethod("OnMouseDown", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!
+                .Invoke(oggetto, new object[] { new MouseEventArgs(MouseButtons.Right, 1, 5, 5, 0) });
+            Ui.Clic(oggetto);
+            Assert.Equal(lista, Navigazione.Glopilaschemi[^1]);
+            Assert.NotNull(Ui.Trova<Label>(finestra, "1 selezionati"));
+        });
     }
 
     [Fact]
