@@ -136,10 +136,11 @@ internal class FormPrincipale : Form
             await Battitofnz();
             foreach (Account conto in archivio.Elencacontifnz()) await Sincronizzazione.Sincronizzaaccountfnz(conto.Id);
         });
-        battito.Interval = (int)Math.Max(60000, Impostazioni.Glointervallobattitominuti * 60000);
+        Applicaintervallifnz();
+        // Gli intervalli salvati in Impostazioni valgono subito, senza riavviare.
+        Impostazioni.Alsalvataggio += Applicaintervallifnz;
         battito.Tick += (_, _) => AzioniMessaggio.Lanciasicurofnz("Battito", Battitofnz);
         battito.Start();
-        sorveglianza.Interval = (int)Math.Max(60000, Impostazioni.Glointervallosorveglianzaminuti * 60000);
         sorveglianza.Tick += (_, _) =>
         {
             if ((DateTime.Now - ultimobattito).TotalMinutes < Impostazioni.Glosogliabattitofermominuti) return;
@@ -151,6 +152,13 @@ internal class FormPrincipale : Form
         sorveglianza.Start();
         programmate.Tick += (_, _) => AzioniMessaggio.Lanciasicurofnz("Invioprogrammato", Invioprogrammatofnz);
         programmate.Start();
+    }
+
+    /// <summary>Gli intervalli del battito e della sorveglianza come sono salvati ora (almeno un minuto).</summary>
+    private void Applicaintervallifnz()
+    {
+        battito.Interval = (int)Math.Max(60000, Impostazioni.Glointervallobattitominuti * 60000);
+        sorveglianza.Interval = (int)Math.Max(60000, Impostazioni.Glointervallosorveglianzaminuti * 60000);
     }
 
     /// <summary>
@@ -288,6 +296,7 @@ internal class FormPrincipale : Form
     protected override void OnFormClosed(FormClosedEventArgs e)
     {
         foreach (var timer in new[] { battito, sorveglianza, programmate }) timer.Stop();
+        Impostazioni.Alsalvataggio -= Applicaintervallifnz;
         icona.Visible = false;
         icona.Dispose();
         base.OnFormClosed(e);

@@ -126,12 +126,16 @@ internal static class Impostazioni
         }
     }
 
+    /// <summary>Chi applica subito le impostazioni salvate (la finestra: gli intervalli del lavoro di fondo).</summary>
+    internal static event Action? Alsalvataggio;
+
     internal static void Salvaimpostazionifnz()
     {
         var mappa = Proprietafnz();
         foreach (var (chiave, campo) in Campifnz())
             mappa[chiave] = Convert.ToString(campo.GetValue(null), CultureInfo.InvariantCulture) ?? "";
         Salvaproprietafnz();
+        Alsalvataggio?.Invoke();
     }
 
     private static string Chiavecontofnz(string chiave, long contoid) => chiave + BackupEsportazione.Glosuffissoconto + contoid;

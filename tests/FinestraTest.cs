@@ -104,6 +104,26 @@ public class FinestraTest : Ambiente
     }
 
     [Fact]
+    public void L_intervallo_del_battito_salvato_in_impostazioni_vale_subito()
+    {
+        Impostazioni.Glointervallobattitominuti = 15;
+        Ui.Esegui(() =>
+        {
+            FormPrincipale finestra = Ui.Finestra();
+            finestra.Avviafondofnz();
+            var battito = (System.Windows.Forms.Timer)typeof(FormPrincipale).GetField("battito", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.GetValue(finestra)!;
+            Assert.Equal(15 * 60000, battito.Interval);
+            Navigazione.Vaifnz(new Schermata.Impostazioni());
+            finestra.Applicaschermatacorrentefnz();
+            Ui.Clic(Ui.Trova<Label>(finestra, "Sincronizzazione in background"));
+            Ui.Trova<TextBox>(finestra, "Intervallo battito (minuti)").Text = "1";
+            Ui.Clic(Ui.Trova<Button>(finestra, "Salva"));
+            Assert.Equal(60000, battito.Interval);
+            finestra.Close();
+        });
+    }
+
+    [Fact]
     public void Con_l_impostazione_del_tray_la_X_nasconde_la_finestra_ed_Esci_la_chiude()
     {
         Impostazioni.Glopulsantechiusuraminimizza = true;
