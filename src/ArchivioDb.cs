@@ -9,10 +9,11 @@ namespace PrileRix;
 partial class ArchivioDb
 {
     /// <summary>
-    /// Single connection shared by every method in this class; all statements run on it in
-    /// sequence, so callers must not use it from several threads at once.
+    /// The connection of the calling thread: the screens and the background work run at the same
+    /// time, and one connection must not be used from several threads at once.
     /// </summary>
-    internal SqliteConnection Connessione;
+    internal SqliteConnection Connessione => Gloconnessioni.Value!;
+    private readonly ThreadLocal<SqliteConnection> Gloconnessioni;
 
     /// <summary>
     /// Opening order matters: the connection must be open and foreign keys enabled before the
@@ -21,9 +22,15 @@ partial class ArchivioDb
     internal ArchivioDb()
     {
         string percorso = Path.Combine(Archivio.Cartelladatifnz(), "dorlafenmail.db");
-        Connessione = new SqliteConnection("Data Source=" + percorso);
-        Connessione.Open();
-        Eseguifnz("PRAGMA foreign_keys = ON");
+        Gloconnessioni = new ThreadLocal<SqliteConnection>(() =>
+        {
+            var connessione = new SqliteConnection("Data Source=" + percorso);
+            connessione.Open();
+            using SqliteCommand c = connessione.CreateCommand();
+            c.CommandText = "PRAGMA foreign_keys = ON";
+            c.ExecuteNonQuery();
+            return connessione;
+        }, true);
         Creaoaggiornaschemafnz();
     }
 
@@ -38,7 +45,10 @@ partial class ArchivioDb
         c.ExecuteNonQuery();
     }
 
-    internal void Chiudifnz() => Connessione.Close();
+    internal void Chiudifnz()
+    {
+        foreach (SqliteConnection connessione in Gloconnessioni.Values) connessione.Close();
+    }
     /// <summary>
     /// Returns the rowid of the last INSERT on this connection. It must be read straight after the
     /// insert, before any other insert runs on the same connection.
