@@ -1,6 +1,9 @@
 // Stand-in for the WebView2 runtime (Microsoft.Web.WebView2), a Chromium renderer that only exists on Windows.
-// Not a renderer: it shows the text of the page it is given, raises the navigation events the program waits for,
-// and records the pages it was asked to print. Only the members that ComponenteWebView.cs and Stampa.cs use.
+// Not a renderer: it shows the text of the page it is given with its links, raises the navigation events the program
+// waits for (and, for a click on a link, the one WebView2 raises for it), and records the pages it was asked to print.
+// Only the members that ComponenteWebView.cs and Stampa.cs use.
+using System.Net;
+using System.Text;
 using System.Text.RegularExpressions;
 
 namespace Microsoft.Web.WebView2.Core
@@ -87,13 +90,38 @@ namespace Microsoft.Web.WebView2.Core
             if (html != null)
             {
                 Documento = html;
-                controllo.Mostra(Regex.Replace(Regex.Replace(Regex.Replace(html, "(?is)<(style|script|head)[^>]*>.*?</\\1>", ""), "<[^>]+>", " "), "[ \\t]+", " ").Trim());
+                Mostrapagina(html);
             }
             var fine = new CoreWebView2NavigationCompletedEventArgs { IsSuccess = html != null, WebErrorStatus = html != null ? CoreWebView2WebErrorStatus.Unknown : CoreWebView2WebErrorStatus.ConnectionAborted };
             // Like the real control, the end of a navigation arrives later, through the thread's message loop.
             var contesto = SynchronizationContext.Current;
             if (contesto != null) contesto.Post(_ => NavigationCompleted?.Invoke(this, fine), null);
             else NavigationCompleted?.Invoke(this, fine);
+        }
+
+        /// <summary>The page's text, its character references read, with each link (text span, address, new window).</summary>
+        private void Mostrapagina(string html)
+        {
+            static string Testodi(string parte) => WebUtility.HtmlDecode(Regex.Replace(Regex.Replace(parte, "<[^>]+>", " "), "[ \\t]+", " "));
+            string pagina = Regex.Replace(html, "(?is)<(style|script|head)[^>]*>.*?</\\1>", "");
+            var testo = new StringBuilder();
+            var link = new List<(int inizio, int lunghezza, string uri, bool nuovafinestra)>();
+            int posizione = 0;
+            foreach (Match a in Regex.Matches(pagina, "(?is)<a\\b([^>]*)>(.*?)</a>"))
+            {
+                testo.Append(Testodi(pagina.Substring(posizione, a.Index - posizione)));
+                Match href = Regex.Match(a.Groups[1].Value, "(?i)\\bhref\\s*=\\s*(?:\"([^\"]*)\"|'([^']*)'|([^\\s>]+))");
+                string etichetta = Testodi(a.Groups[2].Value);
+                if (href.Success && etichetta.Trim().Length > 0)
+                    link.Add((testo.Length, etichetta.Length, WebUtility.HtmlDecode(href.Groups[1].Value + href.Groups[2].Value + href.Groups[3].Value),
+                        Regex.IsMatch(a.Groups[1].Value, "(?i)\\btarget\\s*=\\s*[\"']?_blank")));
+                testo.Append(etichetta);
+                posizione = a.Index + a.Length;
+            }
+            testo.Append(Testodi(pagina.Substring(posizione)));
+            string pieno = testo.ToString();
+            int tolti = pieno.Length - pieno.TrimStart().Length;
+            controllo.Mostra(pieno.Trim(), link.Select(l => (l.inizio - tolti, l.lunghezza, l.uri, l.nuovafinestra)).ToList());
         }
 
         public void ShowPrintUI(CoreWebView2PrintDialogKind tipo)
@@ -110,11 +138,29 @@ namespace Microsoft.Web.WebView2.WinForms
 
     public class WebView2 : Control
     {
-        private readonly TextBox testo = new() { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, BorderStyle = BorderStyle.None, ScrollBars = ScrollBars.Vertical };
+        private readonly Panel scorre = new() { Dock = DockStyle.Fill, AutoScroll = true };
+        private readonly LinkLabel testo = new() { AutoSize = false, Location = new Point(4, 4), LinkBehavior = LinkBehavior.HoverUnderline };
 
-        public WebView2() => Controls.Add(testo);
+        public WebView2()
+        {
+            scorre.Controls.Add(testo);
+            Controls.Add(scorre);
+            scorre.Resize += (_, _) => Adatta();
+            // A click on a link is a user's click on it: the page's own navigation event, nothing more.
+            testo.LinkClicked += (_, e) =>
+            {
+                var (uri, nuovafinestra) = ((string, bool))e.Link.LinkData;
+                CoreWebView2?.Clic(uri, nuovafinestra);
+            };
+        }
 
-        public Color DefaultBackgroundColor { get => testo.BackColor; set => testo.BackColor = value; }
+        public Color DefaultBackgroundColor { get => scorre.BackColor; set => scorre.BackColor = value; }
+
+        private void Adatta()
+        {
+            int larghezza = Math.Max(50, scorre.ClientSize.Width - 24);
+            testo.Size = new Size(larghezza, TextRenderer.MeasureText(testo.Text, testo.Font, new Size(larghezza, int.MaxValue), TextFormatFlags.WordBreak).Height + 8);
+        }
         public CoreWebView2? CoreWebView2 { get; private set; }
 
         public Task EnsureCoreWebView2Async(CoreWebView2Environment? ambiente = null)
@@ -123,11 +169,16 @@ namespace Microsoft.Web.WebView2.WinForms
             return Task.CompletedTask;
         }
 
-        internal void Mostra(string contenuto)
+        internal void Mostra(string contenuto, List<(int inizio, int lunghezza, string uri, bool nuovafinestra)> link)
         {
-            if (InvokeRequired) { BeginInvoke(new Action(() => Mostra(contenuto))); return; }
-            testo.ForeColor = testo.BackColor.GetBrightness() < 0.5f ? Color.Gainsboro : Color.Black;
+            if (InvokeRequired) { BeginInvoke(new Action(() => Mostra(contenuto, link))); return; }
+            bool scuro = scorre.BackColor.GetBrightness() < 0.5f;
+            testo.ForeColor = scuro ? Color.Gainsboro : Color.Black;
+            testo.LinkColor = testo.ActiveLinkColor = scuro ? Color.LightSkyBlue : Color.Blue;
             testo.Text = contenuto;
+            testo.Links.Clear();
+            foreach (var l in link) testo.Links.Add(l.inizio, l.lunghezza, (l.uri, l.nuovafinestra));
+            Adatta();
         }
     }
 }

@@ -119,4 +119,33 @@ public class RaccordiTest : Ambiente
         Assert.Contains("Subject: " + oggetto, copiato);
         Assert.Contains(Convert.ToBase64String(casuale, 0, 57), copiato);
     }
+
+    [Fact]
+    public void Nel_lettore_un_link_sospetto_chiede_conferma_e_solo_dopo_si_apre()
+    {
+        // Un account senza server raggiungibile: la mail e' gia' in archivio col suo corpo.
+        var dora = new Account { Nome = "dora", Indirizzo = "dora@altrove.test", Imaphost = "127.0.0.1", Imapporta = 1, Smtphost = "127.0.0.1", Smtpporta = 1 };
+        dora.Id = Archivio.Salvacontofnz(dora);
+        long inbox = Archivio.Salvacartellafnz(new Cartella { Contoid = dora.Id, Nome = "INBOX", Nomevisibile = "Posta in arrivo", Tipo = "INBOX" });
+        var m = new Messaggio { Contoid = dora.Id, Cartellaid = inbox, Uid = 1, Messageid = "<l1@altrove.test>", Mittente = "banca@altrove.test", Oggetto = "Verifica",
+            Corpohtml = "<p>Accedi: <a href=\"http://paypa1.com/login\">conferma l&#39;account</a></p>", Scaricato = true, Letto = true };
+        m.Id = Archivio.Inseriscimessaggiofnz(m);
+        string registro = Environment.GetEnvironmentVariable("PRILERIX_BROWSER_LOG")!, titolo = "";
+        Ui.Esegui(() =>
+        {
+            FormPrincipale finestra = Ui.Finestra();
+            Navigazione.Vaifnz(new Schermata.Lettura(m.Id));
+            finestra.Applicaschermatacorrentefnz();
+            LinkLabel pagina = null!;
+            Ui.Attendi(() => (pagina = Ui.Tutti(finestra).OfType<Microsoft.Web.WebView2.WinForms.WebView2>().SelectMany(Ui.Tutti)
+                .OfType<LinkLabel>().FirstOrDefault(l => l.Links.Count > 0)!) != null);
+            Assert.Equal("Accedi: conferma l'account", pagina.Text);
+            Ui.Rispondi("Apri comunque", d => titolo = d.Text);
+            typeof(LinkLabel).GetMethod("OnLinkClicked", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!
+                .Invoke(pagina, new object[] { new LinkLabelLinkClickedEventArgs(pagina.Links[0]) });
+            Ui.Attendi(() => File.Exists(registro) && File.ReadAllText(registro).Contains("http://paypa1.com/login"));
+            finestra.Close();
+        });
+        Assert.Equal("Link sospetto", titolo);
+    }
 }
