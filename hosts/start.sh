@@ -34,8 +34,8 @@ if [ ! -f "$STATO/ca.crt" ]; then
 fi
 if ! grep -q "outlook" "$STATO/san.ext" 2>/dev/null; then
   openssl req -newkey rsa:2048 -nodes -subj "/CN=imap.$DOMINIO" -keyout "$STATO/server.key" -out "$STATO/server.csr" 2>/dev/null
-  printf "subjectAltName=DNS:imap.%s,DNS:smtp.%s,DNS:%s,DNS:outlook.office365.com,DNS:smtp-mail.outlook.com\nextendedKeyUsage=serverAuth\n" \
-    "$DOMINIO" "$DOMINIO" "$DOMINIO" > "$STATO/san.ext"
+  printf "subjectAltName=DNS:imap.%s,DNS:smtp.%s,DNS:%s,DNS:%s\nextendedKeyUsage=serverAuth\n" \
+    "$DOMINIO" "$DOMINIO" "$DOMINIO" "${MICROSOFT// /,DNS:}" > "$STATO/san.ext"
   openssl x509 -req -in "$STATO/server.csr" -CA "$STATO/ca.crt" -CAkey "$STATO/ca.key" -CAcreateserial -days 3650 \
     -extfile "$STATO/san.ext" -out "$STATO/server.crt" 2>/dev/null
   chmod 644 "$STATO/server.key"

@@ -181,6 +181,16 @@ public class SchermateTest : Ambiente
         });
     }
 
+    /// <summary>I passi della guidata dopo la prova di connessione: niente suono, niente firma, cartelle proposte, Entra.</summary>
+    private static void Finisciguidata(FormPrincipale finestra)
+    {
+        Ui.Attendi(() => Ui.Tutti(finestra).Any(c => c is Button && c.Text == "No"), 60000);
+        Ui.Clic(Ui.Trova<Button>(finestra, "No"));
+        Ui.Clic(Ui.Trova<Button>(finestra, "No"));
+        Ui.Clic(Ui.Trova<Button>(finestra, "Avanti"));
+        Ui.Clic(Ui.Trova<Button>(finestra, "Entra"));
+    }
+
     [Fact]
     public void La_configurazione_guidata_collega_il_primo_account_coi_server_indovinati()
     {
@@ -190,11 +200,7 @@ public class SchermateTest : Ambiente
             Ui.Clic(Ui.Trova<Button>(finestra, "Avanti"));
             Ui.Trova<TextBox>(finestra, "Password").Text = "password-anna";
             Ui.Clic(Ui.Trova<Button>(finestra, "Avanti"));
-            Ui.Attendi(() => Ui.Tutti(finestra).Any(c => c is Button && c.Text == "No"), 60000);
-            Ui.Clic(Ui.Trova<Button>(finestra, "No"));
-            Ui.Clic(Ui.Trova<Button>(finestra, "No"));
-            Ui.Clic(Ui.Trova<Button>(finestra, "Avanti"));
-            Ui.Clic(Ui.Trova<Button>(finestra, "Entra"));
+            Finisciguidata(finestra);
             Assert.Single(Navigazione.Glopilaschemi);
             Ui.Attendi(() => !Sincronizzazione.Glosincronizzazioneattiva && Archivio.Cartellapertipofnz(Archivio.Elencacontifnz()[0].Id, "INBOX") != null, 60000);
         });
@@ -216,11 +222,7 @@ public class SchermateTest : Ambiente
             Ui.Clic(Ui.Trova<Button>(finestra, "Usa accesso Microsoft (OAuth2) invece della password"));
             Ui.Attendi(() => Ui.Tutti(finestra).Any(c => c.Text == "Account Microsoft collegato."), 60000);
             Ui.Clic(Ui.Trova<Button>(finestra, "Avanti"));
-            Ui.Attendi(() => Ui.Tutti(finestra).Any(c => c is Button && c.Text == "No"), 60000);
-            Ui.Clic(Ui.Trova<Button>(finestra, "No"));
-            Ui.Clic(Ui.Trova<Button>(finestra, "No"));
-            Ui.Clic(Ui.Trova<Button>(finestra, "Avanti"));
-            Ui.Clic(Ui.Trova<Button>(finestra, "Entra"));
+            Finisciguidata(finestra);
             Ui.Attendi(() => !Sincronizzazione.Glosincronizzazioneattiva && Archivio.Cartellapertipofnz(Archivio.Elencacontifnz()[0].Id, "SENT") != null, 60000);
         });
         Account franco = Assert.Single(Archivio.Elencacontifnz());
