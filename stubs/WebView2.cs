@@ -102,7 +102,8 @@ namespace Microsoft.Web.WebView2.Core
         /// <summary>The page's text, its character references read, with each link (text span, address, new window).</summary>
         private void Mostrapagina(string html)
         {
-            static string Testodi(string parte) => WebUtility.HtmlDecode(Regex.Replace(Regex.Replace(parte, "<[^>]+>", " "), "[ \\t]+", " "));
+            // No space is left at the ends of a line: Mono measures a LinkLabel's links one character off for each of them.
+            static string Testodi(string parte) => WebUtility.HtmlDecode(Regex.Replace(Regex.Replace(Regex.Replace(parte, "<[^>]+>", " "), "[ \\t]+", " "), " ?\n ?", "\n"));
             string pagina = Regex.Replace(html, "(?is)<(style|script|head)[^>]*>.*?</\\1>", "");
             var testo = new StringBuilder();
             var link = new List<(int inizio, int lunghezza, string uri, bool nuovafinestra)>();
@@ -139,28 +140,27 @@ namespace Microsoft.Web.WebView2.WinForms
     public class WebView2 : Control
     {
         private readonly Panel scorre = new() { Dock = DockStyle.Fill, AutoScroll = true };
-        private readonly LinkLabel testo = new() { AutoSize = false, Location = new Point(4, 4), LinkBehavior = LinkBehavior.HoverUnderline };
 
         public WebView2()
         {
-            scorre.Controls.Add(testo);
             Controls.Add(scorre);
             scorre.Resize += (_, _) => Adatta();
-            // A click on a link is a user's click on it: the page's own navigation event, nothing more.
-            testo.LinkClicked += (_, e) =>
-            {
-                var (uri, nuovafinestra) = ((string, bool))e.Link.LinkData;
-                CoreWebView2?.Clic(uri, nuovafinestra);
-            };
         }
 
         public Color DefaultBackgroundColor { get => scorre.BackColor; set => scorre.BackColor = value; }
 
         private void Adatta()
         {
-            int larghezza = Math.Max(50, scorre.ClientSize.Width - 24);
-            testo.Size = new Size(larghezza, TextRenderer.MeasureText(testo.Text, testo.Font, new Size(larghezza, int.MaxValue), TextFormatFlags.WordBreak).Height + 8);
+            int larghezza = Math.Max(50, scorre.ClientSize.Width - 24), alto = 4 + scorre.AutoScrollPosition.Y;
+            scorre.SuspendLayout();
+            foreach (Control parte in scorre.Controls)
+            {
+                parte.SetBounds(4 + scorre.AutoScrollPosition.X, alto, larghezza, TextRenderer.MeasureText(parte.Text, parte.Font, new Size(larghezza, int.MaxValue), TextFormatFlags.WordBreak | TextFormatFlags.NoPrefix).Height + 4);
+                alto += parte.Height;
+            }
+            scorre.ResumeLayout();
         }
+
         public CoreWebView2? CoreWebView2 { get; private set; }
 
         public Task EnsureCoreWebView2Async(CoreWebView2Environment? ambiente = null)
@@ -173,12 +173,47 @@ namespace Microsoft.Web.WebView2.WinForms
         {
             if (InvokeRequired) { BeginInvoke(new Action(() => Mostra(contenuto, link))); return; }
             bool scuro = scorre.BackColor.GetBrightness() < 0.5f;
-            testo.ForeColor = scuro ? Color.Gainsboro : Color.Black;
-            testo.LinkColor = testo.ActiveLinkColor = scuro ? Color.LightSkyBlue : Color.Blue;
-            testo.Text = contenuto;
-            testo.Links.Clear();
-            foreach (var l in link) testo.Links.Add(l.inizio, l.lunghezza, (l.uri, l.nuovafinestra));
+            // Mono's LinkLabel measures all its pieces (each line, each link and the text between) in one GDI+ call that
+            // takes at most 32 of them: the page goes into as many LinkLabels as that needs, cut at a line's end or a link's.
+            var tagli = new SortedSet<int> { contenuto.Length };
+            for (int i = contenuto.IndexOf('\n'); i >= 0; i = contenuto.IndexOf('\n', i + 1)) tagli.Add(i + 1);
+            foreach (var l in link) tagli.Add(l.inizio + l.lunghezza);
+            tagli.RemoveWhere(t => link.Any(l => t > l.inizio && t < l.inizio + l.lunghezza));
+            var parti = new List<Control>();
+            int inizio = 0, fine = 0, pezzi = 0;
+            foreach (int taglio in tagli)
+            {
+                int costo = 1 + 2 * link.Count(l => l.inizio >= fine && l.inizio < taglio);
+                if (pezzi + costo > 30 && fine > inizio) { parti.Add(Parte(inizio, fine)); inizio = fine; pezzi = 0; }
+                pezzi += costo;
+                fine = taglio;
+            }
+            if (fine > inizio || parti.Count == 0) parti.Add(Parte(inizio, fine));
+            while (scorre.Controls.Count > 0) scorre.Controls[0].Dispose();
+            scorre.Controls.AddRange(parti.ToArray());
             Adatta();
+
+            Label Parte(int da, int a)
+            {
+                var suoi = link.Where(l => l.inizio >= da && l.inizio < a).ToList();
+                // Only a part with links is a LinkLabel: Mono measures a LinkLabel's pieces at each layout, a Label's never.
+                Label parte = suoi.Count == 0 ? new Label() : new LinkLabel { LinkBehavior = LinkBehavior.HoverUnderline, LinkColor = scuro ? Color.LightSkyBlue : Color.Blue };
+                parte.AutoSize = false;
+                parte.UseMnemonic = false;
+                parte.Text = contenuto.Substring(da, a - da);
+                parte.ForeColor = scuro ? Color.Gainsboro : Color.Black;
+                if (parte is not LinkLabel collegamenti) return parte;
+                collegamenti.ActiveLinkColor = collegamenti.LinkColor;
+                collegamenti.Links.Clear();
+                foreach (var l in suoi) collegamenti.Links.Add(l.inizio - da, l.lunghezza, (l.uri, l.nuovafinestra));
+                // A click on a link is a user's click on it: the page's own navigation event, nothing more.
+                collegamenti.LinkClicked += (_, e) =>
+                {
+                    var (uri, nuovafinestra) = ((string, bool))e.Link.LinkData;
+                    CoreWebView2?.Clic(uri, nuovafinestra);
+                };
+                return parte;
+            }
         }
     }
 }

@@ -120,25 +120,37 @@ public class RaccordiTest : Ambiente
         Assert.Contains(Convert.ToBase64String(casuale, 0, 57), copiato);
     }
 
-    [Fact]
-    public void Nel_lettore_un_link_sospetto_chiede_conferma_e_solo_dopo_si_apre()
+    /// <summary>Una mail gia' in archivio col suo corpo, di un account senza server raggiungibile.</summary>
+    private static Messaggio Mailsenzaserver(string corpotesto, string corpohtml)
     {
-        // Un account senza server raggiungibile: la mail e' gia' in archivio col suo corpo.
         var dora = new Account { Nome = "dora", Indirizzo = "dora@altrove.test", Imaphost = "127.0.0.1", Imapporta = 1, Smtphost = "127.0.0.1", Smtpporta = 1 };
         dora.Id = Archivio.Salvacontofnz(dora);
         long inbox = Archivio.Salvacartellafnz(new Cartella { Contoid = dora.Id, Nome = "INBOX", Nomevisibile = "Posta in arrivo", Tipo = "INBOX" });
         var m = new Messaggio { Contoid = dora.Id, Cartellaid = inbox, Uid = 1, Messageid = "<l1@altrove.test>", Mittente = "banca@altrove.test", Oggetto = "Verifica",
-            Corpohtml = "<p>Accedi: <a href=\"http://paypa1.com/login\">conferma l&#39;account</a></p>", Scaricato = true, Letto = true };
+            Corpotesto = corpotesto, Corpohtml = corpohtml, Scaricato = true, Letto = true };
         m.Id = Archivio.Inseriscimessaggiofnz(m);
+        return m;
+    }
+
+    /// <summary>Apre la mail nel lettore e aspetta che la pagina mostri le sue parti.</summary>
+    private static List<Label> Apriinlettore(FormPrincipale finestra, Messaggio m)
+    {
+        Navigazione.Vaifnz(new Schermata.Lettura(m.Id));
+        finestra.Applicaschermatacorrentefnz();
+        List<Label> parti = null!;
+        Ui.Attendi(() => (parti = Ui.Tutti(finestra).OfType<Microsoft.Web.WebView2.WinForms.WebView2>().SelectMany(Ui.Tutti).OfType<Label>().ToList()).Count > 0);
+        return parti;
+    }
+
+    [Fact]
+    public void Nel_lettore_un_link_sospetto_chiede_conferma_e_solo_dopo_si_apre()
+    {
+        Messaggio m = Mailsenzaserver("", "<p>Accedi: <a href=\"http://paypa1.com/login\">conferma l&#39;account</a></p>");
         string registro = Environment.GetEnvironmentVariable("PRILERIX_BROWSER_LOG")!, titolo = "";
         Ui.Esegui(() =>
         {
             FormPrincipale finestra = Ui.Finestra();
-            Navigazione.Vaifnz(new Schermata.Lettura(m.Id));
-            finestra.Applicaschermatacorrentefnz();
-            LinkLabel pagina = null!;
-            Ui.Attendi(() => (pagina = Ui.Tutti(finestra).OfType<Microsoft.Web.WebView2.WinForms.WebView2>().SelectMany(Ui.Tutti)
-                .OfType<LinkLabel>().FirstOrDefault(l => l.Links.Count > 0)!) != null);
+            LinkLabel pagina = Apriinlettore(finestra, m).OfType<LinkLabel>().Single();
             Assert.Equal("Accedi: conferma l'account", pagina.Text);
             Ui.Rispondi("Apri comunque", d => titolo = d.Text);
             typeof(LinkLabel).GetMethod("OnLinkClicked", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!
@@ -147,5 +159,23 @@ public class RaccordiTest : Ambiente
             finestra.Close();
         });
         Assert.Equal("Link sospetto", titolo);
+    }
+
+    [Fact]
+    public void Nel_lettore_una_mail_di_duemila_righe_si_mostra_tutta()
+    {
+        string corpo = string.Join("\n", Enumerable.Range(1, 2000).Select(i => "Riga " + i + ": Caffe' & cornetto, una riga di prova lunga una quarantina di caratteri"));
+        Messaggio m = Mailsenzaserver(corpo, "");
+        Ui.Esegui(() =>
+        {
+            FormPrincipale finestra = Ui.Finestra();
+            List<Label> parti = Apriinlettore(finestra, m);
+            // Disegnata come sullo schermo: ogni riga c'e', con la sua '&'.
+            finestra.Refresh();
+            Application.DoEvents();
+            Assert.Equal(corpo, string.Concat(parti.Select(p => p.Text)));
+            Assert.DoesNotContain(parti, p => p.UseMnemonic);
+            finestra.Close();
+        });
     }
 }
