@@ -529,11 +529,12 @@ internal static class Sincronizzazione
 			// Gli UID ripartono da capo: lo storico va rifatto.
 			archivio.Eliminamessaggilocalidicartellafnz(k.Id);
 			k.Ultimouid = 0;
+			k.Uidvalidity = 0;
 		}
 
 		// Prima sincronizzazione della cartella: nessun tetto pre-esistente,
 		// si scarica solo l'arretrato.
-		bool primasync = k.Ultimouid == 0;
+		bool primasync = k.Uidvalidity == 0;
 		var nuovi = new List<Messaggio>();
 		try
 		{

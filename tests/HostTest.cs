@@ -90,12 +90,13 @@ public class HostTest : Ambiente
         return archivio.Elencamessaggifnz(archivio.Cartellapertipofnz(carla.Id, "INBOX").Id, 500, 0).Single(m => m.Oggetto == oggetto);
     }
 
-    private static int Sulserver(Account conto, string cartella, string oggetto)
+    private static int Sulserver(Account conto, string cartella, string oggetto, bool sololetti = false)
     {
         using var imap = Connessioni.Connettiimapfnz(conto, "password-" + conto.Nome).Result;
         var k = imap.GetFolder(cartella);
         k.Open(MailKit.FolderAccess.ReadOnly);
-        return k.Search(MailKit.Search.SearchQuery.SubjectContains(oggetto)).Count;
+        var cerca = MailKit.Search.SearchQuery.SubjectContains(oggetto);
+        return k.Search(sololetti ? cerca.And(MailKit.Search.SearchQuery.Seen) : cerca).Count;
     }
 
     [Fact]
@@ -139,5 +140,29 @@ public class HostTest : Ambiente
         Ui.Attendi(() => archivio.Elencoazionipendentifnz(carla.Id).Count == 0);
         Assert.Equal(1, Sulserver(carla, "INBOX", oggetto));
         Assert.Equal(0, Sulserver(carla, "Junk", oggetto));
+    }
+
+    [Fact]
+    public void La_regola_che_sposta_in_una_cartella_vuota_alla_prima_sincronizzazione_ha_il_suo_uid_e_il_letto_al_server()
+    {
+        Account bruno = Conto("bruno"), carla = Conto("carla");
+        string cartella = "Fatture" + Guid.NewGuid().ToString("N"), oggetto = "Seconda fattura " + Guid.NewGuid().ToString("N");
+        using (var imap = Connessioni.Connettiimapfnz(carla, "password-carla").Result)
+            imap.GetFolder(imap.PersonalNamespaces[0]).Create(cartella, true);
+        Messaggio m = Mailacarla(bruno, carla, oggetto);
+        var archivio = ArchivioAccesso.Archiviofnz();
+        archivio.Salvaregolafnz(new Regola
+        {
+            Nome = "Fatture",
+            Condizioni = { new CondizioneRegola { Campo = "OGGETTO", Operatore = "CONTIENE", Valore = "fattura" } },
+            Azioni = { new AzioneRegola { Tipo = "SPOSTA", Valore1 = cartella }, new AzioneRegola { Tipo = "SEGNA_LETTO" } },
+        });
+        MotoreRegole.Applicaregolefnz(m, carla);
+        Ui.Attendi(() => archivio.Elencoazionipendentifnz(carla.Id).All(a => a.Tipo != "sposta"));
+        Sincronizzazione.Sincronizzaaccountfnz(carla.Id).Wait();
+        Assert.True(Assert.Single(archivio.Elencamessaggifnz(m.Cartellaid, 100, 0)).Uid > 0);
+        Sincronizzazione.Sincronizzaaccountfnz(carla.Id).Wait();
+        Assert.Empty(archivio.Elencoazionipendentifnz(carla.Id));
+        Assert.Equal(1, Sulserver(carla, cartella, oggetto, true));
     }
 }
