@@ -57,7 +57,7 @@ namespace PrileRix
                 HttpListenerContext contesto = contestoattesa.Result;
                 Dictionary<string, string> parametri = Analizzaquerystringfnz(contesto.Request.Url?.Query ?? "");
                 // The browser is always answered, even for errors, so the tab does not hang.
-                string pagina = parametri.ContainsKey("code") || parametri.ContainsKey("error") ? "<html><body>Login completato. Puoi chiudere questa finestra.</body></html>" : "<html><body>Richiesta non riconosciuta.</body></html>";
+                string pagina = parametri.ContainsKey("error") ? "<html><body>Login annullato o rifiutato. Puoi chiudere questa finestra.</body></html>" : parametri.ContainsKey("code") ? "<html><body>Login completato. Puoi chiudere questa finestra.</body></html>" : "<html><body>Richiesta non riconosciuta.</body></html>";
                 byte[] byteslocali = System.Text.Encoding.UTF8.GetBytes(pagina);
                 contesto.Response.ContentType = "text/html; charset=utf-8";
                 contesto.Response.ContentLength64 = byteslocali.Length;

@@ -144,7 +144,9 @@ internal static class LettoreHtml
                     // working while it waits.
                     verificandoafondo = true;
                     host.BeginInvoke(() => Ridisegnasevisibilefnz());
-                    verdettocorrente = await VerificaMittente.Verificaafondofnz(corrente.Mittente, sorgente);
+                    // A failed deep check leaves the light verdict, and the block no longer shows it as running.
+                    try { verdettocorrente = await VerificaMittente.Verificaafondofnz(corrente.Mittente, sorgente); }
+                    catch (Exception) { verificandoafondo = false; host.BeginInvoke(() => Ridisegnasevisibilefnz()); throw; }
                     verificandoafondo = false;
                     archivio.Salvaverdettofnz(messaggioid, verdettocorrente);
                 }
@@ -165,8 +167,13 @@ internal static class LettoreHtml
             ridisegnasinistrafnz();
             AzioniMessaggio.Lanciasicurofnz("LettoreHtml.Verificaafondorichiestafnz", async () =>
             {
-                var sorgente = await AzioniMessaggio.Scaricasorgentefnz(corrente, true);
-                verdettocorrente = await VerificaMittente.Verificaafondofnz(corrente.Mittente, sorgente);
+                try
+                {
+                    var sorgente = await AzioniMessaggio.Scaricasorgentefnz(corrente, true);
+                    verdettocorrente = await VerificaMittente.Verificaafondofnz(corrente.Mittente, sorgente);
+                }
+                // A failed download or check leaves the verdict as it was, and the button can be pressed again.
+                catch (Exception) { verificandoafondo = false; host.BeginInvoke(() => Ridisegnasevisibilefnz()); throw; }
                 verificandoafondo = false;
                 archivio.Salvaverdettofnz(messaggioid, verdettocorrente);
                 host.BeginInvoke(() => Ridisegnasevisibilefnz());

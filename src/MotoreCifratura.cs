@@ -129,8 +129,8 @@ internal static class MotoreCifratura
                 PgpPublicKey key = ring.GetPublicKey();
                 string userId = key.GetUserIds().OfType<string>().FirstOrDefault() ?? "";
                 string impronta = Improntafnz(key);
-                // Expiry is counted from the moment of import, not from the key's creation time.
-                long scadenza = key.GetValidSeconds() > 0 ? DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + (key.GetValidSeconds() * 1000L) : 0;
+                // Expiry is counted from the key's creation time, as the validity period is.
+                long scadenza = key.GetValidSeconds() > 0 ? new DateTimeOffset(key.CreationTime, TimeSpan.Zero).ToUnixTimeMilliseconds() + (key.GetValidSeconds() * 1000L) : 0;
 
                 int ponte = userId.IndexOf('<');
                 string indirizzo = ponte >= 0 ? userId.Substring(ponte + 1).TrimEnd('>') : userId;
@@ -408,6 +408,9 @@ internal static class MotoreCifratura
                 using var lds = ld.GetInputStream();
                 using MemoryStream chiaro = new MemoryStream();
                 lds.CopyTo(chiaro);
+                // The integrity packet is checked once the data is read: data changed on the way, or
+                // sent without the packet, is not returned as the message.
+                if (!success.IsIntegrityProtected() || !success.Verify()) return null;
                 // PGP/MIME (as Ciframessaggiofnz sends it) decrypts to a whole MIME message: its text is
                 // returned, not its source. Inline PGP decrypts to the text itself.
                 chiaro.Position = 0;

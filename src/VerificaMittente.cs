@@ -199,9 +199,10 @@ internal static class VerificaMittente
 
     /// <summary>Modalita "A": legge l'Authentication-Results dell'intestazione (o ne fa a meno se
     /// il server ha omesso quel campo) e confronta il dominio del mittente con i fidati. Un
-    /// mittente nella lista dei fidati chiude subito l'analisi, salvo che il DMARC ricevuto sia
-    /// fallito (il dominio nel From non e' allineato e puo' essere contraffatto): chi scrive da
-    /// un dominio gia' conosciuto non va penalizzato per un SPF imperfetto</summary>
+    /// mittente nella lista dei fidati chiude subito l'analisi se il DMARC ricevuto e' superato
+    /// (il dominio nel From e' allineato e non contraffatto): chi scrive da un dominio gia'
+    /// conosciuto non va penalizzato per un SPF imperfetto. Senza quell'esito il dominio fidato
+    /// da solo non prova nulla e valgono gli altri risultati</summary>
     internal static Verdetto Verificaleggerafnz(string mittente, string intestazionigrezze)
     {
         string dominiomittente = Estraidominiomittentefnz(mittente);
@@ -216,7 +217,7 @@ internal static class VerificaMittente
 
         List<string> elencofidati = Elencomittentifidatifnz();
         if (elencofidati.Any(f => Dominioorganizzativofnz(dominiomittente) == Dominioorganizzativofnz(f))
-            && dmarc != "fail")
+            && dmarc == "pass")
         {
             return new Verdetto { Livello = Livelloverde, Modalita = "A", Motivi = { $"dominio fidato ({dominiomittente})" } };
         }
@@ -718,12 +719,14 @@ internal static class DnsLeggero
     internal static async Task<List<string>> Interrogadnsfnz(string dominio, int tipo)
     {
         byte[] domanda = Costruiscidomandadnsfnz(dominio, tipo);
+        bool risposta = false;
         foreach (string server in Serverdnsretefnz())
         {
             try
             {
                 byte[] dati = await Credenziali.Eseguiconriprovefnz(Glodnstentativi, Glodnsattesainiziale, Glodnsattesamassima,
                     "Interrogadnsfnz", () => Interrogaudpfnz(server, domanda));
+                risposta = true;
                 List<string> risultato = Analizzarispostadnsfnz(dati, tipo);
                 if (risultato.Count > 0)
                 {
@@ -735,6 +738,7 @@ internal static class DnsLeggero
                 Credenziali.Registralogfnz("Interrogadnsfnz", $"server {server} dominio {dominio}", "errore", ex.GetType().Name);
             }
         }
-        return [];
+        // Senza nessuna risposta il record non risulta assente: l'esito resta indeterminato
+        return risposta ? [] : throw new TimeoutException($"Nessun server DNS ha risposto per {dominio}");
     }
 }

@@ -45,6 +45,14 @@ public class CifraturaTest : Ambiente
         Messaggio m = Arrivato(carla, cifrata);
         Assert.Equal("pgp-cifra", MotoreCifratura.Tipocrittografiadamessaggiofnz(m));
         Assert.Equal("Il codice e' 4711.", MotoreCifratura.Deciframessaggiofnz(m.Corpotesto, carla.Id).Result);
+        // Un byte cambiato per strada: il pacchetto d'integrita' non torna e il testo non si da' per buono.
+        var binario = new MemoryStream();
+        PgpUtilities.GetDecoderStream(new MemoryStream(Encoding.ASCII.GetBytes(m.Corpotesto))).CopyTo(binario);
+        byte[] alterato = binario.ToArray();
+        alterato[alterato.Length - 60] ^= 1;
+        var armato = new MemoryStream();
+        using (var armatura = new ArmoredOutputStream(armato)) armatura.Write(alterato, 0, alterato.Length);
+        Assert.Null(MotoreCifratura.Deciframessaggiofnz(Encoding.ASCII.GetString(armato.ToArray()), carla.Id).Result);
 
         Messaggio f = Arrivato(carla, firmata);
         Assert.Contains("Firmato da bruno.", f.Corpotesto);

@@ -58,6 +58,17 @@ public class HostTest : Ambiente
     }
 
     [Fact]
+    public void La_verifica_leggera_da_verde_al_dominio_fidato_solo_col_dmarc_superato()
+    {
+        const string intestazioni = "From: Banca <avvisi@gmail.com>\r\nSubject: Conto\r\n";
+        Assert.Equal(VerificaMittente.Livellogiallo, VerificaMittente.Verificaleggerafnz("Banca <avvisi@gmail.com>", intestazioni).Livello);
+        Assert.Equal(VerificaMittente.Livellogiallo, VerificaMittente.Verificaleggerafnz("avvisi@gmail.com",
+            "Authentication-Results: mx.posta.test; spf=softfail smtp.mailfrom=gmail.com\r\n" + intestazioni).Livello);
+        Assert.Equal(VerificaMittente.Livelloverde, VerificaMittente.Verificaleggerafnz("avvisi@gmail.com",
+            "Authentication-Results: mx.posta.test; spf=softfail smtp.mailfrom=gmail.com;\r\n dmarc=pass header.from=gmail.com\r\n" + intestazioni).Livello);
+    }
+
+    [Fact]
     public async Task L_accesso_microsoft_ottiene_i_token_e_l_account_passa_la_prova_in_xoauth2()
     {
         Environment.SetEnvironmentVariable("PRILERIX_MS_UTENTE", "dario@posta.test");

@@ -288,7 +288,7 @@ public class SchermateTest : Ambiente
     }
 
     [Fact]
-    public void Dal_lettore_la_verifica_a_fondo_da_verde_al_mittente_firmato()
+    public void Dal_lettore_la_verifica_a_fondo_da_verde_al_mittente_firmato_e_senza_risposta_dal_dns_lo_lascia_verde()
     {
         Account anna = Conto("anna");
         Sincronizzazione.Sincronizzaaccountfnz(anna.Id).Wait();
@@ -299,6 +299,16 @@ public class SchermateTest : Ambiente
             Ui.Clic(Ui.Trova<Button>(finestra, "Verifica a fondo il mittente"));
             Ui.Attendi(() => Archivio.Verdettopermessaggiofnz(firmato.Id)?.Modalita == "B", 60000);
             Ui.Attendi(() => Ui.Tutti(finestra).Any(c => c is Label && c.Text == "Mittente verificato"));
+            // Nessun server DNS risponde: non e' un record mancante, e il pulsante torna a disposizione.
+            int porta = DnsLeggero.Glodnsporta, attesa = DnsLeggero.Glodnstimeoutms;
+            (DnsLeggero.Glodnsporta, DnsLeggero.Glodnstimeoutms) = (9, 300);
+            try
+            {
+                Ui.Clic(Ui.Trova<Button>(finestra, "Verifica a fondo il mittente"));
+                Ui.Attendi(() => Ui.Tutti(finestra).Any(c => c is Button && c.Text == "Verifica a fondo il mittente" && c.Enabled), 60000);
+            }
+            finally { (DnsLeggero.Glodnsporta, DnsLeggero.Glodnstimeoutms) = (porta, attesa); }
+            Assert.Contains(Ui.Tutti(finestra), c => c is Label && c.Text == "Mittente verificato");
         });
         Assert.Equal(VerificaMittente.Livelloverde, Archivio.Verdettopermessaggiofnz(firmato.Id).Livello);
     }
