@@ -19,7 +19,7 @@ internal static class AllegatiLettura
     private static void Mostraimmaginefnz(System.Windows.Forms.IWin32Window proprietario, string percorso)
     {
         if (Componenti.Sulthreaddellafinestrafnz(proprietario, () => Mostraimmaginefnz(proprietario, percorso))) return;
-        // The form is disposed when the dialog closes.
+        // The form is disposed when the dialog closes, and the image with it, so the file is free again.
         using var finestra = new System.Windows.Forms.Form { Text = System.IO.Path.GetFileName(percorso), FormBorderStyle = System.Windows.Forms.FormBorderStyle.Sizable, StartPosition = System.Windows.Forms.FormStartPosition.CenterParent, ShowInTaskbar = false, BackColor = Tema.Glocoloreareascura, Width = 820, Height = 640 };
         var immagine = new System.Windows.Forms.PictureBox { Dock = System.Windows.Forms.DockStyle.Fill, SizeMode = System.Windows.Forms.PictureBoxSizeMode.Zoom, BackColor = Tema.Glocoloreareascura };
         // A file that can't be decoded is only logged, and the window still opens with an empty
@@ -28,6 +28,7 @@ internal static class AllegatiLettura
         catch (Exception eccezione) { Credenziali.Registralogfnz(nameof(AllegatiLettura), "anteprima", "errore", eccezione.GetType().Name); }
         finestra.Controls.Add(immagine);
         finestra.ShowDialog(proprietario);
+        immagine.Image?.Dispose();
     }
 
     /// <summary>

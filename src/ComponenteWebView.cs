@@ -197,14 +197,17 @@ internal static class ComponenteWebView
     }
 
     // Per i link http/https del corpo si fa girare `AnalisiSospetta` quando l'utente l'ha attivata: se il link
-    // è sospetto si chiede conferma prima di aprire il browser. Negli altri casi il link si apre subito.
+    // è sospetto si chiede conferma prima di aprire il browser. Un link che non e' un indirizzo web (un file, un
+    // programma) chiede sempre conferma. Negli altri casi il link si apre subito.
     private static void Gestiscinavigazionelinkfnz(Control proprietario, string url)
     {
-        // Only http/https links go through the check, and only when the setting is on. Every other
-        // scheme, or a link when the check is off, goes straight to Tema.Apriurlfnz.
-        if ((url.StartsWith("http://", StringComparison.OrdinalIgnoreCase) || url.StartsWith("https://", StringComparison.OrdinalIgnoreCase)) && Impostazioni.Gloanalisilinkattiva)
+        // http/https links go through the check only when the setting is on; a link when the check
+        // is off goes straight to Tema.Apriurlfnz. Any other scheme always asks first.
+        bool web = url.StartsWith("http://", StringComparison.OrdinalIgnoreCase) || url.StartsWith("https://", StringComparison.OrdinalIgnoreCase);
+        if (!web || Impostazioni.Gloanalisilinkattiva)
         {
-            Verdetto verdetto = AnalisiSospetta.Controllalinkhtmlfnz(url);
+            Verdetto verdetto = web ? AnalisiSospetta.Controllalinkhtmlfnz(url)
+                : new Verdetto { Livello = 1, Motivi = { "Non e' un indirizzo web: puo' aprire un file o un programma del computer" } };
             // Any level above 0 asks for confirmation. The link opens only from the "Apri
             // comunque" button.
             if (verdetto.Livello > 0)

@@ -267,7 +267,13 @@ internal static class Editor
                 righe.Add(Componenti.Creasceltacoloratafnz("Da",
                     conti.Select(c => c.Nome.Length > 0 ? c.Nome : c.Indirizzo).ToList(),
                     conti.Select(c => c.Colore != 0 ? Tema.Coloreaccountfnz(c.Colore) : Tema.Glocoloretesto).ToList(),
-                    indiceconto, v => { indiceconto = v; ridisegnacorpofnz(); }));
+                    indiceconto, v =>
+                    {
+                        // The body carries the signature of the account it was written from: it changes with the sender.
+                        string vecchiafirma = Invio.Testofirmamailfnz(conti[indiceconto]);
+                        if (vecchiafirma.Length > 0) { testo = testo.Replace(vecchiafirma, Invio.Testofirmamailfnz(conti[v])); }
+                        indiceconto = v; ridisegnacorpofnz();
+                    }));
                 // Senza una chiave privata per l'account la firma e la cifratura non
                 // possono partire: si mostrano spente e con l'avviso sotto.
                 bool hapgp = indiceconto < conti.Count && archivio.Chiaveprivataperaccountfnz(conti[indiceconto].Id) != null;
@@ -379,6 +385,9 @@ internal static class Editor
                 timerautosalvataggio.Dispose();
                 return;
             }
+            // Nor while the draft is being sent: the send deletes the draft it started from, and a
+            // save now would write it back or create a new one.
+            if (inviando) { return; }
             Salvaautomaticofnz();
         };
         timerautosalvataggio.Start();

@@ -53,6 +53,29 @@ public class InvioTest : Ambiente
     }
 
     [Fact]
+    public void Una_mail_nuova_inviata_mentre_scatta_il_salvataggio_automatico_non_resta_nelle_bozze()
+    {
+        Account bruno = Conto("bruno"), carla = Conto("carla");
+        string oggetto = "Durante il salvataggio " + Guid.NewGuid().ToString("N");
+        Ui.Esegui(() =>
+        {
+            FormPrincipale finestra = Ui.Finestra();
+            Navigazione.Vaifnz(new Schermata.Editor(0, bruno.Id));
+            finestra.Applicaschermatacorrentefnz();
+            var aperto = System.Diagnostics.Stopwatch.StartNew();
+            Ui.Trova<TextBox>(finestra, "A").Text = "carla@posta.test";
+            Ui.Trova<TextBox>(finestra, "Oggetto").Text = oggetto;
+            // Il salvataggio automatico scatta 5 secondi dopo l'apertura: l'invio parte poco prima e lo attraversa.
+            Ui.Attendi(() => aperto.ElapsedMilliseconds > 4700);
+            Ui.Clic(Ui.Trova<Button>(finestra, "Invia"));
+            Ui.Attendi(() => Navigazione.Glopilaschemi.Count == 1, 60000);
+            finestra.Close();
+        });
+        Attendiconsegna(carla, oggetto);
+        Assert.Empty(Archivio.Elencabozzefnz());
+    }
+
+    [Fact]
     public void Senza_destinatari_validi_l_editor_rifiuta_l_invio_col_suo_messaggio()
     {
         Account bruno = Conto("bruno");
@@ -136,10 +159,13 @@ public class InvioTest : Ambiente
     }
 
     [Fact]
-    public void L_editor_programma_la_mail_dall_account_scelto_in_Da()
+    public void L_editor_programma_la_mail_dall_account_scelto_in_Da_con_la_sua_firma()
     {
         Account bruno = Conto("bruno"), carla = Conto("carla");
-        long id = Archivio.Salvabozzafnz(0, bruno.Id, Invio.Bozzajsonfnz(new Bozza { Contoid = bruno.Id, A = "anna@posta.test", Oggetto = "Da Carla", Testo = "ciao" }));
+        (bruno.Firma, carla.Firma) = ("Bruno Bianchi", "Carla Rossi");
+        Archivio.Salvacontofnz(bruno);
+        Archivio.Salvacontofnz(carla);
+        long id = Archivio.Salvabozzafnz(0, bruno.Id, Invio.Bozzajsonfnz(new Bozza { Contoid = bruno.Id, A = "anna@posta.test", Oggetto = "Da Carla", Testo = "ciao" + Invio.Testofirmamailfnz(bruno) }));
         Ui.Esegui(() =>
         {
             FormPrincipale finestra = Ui.Finestra();
@@ -153,6 +179,7 @@ public class InvioTest : Ambiente
         });
         Programmata riga = Assert.Single(Archivio.Elencaprogrammatefnz());
         Assert.Equal(carla.Id, riga.Contoid);
+        Assert.Equal("ciao" + Invio.Testofirmamailfnz(carla), InvioProgrammato.Bozzadaprogrammatafnz(riga).Testo);
         Assert.Null(Archivio.Bozzaperidfnz(id));
     }
 }

@@ -143,22 +143,27 @@ public class RaccordiTest : Ambiente
     }
 
     [Fact]
-    public void Nel_lettore_un_link_sospetto_chiede_conferma_e_solo_dopo_si_apre()
+    public void Nel_lettore_un_link_sospetto_o_a_un_file_chiede_conferma_e_solo_dopo_si_apre()
     {
-        Messaggio m = Mailsenzaserver("", "<p>Accedi: <a href=\"http://paypa1.com/login\">conferma l&#39;account</a></p>");
-        string registro = Environment.GetEnvironmentVariable("PRILERIX_BROWSER_LOG")!, titolo = "";
+        Messaggio m = Mailsenzaserver("", "<p>Accedi: <a href=\"http://paypa1.com/login\">conferma l&#39;account</a> o vedi la <a href=\"file:///srv/fatture/dicembre.pdf\">fattura</a></p>");
+        string registro = Environment.GetEnvironmentVariable("PRILERIX_BROWSER_LOG")!, titolo = "", avviso = "";
         Ui.Esegui(() =>
         {
             FormPrincipale finestra = Ui.Finestra();
             LinkLabel pagina = Apriinlettore(finestra, m).OfType<LinkLabel>().Single();
-            Assert.Equal("Accedi: conferma l'account", pagina.Text);
+            Assert.Equal("Accedi: conferma l'account o vedi la fattura", pagina.Text);
+            var clic = typeof(LinkLabel).GetMethod("OnLinkClicked", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!;
+            // Il link a un file non si apre da se': la conferma viene prima, e annullarla non apre nulla.
+            Ui.Rispondi("Annulla", d => avviso = d.Text);
+            clic.Invoke(pagina, new object[] { new LinkLabelLinkClickedEventArgs(pagina.Links[1]) });
+            Ui.Attendi(() => avviso.Length > 0);
             Ui.Rispondi("Apri comunque", d => titolo = d.Text);
-            typeof(LinkLabel).GetMethod("OnLinkClicked", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!
-                .Invoke(pagina, new object[] { new LinkLabelLinkClickedEventArgs(pagina.Links[0]) });
+            clic.Invoke(pagina, new object[] { new LinkLabelLinkClickedEventArgs(pagina.Links[0]) });
             Ui.Attendi(() => File.Exists(registro) && File.ReadAllText(registro).Contains("http://paypa1.com/login"));
             finestra.Close();
         });
-        Assert.Equal("Link sospetto", titolo);
+        Assert.Equal(("Link sospetto", "Link sospetto"), (titolo, avviso));
+        Assert.DoesNotContain("dicembre.pdf", File.ReadAllText(registro));
     }
 
     [Fact]
