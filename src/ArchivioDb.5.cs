@@ -25,6 +25,14 @@ partial class ArchivioDb
         return totale;
     }
 
+    /// <summary>Bytes of the free pages inside the database file, left by deletes until a VACUUM.</summary>
+    private long Spazioliberodbfnz()
+    {
+        using SqliteCommand c = Connessione.CreateCommand();
+        c.CommandText = "SELECT freelist_count * page_size FROM pragma_freelist_count(), pragma_page_size()";
+        return Convert.ToInt64(c.ExecuteScalar());
+    }
+
     /// <summary>
     /// Two passes: first age (giorni&gt;0), then size (mbmassimi&gt;0). Any failure is logged by
     /// type and stops the rest of the cleanup.
@@ -52,8 +60,8 @@ partial class ArchivioDb
             }
             // Removes the 50 oldest messages per round while the space is above the limit, with at
             // most 200 rounds (10,000 messages). The database file does not shrink on delete
-            // without VACUUM, so the check can stay above the limit until the rounds run out.
-            for (int giro = 0; mbmassimi > 0 && Spaziooccupatofnz() > mbmassimi * 1024L * 1024L && giro < 200; giro++)
+            // without VACUUM, so the pages a delete leaves free are not counted as used.
+            for (int giro = 0; mbmassimi > 0 && Spaziooccupatofnz() - Spazioliberodbfnz() > mbmassimi * 1024L * 1024L && giro < 200; giro++)
             {
                 List<long> piuvecchi = new List<long>();
                 using (SqliteCommand c = Connessione.CreateCommand())

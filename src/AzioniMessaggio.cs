@@ -313,11 +313,12 @@ internal static class AzioniMessaggio
             // uno quando l'utente li apre.
             string cartella = Path.Combine(Archivio.Cartelladatifnz(), "allegati", messaggioid.ToString());
             // Characters not allowed in Windows file names become underscores. For example,
-            // "a/b:c.pdf" becomes "a_b_c.pdf". Parts with the same name in one message share a
-            // path.
+            // "a/b:c.pdf" becomes "a_b_c.pdf". A later part with the same name in one message gets
+            // its position in front, so each keeps its own file.
             string nomepulito = Regex.Replace(nomeallegato, "[\\\\/:*?\"<>|]", "_");
             Directory.CreateDirectory(cartella);
             percorsolocale = Path.Combine(cartella, nomepulito);
+            if (r.Allegati.Any(x => x.Percorsolocale == percorsolocale)) percorsolocale = Path.Combine(cartella, (r.Allegati.Count + 1) + "_" + nomepulito);
             File.WriteAllBytes(percorsolocale, contenuto);
         }
         catch (System.Exception ex)
@@ -732,6 +733,8 @@ internal static class AzioniMessaggio
         string cartella = Path.Combine(Archivio.Cartelladatifnz(), "allegati", m.Id.ToString());
         string nomepulito = Regex.Replace(al.Nome, "[\\\\/:*?\"<>|]", "_");
         string percorso = Path.Combine(cartella, nomepulito);
+        // Another attachment of the message with the same name keeps its file: this one gets its own.
+        if (archivio.Elencaallegatifnz(m.Id).Any(x => x.Id != al.Id && x.Percorsolocale == percorso)) percorso = Path.Combine(cartella, al.Id + "_" + nomepulito);
         Account conto = archivio.Contoperidfnz(m.Contoid) ?? throw new System.Exception("contoid " + m.Contoid + " non trovato");
         Cartella cartellamsg = archivio.Cartellaperidfnz(m.Cartellaid) ?? throw new System.Exception("cartellaid " + m.Cartellaid + " non trovata");
         string passwordpulita = await Credenziali.Passwordcontofnz(conto);

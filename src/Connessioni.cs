@@ -158,16 +158,21 @@ namespace PrileRix
             // Any value other than "SSL" means STARTTLS, so unknown settings never fall back to
             // plaintext.
             SecureSocketOptions opzioni = a.Imapsicurezza == "SSL" ? SecureSocketOptions.SslOnConnect : SecureSocketOptions.StartTls;
-            await client.ConnectAsync(a.Imaphost, a.Imapporta, opzioni);
-            // For OAuth2 accounts the password argument must be the access token.
-            if (a.Tipoaccesso == "oauth2microsoft")
+            try
             {
-                await client.AuthenticateAsync(new SaslMechanismOAuth2(a.Utente, password));
+                await client.ConnectAsync(a.Imaphost, a.Imapporta, opzioni);
+                // For OAuth2 accounts the password argument must be the access token.
+                if (a.Tipoaccesso == "oauth2microsoft")
+                {
+                    await client.AuthenticateAsync(new SaslMechanismOAuth2(a.Utente, password));
+                }
+                else
+                {
+                    await client.AuthenticateAsync(a.Utente, password);
+                }
             }
-            else
-            {
-                await client.AuthenticateAsync(a.Utente, password);
-            }
+            // A client that could not connect or sign in never reaches the caller: it is closed here.
+            catch (Exception) { client.Dispose(); throw; }
             return client;
         }
 
@@ -176,15 +181,19 @@ namespace PrileRix
             SmtpClient client = new SmtpClient();
             client.Timeout = 60000;
             SecureSocketOptions opzioni = a.Smtpsicurezza == "SSL" ? SecureSocketOptions.SslOnConnect : SecureSocketOptions.StartTls;
-            await client.ConnectAsync(a.Smtphost, a.Smtpporta, opzioni);
-            if (a.Tipoaccesso == "oauth2microsoft")
+            try
             {
-                await client.AuthenticateAsync(new SaslMechanismOAuth2(a.Utente, password));
+                await client.ConnectAsync(a.Smtphost, a.Smtpporta, opzioni);
+                if (a.Tipoaccesso == "oauth2microsoft")
+                {
+                    await client.AuthenticateAsync(new SaslMechanismOAuth2(a.Utente, password));
+                }
+                else
+                {
+                    await client.AuthenticateAsync(a.Utente, password);
+                }
             }
-            else
-            {
-                await client.AuthenticateAsync(a.Utente, password);
-            }
+            catch (Exception) { client.Dispose(); throw; }
             return client;
         }
 

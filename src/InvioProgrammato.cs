@@ -58,7 +58,14 @@ internal static class InvioProgrammato
                 File.Copy(a.Uri, dest, true);
                 copie.Add(new AllegatoBozza(dest, a.Nome, a.Mime, a.Dimensione));
             }
-            catch (Exception ex) { Credenziali.Registralogfnz(nameof(Copiaallegatiperprogrammazionefnz), "copia " + a.Nome, "errore", ex.GetType().Name); }
+            catch (Exception ex)
+            {
+                Credenziali.Registralogfnz(nameof(Copiaallegatiperprogrammazionefnz), "copia " + a.Nome, "errore", ex.GetType().Name);
+                // Without the copy the mail is not scheduled: the draft stays as it is, attachment included, and the
+                // copies made so far go.
+                Directory.Delete(cartella, true);
+                throw new InvalidOperationException("allegato " + a.Nome + " non leggibile", ex);
+            }
         }
         return copie;
     }

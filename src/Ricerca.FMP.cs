@@ -186,7 +186,13 @@ internal static class Ricerca
                     }
                 }
             }
-            catch (Exception ekc) { Credenziali.Registralogfnz("Cercaonlinefnz", $"account {conto.Id}", "errore", ekc.GetType().Name); }
+            catch (Exception ekc)
+            {
+                Credenziali.Registralogfnz("Cercaonlinefnz", $"account {conto.Id}", "errore", ekc.GetType().Name);
+                // An account that could not be reached counts its folders as done, so progress still reaches the total.
+                paginefatte += archivio.Elencacartellefnz(conto.Id).Count(k => k.Tipo != "TUTTI" && (ambito.Cartellaid != 0 ? k.Id == ambito.Cartellaid : k.Tipo != "CESTINO"));
+                alprogresso?.Invoke(paginefatte, paginetotali, 0, 0);
+            }
             finally
             {
                 // Each account gets its own connection, released here even after an error, before

@@ -314,11 +314,15 @@ internal static class Sincronizzazione
 		}
 
 		long massimo = k.Ultimouid;
+		// A message the archive did not take keeps the top below its UID, so the next sync fetches
+		// it again; the ones after it come back too and are rejected as already present.
+		long tetto = long.MaxValue;
 		foreach (IMessageSummary r in riassunti)
 		{
+			Messaggio? m = null;
 			try
 			{
-				Messaggio m = Costruiscimessaggiofnz(a.Id, k.Id, r);
+				m = Costruiscimessaggiofnz(a.Id, k.Id, r);
 				// An open-ended UID range can hand back the highest message even when its UID is
 				// below the start, so anything at or under the stored top is skipped.
 				if (m.Uid <= k.Ultimouid)
@@ -340,6 +344,10 @@ internal static class Sincronizzazione
 			}
 			catch (Exception eCorsa)
 			{
+				if (m != null)
+				{
+					tetto = Math.Min(tetto, m.Uid - 1);
+				}
 				Credenziali.Registralogfnz(
 					nameof(Scaricanuoviarrivifnz), "messaggio", "errore",
 					eCorsa.GetType().Name);
@@ -348,7 +356,7 @@ internal static class Sincronizzazione
 
 		// This changes only the in-memory value. It is written to the archive by the caller's
 		// finally block in Sincronizzacartellaapertafnz.
-		k.Ultimouid = massimo;
+		k.Ultimouid = Math.Min(massimo, tetto);
 		return inserite;
 	}
 
@@ -439,9 +447,11 @@ internal static class Sincronizzazione
 						"blocco " + iniziobloco.ToString(), "errore",
 						blocco.GetType().Name);
 					// The error is rethrown once the attempts are used up, or as soon as the
-					// folder has been closed, since a retry on a closed folder cannot succeed.
+					// folder has been closed, since a retry on a closed folder cannot succeed;
+					// the progress bar is marked finished first.
 					if (tentativo + 1 >= Glotentativiblocco || !cartella.IsOpen)
 					{
+						Gloavanzamentoscarico.Incorso = false;
 						throw;
 					}
 				}

@@ -161,4 +161,29 @@ public class FinestraTest : Ambiente
         Assert.Null(Archivio.Messaggioperidfnz(vecchio));
         Assert.NotNull(Archivio.Messaggioperidfnz(recente));
     }
+
+    [Fact]
+    public void All_avvio_la_copia_locale_oltre_il_limite_toglie_solo_le_mail_che_non_ci_stanno()
+    {
+        var conto = new Account { Nome = "zeta", Indirizzo = "zeta@altrove.test", Imaphost = "127.0.0.1", Imapporta = 1, Smtphost = "127.0.0.1", Smtpporta = 1 };
+        conto.Id = Archivio.Salvacontofnz(conto);
+        long inbox = Archivio.Salvacartellafnz(new Cartella { Contoid = conto.Id, Nome = "INBOX", Nomevisibile = "Posta in arrivo", Tipo = "INBOX" });
+        string corpo = string.Concat(Enumerable.Repeat("Una riga di testo di una mail lunga, per riempire l'archivio. ", 1000));
+        List<long> mail = Enumerable.Range(1, 60).Select(i => Archivio.Inseriscimessaggiofnz(new Messaggio
+        {
+            Contoid = conto.Id, Cartellaid = inbox, Uid = i, Messageid = "<m" + i + "@altrove.test>", Oggetto = "Mail " + i, Corpotesto = corpo + i,
+            Scaricato = true, Dataora = DateTimeOffset.UtcNow.AddDays(i - 60).ToUnixTimeMilliseconds(),
+        })).ToList();
+        // Le mail eliminate lasciano il file del database grande come prima: quelle rimaste ne occupano poco.
+        foreach (long id in mail.Take(55)) Archivio.Eliminamessaggiolocalefnz(id);
+        Impostazioni.Glombmassimilocali = 2;
+        Assert.True(new FileInfo(Path.Combine(Cartella, "PrileRix", "dorlafenmail.db")).Length > 3 * 1024 * 1024);
+        Ui.Esegui(() =>
+        {
+            FormPrincipale finestra = Ui.Finestra();
+            finestra.Avviafondofnz();
+            finestra.Close();
+        });
+        Assert.All(mail.Skip(55), id => Assert.NotNull(Archivio.Messaggioperidfnz(id)));
+    }
 }

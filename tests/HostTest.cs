@@ -42,6 +42,29 @@ public class HostTest : Ambiente
     }
 
     [Fact]
+    public async Task Una_mail_nuova_che_l_archivio_non_prende_torna_alla_sincronizzazione_dopo()
+    {
+        Account bruno = Conto("bruno"), carla = Conto("carla");
+        await Sincronizzazione.Sincronizzaaccountfnz(carla.Id);
+        var archivio = ArchivioAccesso.Archiviofnz();
+        string codice = Guid.NewGuid().ToString("N");
+        await Invio.Inviamessaggiofnz(bruno, new Bozza { A = "carla@posta.test", Oggetto = "Arrivo respinto " + codice, Testo = "uno" }, null);
+        Attendiconsegna(carla, "Arrivo respinto " + codice);
+        await Invio.Inviamessaggiofnz(bruno, new Bozza { A = "carla@posta.test", Oggetto = "Arrivo accolto " + codice, Testo = "due" }, null);
+        Attendiconsegna(carla, "Arrivo accolto " + codice);
+        // L'archivio rifiuta la prima, come farebbe un database occupato; la seconda entra.
+        archivio.Eseguifnz("CREATE TRIGGER occupato BEFORE INSERT ON messaggi WHEN NEW.oggetto LIKE 'Arrivo respinto%' BEGIN SELECT RAISE(ABORT, 'database occupato'); END");
+        await Sincronizzazione.Sincronizzaaccountfnz(carla.Id);
+        List<string> Oggetti() => archivio.Elencamessaggifnz(archivio.Cartellapertipofnz(carla.Id, "INBOX").Id, 1000, 0).Select(m => m.Oggetto).ToList();
+        Assert.DoesNotContain("Arrivo respinto " + codice, Oggetti());
+        Assert.Contains("Arrivo accolto " + codice, Oggetti());
+        archivio.Eseguifnz("DROP TRIGGER occupato");
+        await Sincronizzazione.Sincronizzaaccountfnz(carla.Id);
+        Assert.Contains("Arrivo respinto " + codice, Oggetti());
+        Assert.Single(Oggetti(), o => o == "Arrivo accolto " + codice);
+    }
+
+    [Fact]
     public async Task La_verifica_a_fondo_da_verde_al_dominio_firmato_e_non_a_quello_con_la_chiave_revocata()
     {
         Account anna = Conto("anna");

@@ -33,10 +33,15 @@ public class InvioTest : Ambiente
         Account bruno = Conto("bruno"), carla = Conto("carla");
         Arrivati(bruno);
         string oggetto = "Prova invio " + Guid.NewGuid().ToString("N");
-        string file = Path.Combine(Cartella, "nota.txt");
-        File.WriteAllText(file, "contenuto della nota");
         var bozza = new Bozza { Contoid = bruno.Id, A = "Carla <carla@posta.test>", Oggetto = oggetto, Testo = "Ciao Carla" };
-        bozza.Allegati.Add(Invio.Leggiinfofilefnz(file));
+        // Due allegati con lo stesso nome, da due cartelle.
+        foreach (string cartella in new[] { "prima", "seconda" })
+        {
+            string file = Path.Combine(Cartella, cartella, "nota.txt");
+            Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+            File.WriteAllText(file, "nota della " + cartella);
+            bozza.Allegati.Add(Invio.Leggiinfofilefnz(file));
+        }
         long id = Archivio.Salvabozzafnz(0, bruno.Id, Invio.Bozzajsonfnz(bozza));
 
         Inviadaleditor(bruno, id, _ => Navigazione.Glopilaschemi.Count == 1);
@@ -45,8 +50,11 @@ public class InvioTest : Ambiente
         Attendiconsegna(carla, oggetto);
         Messaggio arrivato = Assert.Single(Arrivati(carla), m => m.Oggetto == oggetto);
         Assert.Contains("bruno@posta.test", arrivato.Mittente);
-        Assert.Equal("nota.txt", Assert.Single(Archivio.Elencaallegatifnz(arrivato.Id)).Nome);
         Assert.Contains("Ciao Carla", AzioniMessaggio.Messaggiocompletoperidfnz(arrivato.Id).Result!.Corpotesto);
+        List<Allegato> allegati = Archivio.Elencaallegatifnz(arrivato.Id);
+        Assert.Equal(new[] { "nota.txt", "nota.txt" }, allegati.Select(a => a.Nome));
+        Assert.Equal(new[] { "nota della prima", "nota della seconda" },
+            allegati.Select(a => File.ReadAllText(AzioniMessaggio.Scaricaallegatofnz(arrivato, a).Result)));
         Messaggio copia = Assert.Single(Arrivati(bruno, "SENT"), m => m.Oggetto == oggetto);
         Assert.Equal(arrivato.Messageid, copia.Messageid);
         Assert.Contains(Archivio.Indirizzipiuusatifnz(5), c => c.Indirizzo == "carla@posta.test");
@@ -181,5 +189,29 @@ public class InvioTest : Ambiente
         Assert.Equal(carla.Id, riga.Contoid);
         Assert.Equal("ciao" + Invio.Testofirmamailfnz(carla), InvioProgrammato.Bozzadaprogrammatafnz(riga).Testo);
         Assert.Null(Archivio.Bozzaperidfnz(id));
+    }
+
+    [Fact]
+    public void Un_allegato_che_non_si_legge_piu_ferma_la_programmazione_e_la_bozza_resta()
+    {
+        Account bruno = Conto("bruno");
+        string file = Path.Combine(Cartella, "preventivo.txt");
+        File.WriteAllText(file, "preventivo");
+        var bozza = new Bozza { Contoid = bruno.Id, A = "anna@posta.test", Oggetto = "Preventivo", Testo = "ecco" };
+        bozza.Allegati.Add(Invio.Leggiinfofilefnz(file));
+        long id = Archivio.Salvabozzafnz(0, bruno.Id, Invio.Bozzajsonfnz(bozza));
+        File.Delete(file);
+        Ui.Esegui(() =>
+        {
+            FormPrincipale finestra = Ui.Finestra();
+            Navigazione.Vaifnz(new Schermata.Editor(id, bruno.Id));
+            finestra.Applicaschermatacorrentefnz();
+            Ui.Rispondi("Programma");
+            Ui.Clic(Ui.Trova<Button>(finestra, "Programma"));
+            Assert.Contains(Ui.Tutti(finestra), c => c is Label && c.Text.Contains("preventivo.txt non leggibile"));
+            finestra.Close();
+        });
+        Assert.Empty(Archivio.Elencaprogrammatefnz());
+        Assert.Equal("preventivo.txt", Assert.Single(Invio.Bozzadadbfnz(Archivio.Bozzaperidfnz(id)!).Allegati).Nome);
     }
 }
