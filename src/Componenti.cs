@@ -479,6 +479,23 @@ internal static class Componenti
     // --- colonne, intestazioni, righe ------------------------------------------------------------------------
 
     /// <summary>
+    /// Toglie dal contenitore i controlli di prima e li libera, con i caratteri impostati su di loro: a ogni ridisegno
+    /// Clear da solo li staccherebbe e basta, e le loro finestre e i loro caratteri resterebbero.
+    /// </summary>
+    internal static void Svuotafnz(Control contenitore)
+    {
+        List<Control> vecchi = contenitore.Controls.Cast<Control>().ToList();
+        // Un carattere diverso da quello del genitore e' del controllo stesso; quello ereditato resta a chi lo ha.
+        List<Font> caratteri = vecchi.SelectMany(Discendentifnz).Where(c => c.Font != c.Parent?.Font).Select(c => c.Font).ToList();
+        contenitore.Controls.Clear();
+        foreach (Control vecchio in vecchi) vecchio.Dispose();
+        foreach (Font carattere in caratteri) carattere.Dispose();
+    }
+
+    private static IEnumerable<Control> Discendentifnz(Control radice) =>
+        new[] { radice }.Concat(radice.Controls.Cast<Control>().SelectMany(Discendentifnz));
+
+    /// <summary>
     /// Pila verticale dei controlli, nell'ordine dato (quello dei figli: chi sostituisce una riga ne riprende l'indice),
     /// alta quanto il contenuto.
     /// </summary>

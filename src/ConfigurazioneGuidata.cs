@@ -214,9 +214,9 @@ internal static class ConfigurazioneGuidata
         // appears only after this call.
         void ridisegna()
         {
-            corpocontenitore.Controls.Clear();
+            Componenti.Svuotafnz(corpocontenitore);
             corpocontenitore.Controls.Add(Componenti.Creacolonnascorrevolefnz(elementicorpofnz()));
-            pannelloazione.Controls.Clear();
+            Componenti.Svuotafnz(pannelloazione);
             pannelloazione.Controls.Add(ridisegnaazionefnz());
         }
 

@@ -220,7 +220,7 @@ internal static class Editor
 
         void Ricostruiscifnz()
         {
-            corpocontenitore.Controls.Clear();
+            Componenti.Svuotafnz(corpocontenitore);
             corpocontenitore.Controls.Add(Componenti.Creacolonnascorrevolefnz(Costruisciformfnz()));
             // The attachment queue is processed after every rebuild, so it works against the
             // controls that were just created.

@@ -62,7 +62,7 @@ internal static class EtichetteRegole {
         // Every change of selection clears and rebuilds all rows, so the chosen indices and the
         // typed value live in the captured locals, not in the controls.
         void ricostruisci() {
-            corpo.Controls.Clear();
+            Componenti.Svuotafnz(corpo);
             corpo.RowStyles.Clear();
             corpo.RowCount = 3;
             for (var indice = 0; indice < 3; indice++) { corpo.RowStyles.Add(new RowStyle(SizeType.AutoSize)); }
@@ -96,7 +96,7 @@ internal static class EtichetteRegole {
         TableLayoutPanel corpo;
 
         void ricostruisci() {
-            corpo.Controls.Clear();
+            Componenti.Svuotafnz(corpo);
             corpo.RowStyles.Clear();
             // Only actions that need a value get a second row; the rest have just the type picker.
             var righe = Azionicodici[tipoindice] is "SPOSTA" or "INOLTRA" or "ETICHETTA" ? 2 : 1;

@@ -80,11 +80,7 @@ internal class FormPrincipale : Form
         };
         nuovo.Dock = DockStyle.Fill;
         contenuto.SuspendLayout();
-        foreach (Control vecchio in contenuto.Controls.Cast<Control>().ToList())
-        {
-            contenuto.Controls.Remove(vecchio);
-            vecchio.Dispose();
-        }
+        Componenti.Svuotafnz(contenuto);
         contenuto.Controls.Add(nuovo);
         contenuto.ResumeLayout();
     }

@@ -21,9 +21,12 @@ namespace PrileRix
                 pulsantepulisci.Enabled = false;
                 AzioniMessaggio.Lanciasicurofnz("MotoreSpazio.Puliscifileallegatiorfanifnz", async delegate
                 {
-                    (int quantecartelle, long bytesliberati) = await Task.Run(MotoreSpazio.Puliscifileallegatiorfanifnz);
+                    (int quantecartelle, long bytesliberati) = (0, 0L);
+                    try { (quantecartelle, bytesliberati) = await Task.Run(MotoreSpazio.Puliscifileallegatiorfanifnz); }
+                    // After a failure the button comes back too, so the cleanup can be tried again.
+                    catch (Exception) { host.BeginInvoke((Action)delegate { pulsantepulisci.Enabled = true; }); throw; }
                     // Back to the UI thread before touching controls; the button is re-enabled
-                    // only here, on success.
+                    // here on success.
                     host.BeginInvoke((Action)delegate
                     {
                         pulsantepulisci.Enabled = true;
@@ -39,10 +42,14 @@ namespace PrileRix
                 pulsantevacuum.Enabled = false;
                 AzioniMessaggio.Lanciasicurofnz("MotoreSpazio.Eseguivacuumfnz", async delegate
                 {
-                    await Task.Run(delegate
+                    try
                     {
-                        MotoreSpazio.Eseguivacuumfnz();
-                    });
+                        await Task.Run(delegate
+                        {
+                            MotoreSpazio.Eseguivacuumfnz();
+                        });
+                    }
+                    catch (Exception) { host.BeginInvoke((Action)delegate { pulsantevacuum.Enabled = true; }); throw; }
                     host.BeginInvoke((Action)delegate
                     {
                         pulsantevacuum.Enabled = true;

@@ -68,7 +68,7 @@ internal static class LettoreHtml
             var messaggioattuale = archivio.Messaggioperidfnz(messaggioid) ?? corrente;
 
             pannellosinistro.SuspendLayout();
-            pannellosinistro.Controls.Clear();
+            Componenti.Svuotafnz(pannellosinistro);
             var barra = Creabarraazionifnz(host, messaggioattuale, ridisegnasinistrafnz,
                 () => { Glooverridetemasessione = null; Navigazione.Indietrofnz(); host.Applicaschermatacorrentefnz(); });
             var navigazione = Creabarranavigazionefnz(host, messaggioid, contestoids);

@@ -155,13 +155,13 @@ internal static class ModificaAccount
 
 		{
 
-			corpocontenitore.Controls.Clear();
+			Componenti.Svuotafnz(corpocontenitore);
 
 			corpocontenitore.Controls.Add(Componenti.Creacolonnascorrevolefnz(Costruiscicontenutifnz()));
 
 
 
-			pannelloazione.Controls.Clear();
+			Componenti.Svuotafnz(pannelloazione);
 
 			var azione = Costruisciazionefnz();
 

@@ -103,7 +103,8 @@ internal static class ModificaAccountSezioni
                 // ring.
                 if (valorecatturato == colore)
                 {
-                    e.Graphics.DrawEllipse(new Pen(Tema.Glocoloretesto, 2), 1, 1, riquadro.Width - 3, riquadro.Height - 3);
+                    using Pen anello = new Pen(Tema.Glocoloretesto, 2);
+                    e.Graphics.DrawEllipse(anello, 1, 1, riquadro.Width - 3, riquadro.Height - 3);
                 }
             };
             riquadro.Click += (_, _) => impostacolorefnz(valorecatturato);

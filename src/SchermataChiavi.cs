@@ -41,7 +41,7 @@ internal static class SchermataChiavi
             {
                 righe.Add(CreaRigaChiave(host, chiave, ridisegna));
             }
-            corpoContenitore.Controls.Clear();
+            Componenti.Svuotafnz(corpoContenitore);
             corpoContenitore.Controls.Add(Componenti.Creacolonnascorrevolefnz(righe));
         };
         ridisegna();

@@ -124,7 +124,7 @@ internal static class SchermataEditorRegola
 
             // Every redraw rebuilds the whole body from the local fields, so the controls never
             // keep state of their own.
-            corpocontenitore.Controls.Clear();
+            Componenti.Svuotafnz(corpocontenitore);
             corpocontenitore.Controls.Add(Componenti.Creacolonnascorrevolefnz(contenuto));
         };
 

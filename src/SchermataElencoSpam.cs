@@ -29,7 +29,7 @@ internal static class SchermataElencoSpam {
                 azioni.Controls.Add(Componenti.Creapulsantetestofnz("Rimuovi", Tema.Glocoloreerrore, () => Componenti.Mostradialogoconfermafnz(host, "Rimuovi mittente", $"\"{catturato}\" non sara' piu' spostato automaticamente in Spam.", "Rimuovi", () => { MotoreRegole.Rimuovimittentespamfnz(catturato); ricostruisci(); })));
                 contenitore.Add(Componenti.Crearigaconiconafnz(catturato, null, false, Tema.Glocoloretesto, azioni));
             }
-            corpocontenitore.Controls.Clear();
+            Componenti.Svuotafnz(corpocontenitore);
             corpocontenitore.Controls.Add(Componenti.Creacolonnascorrevolefnz(contenitore));
         }
 

@@ -80,7 +80,7 @@ internal static class SchermataGuida
         {
             // Each toggle throws away all chapters and builds them again from aperta. This is how
             // opening one chapter closes the one that was open before.
-            corpocontenitore.Controls.Clear();
+            Componenti.Svuotafnz(corpocontenitore);
             corpocontenitore.Controls.Add(Componenti.Creacolonnascorrevolefnz(CostruiscisezioniguidafnzI()));
         };
         ridisegnacorpofnz();

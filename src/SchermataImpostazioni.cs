@@ -428,7 +428,7 @@ internal static class SchermataImpostazioni
 
         Action ridisegna = () =>
         {
-            corpocontenitore.Controls.Clear();
+            Componenti.Svuotafnz(corpocontenitore);
             // The controls are rebuilt from the captured variables each time, so their content
             // stays in step with every change of scope, search or open group.
             corpocontenitore.Controls.Add(Componenti.Creacolonnascorrevolefnz(costruiscicorpofnz()));

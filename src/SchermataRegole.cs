@@ -35,7 +35,7 @@ internal static class SchermataRegole
                 righe.Add(Crearigaregolafnz(host, r, regole, Ricarica));
             // Clearing first replaces the old column instead of stacking a second one under it
             // each time a row action redraws.
-            corpocontenitore.Controls.Clear();
+            Componenti.Svuotafnz(corpocontenitore);
             corpocontenitore.Controls.Add(Componenti.Creacolonnascorrevolefnz(righe));
         }
 

@@ -521,9 +521,10 @@ internal static class SchermataRicerca
                 tabella.RowStyles.Add(new RowStyle(SizeType.Absolute, 40f));
                 tabella.Controls.Add(SchermataLista.Creabarraselezionefnz(host, selezionemessaggi, () =>
                 {
-                    // Deletion works on the snapshot taken at this redraw, then clears the
-                    // selection.
+                    // Deletion works on the snapshot taken at this redraw, then takes the deleted
+                    // messages off the results and clears the selection.
                     foreach (Messaggio m in selezionemessaggi) AzioniMessaggio.Eliminamessaggioserverfnz(m);
+                    elenco = elenco?.Where(m => !selezionati.Contains(m.Id)).ToList();
                     selezionati.Clear();
                     Ridisegnacorpofnz();
                 }, () =>
@@ -544,7 +545,7 @@ internal static class SchermataRicerca
             tabella.Controls.Add(corpo, 0, riga);
             // The whole body is rebuilt on every redraw; state lives in the captured locals, not
             // in the controls.
-            contenitoreradice.Controls.Clear();
+            Componenti.Svuotafnz(contenitoreradice);
             contenitoreradice.Controls.Add(tabella);
         }
 

@@ -161,7 +161,7 @@ namespace PrileRix
                 // Layout is suspended while the panel is emptied and refilled, so it is laid out
                 // once instead of once per label.
                 pannellopiuusati.SuspendLayout();
-                pannellopiuusati.Controls.Clear();
+                Componenti.Svuotafnz(pannellopiuusati);
                 // The most-used addresses appear only without a filter; during a search the panel
                 // stays empty.
                 List<Contatto> piuusati = filtro.Trim().Length == 0 ? archivio.Indirizzipiuusatifnz(Impostazioni.Glonumerosuggerimentiindirizzi) : new List<Contatto>();

@@ -145,7 +145,8 @@ internal static class SchermataStatistiche
             using System.Drawing.Pen pennarettangolo = new(Tema.Glocoloreseparatore);
             // Width and height are reduced by 1 so the right and bottom edges of the outline fall
             // inside the panel and are not clipped.
-            e.Graphics.DrawPath(pennarettangolo, Forme.Rettangoloarrotondatofnz(new System.Drawing.Rectangle(0, 0, radice.Width - 1, radice.Height - 1), 10));
+            using System.Drawing.Drawing2D.GraphicsPath forma = Forme.Rettangoloarrotondatofnz(new System.Drawing.Rectangle(0, 0, radice.Width - 1, radice.Height - 1), 10);
+            e.Graphics.DrawPath(pennarettangolo, forma);
         };
 
         // FlowLayout verticale: titolo e contenuto si impilano senza sovrapporsi.

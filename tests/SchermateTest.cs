@@ -248,10 +248,16 @@ public class SchermateTest : Ambiente
     }
 
     [Fact]
-    public void La_ricerca_locale_trova_la_parola_del_corpo()
+    public void La_ricerca_locale_trova_la_parola_del_corpo_e_la_mail_eliminata_ne_esce()
     {
         Account anna = Conto("anna");
         Sincronizzazione.Sincronizzaaccountfnz(anna.Id).Wait();
+        // Una mail di un account senza server raggiungibile, da eliminare senza toccare il server.
+        var dora = new Account { Nome = "dora", Indirizzo = "dora@altrove.test", Imaphost = "127.0.0.1", Imapporta = 1, Smtphost = "127.0.0.1", Smtpporta = 1 };
+        dora.Id = Archivio.Salvacontofnz(dora);
+        long inbox = Archivio.Salvacartellafnz(new Cartella { Contoid = dora.Id, Nome = "INBOX", Nomevisibile = "Posta in arrivo", Tipo = "INBOX" });
+        Archivio.Inseriscimessaggiofnz(new Messaggio { Contoid = dora.Id, Cartellaid = inbox, Uid = 1, Messageid = "<g1@altrove.test>", Mittente = "vivaio@altrove.test",
+            Oggetto = "Offerta del vivaio", Corpotesto = "Un girasole in regalo.", Scaricato = true });
         Sullaschermata(new Schermata.Ricerca(), finestra =>
         {
             Ui.Trova<TextBox>(finestra, "Testo da cercare").Text = "girasole";
@@ -259,6 +265,12 @@ public class SchermateTest : Ambiente
             Ui.Clic(Ui.Trova<Button>(finestra, "Cerca"));
             Ui.Attendi(() => Ui.Tutti(finestra).Any(c => c is Label && c.Text == "Riunione di lunedi") && !Ui.Tutti(finestra).Any(c => c is Button && c.Text == "Ferma"));
             Assert.DoesNotContain(Ui.Tutti(finestra), c => c is Label && c.Text == "Notiziario di dicembre");
+            // Eliminata dalla barra di selezione, la mail esce dai risultati.
+            typeof(Control).GetMethod("OnMouseDown", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!
+                .Invoke(Ui.Trova<Label>(finestra, "Offerta del vivaio"), new object[] { new MouseEventArgs(MouseButtons.Right, 1, 5, 5, 0) });
+            Ui.Clic(Ui.Trova<Control>(finestra, "Elimina"));
+            Assert.DoesNotContain(Ui.Tutti(finestra), c => c is Label && c.Text == "Offerta del vivaio");
+            Assert.Contains(Ui.Tutti(finestra), c => c is Label && c.Text == "Riunione di lunedi");
         });
     }
 
