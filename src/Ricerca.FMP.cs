@@ -79,9 +79,10 @@ internal static class Ricerca
         // A chosen account id that is not found gives an empty list, so the search ends after
         // reporting zero total folders.
         List<Account> conti = ambito.Contoid != 0 ? (archivio.Contoperidfnz(ambito.Contoid) is Account scelto ? [scelto] : []) : archivio.Elencacontifnz();
-        // This filter must match the one applied to each account's folders below, or the progress
-        // total will not agree with the folders actually visited.
-        var paginetotali = conti.Sum(c => archivio.Elencacartellefnz(c.Id).Count(k => k.Tipo != "TUTTI" && (ambito.Cartellaid != 0 ? k.Id == ambito.Cartellaid : k.Tipo != "CESTINO")));
+        // One filter for the progress total, the folders visited and an account that cannot be
+        // reached, so the total agrees with the folders counted as done.
+        List<Cartella> Cartelledacercarefnz(long contoid) => archivio.Elencacartellefnz(contoid).Where(k => k.Tipo != "TUTTI" && (ambito.Cartellaid != 0 ? k.Id == ambito.Cartellaid : k.Tipo != "CESTINO")).ToList();
+        var paginetotali = conti.Sum(c => Cartelledacercarefnz(c.Id).Count);
         var paginefatte = 0;
         alprogresso?.Invoke(paginefatte, paginetotali, 0, 0);
         foreach (var conto in conti)
@@ -98,7 +99,7 @@ internal static class Ricerca
                 var password = await Credenziali.Passwordcontofnz(conto);
                 // flusso: connessione online dedicata invece del servizio di sync, non disturbato dalla ricerca
                 imap = await Connessioni.Connettiimapfnz(conto, password);
-                var cartelle = archivio.Elencacartellefnz(conto.Id).Where(k => k.Tipo != "TUTTI" && (ambito.Cartellaid != 0 ? k.Id == ambito.Cartellaid : k.Tipo != "CESTINO")).ToList();
+                var cartelle = Cartelledacercarefnz(conto.Id);
                 foreach (var k in cartelle)
                 {
                     if (continua?.Invoke() == false || trovati.Count >= Glolimitemassimoricercaonlinefnz)
@@ -190,7 +191,7 @@ internal static class Ricerca
             {
                 Credenziali.Registralogfnz("Cercaonlinefnz", $"account {conto.Id}", "errore", ekc.GetType().Name);
                 // An account that could not be reached counts its folders as done, so progress still reaches the total.
-                paginefatte += archivio.Elencacartellefnz(conto.Id).Count(k => k.Tipo != "TUTTI" && (ambito.Cartellaid != 0 ? k.Id == ambito.Cartellaid : k.Tipo != "CESTINO"));
+                paginefatte += Cartelledacercarefnz(conto.Id).Count;
                 alprogresso?.Invoke(paginefatte, paginetotali, 0, 0);
             }
             finally
