@@ -12,8 +12,6 @@ namespace PrileRix;
 
 internal static class BackupEsportazione
 {
-    //  Contenuto in chiaro del file di copia degli account: i campi non sensibili degli account e le
-    //  impostazioni, in formato leggibile (comporre/leggere queste stringhe non tocca lo stato)
     // Cifratura della copia degli account: chiave AESGCM da password o, se assente, da chiave interna
     static byte[] Chiavecopiafnz(string password, byte[] sale)
     {
@@ -21,6 +19,8 @@ internal static class BackupEsportazione
             Gloiterazionicopia, HashAlgorithmName.SHA256, 32);
     }
 
+    //  Contenuto in chiaro del file di copia degli account: i campi non sensibili degli account e le
+    //  impostazioni, in formato leggibile (comporre/leggere queste stringhe non tocca lo stato)
     internal static async Task<JsonObject> Contenutocopiafnz()
     {
         var archivio = ArchivioAccesso.Archiviofnz();
@@ -135,17 +135,17 @@ internal static class BackupEsportazione
             var dati = Convert.FromBase64String(radice["dati"]!.GetValue<string>());
             var tag = dati.Skip(dati.Length - 16).ToArray();
             var cifrato = dati.Take(dati.Length - 16).ToArray();
-            var daCifrare = new byte[cifrato.Length];
+            var decifrato = new byte[cifrato.Length];
             try
             {
                 using var aesGcm = new AesGcm(Chiavecopiafnz(protetto ? password : Gloparolainternacopia, sale), 16);
-                aesGcm.Decrypt(iv, cifrato, tag, daCifrare);
+                aesGcm.Decrypt(iv, cifrato, tag, decifrato);
             }
             catch (CryptographicException)
             {
                 return new EsitoCopia(false, "Password errata o file danneggiato.");
             }
-            radice = JsonNode.Parse(Encoding.UTF8.GetString(daCifrare))!.AsObject();
+            radice = JsonNode.Parse(Encoding.UTF8.GetString(decifrato))!.AsObject();
         }
         catch (Exception eccezione)
         {
@@ -157,9 +157,8 @@ internal static class BackupEsportazione
             var archivio = ArchivioAccesso.Archiviofnz();
             var mappaconti = new Dictionary<long, long>();
             var contiEsistenti = archivio.Elencacontifnz();
-            var listaconti = radice["conti"]!.AsArray();
             var ricreati = new List<Account>();
-            foreach (var nodo in listaconti)
+            foreach (var nodo in radice["conti"]!.AsArray())
             {
                 var oggetto = nodo!.AsObject();
                 var indirizzo = oggetto["indirizzo"]?.GetValue<string>() ?? "";
@@ -222,8 +221,6 @@ internal static class BackupEsportazione
         }
     }
 
-    //  Esporta in CSV: intestazione di colonne e un messaggio per riga; il contenuto completo di ogni messaggio
-    //  viene preso al momento
     internal static string Csvescapafnz(string campo)
     {
         if (!campo.Contains(';') && !campo.Contains('"') && !campo.Contains('\n') && !campo.Contains('\r'))
@@ -244,6 +241,8 @@ internal static class BackupEsportazione
         return campo;
     }
 
+    //  Esporta in CSV: intestazione di colonne e un messaggio per riga; il contenuto completo di ogni messaggio
+    //  viene preso al momento
     internal static async Task Esportacsvfnz(List<Messaggio> elenco, Stream uscita)
     {
         // Byte order mark: cosi' il foglio elettronico riconosce l'UTF8

@@ -160,13 +160,13 @@ internal static class Impostazioni
         Salvaproprietafnz();
     }
 
-    internal static void Togliioverridefnz(string chiave, long contoid)
+    internal static void Toglioverridefnz(string chiave, long contoid)
     {
         if (Proprietafnz().Remove(Chiavecontofnz(chiave, contoid))) Salvaproprietafnz();
     }
 
     /// <summary>Azioni della barra di lettura, nell'ordine predefinito.</summary>
-    internal static List<string> Chiaviazionilletturafnz() => new() { "rispondi", "rispondiatutti", "inoltra", "elimina", "sposta", "contrassegna", "letto", "spam", "stampa", "sorgente", "esportaeml" };
+    internal static List<string> Chiaviazioniletturafnz() => new() { "rispondi", "rispondiatutti", "inoltra", "elimina", "sposta", "contrassegna", "letto", "spam", "stampa", "sorgente", "esportaeml" };
 
     /// <summary>Azioni della barra di selezione multipla della lista.</summary>
     internal static List<string> Chiaviazionilistafnz() => new() { "elimina", "stampa", "spam", "contrassegna", "letto" };

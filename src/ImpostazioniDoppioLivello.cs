@@ -97,12 +97,12 @@ internal static class ImpostazioniDoppioLivello
             // A ticked entry missing from valoriint falls back to the general value, so ticking
             // without editing saves the general value as the account override.
             if (personalizza.GetValueOrDefault(chiave)) Impostazioni.Salvaoverrideintfnz(chiave, valoriint.GetValueOrDefault(chiave, Valoregeneralintfnz(chiave)), ambitoid);
-            else Impostazioni.Togliioverridefnz(chiave, ambitoid);
+            else Impostazioni.Toglioverridefnz(chiave, ambitoid);
         }
         foreach (string chiave in Chiavibooldoppiofnz())
         {
             if (personalizza.GetValueOrDefault(chiave)) Impostazioni.Salvaoverrideboolfnz(chiave, valoribool.GetValueOrDefault(chiave, Valoregeneralboolfnz(chiave)), ambitoid);
-            else Impostazioni.Togliioverridefnz(chiave, ambitoid);
+            else Impostazioni.Toglioverridefnz(chiave, ambitoid);
         }
     }
 

@@ -366,7 +366,7 @@ internal static class LettoreHtml
 
     private static Control? Creabarraazionifnz(FormPrincipale host, Messaggio m, Action ridisegnasidebarfnz, Action chiusuraschemafnz)
     {
-        var chiavi = Impostazioni.Chiaviazionilletturafnz();
+        var chiavi = Impostazioni.Chiaviazioniletturafnz();
         var ordine = Impostazioni.Analizzaordinefnz(Impostazioni.Glordineazionilettura, chiavi);
         var diretti = new HashSet<string>(
             Impostazioni.Glopulsantidirettilettura.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));

@@ -40,14 +40,14 @@ namespace PrileRix
             using (Microsoft.Data.Sqlite.SqliteCommand c = archivio.Connessione.CreateCommand())
             {
                 c.CommandText = "SELECT id FROM messaggi";
-                using Microsoft.Data.Sqlite.SqliteDataReader r2 = c.ExecuteReader();
-                while (r2.Read())
+                using Microsoft.Data.Sqlite.SqliteDataReader r = c.ExecuteReader();
+                while (r.Read())
                 {
-                    idesistenti.Add(r2.GetInt64(0));
+                    idesistenti.Add(r.GetInt64(0));
                 }
             }
-            string percorso2 = Path.Combine(Archivio.Cartelladatifnz(), "allegati");
-            DirectoryInfo root = new DirectoryInfo(percorso2);
+            string percorso = Path.Combine(Archivio.Cartelladatifnz(), "allegati");
+            DirectoryInfo root = new DirectoryInfo(percorso);
             int cartellerimosse = 0;
             long bytesliberati = 0L;
             if (root.Exists)

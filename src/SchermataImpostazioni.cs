@@ -39,9 +39,9 @@ internal static class SchermataImpostazioni
         string url = Impostazioni.Glourlcrealink, firma = Impostazioni.Glofirmagenerale, suoneria = Impostazioni.Glosuoneriagenerale;
         string modalitapulsanti = Impostazioni.Glomodalitapulsanti;
         Dictionary<string, bool> direttilettura = new Dictionary<string, bool>(), direttilista = new Dictionary<string, bool>();
-        List<string> ordinelettura = Impostazioni.Analizzaordinefnz(Impostazioni.Glordineazionilettura, Impostazioni.Chiaviazionilletturafnz());
+        List<string> ordinelettura = Impostazioni.Analizzaordinefnz(Impostazioni.Glordineazionilettura, Impostazioni.Chiaviazioniletturafnz());
         List<string> ordinelista = Impostazioni.Analizzaordinefnz(Impostazioni.Glordineazionilista, Impostazioni.Chiaviazionilistafnz());
-        ImpostazioniAzioni.Inizializzadirettifnz(Impostazioni.Glopulsantidirettilettura, direttilettura, Impostazioni.Chiaviazionilletturafnz());
+        ImpostazioniAzioni.Inizializzadirettifnz(Impostazioni.Glopulsantidirettilettura, direttilettura, Impostazioni.Chiaviazioniletturafnz());
         ImpostazioniAzioni.Inizializzadirettifnz(Impostazioni.Glopulsantidirettilista, direttilista, Impostazioni.Chiaviazionilistafnz());
         bool richiedeconfermaelimina = Impostazioni.Glorichiedeconfermaelimina;
         int durataavvisoannullaeliminazionesec = Impostazioni.Glodurataavvisoannullaeliminazionesec;

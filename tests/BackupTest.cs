@@ -15,7 +15,7 @@ public class BackupTest : Ambiente
         Assert.True(BackupEsportazione.Copiaprotettafnz(file));
 
         archivio.Eliminacontofnz(id);
-        Impostazioni.Togliioverridefnz("righeanteprima", id);
+        Impostazioni.Toglioverridefnz("righeanteprima", id);
         EsitoCopia errata = BackupEsportazione.Ripristinacopiafnz(file, "sbagliata");
         Assert.False(errata.Riuscito);
         Assert.Equal("Password errata o file danneggiato.", errata.Messaggio);

@@ -39,7 +39,7 @@ public class ImpostazioniTest : Ambiente
         Assert.True(Impostazioni.Leggibooldoppiofnz("mostraimmagini", false, 7));
         Assert.True(Impostazioni.Personalizzatafnz("righeanteprima", 7));
 
-        Impostazioni.Togliioverridefnz("righeanteprima", 7);
+        Impostazioni.Toglioverridefnz("righeanteprima", 7);
         Riavvia();
         Assert.False(Impostazioni.Personalizzatafnz("righeanteprima", 7));
         Assert.Equal(2, Impostazioni.Leggiintdoppiofnz("righeanteprima", 2, 7));

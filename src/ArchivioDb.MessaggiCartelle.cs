@@ -223,7 +223,7 @@ partial class ArchivioDb
         c.ExecuteNonQuery();
     }
 
-    // Cartella di riferimento per la tipologia (INBOX/SENT/DRAFTS/TRASH)
+    // Cartella di riferimento per la tipologia (INBOX/SENT/BOZZE/CESTINO/SPAM)
     internal Cartella Cartellapertipofnz(long contoid, string tipo)
     {
         // Returns the first folder by id of that type, or null.
@@ -358,12 +358,12 @@ partial class ArchivioDb
     internal long Salvabozzafnz(long id, long contoid, string dati)
     {
         // Every save stamps the UTC time in milliseconds; the list is ordered by this stamp.
-        long oggi = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+        long adesso = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         if (id == 0)
         {
             using SqliteCommand c = Connessione.CreateCommand();
             c.CommandText = "INSERT INTO bozze(contoid,dati,modificata) VALUES(@contoid,@dati,@modificata)";
-            c.Parameters.AddWithValue("@contoid", contoid); c.Parameters.AddWithValue("@dati", dati); c.Parameters.AddWithValue("@modificata", oggi);
+            c.Parameters.AddWithValue("@contoid", contoid); c.Parameters.AddWithValue("@dati", dati); c.Parameters.AddWithValue("@modificata", adesso);
             c.ExecuteNonQuery();
             return Ultimoidinseritofnz();
         }
@@ -372,7 +372,7 @@ partial class ArchivioDb
             using (SqliteCommand c = Connessione.CreateCommand())
             {
                 c.CommandText = "UPDATE bozze SET contoid=@contoid, dati=@dati, modificata=@modificata WHERE id=@id";
-                c.Parameters.AddWithValue("@contoid", contoid); c.Parameters.AddWithValue("@dati", dati); c.Parameters.AddWithValue("@modificata", oggi);
+                c.Parameters.AddWithValue("@contoid", contoid); c.Parameters.AddWithValue("@dati", dati); c.Parameters.AddWithValue("@modificata", adesso);
                 c.Parameters.AddWithValue("@id", id);
                 c.ExecuteNonQuery();
             }

@@ -45,13 +45,13 @@ internal static class Credenziali
                     ["dettaglio"] = dettaglio.Length > Glolunghezzamaxdettaglio ? dettaglio.Substring(0, Glolunghezzamaxdettaglio) : dettaglio,
                 };
                 registri.Add(voce);
-                // Only the newest Glovoicimaxlog entries are kept, e.g. with 501 entries the loop
+                // Only the newest Glovocimaxlog entries are kept, e.g. with 501 entries the loop
                 // copies indices 1 to 500. DeepClone is needed because a node already belonging to
                 // one JsonArray cannot be added to another.
-                if (registri.Count > Glovoicimaxlog)
+                if (registri.Count > Glovocimaxlog)
                 {
                     JsonArray tenute = [];
-                    for (int n = registri.Count - Glovoicimaxlog; n < registri.Count; n++) tenute.Add(registri[n]!.DeepClone());
+                    for (int n = registri.Count - Glovocimaxlog; n < registri.Count; n++) tenute.Add(registri[n]!.DeepClone());
                     registri = tenute;
                 }
                 // Writing to a side file and then moving it over the log means a crash mid-write
@@ -221,14 +221,14 @@ internal static class Credenziali
         int tentativimassimi = 3;
         // Each attempt gets 20 seconds; with three attempts and two 2-second pauses a call can
         // take about 64 seconds before failing.
-        int tetompotentativoms = 20000;
+        int tempotentativoms = 20000;
         int pausatratentativims = 2000;
         Exception errore = new InvalidOperationException("errore token OAuth2 Microsoft");
         for (int tentativo = 1; tentativo <= tentativimassimi; tentativo++)
         {
             try
             {
-                using CancellationTokenSource cts = new CancellationTokenSource(tetompotentativoms);
+                using CancellationTokenSource cts = new CancellationTokenSource(tempotentativoms);
                 return await Eseguitentativorichiestatokenmsfnz(corpo, cts.Token);
             }
             catch (OperationCanceledException)
@@ -284,7 +284,7 @@ internal static class Credenziali
     static string Glosessionelog = "";
     static readonly object Glolucchettolog = new object();
     const string Glonomefilelog = "log_PrileRix.json";
-    const int Glovoicimaxlog = 500;
+    const int Glovocimaxlog = 500;
     /// dettaglio del log troncato a 1500 caratteri
     const int Glolunghezzamaxdettaglio = 1500;
     internal static string Glooauthmsclientid =
