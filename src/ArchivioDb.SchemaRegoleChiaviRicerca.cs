@@ -514,7 +514,7 @@ partial class ArchivioDb
             {
                 // Blocks are paged by OFFSET in date order. Rows inserted or deleted between
                 // blocks can shift pages and cause skips or repeats.
-                c.CommandText = $"SELECT id FROM messaggi {clausola} ORDER BY dataora DESC LIMIT {Ricerca.Glodimensioneblocoricercafnz} OFFSET {scostamento}";
+                c.CommandText = $"SELECT id FROM messaggi {clausola} ORDER BY dataora DESC LIMIT {Ricerca.Glodimensionebloccoricerca} OFFSET {scostamento}";
                 for (int i = 0; i < vals.Count; i++) c.Parameters.AddWithValue("@a" + i, vals[i]);
                 using SqliteDataReader r = c.ExecuteReader();
                 while (r.Read()) blocco.Add(r.GetInt64(0));
@@ -522,9 +522,9 @@ partial class ArchivioDb
             if (blocco.Count == 0) break;
             risultato.AddRange(blocco);
             if (alblocco != null) alblocco(blocco);
-            scostamento += Ricerca.Glodimensioneblocoricercafnz;
+            scostamento += Ricerca.Glodimensionebloccoricerca;
             // A short block is the last one, which saves one empty query.
-            if (blocco.Count < Ricerca.Glodimensioneblocoricercafnz) break;
+            if (blocco.Count < Ricerca.Glodimensionebloccoricerca) break;
         }
         return risultato;
     }

@@ -58,12 +58,12 @@ namespace PrileRix
                 Dictionary<string, string> parametri = Analizzaquerystringfnz(contesto.Request.Url?.Query ?? "");
                 // The browser is always answered, even for errors, so the tab does not hang.
                 string pagina = parametri.ContainsKey("error") ? "<html><body>Login annullato o rifiutato. Puoi chiudere questa finestra.</body></html>" : parametri.ContainsKey("code") ? "<html><body>Login completato. Puoi chiudere questa finestra.</body></html>" : "<html><body>Richiesta non riconosciuta.</body></html>";
-                byte[] byteslocali = System.Text.Encoding.UTF8.GetBytes(pagina);
+                byte[] bytespagina = System.Text.Encoding.UTF8.GetBytes(pagina);
                 contesto.Response.ContentType = "text/html; charset=utf-8";
-                contesto.Response.ContentLength64 = byteslocali.Length;
+                contesto.Response.ContentLength64 = bytespagina.Length;
                 using (Stream risposta = contesto.Response.OutputStream)
                 {
-                    await risposta.WriteAsync(byteslocali, 0, byteslocali.Length);
+                    await risposta.WriteAsync(bytespagina, 0, bytespagina.Length);
                 }
                 if (parametri.TryGetValue("error", out string? errore))
                 {

@@ -236,7 +236,7 @@ internal static class ConfigurazioneGuidata
             }
 
             avviso = null;
-            provider = RiconoscimentoProvider.Riconosciprovidefnz(indirizzo);
+            provider = RiconoscimentoProvider.Riconosciproviderfnz(indirizzo);
             passo = 2;
             ridisegna();
         }

@@ -154,7 +154,7 @@ namespace PrileRix
         internal static async Task<ImapClient> Connettiimapfnz(Account a, string password, bool inattesa = false)
         {
             ImapClient client = new ImapClient();
-            client.Timeout = inattesa ? -1 : 40000;
+            client.Timeout = inattesa ? Timeout.Infinite : 40000;
             // Any value other than "SSL" means STARTTLS, so unknown settings never fall back to
             // plaintext.
             SecureSocketOptions opzioni = a.Imapsicurezza == "SSL" ? SecureSocketOptions.SslOnConnect : SecureSocketOptions.StartTls;

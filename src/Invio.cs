@@ -228,7 +228,7 @@ internal static class Invio
     internal static long Limitebytescontofnz(Account conto)
     {
         if (conto.Limiteallegati > 0) return conto.Limiteallegati;
-        (string chiave, int generale) = RiconoscimentoProvider.Riconosciprovidefnz(conto.Indirizzo)?.Nome switch
+        (string chiave, int generale) = RiconoscimentoProvider.Riconosciproviderfnz(conto.Indirizzo)?.Nome switch
         {
             "Gmail" => ("sogliagmail", Impostazioni.Glosogliagmail),
             "Hotmail / Outlook" => ("sogliaoutlook", Impostazioni.Glosoglieoutlook),

@@ -507,7 +507,7 @@ internal static class ModificaAccount
 
 			}
 
-			var p = RiconoscimentoProvider.Riconosciprovidefnz(indirizzo);
+			var p = RiconoscimentoProvider.Riconosciproviderfnz(indirizzo);
 
 			provider = p;
 

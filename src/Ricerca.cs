@@ -24,56 +24,55 @@ internal static class Ricerca
     /// si interrompe al raggiungimento del limite massimo configurato.
     internal static async Task<List<long>> Cercaonlinefnz(OpzioneAmbito ambito, string testo, string mittente, long dalmillis, bool conallegati, bool nonlette, bool operatoreor = false, bool esatta = false, int ambitotesto = 0, int ambitoindirizzo = 0, Action<long>? alnuovoid = null, Action<int, int, int, int>? alprogresso = null, Func<bool>? continua = null)
     {
-        // flusso: individua account valido e password, apre la sessione IMAP per ciascun account
         var trovati = new List<long>();
         var archivio = ArchivioAccesso.Archiviofnz();
         // predicati derivati dal testo, combinati con i criteri
-        var predicati = new List<MailKit.Search.SearchQuery>();
+        var predicati = new List<SearchQuery>();
         // Splitting on null separators breaks on any whitespace; empty entries are dropped, so a
         // blank or whitespace-only text yields no words and adds no text predicate.
         var parole = testo.Trim().Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries).ToList();
         if (parole.Count > 0)
         {
             // le parole sono combinate per AND, oppure per OR con l'operatore OR
-            var testiparola = parole.Select<string, MailKit.Search.SearchQuery>(parola => ambitotesto switch
+            var testiparola = parole.Select<string, SearchQuery>(parola => ambitotesto switch
             {
                 // senza ambito il testo va cercato in oggetto, mittente, corpo e destinatari
-                1 => MailKit.Search.SearchQuery.SubjectContains(parola),
-                2 => MailKit.Search.SearchQuery.BodyContains(parola),
-                _ => MailKit.Search.SearchQuery.SubjectContains(parola).Or(MailKit.Search.SearchQuery.FromContains(parola)).Or(MailKit.Search.SearchQuery.BodyContains(parola)).Or(MailKit.Search.SearchQuery.ToContains(parola))
+                1 => SearchQuery.SubjectContains(parola),
+                2 => SearchQuery.BodyContains(parola),
+                _ => SearchQuery.SubjectContains(parola).Or(SearchQuery.FromContains(parola)).Or(SearchQuery.BodyContains(parola)).Or(SearchQuery.ToContains(parola))
             }).ToList();
             // The word list is non-empty here, so index 0 is safe; for words a, b, c with OR the
             // result is (a OR b) OR c, otherwise (a AND b) AND c.
-            var testo0 = testiparola[0];
+            var predicatotesto = testiparola[0];
             for (var i = 1; i < testiparola.Count; i++)
-                testo0 = operatoreor ? testo0.Or(testiparola[i]) : testo0.And(testiparola[i]);
-            predicati.Add(testo0);
+                predicatotesto = operatoreor ? predicatotesto.Or(testiparola[i]) : predicatotesto.And(testiparola[i]);
+            predicati.Add(predicatotesto);
         }
         if (!string.IsNullOrWhiteSpace(mittente))
         {
             var m = mittente.Trim();
             // Values 1 and 2 search only To or Cc, 3 searches From, To and Cc together, and any
             // other value falls back to From only.
-            MailKit.Search.SearchQuery mittenteq = ambitoindirizzo switch
+            SearchQuery mittenteq = ambitoindirizzo switch
             {
-                1 => MailKit.Search.SearchQuery.ToContains(m),
-                2 => MailKit.Search.SearchQuery.CcContains(m),
-                3 => MailKit.Search.SearchQuery.FromContains(m).Or(MailKit.Search.SearchQuery.ToContains(m)).Or(MailKit.Search.SearchQuery.CcContains(m)),
-                _ => MailKit.Search.SearchQuery.FromContains(m)
+                1 => SearchQuery.ToContains(m),
+                2 => SearchQuery.CcContains(m),
+                3 => SearchQuery.FromContains(m).Or(SearchQuery.ToContains(m)).Or(SearchQuery.CcContains(m)),
+                _ => SearchQuery.FromContains(m)
             };
             predicati.Add(mittenteq);
         }
         // Zero or a negative value means no start date; the milliseconds are read as Unix epoch
         // time and turned into UTC before the date criterion is built.
         if (dalmillis > 0)
-            predicati.Add(MailKit.Search.SearchQuery.DeliveredAfter(DateTimeOffset.FromUnixTimeMilliseconds(dalmillis).UtcDateTime));
+            predicati.Add(SearchQuery.DeliveredAfter(DateTimeOffset.FromUnixTimeMilliseconds(dalmillis).UtcDateTime));
         if (nonlette)
-            predicati.Add(MailKit.Search.SearchQuery.NotSeen);
+            predicati.Add(SearchQuery.NotSeen);
         // With no text, address, date or unread criterion there is nothing to send, so no account
         // is contacted and the list is empty; the attachment flag alone never starts a search.
         if (predicati.Count == 0)
             return trovati;
-        MailKit.Search.SearchQuery predicato = predicati[0];
+        SearchQuery predicato = predicati[0];
         for (var i = 1; i < predicati.Count; i++)
             predicato = predicato.And(predicati[i]);
         // A chosen account id that is not found gives an empty list, so the search ends after
@@ -82,57 +81,56 @@ internal static class Ricerca
         // One filter for the progress total, the folders visited and an account that cannot be
         // reached, so the total agrees with the folders counted as done.
         List<Cartella> Cartelledacercarefnz(long contoid) => archivio.Elencacartellefnz(contoid).Where(k => k.Tipo != "TUTTI" && (ambito.Cartellaid != 0 ? k.Id == ambito.Cartellaid : k.Tipo != "CESTINO")).ToList();
-        var paginetotali = conti.Sum(c => Cartelledacercarefnz(c.Id).Count);
-        var paginefatte = 0;
-        alprogresso?.Invoke(paginefatte, paginetotali, 0, 0);
+        var cartelletotali = conti.Sum(c => Cartelledacercarefnz(c.Id).Count);
+        var cartellefatte = 0;
+        alprogresso?.Invoke(cartellefatte, cartelletotali, 0, 0);
         foreach (var conto in conti)
         {
             // Both the cancel callback and the result cap are checked before each account and
             // again before each folder, so the list can pass the cap by at most one folder's
             // results.
-            if (continua?.Invoke() == false || trovati.Count >= Glolimitemassimoricercaonlinefnz)
+            if (continua?.Invoke() == false || trovati.Count >= Glolimitemassimoricercaonline)
                 break;
             ImapClient? imap = null;
             try
             {
-                // flusso: ricerca solo nelle cartelle selezionate (una cartella specifica o tutte tranne Tutti e Cestino), con predicato e intestazioni leggere
                 var password = await Credenziali.Passwordcontofnz(conto);
-                // flusso: connessione online dedicata invece del servizio di sync, non disturbato dalla ricerca
+                // connessione online dedicata invece del servizio di sync, non disturbato dalla ricerca
                 imap = await Connessioni.Connettiimapfnz(conto, password);
                 var cartelle = Cartelledacercarefnz(conto.Id);
                 foreach (var k in cartelle)
                 {
-                    if (continua?.Invoke() == false || trovati.Count >= Glolimitemassimoricercaonlinefnz)
+                    if (continua?.Invoke() == false || trovati.Count >= Glolimitemassimoricercaonline)
                         break;
                     IMailFolder? cartella = null;
                     try
                     {
                         // The folder is looked up by its stored name, so a folder renamed on the
                         // server since it was saved fails here and is logged and skipped.
-                        cartella = await ((MailStore)imap).GetFolderAsync(k.Nome);
+                        cartella = await imap.GetFolderAsync(k.Nome);
                         await cartella.OpenAsync(FolderAccess.ReadOnly);
                         var uidrisultato = await cartella.SearchAsync(predicato);
                         // Only the 100 highest UIDs per folder are kept, usually the newest
                         // messages, whatever the result cap.
-                        var tuttiuid = uidrisultato.OrderByDescending(u => u.Id).Take(100).ToList();
-                        if (tuttiuid.Count > 0)
+                        var uidrecenti = uidrisultato.OrderByDescending(u => u.Id).Take(100).ToList();
+                        if (uidrecenti.Count > 0)
                         {
-                            // flusso: solo le intestazioni, senza recuperare il corpo
-                            var importati = await cartella.FetchAsync(tuttiuid, Sincronizzazione.Profilointestazionifnz());
-                            alprogresso?.Invoke(paginefatte, paginetotali, 0, importati.Count);
+                            // solo le intestazioni, senza recuperare il corpo
+                            var importati = await cartella.FetchAsync(uidrecenti, Sincronizzazione.Profilointestazionifnz());
+                            alprogresso?.Invoke(cartellefatte, cartelletotali, 0, importati.Count);
                             var completati = 0;
                             foreach (var riassunto in importati)
                             {
                                 if (continua?.Invoke() == false)
                                     break;
                                 completati++;
-                                alprogresso?.Invoke(paginefatte, paginetotali, completati, importati.Count);
+                                alprogresso?.Invoke(cartellefatte, cartelletotali, completati, importati.Count);
                                 // The whole-word check runs only for subject-only searches with at
                                 // least one word; other scopes keep the server's substring
                                 // matches.
                                 if (esatta && ambitotesto == 1 && parole.Count > 0)
                                 {
-                                    // flusso: sul server la ricerca in oggetto è per sottostringa, quindi il confronto
+                                    // sul server la ricerca in oggetto è per sottostringa, quindi il confronto
                                     // esatto deve essere re-filtrato in locale
                                     var oggetto = riassunto.Envelope?.Subject ?? "";
                                     // Each word is regex-escaped and wrapped in word boundaries,
@@ -182,8 +180,8 @@ internal static class Ricerca
                         catch (Exception) { }  // sessione già chiusa o in errore: il conteggio va comunque aggiornato
                         // The counter goes up even when the folder failed or was cancelled, so
                         // progress can reach the total.
-                        paginefatte++;
-                        alprogresso?.Invoke(paginefatte, paginetotali, 0, 0);
+                        cartellefatte++;
+                        alprogresso?.Invoke(cartellefatte, cartelletotali, 0, 0);
                     }
                 }
             }
@@ -191,8 +189,8 @@ internal static class Ricerca
             {
                 Credenziali.Registralogfnz("Cercaonlinefnz", $"account {conto.Id}", "errore", ekc.GetType().Name);
                 // An account that could not be reached counts its folders as done, so progress still reaches the total.
-                paginefatte += Cartelledacercarefnz(conto.Id).Count;
-                alprogresso?.Invoke(paginefatte, paginetotali, 0, 0);
+                cartellefatte += Cartelledacercarefnz(conto.Id).Count;
+                alprogresso?.Invoke(cartellefatte, cartelletotali, 0, 0);
             }
             finally
             {
@@ -204,9 +202,7 @@ internal static class Ricerca
         return trovati;
     }
 
-    /// <summary>
-    /// This value is not read in this method.
-    /// </summary>
-    internal static int Glodimensioneblocoricercafnz = 50;
-    internal static int Glolimitemassimoricercaonlinefnz = 500;
+    /// <summary>Righe per blocco della ricerca locale nell'archivio.</summary>
+    internal static int Glodimensionebloccoricerca = 50;
+    internal static int Glolimitemassimoricercaonline = 500;
 }

@@ -18,12 +18,12 @@ namespace PrileRix
     internal static class RiconoscimentoProvider
     {
         /// <summary>Cerca i parametri del provider per l'indirizzo di posta inserito o restituisce null se il provider non e' riconosciuto automaticamente.</summary>
-        internal static ParametriProvider? Riconosciprovidefnz(string indirizzo)
+        internal static ParametriProvider? Riconosciproviderfnz(string indirizzo)
         {
             // Everything after the first '@' is the domain; with no '@' the domain is empty and no
             // rule below matches, so the result is null.
-            int quinto = indirizzo.IndexOf('@');
-            string dominio = (quinto >= 0 ? indirizzo.Substring(quinto + 1) : "").ToLowerInvariant().Trim();
+            int chiocciola = indirizzo.IndexOf('@');
+            string dominio = (chiocciola >= 0 ? indirizzo.Substring(chiocciola + 1) : "").ToLowerInvariant().Trim();
             if (dominio == "gmail.com" || dominio == "googlemail.com")
             {
                 return new ParametriProvider { Nome = "Gmail", Imaphost = "imap.gmail.com", Imapporta = 993, Imapsicurezza = "SSL",
