@@ -9,7 +9,7 @@ internal static class AnalisiSospetta
 {
     // Domini noti, usati per smascherare il typosquatting. Un dominio simile ma non
     // identico è il segno di frode più tipico (tipicamente phishing).
-    static readonly List<string> Glodomininotitipo = new()
+    static readonly List<string> Glodomininoti = new()
     {
         "google.com", "gmail.com", "yahoo.com", "outlook.com", "hotmail.com", "live.com",
         "microsoft.com", "apple.com", "amazon.com", "paypal.com", "ebay.com", "facebook.com",
@@ -39,7 +39,7 @@ internal static class AnalisiSospetta
         var visti = new HashSet<string>();
         // Only quoted attribute values are captured; an unquoted href is skipped, and a value
         // ending at the first quote of either kind stops there.
-        foreach (System.Text.RegularExpressions.Match mm in Regex.Matches(html, @"(?:href|src|action)\s*=\s*[""']([^""']+)[""']", RegexOptions.IgnoreCase))
+        foreach (Match mm in Regex.Matches(html, @"(?:href|src|action)\s*=\s*[""']([^""']+)[""']", RegexOptions.IgnoreCase))
         {
             string u = mm.Groups[1].Value.Trim();
             // Only absolute http(s) links are kept, so relative paths, mailto: and data: URIs
@@ -54,11 +54,11 @@ internal static class AnalisiSospetta
     }
 
     // CACCIA GLI URL LIBERI nel testo in chiaro (quelli che non sono dentro un tag HTML).
-    internal static List<string> Estrailinkplaintefnz(string testo)
+    internal static List<string> Estrailinktestofnz(string testo)
     {
         var link = new List<string>();
         var visti = new HashSet<string>();
-        foreach (System.Text.RegularExpressions.Match mm in Regex.Matches(testo, @"https?://[^\s""'<>)\]]+"))
+        foreach (Match mm in Regex.Matches(testo, @"https?://[^\s""'<>)\]]+"))
         {
             string u = mm.Value.TrimEnd('.', ',', ';', ')', ']');
             if (visti.Add(u)) link.Add(u);
@@ -67,7 +67,7 @@ internal static class AnalisiSospetta
     }
 
     // CONTROLLA UN LINK sospetto: annota un motivo per ogni indizio trovato nell'indirizzo.
-    internal static Verdetto Controllalinkhtmlfnz(string url)
+    internal static Verdetto Controllalinkfnz(string url)
     {
         var motivi = new List<string>();
         try
@@ -103,7 +103,7 @@ internal static class AnalisiSospetta
                 // Only the last two labels are compared, so "paypal.co.uk" is reduced to "co.uk"
                 // and "login.paypa1.com" to "paypa1.com".
                 string secondoLivello = parti[^2] + "." + parti[^1];
-                string? simile = VerificaMittente.Dominiosospettosimilarefnz(secondoLivello, Glodomininotitipo);
+                string? simile = VerificaMittente.Dominiosospettosimilarefnz(secondoLivello, Glodomininoti);
                 // An exact match with a known domain is not a finding; only a near miss is
                 // reported.
                 if (simile != null && simile != secondoLivello)
@@ -115,7 +115,7 @@ internal static class AnalisiSospetta
         // A relative or malformed URL ends up here with the single reason "URL non leggibile", so
         // it is still flagged at level 1.
         if (motivi.Count == 0) return new Verdetto();
-        return new Verdetto { Livello = 1, Modalita = "A", Motivi = motivi };
+        return new Verdetto { Livello = VerificaMittente.Livellogiallo, Modalita = "A", Motivi = motivi };
     }
 
     // CONTROLLA IL NOME di un allegato: estensione eseguibile o doppia estensione ingannevole.
@@ -132,8 +132,8 @@ internal static class AnalisiSospetta
                 // The root must itself end in a 2-5 character extension: "fattura.pdf.exe" is
                 // level 2, "setup.exe" is level 1.
                 if (Regex.IsMatch(radice, @"\.[a-z0-9]{2,5}$"))
-                    return new Verdetto { Livello = 2, Modalita = "A", Motivi = new List<string> { "Doppia estensione + eseguibile: inganno probabile (" + e + ")" } };
-                return new Verdetto { Livello = 1, Modalita = "A", Motivi = new List<string> { "Tipo eseguibile o script: " + e } };
+                    return new Verdetto { Livello = VerificaMittente.Livellorosso, Modalita = "A", Motivi = new List<string> { "Doppia estensione + eseguibile: inganno probabile (" + e + ")" } };
+                return new Verdetto { Livello = VerificaMittente.Livellogiallo, Modalita = "A", Motivi = new List<string> { "Tipo eseguibile o script: " + e } };
             }
         return new Verdetto();
     }
@@ -145,9 +145,9 @@ internal static class AnalisiSospetta
         // matched.
         string t = tipomime.ToLowerInvariant().Split(';')[0].Trim();
         if (Glotipiarchiviosospetti.Contains(t))
-            return new Verdetto { Livello = 1, Modalita = "A", Motivi = new List<string> { "Archivio compresso: verificare il contenuto" } };
+            return new Verdetto { Livello = VerificaMittente.Livellogiallo, Modalita = "A", Motivi = new List<string> { "Archivio compresso: verificare il contenuto" } };
         if (t == "application/octet-stream")
-            return new Verdetto { Livello = 1, Modalita = "A", Motivi = new List<string> { "Tipo sconosciuto (binario generico)" } };
+            return new Verdetto { Livello = VerificaMittente.Livellogiallo, Modalita = "A", Motivi = new List<string> { "Tipo sconosciuto (binario generico)" } };
         return new Verdetto();
     }
 
@@ -185,9 +185,9 @@ internal static class AnalisiSospetta
         {
             // Links found in both the HTML and the text are checked only once, because of the
             // Distinct.
-            foreach (string link in Estrailinkhtmlfnz(m.Corpohtml).Concat(Estrailinkplaintefnz(m.Corpotesto)).Distinct())
+            foreach (string link in Estrailinkhtmlfnz(m.Corpohtml).Concat(Estrailinktestofnz(m.Corpotesto)).Distinct())
             {
-                var v = Controllalinkhtmlfnz(link);
+                var v = Controllalinkfnz(link);
                 if (v.Livello > 0) verdetti.Add(v);
             }
         }

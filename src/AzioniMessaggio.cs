@@ -19,17 +19,17 @@ internal static class AzioniMessaggio
     /// eccezione non prevista viene trattenuta e registrata nel diario (visibile in
     /// Assistenza → registro delle operazioni), invece di diventare non osservata e
     /// ammazzare tutta l'applicazione.</summary>
-    internal static void Lanciasicurofnz(string procedura, System.Func<System.Threading.Tasks.Task> blocco)
+    internal static void Lanciasicurofnz(string procedura, Func<Task> blocco)
     {
         // Fire-and-forget: the task is discarded on purpose, so the try/catch inside is the only
         // thing that observes its failures.
-        _ = System.Threading.Tasks.Task.Run(async () =>
+        _ = Task.Run(async () =>
         {
             try
             {
                 await blocco();
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 // Only the exception type is logged, not its message.
                 Credenziali.Registralogfnz(procedura, "tentativo immediato", "errore", ex.GetType().Name);
@@ -118,7 +118,7 @@ internal static class AzioniMessaggio
             // the deletion goes on.
             ToastNotificationManager.History.Remove(m.Id.ToString());
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             Credenziali.Registralogfnz("Eliminamessaggioserverfnz", "rimozione notifica", "errore", ex.GetType().Name);
         }
@@ -166,7 +166,7 @@ internal static class AzioniMessaggio
     /// <summary>Elimina un messaggio e, fuori dal cestino e dallo spam, mostra per qualche
     /// secondo una notifica col tasto "Annulla": se si annulla, il messaggio torna nella
     /// cartella da cui l'utente lo aveva cancellato.</summary>
-    internal static void Eliminaconannullafnz(FormPrincipale host, Messaggio m, System.Action ridisegnafnz)
+    internal static void Eliminaconannullafnz(FormPrincipale host, Messaggio m, Action ridisegnafnz)
     {
         ArchivioDb archivio = ArchivioAccesso.Archiviofnz();
         // The folder is read before deleting, because the deletion changes m.Cartellaid and the
@@ -254,7 +254,7 @@ internal static class AzioniMessaggio
 
         string? nomefile = (p as MimePart)?.FileName;
         bool inallegato = p.ContentDisposition != null
-            && string.Equals(p.ContentDisposition.Disposition, "attachment", System.StringComparison.OrdinalIgnoreCase);
+            && string.Equals(p.ContentDisposition.Disposition, "attachment", StringComparison.OrdinalIgnoreCase);
         // A part counts as body text or HTML only if it is neither marked as an attachment nor
         // named. A named text file is kept as an attachment.
         if (!inallegato && nomefile == null)
@@ -279,7 +279,7 @@ internal static class AzioniMessaggio
         // con riferimenti tipo «cid:...» che il navigatore non saprebbe risolvere.
         string cidbase = (p.ContentId ?? "").Trim().TrimStart('<').TrimEnd('>');
         // A part that is neither MimePart nor MessagePart ends up with empty content.
-        byte[] contenuto = System.Array.Empty<byte>();
+        byte[] contenuto = Array.Empty<byte>();
         if (p is MimePart mparte)
         {
             using var ms = new MemoryStream();
@@ -299,7 +299,7 @@ internal static class AzioniMessaggio
         if (!inallegato && cidbase.Length > 0 && tipomime.StartsWith("image/") && dimensioneparte >= 1 && dimensioneparte <= Glolimiteimmagineinline)
         {
             // A repeated Content-Id overwrites the earlier image.
-            r.Immagini[cidbase] = "data:" + tipomime + ";base64," + System.Convert.ToBase64String(contenuto);
+            r.Immagini[cidbase] = "data:" + tipomime + ";base64," + Convert.ToBase64String(contenuto);
             return;
         }
         // Unnamed parts get a numbered fallback name. For example, with two attachments already
@@ -321,7 +321,7 @@ internal static class AzioniMessaggio
             if (r.Allegati.Any(x => x.Percorsolocale == percorsolocale)) percorsolocale = Path.Combine(cartella, (r.Allegati.Count + 1) + "_" + nomepulito);
             File.WriteAllBytes(percorsolocale, contenuto);
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             Credenziali.Registralogfnz("Esplorapartefnz", "salva allegato " + nomeallegato, "errore", ex.GetType().Name);
             // An empty path means nothing is on disk. Scaricaallegatofnz then downloads the part
@@ -364,7 +364,7 @@ internal static class AzioniMessaggio
         MimeMessage mime;
         try
         {
-            mime = await cartella.GetMessageAsync(new MailKit.UniqueId((uint)m.Uid));
+            mime = await cartella.GetMessageAsync(new UniqueId((uint)m.Uid));
         }
         catch (MessageNotFoundException)
         {
@@ -385,7 +385,7 @@ internal static class AzioniMessaggio
         foreach (KeyValuePair<string, string> immagine in raccolta.Immagini)
         {
             // Every occurrence is replaced, case-insensitively, so "CID:" references also resolve.
-            html = html.Replace("cid:" + immagine.Key, immagine.Value, System.StringComparison.OrdinalIgnoreCase);
+            html = html.Replace("cid:" + immagine.Key, immagine.Value, StringComparison.OrdinalIgnoreCase);
         }
         // Le immagini rimaste con un riferimento «cid:» (troppo grandi per restare
         // dentro il messaggio) risulterebbero rotte: si tolgono.
@@ -404,7 +404,7 @@ internal static class AzioniMessaggio
             testo = testo.Substring(0, 400_000);
         }
         // Le mail con un HTML enorme non tengono la versione HTML: resta solo il testo.
-        if (html.Length > 0 && System.Text.Encoding.UTF8.GetByteCount(html) > Glolimitehtml)
+        if (html.Length > 0 && Encoding.UTF8.GetByteCount(html) > Glolimitehtml)
         {
             html = "";
             testo = "[Mail troppo grande per la vista HTML]\n" + testo;
@@ -459,8 +459,8 @@ internal static class AzioniMessaggio
     {
         ArchivioDb archivio = ArchivioAccesso.Archiviofnz();
         // A missing account or folder throws before any connection is opened.
-        Account conto = archivio.Contoperidfnz(m.Contoid) ?? throw new System.Exception("contoid " + m.Contoid + " non trovato");
-        Cartella cartella = archivio.Cartellaperidfnz(m.Cartellaid) ?? throw new System.Exception("cartellaid " + m.Cartellaid + " non trovata");
+        Account conto = archivio.Contoperidfnz(m.Contoid) ?? throw new Exception("contoid " + m.Contoid + " non trovato");
+        Cartella cartella = archivio.Cartellaperidfnz(m.Cartellaid) ?? throw new Exception("cartellaid " + m.Cartellaid + " non trovata");
         MailKit.Net.Imap.ImapClient? store = null;
         IMailFolder? aperta = null;
         try
@@ -471,7 +471,7 @@ internal static class AzioniMessaggio
             await aperta.OpenAsync(FolderAccess.ReadOnly);
             await Scaricacorpodafolderfnz(aperta, m);
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             Credenziali.Registralogfnz("Scaricacorpofnz", "messaggio " + m.Id, "errore", ex.GetType().Name);
             // The error is logged and then rethrown, so callers such as Messaggiocompletoperidfnz
@@ -489,13 +489,13 @@ internal static class AzioniMessaggio
                     await aperta.CloseAsync(false);
                 }
             }
-            catch (System.Exception) {}
+            catch (Exception) {}
 
             try
             {
                 store?.Dispose();
             }
-            catch (System.Exception) {}
+            catch (Exception) {}
         }
     }
 
@@ -564,7 +564,7 @@ internal static class AzioniMessaggio
                         {
                             await Scaricacorpodafolderfnz(aperta, m);
                         }
-                        catch (System.Exception ex)
+                        catch (Exception ex)
                         {
                             Credenziali.Registralogfnz("Scaricacorpirecentifnz", "messaggio " + m.Id, "errore", ex.GetType().Name);
                         }
@@ -581,7 +581,7 @@ internal static class AzioniMessaggio
                         };
                     }
                 }
-                catch (System.Exception ex)
+                catch (Exception ex)
                 {
                     Credenziali.Registralogfnz("Scaricacorpirecentifnz", "cartella " + c.Nome, "errore", ex.GetType().Name);
                     // If the folder cannot be opened, all its messages count as done, so progress
@@ -599,11 +599,11 @@ internal static class AzioniMessaggio
                             await aperta.CloseAsync(false);
                         }
                     }
-                    catch (System.Exception) {}
+                    catch (Exception) {}
                 }
             }
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             // A connection or login failure ends the whole run, but the finally block still resets
             // progress.
@@ -615,7 +615,7 @@ internal static class AzioniMessaggio
             {
                 store?.Dispose();
             }
-            catch (System.Exception) {}
+            catch (Exception) {}
 
             // Progress always ends with Incorso false, even after an error, so the indicator does
             // not stay on.
@@ -642,15 +642,15 @@ internal static class AzioniMessaggio
         ArchivioDb archivio = ArchivioAccesso.Archiviofnz();
         try
         {
-            Account conto = archivio.Contoperidfnz(m.Contoid) ?? throw new System.Exception("contoid " + m.Contoid + " non trovato");
-            Cartella cartella = archivio.Cartellaperidfnz(m.Cartellaid) ?? throw new System.Exception("cartellaid " + m.Cartellaid + " non trovata");
+            Account conto = archivio.Contoperidfnz(m.Contoid) ?? throw new Exception("contoid " + m.Contoid + " non trovato");
+            Cartella cartella = archivio.Cartellaperidfnz(m.Cartellaid) ?? throw new Exception("cartellaid " + m.Cartellaid + " non trovata");
             string passwordpulita = await Credenziali.Passwordcontofnz(conto);
             using var store = await Connessioni.Connettiimapfnz(conto, passwordpulita, false);
             IMailFolder aperta = await store.GetFolderAsync(cartella.Nome);
             await aperta.OpenAsync(FolderAccess.ReadOnly);
             try
             {
-                MimeMessage mime = await aperta.GetMessageAsync(new MailKit.UniqueId((uint)m.Uid));
+                MimeMessage mime = await aperta.GetMessageAsync(new UniqueId((uint)m.Uid));
                 if (soloheader)
                 {
                     // Each header is on its own line, joined with CRLF as in a mail source.
@@ -670,10 +670,10 @@ internal static class AzioniMessaggio
                 {
                     await aperta.CloseAsync(false);
                 }
-                catch (System.Exception) {}
+                catch (Exception) {}
             }
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             // Errors come back as readable text rather than an exception, so the caller can show
             // them directly.
@@ -687,15 +687,15 @@ internal static class AzioniMessaggio
         ArchivioDb archivio = ArchivioAccesso.Archiviofnz();
         try
         {
-            Account conto = archivio.Contoperidfnz(m.Contoid) ?? throw new System.Exception("contoid " + m.Contoid + " non trovato");
-            Cartella cartella = archivio.Cartellaperidfnz(m.Cartellaid) ?? throw new System.Exception("cartellaid " + m.Cartellaid + " non trovata");
+            Account conto = archivio.Contoperidfnz(m.Contoid) ?? throw new Exception("contoid " + m.Contoid + " non trovato");
+            Cartella cartella = archivio.Cartellaperidfnz(m.Cartellaid) ?? throw new Exception("cartellaid " + m.Cartellaid + " non trovata");
             string passwordpulita = await Credenziali.Passwordcontofnz(conto);
             using var store = await Connessioni.Connettiimapfnz(conto, passwordpulita, false);
             IMailFolder aperta = await store.GetFolderAsync(cartella.Nome);
             await aperta.OpenAsync(FolderAccess.ReadOnly);
             try
             {
-                MimeMessage mime = await aperta.GetMessageAsync(new MailKit.UniqueId((uint)m.Uid));
+                MimeMessage mime = await aperta.GetMessageAsync(new UniqueId((uint)m.Uid));
                 using var ms = new MemoryStream();
                 mime.WriteTo(ms);
                 return ms.ToArray();
@@ -706,10 +706,10 @@ internal static class AzioniMessaggio
                 {
                     await aperta.CloseAsync(false);
                 }
-                catch (System.Exception) {}
+                catch (Exception) {}
             }
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             Credenziali.Registralogfnz("Scaricaemlfnz", "messaggio " + m.Id, "errore", ex.GetType().Name);
             // Null means the download failed; the reason is only in the log.
@@ -735,15 +735,15 @@ internal static class AzioniMessaggio
         string percorso = Path.Combine(cartella, nomepulito);
         // Another attachment of the message with the same name keeps its file: this one gets its own.
         if (archivio.Elencaallegatifnz(m.Id).Any(x => x.Id != al.Id && x.Percorsolocale == percorso)) percorso = Path.Combine(cartella, al.Id + "_" + nomepulito);
-        Account conto = archivio.Contoperidfnz(m.Contoid) ?? throw new System.Exception("contoid " + m.Contoid + " non trovato");
-        Cartella cartellamsg = archivio.Cartellaperidfnz(m.Cartellaid) ?? throw new System.Exception("cartellaid " + m.Cartellaid + " non trovata");
+        Account conto = archivio.Contoperidfnz(m.Contoid) ?? throw new Exception("contoid " + m.Contoid + " non trovato");
+        Cartella cartellamsg = archivio.Cartellaperidfnz(m.Cartellaid) ?? throw new Exception("cartellaid " + m.Cartellaid + " non trovata");
         string passwordpulita = await Credenziali.Passwordcontofnz(conto);
         using var store = await Connessioni.Connettiimapfnz(conto, passwordpulita, false);
         IMailFolder aperta = await store.GetFolderAsync(cartellamsg.Nome);
         await aperta.OpenAsync(FolderAccess.ReadOnly);
         try
         {
-            MimeMessage mime = await aperta.GetMessageAsync(new MailKit.UniqueId((uint)m.Uid));
+            MimeMessage mime = await aperta.GetMessageAsync(new UniqueId((uint)m.Uid));
             MimeEntity? p = mime.Body;
             if (al.Percorsoparte.Length > 0)
             {
@@ -781,7 +781,7 @@ internal static class AzioniMessaggio
             {
                 await aperta.CloseAsync(false);
             }
-            catch (System.Exception) {}
+            catch (Exception) {}
         }
     }
 }

@@ -206,7 +206,7 @@ internal static class ComponenteWebView
         bool web = url.StartsWith("http://", StringComparison.OrdinalIgnoreCase) || url.StartsWith("https://", StringComparison.OrdinalIgnoreCase);
         if (!web || Impostazioni.Gloanalisilinkattiva)
         {
-            Verdetto verdetto = web ? AnalisiSospetta.Controllalinkhtmlfnz(url)
+            Verdetto verdetto = web ? AnalisiSospetta.Controllalinkfnz(url)
                 : new Verdetto { Livello = 1, Motivi = { "Non e' un indirizzo web: puo' aprire un file o un programma del computer" } };
             // Any level above 0 asks for confirmation. The link opens only from the "Apri
             // comunque" button.

@@ -215,7 +215,7 @@ internal static class Invio
     }
 
     private static IEnumerable<InternetAddress> Indirizzifnz(string elenco) =>
-        Rubrica.Separaindirizzifnz(elenco).Select(d => (InternetAddress)new MailboxAddress(Rubrica.Nomedaindirizzofnz(d), Rubrica.Soloindirizzofnz(d)));
+        Rubrica.Separaindirizzifnz(elenco).Select(d => new MailboxAddress(Rubrica.Nomedaindirizzofnz(d), Rubrica.Soloindirizzofnz(d)));
 
     /// <summary>Quanto pesa un allegato nella mail: base64 (4 byte ogni 3) piu' un a capo ogni 76 caratteri.</summary>
     internal static long Pesomailfnz(long dimensione)

@@ -89,14 +89,14 @@ internal static class InvioProgrammato
     {
         // A new Bozza is built so that its attachment paths point to the private copies and not to
         // the original draft's files.
-        var da = new Bozza
+        var copia = new Bozza
         {
             Contoid = b.Contoid, A = b.A, Cc = b.Cc, Ccn = b.Ccn, Oggetto = b.Oggetto, Testo = b.Testo,
             Inrispostaa = b.Inrispostaa, Riferimenti = b.Riferimenti, Firmapgp = b.Firmapgp, Cifrapgp = b.Cifrapgp,
         };
-        da.Allegati.AddRange(Copiaallegatiperprogrammazionefnz(b));
+        copia.Allegati.AddRange(Copiaallegatiperprogrammazionefnz(b));
         var adb = ArchivioAccesso.Archiviofnz();
-        adb.Salvaprogrammatafnz(b.Contoid, datainvio.ToUnixTimeMilliseconds(), Invio.Bozzajsonfnz(da));
+        adb.Salvaprogrammatafnz(b.Contoid, datainvio.ToUnixTimeMilliseconds(), Invio.Bozzajsonfnz(copia));
         // The original draft is deleted only after the scheduled row has been saved. An id of 0
         // means there is no stored draft to remove.
         if (idbozzaoriginale != 0) adb.Eliminabozzafnz(idbozzaoriginale);
@@ -187,11 +187,4 @@ internal static class InvioProgrammato
         foreach (var p in adb.Elencaprogrammatefnz().Where(x => x.Stato == Glostatiininvio))
             adb.Aggiornastatoprogrammatafnz(p.Id, Glostatiinattesa);
     }
-}
-
-internal class Verdetto
-{
-    internal int Livello;
-    internal string Modalita = "A";
-    internal List<string> Motivi = new();
 }

@@ -46,7 +46,7 @@ internal static class MotoreCifratura
     /// </summary>
     private static string Improntafnz(PgpPublicKey chiave) => chiave.GetFingerprint().Select(b => b.ToString("X2")).Aggregate(new StringBuilder(), (sb, s) => sb.Append(s)).ToString();
 
-    internal static Task<(ChiaveCritto pubblica, ChiaveCritto privata)?> Generachiavidfnz(string nome, string indirizzo) =>
+    internal static Task<(ChiaveCritto pubblica, ChiaveCritto privata)?> Generachiavifnz(string nome, string indirizzo) =>
         Task.Run(() =>
         {
             try
@@ -60,7 +60,7 @@ internal static class MotoreCifratura
                 // the CifraturaCredenziali wrapping below. ExtractPrivateKey in signing and
                 // decryption passes the same empty array, so changing one side alone stops keys
                 // from unlocking.
-                PgpSecretKey secKey = new PgpSecretKey(16, PublicKeyAlgorithmTag.RsaGeneral, keyPair.Public, keyPair.Private,
+                PgpSecretKey secKey = new PgpSecretKey(PgpSignature.DefaultCertification, PublicKeyAlgorithmTag.RsaGeneral, keyPair.Public, keyPair.Private,
                     DateTime.UtcNow, userId, SymmetricKeyAlgorithmTag.Aes256, Array.Empty<char>(), null, null, new SecureRandom());
 
                 using MemoryStream pubStream = new MemoryStream();
@@ -98,7 +98,7 @@ internal static class MotoreCifratura
             }
             catch (Exception ex)
             {
-                Credenziali.Registralogfnz(nameof(Generachiavidfnz), "generazione chiave", "errore", ex.GetType().Name);
+                Credenziali.Registralogfnz(nameof(Generachiavifnz), "generazione chiave", "errore", ex.GetType().Name);
                 return null;
             }
         });
@@ -121,19 +121,19 @@ internal static class MotoreCifratura
                 while ((nextObj = fact.NextPgpObject()) != null)
                 {
                     if (nextObj is PgpPublicKeyRing r) { ring = r; break; }
-                    if (nextObj is PgpPublicKeyRingBundle bundle) { ring = bundle.GetKeyRings().Cast<PgpPublicKeyRing>().FirstOrDefault(); break; }
+                    if (nextObj is PgpPublicKeyRingBundle bundle) { ring = bundle.GetKeyRings().FirstOrDefault(); break; }
                 }
 
                 if (ring == null) return null;
 
                 PgpPublicKey key = ring.GetPublicKey();
-                string userId = key.GetUserIds().OfType<string>().FirstOrDefault() ?? "";
+                string userId = key.GetUserIds().FirstOrDefault() ?? "";
                 string impronta = Improntafnz(key);
                 // Expiry is counted from the key's creation time, as the validity period is.
                 long scadenza = key.GetValidSeconds() > 0 ? new DateTimeOffset(key.CreationTime, TimeSpan.Zero).ToUnixTimeMilliseconds() + (key.GetValidSeconds() * 1000L) : 0;
 
-                int ponte = userId.IndexOf('<');
-                string indirizzo = ponte >= 0 ? userId.Substring(ponte + 1).TrimEnd('>') : userId;
+                int apertura = userId.IndexOf('<');
+                string indirizzo = apertura >= 0 ? userId.Substring(apertura + 1).TrimEnd('>') : userId;
 
                 using MemoryStream norm = new MemoryStream();
                 // The ring is re-encoded to binary even when the input was ASCII-armored.
@@ -307,7 +307,7 @@ internal static class MotoreCifratura
         });
     }
 
-    internal static Task<(string stato, string detto)> Verificafirmaingressofnz(string corpo, string firma, string mittente)
+    internal static Task<(string stato, string motivo)> Verificafirmaingressofnz(string corpo, string firma, string mittente)
     {
         return Task.Run(() =>
         {
@@ -373,7 +373,7 @@ internal static class MotoreCifratura
 
                 if (next is not PgpEncryptedDataList encList) return null;
 
-                PgpPublicKeyEncryptedData? success = null;
+                PgpPublicKeyEncryptedData? trovato = null;
                 PgpPrivateKey? priKey = null;
 
                 // The first encrypted-data entry whose key ID is in this account's secret ring
@@ -386,16 +386,16 @@ internal static class MotoreCifratura
                         if (sk != null)
                         {
                             priKey = sk.ExtractPrivateKey(Array.Empty<char>());
-                            success = pkEnc;
+                            trovato = pkEnc;
                             break;
                         }
                     }
                 }
 
                 // Null means no entry was addressed to a key held by this account.
-                if (success == null || priKey == null) return null;
+                if (trovato == null || priKey == null) return null;
 
-                using var plain = success.GetDataStream(priKey);
+                using var plain = trovato.GetDataStream(priKey);
                 PgpObjectFactory litFact = new PgpObjectFactory(plain);
                 PgpObject lit = litFact.NextPgpObject();
 
@@ -410,7 +410,7 @@ internal static class MotoreCifratura
                 lds.CopyTo(chiaro);
                 // The integrity packet is checked once the data is read: data changed on the way, or
                 // sent without the packet, is not returned as the message.
-                if (!success.IsIntegrityProtected() || !success.Verify()) return null;
+                if (!trovato.IsIntegrityProtected() || !trovato.Verify()) return null;
                 // PGP/MIME (as Ciframessaggiofnz sends it) decrypts to a whole MIME message: its text is
                 // returned, not its source. Inline PGP decrypts to the text itself.
                 chiaro.Position = 0;
@@ -447,9 +447,8 @@ internal static class MotoreCifratura
     {
         List<string> avvisi = new List<string>();
         ArchivioDb db = ArchivioAccesso.Archiviofnz();
-        long lim = (long)Impostazioni.Glocifraturapreavvisoscadenzagiorni;
         // One day is 86,400,000 ms, so a 14-day notice gives a window of 1,209,600,000 ms.
-        long finestraMs = lim * 86400000L;
+        long finestraMs = Impostazioni.Glocifraturapreavvisoscadenzagiorni * 86400000L;
 
         // Only private keys with a set expiry are checked.
         foreach (ChiaveCritto ck in db.Elencachiavifnz().Where(k => k.Privata == 1 && k.Datascadenza > 0))
@@ -467,8 +466,8 @@ internal static class MotoreCifratura
     {
         // A null account, or the "nessuno" standard, gives false for both choices, whatever the
         // per-account flags say.
-        bool fir = Impostazioni.Glocifraturaattiva && conto != null && conto.Cifraturastandard != MotoreCifratura.Glostandardnessuno && conto.Cifraturafirmaauto == 1;
-        bool cif = Impostazioni.Glocifraturaattiva && conto != null && conto.Cifraturastandard != MotoreCifratura.Glostandardnessuno && conto.Cifraturacifraauto == 1;
+        bool fir = Impostazioni.Glocifraturaattiva && conto != null && conto.Cifraturastandard != Glostandardnessuno && conto.Cifraturafirmaauto == 1;
+        bool cif = Impostazioni.Glocifraturaattiva && conto != null && conto.Cifraturastandard != Glostandardnessuno && conto.Cifraturacifraauto == 1;
         return (fir, cif);
     }
 }

@@ -229,17 +229,17 @@ internal static class MotoreRegole
 
     internal static void Aggiungimittentespamfnz(string indirizzo)
     {
-        string indirizzocommerciale = indirizzo.Trim();
+        string indirizzopulito = indirizzo.Trim();
         // Duplicates are rejected case-insensitively; the address is stored with its original
         // casing.
-        if (indirizzocommerciale.Length == 0 || Mittenteinelencospamfnz(indirizzocommerciale)) return;
+        if (indirizzopulito.Length == 0 || Mittenteinelencospamfnz(indirizzopulito)) return;
 
         ArchivioDb archivio = ArchivioAccesso.Archiviofnz();
         Regola? regola = archivio.Elencoregolefnz().FirstOrDefault(r => r.Fissa);
         if (regola is null) return;
 
         var elenco = Elencomittentispamfnz();
-        elenco.Add(indirizzocommerciale);
+        elenco.Add(indirizzopulito);
         var condizione = regola.Condizioni.FirstOrDefault() ?? new CondizioneRegola { Regolaid = regola.Id, Campo = "MITTENTE", Operatore = "IN_ELENCO" };
         condizione.Valore = string.Join(";", elenco);
         // All conditions of the fixed rule are replaced by this single condition.
@@ -249,8 +249,8 @@ internal static class MotoreRegole
 
     internal static void Rimuovimittentespamfnz(string indirizzo)
     {
-        string indirizzocommerciale = indirizzo.Trim().ToLowerInvariant();
-        if (indirizzocommerciale.Length == 0) return;
+        string indirizzopulito = indirizzo.Trim().ToLowerInvariant();
+        if (indirizzopulito.Length == 0) return;
 
         ArchivioDb archivio = ArchivioAccesso.Archiviofnz();
         Regola? regola = archivio.Elencoregolefnz().FirstOrDefault(r => r.Fissa);
@@ -258,21 +258,21 @@ internal static class MotoreRegole
         if (regola is null || condizione is null) return;
 
         // Every entry equal to the address, ignoring case, is removed.
-        var elenco = Elencomittentispamfnz().Where(v => v.ToLowerInvariant() != indirizzocommerciale).ToList();
+        var elenco = Elencomittentispamfnz().Where(v => v.ToLowerInvariant() != indirizzopulito).ToList();
         condizione.Valore = string.Join(";", elenco);
         regola.Condizioni = new List<CondizioneRegola> { condizione };
         archivio.Salvaregolafnz(regola);
     }
 
     // ANTEPRIMA: conta i messaggi archiviati e quanti di essi verrebbero toccati dalle regole attive.
-    internal static async Task<(int Messaggi, int Datenti)> Anteprimaregolesullamailfnz()
+    internal static async Task<(int Messaggi, int Tocchi)> Anteprimaregolesullamailfnz()
     {
         return await Task.Run(() =>
         {
             ArchivioDb archivio = ArchivioAccesso.Archiviofnz();
             var regole = archivio.Elencoregolefnz().Where(r => r.Attiva).ToList();
             var account = archivio.Elencacontifnz();
-            int totale = 0, datenti = 0;
+            int totale = 0, tocchi = 0;
             foreach (var a in account)
             {
                 foreach (var c in archivio.Elencacartellefnz(a.Id))
@@ -284,11 +284,11 @@ internal static class MotoreRegole
                     foreach (var m in messaggi)
                     {
                         // The preview only counts matches; no action is executed.
-                        if (regole.Any(r => Regolasoddisfattafnz(r, m, a, archivio))) datenti++;
+                        if (regole.Any(r => Regolasoddisfattafnz(r, m, a, archivio))) tocchi++;
                     }
                 }
             }
-            return (totale, datenti);
+            return (totale, tocchi);
         });
     }
 

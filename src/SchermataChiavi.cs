@@ -59,7 +59,7 @@ internal static class SchermataChiavi
                     () => DialoghiChiavi.MostraDialogoGenera(host, async (nome, indirizzo) =>
                     {
                         (ChiaveCritto Pubblica, ChiaveCritto Privata)? coppia =
-                            await MotoreCifratura.Generachiavidfnz(nome, indirizzo);
+                            await MotoreCifratura.Generachiavifnz(nome, indirizzo);
                         // A null result means generation failed; nothing is saved and the list is
                         // left as it was.
                         if (coppia == null)

@@ -31,7 +31,7 @@ internal static class VerificaMittente
         "me.com", "protonmail.com", "proton.me", "gmx.com", "gmx.it", "zoho.com"
     ];
 
-    private static readonly List<string> Glosuffissidomoppi =
+    private static readonly List<string> Glosuffissidoppi =
     [
         "co.uk", "org.uk", "me.uk", "ac.uk", "gov.uk", "ltd.uk", "plc.uk", "co.jp", "ne.jp",
         "or.jp", "ac.jp", "go.jp", "co.kr", "co.in", "net.in", "org.in", "com.br", "net.br",
@@ -100,7 +100,7 @@ internal static class VerificaMittente
             return pulito;
         }
         string ultimidue = string.Join(".", parti.Skip(parti.Length - 2));
-        if (Glosuffissidomoppi.Contains(ultimidue) && parti.Length >= 3)
+        if (Glosuffissidoppi.Contains(ultimidue) && parti.Length >= 3)
         {
             return string.Join(".", parti.Skip(parti.Length - 3));
         }
@@ -160,12 +160,12 @@ internal static class VerificaMittente
     /// "Nome <utente@dominio>" sia un indirizzo nudo</summary>
     internal static string Estraidominiomittentefnz(string mittente)
     {
-        Match tra = System.Text.RegularExpressions.Regex.Match(mittente, @"<([^@>]+)@([^>]+)>");
+        Match tra = Regex.Match(mittente, @"<([^@>]+)@([^>]+)>");
         if (tra.Success)
         {
             return tra.Groups[2].Value.ToLowerInvariant().Trim();
         }
-        Match nudo = System.Text.RegularExpressions.Regex.Match(mittente, @"([^@\s]+)@([^@\s]+)");
+        Match nudo = Regex.Match(mittente, @"([^@\s]+)@([^@\s]+)");
         return nudo.Success ? nudo.Groups[2].Value.ToLowerInvariant().Trim() : "";
     }
 
@@ -174,15 +174,15 @@ internal static class VerificaMittente
     /// continuazione comprese</summary>
     internal static string? Valoreautenticazionericevutafnz(string intestazionigrezze, string chiave)
     {
-        Match record = System.Text.RegularExpressions.Regex.Match(intestazionigrezze,
+        Match record = Regex.Match(intestazionigrezze,
             @"^Authentication-Results:.*?(?=\r?\n[^ \t]|\z)",
-            System.Text.RegularExpressions.RegexOptions.Multiline | System.Text.RegularExpressions.RegexOptions.Singleline);
+            RegexOptions.Multiline | RegexOptions.Singleline);
         if (!record.Success)
         {
             return null;
         }
-        Match v = System.Text.RegularExpressions.Regex.Match(record.Value, chiave + @"=(\w+)",
-            System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+        Match v = Regex.Match(record.Value, chiave + @"=(\w+)",
+            RegexOptions.IgnoreCase);
         return v.Success ? v.Groups[1].Value.ToLowerInvariant() : null;
     }
 
@@ -268,7 +268,7 @@ internal static class VerificaMittente
     /// quando presente e valido; in alternativa ripiega sul dominio predefinito passato</summary>
     internal static string Estraidominioritornopercorsofnz(string intestazionigrezze, string dominiopredefinito)
     {
-        Match rp = System.Text.RegularExpressions.Regex.Match(intestazionigrezze, @"(?i)Return-Path:\s*<([^>]*)>");
+        Match rp = Regex.Match(intestazionigrezze, @"(?i)Return-Path:\s*<([^>]*)>");
         if (!rp.Success)
         {
             return dominiopredefinito;
@@ -289,8 +289,8 @@ internal static class VerificaMittente
             return null;
         }
         string intestazione = intestazionigrezze[indice..Math.Min(intestazionigrezze.Length, indice + 2000)];
-        Match d = System.Text.RegularExpressions.Regex.Match(intestazione, @"(?i)[;\s]d=([a-zA-Z0-9.\-]+)");
-        Match s = System.Text.RegularExpressions.Regex.Match(intestazione, @"(?i)[;\s]s=([a-zA-Z0-9.\-]+)");
+        Match d = Regex.Match(intestazione, @"(?i)[;\s]d=([a-zA-Z0-9.\-]+)");
+        Match s = Regex.Match(intestazione, @"(?i)[;\s]s=([a-zA-Z0-9.\-]+)");
         if (!d.Success || !s.Success)
         {
             return null;
@@ -337,7 +337,7 @@ internal static class VerificaMittente
         {
             return new Verdetto { Livello = Livellorosso, Modalita = "B", Motivi = { "DKIM: chiave pubblica del selettore assente o revocata, la firma non e' verificabile" } };
         }
-        Match chiave = System.Text.RegularExpressions.Regex.Match(record, @"(?i)p=([a-zA-Z0-9+/=]*)");
+        Match chiave = Regex.Match(record, @"(?i)p=([a-zA-Z0-9+/=]*)");
         if (!chiave.Success || chiave.Groups[1].Value.Length == 0)
         {
             return new Verdetto { Livello = Livellorosso, Modalita = "B", Motivi = { "DKIM: chiave pubblica del selettore revocata (valore vuoto)" } };
@@ -356,7 +356,7 @@ internal static class VerificaMittente
         {
             return new Verdetto { Livello = Livellogiallo, Modalita = "B", Motivi = { "DMARC: il dominio non pubblica nessuna politica" } };
         }
-        Match politica = System.Text.RegularExpressions.Regex.Match(dmarc, @"(?i)p=(\w+)");
+        Match politica = Regex.Match(dmarc, @"(?i)p=(\w+)");
         string p = politica.Success ? politica.Groups[1].Value.ToLowerInvariant() : "";
         if (p == "reject" || p == "quarantine")
         {
@@ -505,10 +505,6 @@ internal class AvanzamentoVerificaMittente
     internal int Totali;
 
     internal string Fase = "";
-
-    public AvanzamentoVerificaMittente()
-    {
-    }
 }
 
 /// <summary>Client DNS minimale (query UDP, solo record di tipo A/TXT/MX), senza dipendenze
@@ -553,7 +549,7 @@ internal static class DnsLeggero
                 }
                 foreach (System.Net.IPAddress dns in rete.GetIPProperties().DnsAddresses)
                 {
-                    if (dns.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)
+                    if (dns.AddressFamily == AddressFamily.InterNetwork)
                     {
                         server.Add(dns.ToString());
                     }

@@ -15,7 +15,7 @@ public class CifraturaTest : Ambiente
     private static ChiaveCritto Chiavidi(Account conto)
     {
         if (!Glocoppie.TryGetValue(conto.Nome, out var coppia))
-            Glocoppie[conto.Nome] = coppia = MotoreCifratura.Generachiavidfnz(conto.Nome, conto.Indirizzo).Result!.Value;
+            Glocoppie[conto.Nome] = coppia = MotoreCifratura.Generachiavifnz(conto.Nome, conto.Indirizzo).Result!.Value;
         coppia.pubblica.Id = coppia.privata.Id = 0;
         Archivio.Salvachiavefnz(coppia.pubblica);
         conto.Cifraturachiaveid = Archivio.Salvachiavefnz(coppia.privata).ToString();
