@@ -11,20 +11,20 @@ internal static class AllegatiLettura
     /// Open/closed state of the group for each message id, kept for the process lifetime so a
     /// redraw keeps the user's choice. Entries are never removed.
     /// </summary>
-    private static readonly System.Collections.Generic.Dictionary<long, bool> Glogruppoaperto = [];
+    private static readonly Dictionary<long, bool> Glogruppoaperto = [];
 
     /// <summary>
     /// Anteprima dell'immagine in una finestra modale.
     /// </summary>
-    private static void Mostraimmaginefnz(System.Windows.Forms.IWin32Window proprietario, string percorso)
+    private static void Mostraimmaginefnz(IWin32Window proprietario, string percorso)
     {
         if (Componenti.Sulthreaddellafinestrafnz(proprietario, () => Mostraimmaginefnz(proprietario, percorso))) return;
         // The form is disposed when the dialog closes, and the image with it, so the file is free again.
-        using var finestra = new System.Windows.Forms.Form { Text = System.IO.Path.GetFileName(percorso), FormBorderStyle = System.Windows.Forms.FormBorderStyle.Sizable, StartPosition = System.Windows.Forms.FormStartPosition.CenterParent, ShowInTaskbar = false, BackColor = Tema.Glocoloreareascura, Width = 820, Height = 640 };
-        var immagine = new System.Windows.Forms.PictureBox { Dock = System.Windows.Forms.DockStyle.Fill, SizeMode = System.Windows.Forms.PictureBoxSizeMode.Zoom, BackColor = Tema.Glocoloreareascura };
+        using var finestra = new Form { Text = Path.GetFileName(percorso), FormBorderStyle = FormBorderStyle.Sizable, StartPosition = FormStartPosition.CenterParent, ShowInTaskbar = false, BackColor = Tema.Glocoloreareascura, Width = 820, Height = 640 };
+        var immagine = new PictureBox { Dock = DockStyle.Fill, SizeMode = PictureBoxSizeMode.Zoom, BackColor = Tema.Glocoloreareascura };
         // A file that can't be decoded is only logged, and the window still opens with an empty
         // image.
-        try { immagine.Image = System.Drawing.Image.FromFile(percorso); }
+        try { immagine.Image = Image.FromFile(percorso); }
         catch (Exception eccezione) { Credenziali.Registralogfnz(nameof(AllegatiLettura), "anteprima", "errore", eccezione.GetType().Name); }
         finestra.Controls.Add(immagine);
         finestra.ShowDialog(proprietario);
@@ -35,7 +35,7 @@ internal static class AllegatiLettura
     /// Ottiene il percorso locale dell'allegato scaricandolo; null se il messaggio
     /// non esiste o lo scaricamento fallisce.
     /// </summary>
-    private static async Task<string?> OttienipercorsoAllegatofnz(FormPrincipale host, Allegato al)
+    private static async Task<string?> Ottienipercorsoallegatofnz(FormPrincipale host, Allegato al)
     {
         // The message is looked up again by id, so a message deleted in the meantime yields null
         // with no warning to the user.
@@ -52,22 +52,22 @@ internal static class AllegatiLettura
         }
     }
 
-    private static System.Windows.Forms.Control Crearigaallegatofnz(FormPrincipale host, Allegato al)
+    private static Control Crearigaallegatofnz(FormPrincipale host, Allegato al)
     {
         // Dock Top with a fixed 40 px height lets the rows stack inside the column.
-        var riga = new System.Windows.Forms.Panel { Dock = System.Windows.Forms.DockStyle.Top, Height = 40, Padding = new System.Windows.Forms.Padding(4, 2, 4, 2) };
+        var riga = new Panel { Dock = DockStyle.Top, Height = 40, Padding = new Padding(4, 2, 4, 2) };
         string descrizione = al.Nome + "  (" + Stampa.Formatadimensionefnz(al.Dimensione) + ")";
-        var etichetta = Componenti.Creaetichettafnz(descrizione, null, false, null, System.Windows.Forms.DockStyle.Fill, null, null, System.Drawing.ContentAlignment.MiddleLeft);
+        var etichetta = Componenti.Creaetichettafnz(descrizione, null, false, null, DockStyle.Fill, null, null, ContentAlignment.MiddleLeft);
         etichetta.AutoEllipsis = true;
         etichetta.UseCompatibleTextRendering = true;
-        var pannelloAzioni = new System.Windows.Forms.FlowLayoutPanel { Dock = System.Windows.Forms.DockStyle.Right, FlowDirection = System.Windows.Forms.FlowDirection.RightToLeft, AutoSize = true, WrapContents = false };
+        var pannelloAzioni = new FlowLayoutPanel { Dock = DockStyle.Right, FlowDirection = FlowDirection.RightToLeft, AutoSize = true, WrapContents = false };
         // The preview button is offered only for MIME types starting with "image/", in any case.
         bool immagine = al.Tipomime.StartsWith("image/", StringComparison.OrdinalIgnoreCase);
         // Each action downloads again through the same helper; a null path means the error was
         // already reported, so the action just returns.
         var pulsanteSalva = Componenti.Creapulsantetestofnz("Salva", Tema.Glocoloreaccento, () => AzioniMessaggio.Lanciasicurofnz("AllegatiLettura.Salvafnz", async () =>
         {
-            var percorso = await OttienipercorsoAllegatofnz(host, al);
+            var percorso = await Ottienipercorsoallegatofnz(host, al);
             if (percorso == null) return;
             // A null destination means the user cancelled the save dialog.
             string? destinazione = SelettoreFile.Salvaconnomefnz(host, al.Nome);
@@ -75,7 +75,7 @@ internal static class AllegatiLettura
         }));
         var pulsanteApri = Componenti.Creapulsantetestofnz("Apri", Tema.Glocoloretesto, () => AzioniMessaggio.Lanciasicurofnz("AllegatiLettura.Aprifnz", async () =>
         {
-            var percorso = await OttienipercorsoAllegatofnz(host, al);
+            var percorso = await Ottienipercorsoallegatofnz(host, al);
             if (percorso == null) return;
             // The file opens with the program associated with its type, through the same opener as links (which also
             // covers Mono, where shell execution does not reach the desktop's opener); failures are logged there.
@@ -89,7 +89,7 @@ internal static class AllegatiLettura
         {
             var pulsanteAnteprima = Componenti.Creapulsantetestofnz("Anteprima", Tema.Glocoloreaccento, () => AzioniMessaggio.Lanciasicurofnz("AllegatiLettura.Anteprimafnz", async () =>
             {
-                var percorso = await OttienipercorsoAllegatofnz(host, al);
+                var percorso = await Ottienipercorsoallegatofnz(host, al);
                 if (percorso != null) Mostraimmaginefnz(host, percorso);
             }));
             pannelloAzioni.Controls.Add(pulsanteAnteprima);
@@ -102,7 +102,7 @@ internal static class AllegatiLettura
     }
 
     /// <summary>Link CreaLink nel corpo del testo, ciascuno apre il browser al click.</summary>
-    private static System.Collections.Generic.IEnumerable<System.Windows.Forms.Control> Righelinkcrealinkfnz(string corpotesto)
+    private static IEnumerable<Control> Righelinkcrealinkfnz(string corpotesto)
     {
         // Text that isn't recognised produces no rows.
         if (!Impostazioni.Eunlinkcrealinkfnz(corpotesto)) yield break;
@@ -113,7 +113,7 @@ internal static class AllegatiLettura
             // link.
             string url = link[i];
             // Rows are numbered from 1 in display order.
-            yield return Componenti.Crearigaconiconafnz("Link CreaLink " + (i + 1), null, false, null, null, new System.Action(() => Tema.Apriurlfnz(url)));
+            yield return Componenti.Crearigaconiconafnz("Link CreaLink " + (i + 1), null, false, null, null, () => Tema.Apriurlfnz(url));
         }
     }
 
@@ -122,10 +122,9 @@ internal static class AllegatiLettura
     /// null se non ci sono né allegati né link, così il chiamante sa quando saltare il
     /// gruppo.
     /// </summary>
-    internal static System.Windows.Forms.Control? Costruiscifnz(FormPrincipale host, Messaggio m, System.Action ridisegnasidebarfnz)
+    internal static Control? Costruiscifnz(FormPrincipale host, Messaggio m, Action ridisegnasidebarfnz)
     {
-        var archivio = ArchivioAccesso.Archiviofnz();
-        var allegati = archivio.Elencaallegatifnz(m.Id);
+        var allegati = ArchivioAccesso.Archiviofnz().Elencaallegatifnz(m.Id);
         // A null body is treated as empty. ToList runs the lazy sequence once, so the count check
         // and the rows use the same controls.
         var righelink = Righelinkcrealinkfnz(m.Corpotesto ?? "").ToList();
@@ -137,7 +136,7 @@ internal static class AllegatiLettura
         // captured at build time, then the sidebar is rebuilt.
         return Componenti.Creagruppofisarmonicafnz("Allegati (" + allegati.Count + ")", allegati.Count > 0 ? allegati.Count : null, aperto, () => { Glogruppoaperto[m.Id] = !aperto; ridisegnasidebarfnz(); }, () =>
         {
-            var elementi = new System.Collections.Generic.List<System.Windows.Forms.Control>();
+            var elementi = new List<Control>();
             // Attachments come first, then the links.
             elementi.AddRange(allegati.Select(al => Crearigaallegatofnz(host, al)));
             elementi.AddRange(righelink);

@@ -127,7 +127,7 @@ internal static class ComponenteWebView
         var (sfondo, testo, _, _) = Tema.Coloricontenutofnz(chiaro);
 
         Panel contenitore = new Panel { Dock = DockStyle.Fill, BackColor = sfondo };
-        Label caricamento = Componenti.Creaetichettafnz("Caricamento...", null, false, Tema.Glocoloretestoattenuato, DockStyle.Fill, null, null, System.Drawing.ContentAlignment.MiddleCenter);
+        Label caricamento = Componenti.Creaetichettafnz("Caricamento...", null, false, Tema.Glocoloretestoattenuato, DockStyle.Fill, null, null, ContentAlignment.MiddleCenter);
         caricamento.BackColor = sfondo;
         contenitore.Controls.Add(caricamento);
 
@@ -148,7 +148,7 @@ internal static class ComponenteWebView
     {
         try
         {
-            var ambiente = await ComponenteWebView.Ambientefnz();
+            var ambiente = await Ambientefnz();
             // The message can be closed while the runtime starts; a disposed control must not be
             // touched after each await.
             if (webview.IsDisposed)
@@ -165,7 +165,7 @@ internal static class ComponenteWebView
             webview.CoreWebView2.Settings.IsWebMessageEnabled = false;
 
             // Il corpo passa direttamente con NavigateToString, senza essere scritto su disco.
-            webview.CoreWebView2.NavigateToString(ComponenteWebView.Preparahtmlfnz(corpotesto, corpohtml, chiaro, mostraimmagini));
+            webview.CoreWebView2.NavigateToString(Preparahtmlfnz(corpotesto, corpohtml, chiaro, mostraimmagini));
 
             // I link del corpo si aprono nel browser di sistema, non dentro il client.
             webview.CoreWebView2.NewWindowRequested += (_, e) =>
@@ -207,7 +207,7 @@ internal static class ComponenteWebView
         if (!web || Impostazioni.Gloanalisilinkattiva)
         {
             Verdetto verdetto = web ? AnalisiSospetta.Controllalinkfnz(url)
-                : new Verdetto { Livello = 1, Motivi = { "Non e' un indirizzo web: puo' aprire un file o un programma del computer" } };
+                : new Verdetto { Livello = VerificaMittente.Livellogiallo, Motivi = { "Non e' un indirizzo web: puo' aprire un file o un programma del computer" } };
             // Any level above 0 asks for confirmation. The link opens only from the "Apri
             // comunque" button.
             if (verdetto.Livello > 0)

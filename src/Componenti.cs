@@ -162,7 +162,7 @@ internal static class Componenti
     }
 
     /// <summary>Menu a tendina nei colori del tema.</summary>
-    internal static void Applicatemascuromenufnz(ContextMenuStrip menu)
+    internal static void Applicatemamenufnz(ContextMenuStrip menu)
     {
         menu.BackColor = Tema.Glocolorepannello;
         menu.ForeColor = Tema.Glocoloretesto;
@@ -230,7 +230,7 @@ internal static class Componenti
         var colonna = Colonnacampofnz(etichetta);
         // In un flusso (una riga di controlli) il campo non e' ancorato: la larghezza minima lascia scrivere un indirizzo.
         colonna.MinimumSize = new Size(280, 0);
-        var campo = new Testosenzabarre
+        var campo = new Testosenzabordo
         {
             Text = valore ?? "",
             UseSystemPasswordChar = mascherato,
@@ -284,7 +284,7 @@ internal static class Componenti
     internal static Control Creacampofirmahtmlfnz(string etichetta, string valore, Action<string> alcambio)
     {
         var colonna = Colonnacampofnz(etichetta);
-        var campo = new Testosenzabarre { Text = valore ?? "", Multiline = true, ScrollBars = ScrollBars.Vertical, Height = 90, Font = Caratterefnz(Tema.Glotagliafontcompatta), BackColor = Tema.Glocoloresfondoinput, ForeColor = Tema.Glocoloretestoinput, AccessibleName = etichetta };
+        var campo = new Testosenzabordo { Text = valore ?? "", Multiline = true, ScrollBars = ScrollBars.Vertical, Height = 90, Font = Caratterefnz(Tema.Glotagliafontcompatta), BackColor = Tema.Glocoloresfondoinput, ForeColor = Tema.Glocoloretestoinput, AccessibleName = etichetta };
         Control anteprima = ComponenteWebView.Creafnz("", valore ?? "");
         anteprima.Dock = DockStyle.Top;
         anteprima.Height = 90;
@@ -614,11 +614,7 @@ internal static class Componenti
         Func<Control> costruiscicontenuto, Color? colore = null, string? sottotitolo = null)
     {
         var gruppo = new List<Control>();
-        var freccia = new IconaBottone((g, a, c) =>
-        {
-            if (aperto) Icone.Disegnafrecciafnz(g, a, c, true);
-            else Icone.Disegnafrecciafnz(g, a, c, false);
-        }, 16) { Colore = colore ?? Tema.Glocoloretesto, Enabled = false, Dock = DockStyle.Right };
+        var freccia = new IconaBottone((g, a, c) => Icone.Disegnafrecciafnz(g, a, c, aperto), 16) { Colore = colore ?? Tema.Glocoloretesto, Enabled = false, Dock = DockStyle.Right };
         Control accessorio = freccia;
         if (contatore.HasValue)
         {
@@ -764,10 +760,9 @@ internal static class Componenti
             // RightToLeft: il ruolo che viene per ultimo in Glordineruoli (conferma) sta all'estrema destra.
             foreach (PulsanteDialogo p in pulsanti.OrderByDescending(p => Array.IndexOf(Tema.Glordineruoli, p.Ruolo)))
             {
-                PulsanteDialogo pulsante = p;
                 var bottone = new PulsanteArrotondato { Text = p.Testo, BackColor = Coloreruolofnz(p.Ruolo), ForeColor = Coloretestosusfondofnz(Coloreruolofnz(p.Ruolo)), Font = Caratterefnz(Tema.Glotagliafontbottone, true), Height = 34, Margin = new Padding(6, 0, 0, 0) };
                 bottone.Width = Math.Max(90, TextRenderer.MeasureText(p.Testo, bottone.Font).Width + 28);
-                bottone.Click += (_, _) => { scelta = pulsante.Alclic; finestra.Close(); };
+                bottone.Click += (_, _) => { scelta = p.Alclic; finestra.Close(); };
                 barra.Controls.Add(bottone);
             }
             // Tanti pulsanti vanno a capo: la barra cresce quanto le righe, invece di tagliarle.

@@ -118,9 +118,9 @@ internal class PulsanteArrotondato : Button
 }
 
 /// <summary>Casella di testo senza bordo, pensata per stare dentro Componenti.Creacamporadfnz.</summary>
-internal class Testosenzabarre : TextBox
+internal class Testosenzabordo : TextBox
 {
-    internal Testosenzabarre()
+    internal Testosenzabordo()
     {
         BorderStyle = BorderStyle.None;
     }

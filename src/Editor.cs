@@ -59,7 +59,7 @@ internal static class Editor
         int invioesito = 0;
         bool firmapgp = b.Firmapgp;
         bool cifrapgp = b.Cifrapgp;
-        // This is assigned after the local functions are declared. Invianofnz and the polling
+        // This is assigned after the local functions are declared. Inviafnz and the polling
         // timer use it only after that point.
         Button pulsanteinvia = null!;
 
@@ -97,7 +97,7 @@ internal static class Editor
             host.Applicaschermatacorrentefnz();
         }
 
-        void Scartafnz(object? devittente, EventArgs e)
+        void Scartafnz(object? mittente, EventArgs e)
         {
             Componenti.Mostradialogoconfermafnz(host, "Scartare la mail?",
                 "Il contenuto scritto non sara' salvato nelle bozze.", "Scarta", Eliminabozzafnz);
@@ -105,7 +105,7 @@ internal static class Editor
 
         // Controlla la bozza, chiede conferma per oggetto vuoto o allegato dimenticato
         // e poi invia il messaggio in background.
-        void Invianofnz()
+        void Inviafnz()
         {
             Aggiornabozzafnz();
             string? avviso = Invio.Controllabozzafnz(b);
@@ -115,17 +115,17 @@ internal static class Editor
             if (oggetto.Trim().Length == 0 && !okoggetto)
             {
                 Componenti.Mostradialogoconfermafnz(host, "Senza oggetto", "Inviare la mail senza oggetto?",
-                    "Invia", () => { okoggetto = true; Invianofnz(); });
+                    "Invia", () => { okoggetto = true; Inviafnz(); });
                 return;
             }
             // Quoted text is stripped first, so a mention of an attachment in a quoted reply does
             // not trigger the warning.
             if (!okallegato && b.Allegati.Count == 0 &&
-                Regex.IsMatch(Editore2.Testosenzacitazionifnz(testo), @"allegat|attach", RegexOptions.IgnoreCase))
+                Regex.IsMatch(AllegatiEditor.Testosenzacitazionifnz(testo), @"allegat|attach", RegexOptions.IgnoreCase))
             {
                 Componenti.Mostradialogoconfermafnz(host, "Allegato dimenticato?",
                     "Nel testo si parla di un allegato ma non ce n'e' nessuno. Inviare comunque?",
-                    "Invia", () => { okallegato = true; Invianofnz(); });
+                    "Invia", () => { okallegato = true; Inviafnz(); });
                 return;
             }
             errore = ""; inviando = true; ridisegnacorpofnz();
@@ -210,9 +210,9 @@ internal static class Editor
         };
         pulsantescarta.Click += Scartafnz;
         // The empty action keeps the helper's signature satisfied. The real handler is attached on
-        // the next line, because Invianofnz needs pulsanteinvia to exist.
+        // the next line, because Inviafnz needs pulsanteinvia to exist.
         pulsanteinvia = Componenti.Creapulsantetestofnz("Invia", Tema.Glocoloreaccento, () => { });
-        pulsanteinvia.Click += (_, _) => Invianofnz();
+        pulsanteinvia.Click += (_, _) => Inviafnz();
         // "Programma" non invia adesso: la bozza aspetta l'orario scelto.
         Button pulsanteprogramma = Componenti.Creapulsantetestofnz("Programma", Tema.Glocoloretesto, Programmafnz);
 
@@ -231,7 +231,7 @@ internal static class Editor
 
         // Sostituisce la sola sezione allegati in mezzo ai controlli di radice, senza
         // ricostruire i campi in cui si sta scrivendo.
-        void AggiornasezioneallegatifnzEditor()
+        void Aggiornasezioneallegatifnz()
         {
             Panel? form = corpocontenitore.Controls.Count > 0 ? corpocontenitore.Controls[0] as Panel : null;
             Control? vecchia = (form?.Controls.Cast<Control>())?.FirstOrDefault(c => c.Tag as string == "sezioneallegati");
@@ -245,7 +245,7 @@ internal static class Editor
             form.Controls.Remove(vecchia);
             // The removed section is disposed here because nothing else holds or frees it.
             vecchia.Dispose();
-            Panel nuova = Editore2.Costruiscisezioneallegatifnz(host, b, conti, () => indiceconto, coda,
+            Panel nuova = AllegatiEditor.Costruiscisezioneallegatifnz(host, b, conti, () => indiceconto, coda,
                 tentatilimite, () => testo, v => backgroundterminato = v, ridisegnacorpofnz);
             nuova.Tag = "sezioneallegati";
             nuova.TabIndex = indicetab;
@@ -295,8 +295,7 @@ internal static class Editor
                 righe.Add(Componenti.Creaetichettafnz(errore, null, false, Tema.Glocoloreerrore,
                     DockStyle.Top, new Padding(0, 0, 0, 8), null, null, true));
             }
-            bool focoa = b.Focoa;
-            righe.Add(Componenti.Creacampoconautocompletamentofnz("A", a, v => a = v, focoa));
+            righe.Add(Componenti.Creacampoconautocompletamentofnz("A", a, v => a = v, b.Focoa));
             righe.Add(Componenti.Creagruppofisarmonicafnz("Cc e Ccn", null, ccnaperta,
                 () => { ccnaperta = !ccnaperta; ridisegnacorpofnz(); }, () =>
             {
@@ -308,7 +307,7 @@ internal static class Editor
             righe.Add(Componenti.Creacampotestofnz("Oggetto", oggetto, v => oggetto = v));
             if (conti.Count > 0)
             {
-                Panel sezione = Editore2.Costruiscisezioneallegatifnz(host, b, conti, () => indiceconto, coda, tentatilimite, () => testo, v => backgroundterminato = v, ridisegnacorpofnz);
+                Panel sezione = AllegatiEditor.Costruiscisezioneallegatifnz(host, b, conti, () => indiceconto, coda, tentatilimite, () => testo, v => backgroundterminato = v, ridisegnacorpofnz);
                 sezione.Tag = "sezioneallegati";
                 righe.Add(sezione);
             }
@@ -319,7 +318,7 @@ internal static class Editor
             // is shown as "Ciao".
             string testovisibile = firmamarcatore.Length > 0 ? testo.Replace(firmamarcatore, "") : testo;
             // Campo piu alto: e' il corpo della mail, non un campo breve.
-            Testosenzabarre campotesto = new Testosenzabarre
+            Testosenzabordo campotesto = new Testosenzabordo
             {
                 Text = testovisibile, Multiline = true, ScrollBars = ScrollBars.Vertical,
                 Dock = DockStyle.Top, Height = 240, Font = new Font("Segoe UI", Tema.Glotagliafontcompatta),
@@ -352,7 +351,7 @@ internal static class Editor
                 righe.Add(new Label { Text = "Firma", Dock = DockStyle.Top, AutoSize = true,
                     ForeColor = Tema.Glocoloretestoattenuato, BackColor = Color.Transparent,
                     Font = new Font("Segoe UI", Tema.Glotagliafontnota), Margin = new Padding(0, 8, 0, 2) });
-                Testosenzabarre firma = new Testosenzabarre
+                Testosenzabordo firma = new Testosenzabordo
                 {
                     Text = AzioniMessaggio.Htmlatestofnz(firmaanteprima), Multiline = true,
                     ReadOnly = true, ScrollBars = ScrollBars.Vertical, Dock = DockStyle.Top,
@@ -369,7 +368,7 @@ internal static class Editor
             if (conti.Count == 0) { return; }
             // When the list is not empty, indiceconto is a valid position. It comes from FindIndex
             // clamped to 0 or from the account chooser.
-            Editore2.Elaboracodafnz(host, b, conti[indiceconto], coda, testo, ridisegnacorpofnz);
+            AllegatiEditor.Elaboracodafnz(host, b, conti[indiceconto], coda, testo, ridisegnacorpofnz);
         }
 
         // Salvataggio automatico di tutto questo editor. Il timer si ferma da solo se
@@ -430,8 +429,8 @@ internal static class Editor
             }
             // Only one action is handled per tick. The clipboard probe waits for the next tick
             // after a send result or an attachment refresh.
-            if (backgroundterminato) { backgroundterminato = false; AggiornasezioneallegatifnzEditor(); return; }
-            Editore2.Sondaappuntifnz(host, () => testo, v => { testo = v; ridisegnacorpofnz(); }, b,
+            if (backgroundterminato) { backgroundterminato = false; Aggiornasezioneallegatifnz(); return; }
+            AllegatiEditor.Sondaappuntifnz(host, () => testo, v => { testo = v; ridisegnacorpofnz(); }, b,
                 () => Gloultimolinkpropostoeditor, v => Gloultimolinkpropostoeditor = v);
         };
         timersondaggio.Start();

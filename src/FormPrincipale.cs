@@ -24,9 +24,9 @@ internal class FormPrincipale : Form
         Size = new Size(1100, 760);
         MinimumSize = new Size(640, 480);
         StartPosition = FormStartPosition.CenterScreen;
-        if (File.Exists(Tema.Glopercorsologonaso))
+        if (File.Exists(Tema.Glopercorsologo))
         {
-            using var logo = new Bitmap(Tema.Glopercorsologonaso);
+            using var logo = new Bitmap(Tema.Glopercorsologo);
             Icon = Icon.FromHandle(logo.GetHicon());
             icona.Icon = Icon;
         }
@@ -90,7 +90,7 @@ internal class FormPrincipale : Form
     {
         BackColor = Tema.Glocoloresfondo;
         contenuto.BackColor = Tema.Glocoloresfondo;
-        Componenti.Applicatemascuromenufnz(menutray);
+        Componenti.Applicatemamenufnz(menutray);
         foreach (ToolStripItem voce in menutray.Items) voce.ForeColor = Tema.Glocoloretesto;
         Panel nuovopiede = Creapiedefnz();
         Controls.Remove(piede);

@@ -99,7 +99,7 @@ namespace PrileRix
             float centroX = a.X + a.Width / 2f, centroY = a.Y + a.Height / 2f, raggio = a.Width / 2f;
             // −30° is the start angle of the arc above, so the arrowhead apex sits on the arc's
             // first point.
-            double angoloPunta = Math.PI / 6 * -1;
+            double angoloPunta = -Math.PI / 6;
             // For a = (0, 0, 20, 20): centre (10, 10), radius 10, giving px ≈ 18.66 and py = 5.
             float px = centroX + raggio * (float)Math.Cos(angoloPunta);
             float py = centroY + raggio * (float)Math.Sin(angoloPunta);
@@ -159,11 +159,11 @@ namespace PrileRix
             PointF centroTesta = P(a, 0.5f, 0.35f);
             g.FillEllipse(spazzola, centroTesta.X - raggioTesta, centroTesta.Y - raggioTesta, raggioTesta * 2, raggioTesta * 2);
             using var penna = new Pen(colore, 2.2f);
-            using var base_ = new GraphicsPath();
+            using var spalle = new GraphicsPath();
             // Both control points are raised 0.2 at one and two thirds of the width, which makes a
             // symmetric hump whose top stays below 0.65.
-            base_.AddBezier(P(a, 0.25f, 0.85f), P(a, 0.25f + 0.5f / 3, 0.85f - 0.2f), P(a, 0.25f + 2 * 0.5f / 3, 0.85f - 0.2f), P(a, 0.75f, 0.85f));
-            g.DrawPath(penna, base_);
+            spalle.AddBezier(P(a, 0.25f, 0.85f), P(a, 0.25f + 0.5f / 3, 0.85f - 0.2f), P(a, 0.25f + 2 * 0.5f / 3, 0.85f - 0.2f), P(a, 0.75f, 0.85f));
+            g.DrawPath(penna, spalle);
         }
 
         internal static void Disegnastatistichefnz(Graphics g, Rectangle a, Color colore)
@@ -270,10 +270,10 @@ namespace PrileRix
             // Punta della freccia: due segmenti che formano una "L" al punto di arrivo.
             void Disegnapunta(float spostamento)
             {
-                using var a2 = new GraphicsPath();
-                a2.AddLine(P(a, 0.4f + spostamento, 0.62f), P(a, 0.18f + spostamento, 0.62f));
-                a2.AddLine(P(a, 0.18f + spostamento, 0.62f), P(a, 0.18f + spostamento, 0.4f));
-                g.DrawPath(penna, a2);
+                using var percorsoPunta = new GraphicsPath();
+                percorsoPunta.AddLine(P(a, 0.4f + spostamento, 0.62f), P(a, 0.18f + spostamento, 0.62f));
+                percorsoPunta.AddLine(P(a, 0.18f + spostamento, 0.62f), P(a, 0.18f + spostamento, 0.4f));
+                g.DrawPath(penna, percorsoPunta);
             }
             Disegnapunta(0f);
             // A shift of 0.16 moves the second L to x 0.34–0.56, so it overlaps the first without
@@ -400,11 +400,11 @@ namespace PrileRix
             Prepara(g);
             using var penna = new Pen(colore, 2.2f);
             using var percorso = new GraphicsPath();
-            PointF cerchioCentro = P(a, 0.32f, 0.32f), cerchioAlto = P(a, 0.32f, 0.15f);
-            PointF cerchioSinistra = P(a, 0.68f, 0.15f), cerchioDestra = P(a, 0.68f, 0.35f);
-            percorso.AddBezier(cerchioCentro, cerchioAlto, cerchioSinistra, cerchioDestra);
+            PointF cerchioInizio = P(a, 0.32f, 0.32f), cerchioAltoSinistra = P(a, 0.32f, 0.15f);
+            PointF cerchioAltoDestra = P(a, 0.68f, 0.15f), cerchioFine = P(a, 0.68f, 0.35f);
+            percorso.AddBezier(cerchioInizio, cerchioAltoSinistra, cerchioAltoDestra, cerchioFine);
             PointF gambo1 = P(a, 0.68f, 0.5f), gambo2 = P(a, 0.5f, 0.5f), gambo3 = P(a, 0.5f, 0.62f);
-            percorso.AddBezier(cerchioDestra, gambo1, gambo2, gambo3);
+            percorso.AddBezier(cerchioFine, gambo1, gambo2, gambo3);
             g.DrawPath(penna, percorso);
             using var puntino = new SolidBrush(colore);
             float raggioPuntino = Min(a) * 0.045f;

@@ -26,8 +26,7 @@ internal static class LettoreHtml
         var verificaavviata = false;
         var verificandoafondo = false;
 
-        PannelloScheda ragionesinistradx;
-        var ragione = new Panel { Dock = DockStyle.Fill, BackColor = Tema.Glocoloresfondo };
+        var radice = new Panel { Dock = DockStyle.Fill, BackColor = Tema.Glocoloresfondo };
         var colonna = new TableLayoutPanel
         {
             Dock = DockStyle.Fill,
@@ -40,9 +39,9 @@ internal static class LettoreHtml
         colonna.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
         var pannellosinistro = new Panel { Dock = DockStyle.Fill, BackColor = Tema.Glocoloresfondo, Margin = new Padding(0, 0, 10, 0) };
         Componenti.Abilitadoppiobufferfnz(pannellosinistro);
-        ragionesinistradx = new PannelloScheda { Dock = DockStyle.Fill, BackColor = Tema.Glocolorepannello, Padding = new Padding(10), Margin = new Padding(8, 0, 0, 0) };
+        var pannellodestro = new PannelloScheda { Dock = DockStyle.Fill, BackColor = Tema.Glocolorepannello, Padding = new Padding(10), Margin = new Padding(8, 0, 0, 0) };
         colonna.Controls.Add(pannellosinistro, 0, 0);
-        colonna.Controls.Add(ragionesinistradx, 1, 0);
+        colonna.Controls.Add(pannellodestro, 1, 0);
         var pulsantetema = new IconaBottone((g, r, c) => Icone.Disegnatemafnz(g, r, c, !contenutochiaro), 20) { Margin = new Padding(0, 14, 8, 0) };
         pulsantetema.Click += (_, _) =>
         {
@@ -89,8 +88,7 @@ internal static class LettoreHtml
             {
                 pezzi.Add(allegati);
             }
-            var pannelloscorrevolesinistradx = Componenti.Creacolonnascorrevolefnz(pezzi);
-            pannellosinistro.Controls.Add(pannelloscorrevolesinistradx);
+            pannellosinistro.Controls.Add(Componenti.Creacolonnascorrevolefnz(pezzi));
             if (navigazione is not null)
             {
                 pannellosinistro.Controls.Add(navigazione);
@@ -191,7 +189,7 @@ internal static class LettoreHtml
             var attesa = Componenti.Creaetichettafnz("Scaricamento del messaggio in corso...", null, false, Tema.Glocoloretestoattenuato,
                 DockStyle.Fill, null, null, ContentAlignment.MiddleCenter);
             attesa.BackColor = Tema.Glocoloresfondo;
-            ragionesinistradx.Controls.Add(attesa);
+            pannellodestro.Controls.Add(attesa);
             AzioniMessaggio.Lanciasicurofnz("LettoreHtml.Scaricacorpofnz", async () =>
             {
                 try
@@ -213,11 +211,11 @@ internal static class LettoreHtml
         }
         else
         {
-            ragionesinistradx.Controls.Add(ComponenteWebView.Creafnz(corrente.Corpotesto, corrente.Corpohtml, Glooverridetemasessione, corrente.Contoid));
+            pannellodestro.Controls.Add(ComponenteWebView.Creafnz(corrente.Corpotesto, corrente.Corpohtml, Glooverridetemasessione, corrente.Contoid));
         }
-        ragione.Controls.Add(colonna);
-        ragione.Controls.Add(intestazioneschermo);
-        return ragione;
+        radice.Controls.Add(colonna);
+        radice.Controls.Add(intestazioneschermo);
+        return radice;
     }
 
     private static string? Etichettaazionefnz(string azione, bool lista)
@@ -267,7 +265,7 @@ internal static class LettoreHtml
             return;
         }
         var menu = new ContextMenuStrip();
-        Componenti.Applicatemascuromenufnz(menu);
+        Componenti.Applicatemamenufnz(menu);
         foreach (var cartella in cartelle)
         {
             var voce = new ToolStripMenuItem(cartella.Nomevisibile) { ForeColor = Tema.Glocoloretesto };
@@ -380,7 +378,7 @@ internal static class LettoreHtml
             BackColor = Color.Transparent
         };
 
-        var azioninuove = new List<AzioneDiretta>();
+        var azionimenu = new List<AzioneDiretta>();
         var suggerimento = Componenti.Creasuggerimentofnz();
         foreach (var chiave in ordine)
         {
@@ -403,25 +401,24 @@ internal static class LettoreHtml
             }
             else
             {
-                azioninuove.Add(azione);
+                azionimenu.Add(azione);
             }
         }
-        if (azioninuove.Count > 0)
+        if (azionimenu.Count > 0)
         {
             var menu = new ContextMenuStrip();
-            Componenti.Applicatemascuromenufnz(menu);
-            foreach (var azione in azioninuove)
+            Componenti.Applicatemamenufnz(menu);
+            foreach (var azione in azionimenu)
             {
-                var azionecatturata = azione;
-                var contenutoasa = Componenti.Creacontenutovocedropdownfnz(azionecatturata);
-                Componenti.Collegaclicfnz(contenutoasa, () =>
+                var contenutovoce = Componenti.Creacontenutovocedropdownfnz(azione);
+                Componenti.Collegaclicfnz(contenutovoce, () =>
                 {
                     // The menu is closed before the action runs, so a dialog opened by the action
                     // does not appear under the open menu.
                     menu.Close();
-                    azionecatturata.Onclic();
+                    azione.Onclic();
                 });
-                menu.Items.Add(new ToolStripControlHost(contenutoasa) { AutoSize = true, Margin = new Padding(4, 2, 4, 2) });
+                menu.Items.Add(new ToolStripControlHost(contenutovoce) { AutoSize = true, Margin = new Padding(4, 2, 4, 2) });
             }
             var pulsantealtro = new IconaBottone(Icone.Disegnaelencofnz, 40);
             Componenti.Applicastileazionefnz(pulsantealtro, "altro");
@@ -533,13 +530,13 @@ internal static class LettoreHtml
                 // A cleartext signature covers the text without its dash-escaping ("- " before a line
                 // that starts with "-") and without the spaces at the end of each line.
                 var corpofirmato = string.Join("\n", testo[partenza..fine].Trim().Split('\n')
-                    .Select(riga => (riga.StartsWith("- ") ? riga[2..] : riga).TrimEnd()));
+                    .Select(linea => (linea.StartsWith("- ") ? linea[2..] : linea).TrimEnd()));
                 // The signature block runs from its BEGIN marker to the end of the text, so any
                 // trailing content after the END marker is passed along too.
-                var blocofirma = testo[fine..];
+                var bloccofirma = testo[fine..];
                 AzioniMessaggio.Lanciasicurofnz("LettoreHtml.Verificafirmapgpfnz", async () =>
                 {
-                    var (stato, motivo) = await MotoreCifratura.Verificafirmaingressofnz(corpofirmato, blocofirma, Rubrica.Soloindirizzofnz(m.Mittente));
+                    var (stato, motivo) = await MotoreCifratura.Verificafirmaingressofnz(corpofirmato, bloccofirma, Rubrica.Soloindirizzofnz(m.Mittente));
                     var esito = (stato, motivo) switch
                     {
                         ("verde", _) => "Firma valida e chiave fidata.",

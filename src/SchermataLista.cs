@@ -317,7 +317,7 @@ internal static class SchermataLista
         var diretti = new HashSet<string>(Impostazioni.Glopulsantidirettilista.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
         List<string> ordine = Impostazioni.Analizzaordinefnz(Impostazioni.Glordineazionilista, Impostazioni.Chiaviazionilistafnz());
         var menu = new ContextMenuStrip();
-        Componenti.Applicatemascuromenufnz(menu);
+        Componenti.Applicatemamenufnz(menu);
         foreach (string chiave in ordine.Where(c => !diretti.Contains(c)))
             menu.Items.Add(ImpostazioniAzioni.Etichettaazionefnz(chiave, true), null, (_, _) => pulsanti[chiave].Premifnz()).ForeColor = Tema.Glocoloretesto;
         if (menu.Items.Count > 0)

@@ -83,7 +83,7 @@ namespace PrileRix
                 if (item != null) apritoEditorDaVarIndirizzo(elencocontatti[item.Index]);
             };
             ContextMenuStrip menucontestocontatto = new ContextMenuStrip();
-            Componenti.Applicatemascuromenufnz(menucontestocontatto);
+            Componenti.Applicatemamenufnz(menucontestocontatto);
             listarubrica.MouseUp += delegate (object? mittente, MouseEventArgs e)
             {
                 if (e.Button != MouseButtons.Right) return;

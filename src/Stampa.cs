@@ -18,10 +18,7 @@ namespace PrileRix
 
         internal static string Formatadatalungafnz(long dataora)
         {
-            DateTimeOffset t;
-            t = DateTimeOffset.FromUnixTimeMilliseconds(dataora);
-            t = t.ToLocalTime();
-            return t.ToString("dd/MM/yyyy HH:mm");
+            return DateTimeOffset.FromUnixTimeMilliseconds(dataora).ToLocalTime().ToString("dd/MM/yyyy HH:mm");
         }
 
         internal static string Formatadimensionefnz(long byteValore)
@@ -30,9 +27,7 @@ namespace PrileRix
             // Integer division truncates, e.g. 1536 bytes gives "1 KB"; from 1048576 up one
             // decimal is shown, e.g. 1572864 gives "1.5 MB".
             if (byteValore < 1048576L) return (byteValore / 1024L).ToString() + " KB";
-            double mb;
-            mb = byteValore / 1048576.0;
-            return mb.ToString("0.0") + " MB";
+            return (byteValore / 1048576.0).ToString("0.0") + " MB";
         }
 
         private static string Escapahtmlfnz(string testo)
@@ -44,29 +39,22 @@ namespace PrileRix
 
         private static string Corpopulitofnz(string html)
         {
-            string senzaScript;
-            string senzaHead;
-            string senzaHtmlBody;
             // Non-greedy, case-insensitive and dot-matches-newline, so each script or head block
             // is removed on its own even across lines.
-            senzaScript = Regex.Replace(html, @"(?is)<script.*?</script>", "");
-            senzaHead = Regex.Replace(senzaScript, @"(?is)<head.*?</head>", "");
+            string senzaScript = Regex.Replace(html, @"(?is)<script.*?</script>", "");
+            string senzaHead = Regex.Replace(senzaScript, @"(?is)<head.*?</head>", "");
             // Only the html and body tags are removed and their content is kept, so the mail body
             // can be nested inside the print page's body.
-            senzaHtmlBody = Regex.Replace(senzaHead, @"(?is)</?(html|body)[^>]*>", "");
-            return senzaHtmlBody;
+            return Regex.Replace(senzaHead, @"(?is)</?(html|body)[^>]*>", "");
         }
 
         private static List<(string Etichetta, string Valore)> Righeintestazionemailfnz(Messaggio m)
         {
-            Account? conto;
-            conto = ArchivioAccesso.Archiviofnz().Contoperidfnz(m.Contoid);
-            string nomeAccount;
+            Account? conto = ArchivioAccesso.Archiviofnz().Contoperidfnz(m.Contoid);
             // Uses the account name when it is non-empty, otherwise its address, and an empty
             // string when no account is found.
-            nomeAccount = (conto != null && conto.Nome.Length > 0) ? conto.Nome : (conto?.Indirizzo ?? "");
-            List<(string Etichetta, string Valore)> righe;
-            righe = new List<(string Etichetta, string Valore)>
+            string nomeAccount = (conto != null && conto.Nome.Length > 0) ? conto.Nome : (conto?.Indirizzo ?? "");
+            List<(string Etichetta, string Valore)> righe = new List<(string Etichetta, string Valore)>
             {
                 ("Da", m.Mittente),
                 ("A", m.Destinatari)
@@ -82,8 +70,7 @@ namespace PrileRix
 
         private static string Intestazionemailfnz(Messaggio m)
         {
-            StringBuilder sb;
-            sb = new StringBuilder();
+            StringBuilder sb = new StringBuilder();
             sb.Append("<div class=\"int\">");
             foreach ((string Etichetta, string Valore) riga in Righeintestazionemailfnz(m))
             {
@@ -95,14 +82,12 @@ namespace PrileRix
 
         private static string Corpomailfnz(Messaggio m)
         {
-            string corpo;
             // HTML body takes precedence; the plain-text body is escaped and wrapped so long lines
             // still break on the page.
-            corpo = (m.Corpohtml.Length > 0)
+            string corpo = (m.Corpohtml.Length > 0)
                 ? Corpopulitofnz(m.Corpohtml)
                 : "<pre style=\"white-space:pre-wrap;word-wrap:break-word;font-family:sans-serif\">" + Escapahtmlfnz(m.Corpotesto) + "</pre>";
-            List<Allegato> allegati;
-            allegati = ArchivioAccesso.Archiviofnz().Elencaallegatifnz(m.Id);
+            List<Allegato> allegati = ArchivioAccesso.Archiviofnz().Elencaallegatifnz(m.Id);
             if (allegati.Count > 0)
             {
                 corpo = corpo + "<hr/><p><b>Allegati:</b> " + string.Join(", ", allegati.Select(al => Escapahtmlfnz(al.Nome) + " (" + Formatadimensionefnz(al.Dimensione) + ")")) + "</p>";
@@ -112,31 +97,26 @@ namespace PrileRix
 
         private static string Tabellamailfnz(Messaggio m, bool primapagina)
         {
-            string separatore;
             // Every message after the first is preceded by a forced page break, giving one message
             // per printed page.
-            separatore = primapagina ? "" : "<div class=\"nuovapagina\"></div>";
-            string intestazione;
+            string separatore = primapagina ? "" : "<div class=\"nuovapagina\"></div>";
             // Placing the header in thead lets the browser repeat it at the top of each page when
             // one message spans several pages.
-            intestazione = "<thead><tr><td>" + Intestazionemailfnz(m) + "</td></tr></thead>";
+            string intestazione = "<thead><tr><td>" + Intestazionemailfnz(m) + "</td></tr></thead>";
             return separatore + "<div class=\"mail\"><table class=\"foglio\">" + intestazione + "<tbody><tr><td><div class=\"corpomail\">" + Corpomailfnz(m) + "</div></td></tr></tbody></table></div>";
         }
 
         private static string Documentostampafnz(List<Messaggio> messaggi)
         {
-            StringBuilder corpi;
-            corpi = new StringBuilder();
+            StringBuilder corpi = new StringBuilder();
             for (int indice = 0; indice < messaggi.Count; indice++)
             {
                 corpi.Append(Tabellamailfnz(messaggi[indice], indice == 0));
             }
-            string margine;
             // Invariant culture keeps a decimal point in the CSS value, e.g. 18.5 stays "18.5mm"
             // under any regional setting.
-            margine = Glomargineorizzontalestampamm.ToString(CultureInfo.InvariantCulture);
-            string stili;
-            stili = "<style>html,body{background:#ffffff;color:#000000;margin:0}"
+            string margine = Glomargineorizzontalestampamm.ToString(CultureInfo.InvariantCulture);
+            string stili = "<style>html,body{background:#ffffff;color:#000000;margin:0}"
                 + "body{font-family:sans-serif;font-size:13pt;line-height:1.5;word-wrap:break-word;padding:4px " + margine + "mm}"
                 + "table.foglio{width:100%;border-collapse:collapse}"
                 + "table.foglio>thead>tr>td{padding:0 0 12px 0}"
@@ -166,13 +146,11 @@ namespace PrileRix
             try
             {
                 if (ids.Count == 0) return;
-                List<Messaggio> messaggi;
-                messaggi = new List<Messaggio>();
+                List<Messaggio> messaggi = new List<Messaggio>();
                 for (int indice = 0; indice < ids.Count; indice++)
                 {
                     if (Glostampafermarichiesta) break;
-                    Messaggio? completo;
-                    completo = await AzioniMessaggio.Messaggiocompletoperidfnz(ids[indice]);
+                    Messaggio? completo = await AzioniMessaggio.Messaggiocompletoperidfnz(ids[indice]);
                     if (completo != null)
                     {
                         messaggi.Add(completo);
@@ -184,8 +162,7 @@ namespace PrileRix
                 // Nothing is printed if no message loaded or cancellation was requested, even when
                 // some messages were already collected.
                 if (messaggi.Count == 0 || Glostampafermarichiesta) return;
-                string documento;
-                documento = Documentostampafnz(messaggi);
+                string documento = Documentostampafnz(messaggi);
                 // Size is checked in characters of the assembled HTML, before anything is written
                 // to disk.
                 if (documento.Length > Glolimitedocumentostampa)
@@ -194,8 +171,7 @@ namespace PrileRix
                     return;
                 }
                 Glostampaprogressovivo = 90;
-                string cartella;
-                cartella = Path.Combine(Archivio.Cartelladatifnz(), "stampa");
+                string cartella = Path.Combine(Archivio.Cartelladatifnz(), "stampa");
                 Directory.CreateDirectory(cartella);
                 // Every file already in the print folder is deleted before the new one is written;
                 // a file that cannot be removed is logged and skipped rather than stopping the
@@ -205,13 +181,11 @@ namespace PrileRix
                     try { File.Delete(vecchio); }
                     catch (Exception canc) { Credenziali.Registralogfnz("Stampa.Avviastampafnz", "pulizia cartella stampa", "errore", canc.GetType().Name); }
                 }
-                string percorsofile;
                 // The millisecond timestamp keeps the name distinct from any earlier file that
                 // survived cleanup.
-                percorsofile = Path.Combine(cartella, "stampa_" + DateTimeOffset.UtcNow.ToUnixTimeMilliseconds().ToString() + ".html");
+                string percorsofile = Path.Combine(cartella, "stampa_" + DateTimeOffset.UtcNow.ToUnixTimeMilliseconds().ToString() + ".html");
                 File.WriteAllText(percorsofile, documento, Encoding.UTF8);
-                CoreWebView2Environment ambiente;
-                ambiente = await ComponenteWebView.Ambientefnz();
+                CoreWebView2Environment ambiente = await ComponenteWebView.Ambientefnz();
                 Form? precedente = glofinestrastampa;
                 Form finestra = new Form
                 {
@@ -221,8 +195,7 @@ namespace PrileRix
                     Location = new Point(-32000, -32000),
                     Size = new Size(1240, 1754)
                 };
-                Microsoft.Web.WebView2.WinForms.WebView2 webview;
-                webview = new Microsoft.Web.WebView2.WinForms.WebView2 { Dock = DockStyle.Fill };
+                var webview = new Microsoft.Web.WebView2.WinForms.WebView2 { Dock = DockStyle.Fill };
                 finestra.Controls.Add(webview);
                 finestra.Show();
                 // The new window is recorded before the previous one is closed, so a print started
@@ -238,8 +211,7 @@ namespace PrileRix
                 // The document keeps the mail's own HTML, so scripts are turned off here as well
                 // as being stripped by the cleaning regex.
                 webview.CoreWebView2.Settings.IsScriptEnabled = false;
-                TaskCompletionSource caricata;
-                caricata = new TaskCompletionSource();
+                TaskCompletionSource caricata = new TaskCompletionSource();
                 // Subscribed before Navigate so the completion event cannot be missed; a failed
                 // navigation surfaces as an exception and ends in the catch block.
                 webview.CoreWebView2.NavigationCompleted += (_, e) =>
@@ -268,16 +240,5 @@ namespace PrileRix
 
         internal static long Glolimitedocumentostampa = 60000000;
         internal static float Glomargineorizzontalestampamm = 18f;
-    }
-
-    internal class EsitoCopia
-    {
-        public bool Riuscito;
-        public string Messaggio;
-        public EsitoCopia(bool riuscito = false, string messaggio = "")
-        {
-            Riuscito = riuscito;
-            Messaggio = messaggio;
-        }
     }
 }

@@ -24,7 +24,7 @@ internal static class Tema
     /// scale.
     /// </summary>
     internal const double Glosogliacoloresimile = 60d;
-    internal static string Glopercorsologonaso = Path.Combine(AppContext.BaseDirectory, "media", "DorlaFen.png");
+    internal static string Glopercorsologo = Path.Combine(AppContext.BaseDirectory, "media", "DorlaFen.png");
 
     internal static readonly Color Glocolorebottoneprimario = Color.FromArgb(-15428016);
     internal static readonly Color Glocolorebottoneneutro = Color.FromArgb(-10720320);

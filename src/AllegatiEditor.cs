@@ -3,7 +3,7 @@ namespace PrileRix;
 /// <summary>
 /// Editor della composizione del messaggio: testo senza citazioni, cattura degli appunti con CreaLink e sezione allegati.
 /// </summary>
-internal static class Editore2
+internal static class AllegatiEditor
 {
   /// <summary>
   /// Testo estratto dal campo di composizione: la parte dal separatore di inoltro in poi e le righe citate con '>' vengono escluse.
@@ -16,7 +16,7 @@ internal static class Editore2
     var diretto = i >= 0 ? testo.Substring(0, i) : testo;
     // A line counts as quoted when its first non-blank character is '>', so indented quotes are
     // dropped too. Splitting on '\n' leaves any '\r' at the end of the kept lines.
-    return string.Join("\n", diretto.Split('\n').Where(r => !r.TrimStart().StartsWith($">")));
+    return string.Join("\n", diretto.Split('\n').Where(r => !r.TrimStart().StartsWith(">")));
   }
 
   /// <summary>
@@ -157,21 +157,19 @@ internal static class Editore2
     intero.Controls.Add(barra);
     foreach (var a in b.Allegati.ToList())
     {
-      // A local copy gives each Remove button its own item. The loops go over copies, so removing
-      // while the UI is built does not break the enumeration.
-      var catturato = a;
+      // The loops go over copies, so removing while the UI is built does not break the
+      // enumeration.
       intero.Controls.Add(Componenti.Crearigaconiconafnz(a.Nome, Stampa.Formatadimensionefnz(a.Dimensione), false, null, Componenti.Creapulsantetestofnz("Rimuovi", Tema.Glocoloreerrore, () =>
       {
-        _ = b.Allegati.Remove(catturato);
+        _ = b.Allegati.Remove(a);
         ridisegnacorpofnz();
       })));
     }
     foreach (var attesa in b.Inattesalink.ToList())
     {
-      var catturato = attesa;
-      intero.Controls.Add(Componenti.Crearigaconiconafnz("In attesa del link CreaLink: " + catturato, null, false, null, Componenti.Creapulsantetestofnz("Rimuovi", Tema.Glocoloreerrore, () =>
+      intero.Controls.Add(Componenti.Crearigaconiconafnz("In attesa del link CreaLink: " + attesa, null, false, null, Componenti.Creapulsantetestofnz("Rimuovi", Tema.Glocoloreerrore, () =>
       {
-        _ = b.Inattesalink.Remove(catturato);
+        _ = b.Inattesalink.Remove(attesa);
         ridisegnacorpofnz();
       })));
     }
