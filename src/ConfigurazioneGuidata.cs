@@ -55,12 +55,12 @@ internal static class ConfigurazioneGuidata
             switch (passo)
             {
                 case 1:
-                    elementi.Add(os("Benvenuto: qual e' il tuo indirizzo email?"));
+                    elementi.Add(Titolopassofnz("Benvenuto: qual e' il tuo indirizzo email?"));
                     elementi.Add(Componenti.Creacampotestofnz("Indirizzo email", indirizzo,
                         v => { indirizzo = v; }, false, false, "username"));
                     break;
                 case 2:
-                    elementi.Add(os("Inserisci la password"));
+                    elementi.Add(Titolopassofnz("Inserisci la password"));
                     string istruzioni = provider != null ? provider.Istruzioni : RiconoscimentoProvider.Gloistruzionipasswordappgenerica;
                     if (istruzioni.Length > 0)
                     {
@@ -93,26 +93,26 @@ internal static class ConfigurazioneGuidata
                     }
                     break;
                 case 3:
-                    elementi.Add(os("Verifica della connessione in corso..."));
+                    elementi.Add(Titolopassofnz("Verifica della connessione in corso..."));
                     break;
                 case 4:
-                    elementi.Add(os("Vuoi attivare un suono quando arriva una nuova mail?"));
+                    elementi.Add(Titolopassofnz("Vuoi attivare un suono quando arriva una nuova mail?"));
                     break;
                 case 5:
-                    elementi.Add(os("Scegli il file audio da usare come suono"));
+                    elementi.Add(Titolopassofnz("Scegli il file audio da usare come suono"));
                     elementi.Add(Componenti.Creacampoaudiofnz("Suono", suonoscelta,
                         v => { suonoscelta = v; }));
                     break;
                 case 6:
-                    elementi.Add(os("Vuoi impostare una firma da aggiungere a tutti i messaggi che scrivi?"));
+                    elementi.Add(Titolopassofnz("Vuoi impostare una firma da aggiungere a tutti i messaggi che scrivi?"));
                     break;
                 case 7:
-                    elementi.Add(os("Scrivi la tua firma"));
+                    elementi.Add(Titolopassofnz("Scrivi la tua firma"));
                     elementi.Add(Componenti.Creacampofirmahtmlfnz("Firma", firmascelta,
                         v => { firmascelta = v; }));
                     break;
                 case 8:
-                    elementi.Add(os("Vuoi sincronizzare tutte le cartelle della casella?"));
+                    elementi.Add(Titolopassofnz("Vuoi sincronizzare tutte le cartelle della casella?"));
                     elementi.Add(Componenti.Creaiconaopzionefnz(sincronizzatutte, "Sincronizza tutte le cartelle",
                         () => { sincronizzatutte = !sincronizzatutte; ridisegna(); }, true));
                     // The folder chooser needs a saved account id. Without one, turning off "sync
@@ -121,11 +121,11 @@ internal static class ConfigurazioneGuidata
                     {
                         elementi.Add(Componenti.Creapulsantetestofnz("Scegli cartelle da sincronizzare",
                             Tema.Glocoloreaccento,
-                            () => ModificaAccountSezioni.Mostrascelcartellefnz(host, archivio, contoidcreato.Value)));
+                            () => ModificaAccountSezioni.Mostrasceltacartellefnz(host, archivio, contoidcreato.Value)));
                     }
                     break;
                 case 9:
-                    elementi.Add(os("Configurazione completata: l'account e' pronto all'uso."));
+                    elementi.Add(Titolopassofnz("Configurazione completata: l'account e' pronto all'uso."));
                     break;
             }
 
@@ -429,7 +429,7 @@ internal static class ConfigurazioneGuidata
     /// <summary>
     /// Builds the large heading label at the top of each step.
     /// </summary>
-    internal static Label os(string testo)
+    internal static Label Titolopassofnz(string testo)
     {
         return new Label { Text = testo, Dock = DockStyle.Top, AutoSize = true, ForeColor = Tema.Glocoloretesto, BackColor = Color.Transparent, Font = new Font("Segoe UI", Tema.Glotagliafontsezione), Margin = new Padding(0, 0, 0, 12) };
     }

@@ -9,16 +9,16 @@ internal static class DialoghiChiavi
     /// Shows a modal dialog for a PGP pair's name and address, pre-filled from the first stored
     /// account, or empty if there is none.
     /// </summary>
-    internal static void MostraDialogoGenera(System.Windows.Forms.IWin32Window proprietario, Func<string, string, System.Threading.Tasks.Task> alConferma)
+    internal static void Mostradialogogenerafnz(IWin32Window proprietario, Func<string, string, Task> alConferma)
     {
         Account? conto = ArchivioAccesso.Archiviofnz().Elencacontifnz().FirstOrDefault();
         string nome = conto?.Nome ?? "";
         string indirizzo = conto?.Indirizzo ?? "";
-        using System.Windows.Forms.Form finestra = new()
+        using Form finestra = new()
         {
             Text = "Genera coppia di chiavi PGP",
-            FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedDialog,
-            StartPosition = System.Windows.Forms.FormStartPosition.CenterParent,
+            FormBorderStyle = FormBorderStyle.FixedDialog,
+            StartPosition = FormStartPosition.CenterParent,
             MaximizeBox = false,
             MinimizeBox = false,
             ShowInTaskbar = false,
@@ -26,27 +26,27 @@ internal static class DialoghiChiavi
             Width = 440,
             Height = 260
         };
-        System.Windows.Forms.TableLayoutPanel radice = new()
+        TableLayoutPanel radice = new()
         {
-            Dock = System.Windows.Forms.DockStyle.Fill,
+            Dock = DockStyle.Fill,
             ColumnCount = 1,
             RowCount = 3,
-            Padding = new System.Windows.Forms.Padding(16, 16, 16, 0)
+            Padding = new Padding(16, 16, 16, 0)
         };
-        radice.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.AutoSize));
-        radice.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.AutoSize));
-        radice.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.AutoSize));
+        radice.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+        radice.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+        radice.RowStyles.Add(new RowStyle(SizeType.AutoSize));
         radice.Controls.Add(Componenti.Creacampotestofnz("Nome", nome, v => nome = v), 0, 0);
         radice.Controls.Add(Componenti.Creacampotestofnz("Indirizzo email", indirizzo, v => indirizzo = v), 0, 1);
         radice.Controls.Add(Componenti.Creaetichettafnz("La generazione (RSA 3072 bit) richiede alcuni secondi.",
-            colore: Tema.Glocoloretestoattenuato, dock: System.Windows.Forms.DockStyle.Top,
-            margine: new System.Windows.Forms.Padding(0, 10, 0, 0)), 0, 2);
-        System.Windows.Forms.FlowLayoutPanel azioni = new()
+            colore: Tema.Glocoloretestoattenuato, dock: DockStyle.Top,
+            margine: new Padding(0, 10, 0, 0)), 0, 2);
+        FlowLayoutPanel azioni = new()
         {
-            Dock = System.Windows.Forms.DockStyle.Bottom,
-            FlowDirection = System.Windows.Forms.FlowDirection.RightToLeft,
+            Dock = DockStyle.Bottom,
+            FlowDirection = FlowDirection.RightToLeft,
             Height = 48,
-            Padding = new System.Windows.Forms.Padding(8)
+            Padding = new Padding(8)
         };
         // Set only by the Genera button, so closing the window or pressing Annulla never starts
         // generation.

@@ -74,7 +74,7 @@ internal class FormPrincipale : Form
             Schermata.Regole => SchermataRegole.Costruiscifnz(this),
             Schermata.EditorRegola r => SchermataEditorRegola.Costruiscifnz(this, r.Id),
             Schermata.ElencoSpam => SchermataElencoSpam.Costruiscifnz(this),
-            Schermata.Chiavi => SchermataChiavi.Costruisci(this),
+            Schermata.Chiavi => SchermataChiavi.Costruiscifnz(this),
             Schermata.ConfigurazioneGuidata => ConfigurazioneGuidata.Costruiscifnz(this),
             _ => SchermataPrincipale.Costruiscifnz(this),
         };

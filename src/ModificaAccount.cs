@@ -1,19 +1,6 @@
 namespace PrileRix;
 
 
-using MailKit;
-
-using MailKit.Net.Imap;
-
-using MailKit.Net.Pop3;
-
-using MailKit.Net.Smtp;
-
-using MailKit.Security;
-
-using MimeKit;
-
-
 
 /*
 
@@ -86,7 +73,7 @@ internal static class ModificaAccount
 		// The username defaults to the address when the account has none stored.
 		var utente = conto.Utente.Length > 0 ? conto.Utente : conto.Indirizzo;
 
-		var provider = (ParametriProvider?)null;
+		ParametriProvider? provider = null;
 
 		var password = "";
 
@@ -348,7 +335,7 @@ internal static class ModificaAccount
 
 			{
 
-				controlli.Add(Componenti.Creapulsantetestofnz("Scegli cartelle da sincronizzare", Tema.Glocoloreaccento, () => Mostracampionefnz(idvecchio)));
+				controlli.Add(Componenti.Creapulsantetestofnz("Scegli cartelle da sincronizzare", Tema.Glocoloreaccento, () => Sceglicartellefnz(idvecchio)));
 
 			}
 
@@ -669,7 +656,7 @@ internal static class ModificaAccount
 
 				// Per OAuth2 si usa un token di accesso valido invece della password.
 
-				var secretetemporaneo = tipoaccesso == "oauth2microsoft"
+				var credenziale = tipoaccesso == "oauth2microsoft"
 
 					? await Credenziali.Tokenaccessovalidofnz(contotest)
 
@@ -677,7 +664,7 @@ internal static class ModificaAccount
 
 				// A non-null error stops the save. The limit returned by a successful test is kept
 				// as the attachment limit.
-				var (errore, limite) = await Connessioni.Testaconnessionefnz(contotest, secretetemporaneo);
+				var (errore, limite) = await Connessioni.Testaconnessionefnz(contotest, credenziale);
 
 				if (errore != null)
 
@@ -755,7 +742,7 @@ internal static class ModificaAccount
 
 					// The password is encrypted through the hook, which must be set before saving
 					// or this throws and the catch below shows the error.
-					conto.Passwordcifrata = CifraturaAggancio.Glocifrafnz!(password);
+					conto.Passwordcifrata = CifraturaAggancio.Glocifrafnz(password);
 
 				}
 
@@ -800,9 +787,9 @@ internal static class ModificaAccount
 
 		// Scelta delle cartelle da sincronizzare per l'account già salvato.
 
-		void Mostracampionefnz(long idvecchio) =>
+		void Sceglicartellefnz(long idvecchio) =>
 
-			ModificaAccountSezioni.Mostrascelcartellefnz(host, archivio, idvecchio);
+			ModificaAccountSezioni.Mostrasceltacartellefnz(host, archivio, idvecchio);
 
 
 

@@ -1,15 +1,12 @@
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.WinForms;
-
 namespace PrileRix;
 
-// Sezioni del dialogo di modifica account: cartelle sincronizzate, cifratura/firma, colore dello spazio.
-// Separate da FormPrincipale per tenerne la struttura leggibile.
+// Sezioni del dialogo di modifica account: cartelle sincronizzate, cifratura/firma, colore dell'account.
+// Separate da ModificaAccount per tenerne la struttura leggibile.
 internal static class ModificaAccountSezioni
 {
-    // Mostra, dentro il dialogo a schede delle ruote, le cartelle del conto con un interruttore ciascuna
+    // Mostra, in una finestra modale, le cartelle del conto con un interruttore ciascuna
     // che attiva o disattiva la sincronizzazione (scaricamento dei messaggi, indice cercabile).
-    internal static void Mostrascelcartellefnz(FormPrincipale host, ArchivioDb archivio, long contoid)
+    internal static void Mostrasceltacartellefnz(FormPrincipale host, ArchivioDb archivio, long contoid)
     {
         Componenti.Mostrafinestraruolifnz(host, "Cartelle sincronizzate", "",
             new List<PulsanteDialogo> { new PulsanteDialogo("Chiudi", "conferma", () => { }) }, () => { },
@@ -19,16 +16,13 @@ internal static class ModificaAccountSezioni
 
                 foreach (Cartella cartella in archivio.Elencacartellefnz(contoid))
                 {
-                    // Copy for the closure, so each toggle writes to its own folder id and not to
-                    // a shared loop variable.
-                    Cartella cartellacatturata = cartella;
                     FlowLayoutPanel riga = new FlowLayoutPanel { FlowDirection = FlowDirection.LeftToRight, AutoSize = true, BackColor = Color.Transparent, Margin = new Padding(0, 2, 0, 2) };
                     // The initial state comes from the stored flag, so reopening the dialog shows
                     // what was last saved.
                     CheckBox interruttore = new CheckBox { Checked = cartella.Attivasync, AutoSize = true };
                     // Every change is written to the store at once; there is no separate save
                     // step, and "Chiudi" only closes the dialog.
-                    interruttore.CheckedChanged += (_, _) => archivio.Impostasincronizzacartellafnz(cartellacatturata.Id, interruttore.Checked);
+                    interruttore.CheckedChanged += (_, _) => archivio.Impostasincronizzacartellafnz(cartella.Id, interruttore.Checked);
                     riga.Controls.Add(interruttore);
                     riga.Controls.Add(Componenti.Creaetichettafnz(cartella.Nomevisibile, null, false, null, null, new Padding(4, 2, 0, 0)));
                     elenco.Controls.Add(riga);
@@ -45,7 +39,7 @@ internal static class ModificaAccountSezioni
         controlli.Add(Componenti.Creaetichettafnz("Cifratura e firma", null, false, Tema.Glocoloreaccento, DockStyle.Top, new Padding(0, 12, 0, 4)));
 
         List<string> opzioni = new List<string> { "Nessuna", "PGP", "S/MIME" };
-        List<string> codicistandard = new List<string> { "nessuno", "pgp", "smime" };
+        List<string> codicistandard = new List<string> { MotoreCifratura.Glostandardnessuno, MotoreCifratura.Glostandardpgp, MotoreCifratura.Glostandardsmime };
         // An unknown or empty standard gives index -1, which Math.Max turns into 0 ("Nessuna").
         // The code list has the same order as the labels, so index v maps straight back to its
         // code.
@@ -53,7 +47,7 @@ internal static class ModificaAccountSezioni
 
         // The engine options and the key choice only appear once a standard other than "nessuno"
         // is set.
-        if (cifraturastandard != "nessuno")
+        if (cifraturastandard != MotoreCifratura.Glostandardnessuno)
         {
             controlli.Add(Componenti.Creaiconaopzionefnz(cifraturafirmaauto, "Firma automaticamente i messaggi in uscita", commutafirmaautofnz));
             controlli.Add(Componenti.Creaiconaopzionefnz(cifraturacifraauto, "Cifra automaticamente quando possibile", commutacifraautofnz));
@@ -89,25 +83,24 @@ internal static class ModificaAccountSezioni
         // palette holds numbers, not Color values.
         foreach (int valore in Tema.Glopalettecoloriaccount)
         {
-            int valorecatturato = valore;
             Panel riquadro = new Panel { Width = 32, Height = 32, Margin = new Padding(0, 0, 8, 0), Cursor = Cursors.Hand, BackColor = Color.Transparent };
             riquadro.Paint += (_, e) =>
             {
                 e.Graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
-                using SolidBrush pennello = new SolidBrush(Tema.Coloreaccountfnz(valorecatturato));
+                using SolidBrush pennello = new SolidBrush(Tema.Coloreaccountfnz(valore));
                 // Minus 1 keeps the ellipse inside the 32 px panel. The ring below is inset by 1
                 // and shrunk by 3, so its 2 px pen is not clipped.
                 e.Graphics.FillEllipse(pennello, 0, 0, riquadro.Width - 1, riquadro.Height - 1);
                 // Only the swatch equal to the value passed in gets the ring. The check uses the
                 // value captured when the row was built, so the row has to be rebuilt to move the
                 // ring.
-                if (valorecatturato == colore)
+                if (valore == colore)
                 {
                     using Pen anello = new Pen(Tema.Glocoloretesto, 2);
                     e.Graphics.DrawEllipse(anello, 1, 1, riquadro.Width - 3, riquadro.Height - 3);
                 }
             };
-            riquadro.Click += (_, _) => impostacolorefnz(valorecatturato);
+            riquadro.Click += (_, _) => impostacolorefnz(valore);
             riga.Controls.Add(riquadro);
         }
         return riga;

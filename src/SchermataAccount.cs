@@ -144,12 +144,12 @@ namespace PrileRix
             }, null);
 
             // Pulsanti a destra impilati in orizzontale: Elimina a destra, poi alla sua sinistra il pulsante Statistiche.
-            System.Windows.Forms.FlowLayoutPanel azioni = new System.Windows.Forms.FlowLayoutPanel();
+            FlowLayoutPanel azioni = new FlowLayoutPanel();
             // With RightToLeft the first control added sits on the far right. That is why Elimina
             // is added before Statistiche.
-            azioni.FlowDirection = System.Windows.Forms.FlowDirection.RightToLeft;
+            azioni.FlowDirection = FlowDirection.RightToLeft;
             azioni.AutoSize = true; azioni.WrapContents = false; azioni.Anchor = AnchorStyles.Right;
-            System.Windows.Forms.Button elimina = Componenti.Creapulsantetestofnz("Elimina", Tema.Glocoloreerrore, delegate
+            Button elimina = Componenti.Creapulsantetestofnz("Elimina", Tema.Glocoloreerrore, delegate
             {
                 // Deletion happens only in the confirmation callback. Cancelling the dialog leaves
                 // the account and the screen as they are.

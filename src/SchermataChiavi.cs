@@ -9,28 +9,28 @@ internal static class SchermataChiavi
     /// Builds the keys screen: a fixed-height header row above a body that is rebuilt from the
     /// archive every time a key is added, changed or deleted.
     /// </summary>
-    internal static System.Windows.Forms.Control Costruisci(FormPrincipale host)
+    internal static Control Costruiscifnz(FormPrincipale host)
     {
-        System.Windows.Forms.TableLayoutPanel radice = new()
+        TableLayoutPanel radice = new()
         {
-            Dock = System.Windows.Forms.DockStyle.Fill,
+            Dock = DockStyle.Fill,
             ColumnCount = 1,
             RowCount = 2,
             BackColor = Tema.Glocoloresfondo
         };
-        radice.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Absolute, 68f));
-        radice.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Percent, 100f));
+        radice.RowStyles.Add(new RowStyle(SizeType.Absolute, 68f));
+        radice.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
 
-        System.Windows.Forms.Panel corpoContenitore = new() { Dock = System.Windows.Forms.DockStyle.Fill, BackColor = Tema.Glocoloresfondo };
+        Panel corpoContenitore = new() { Dock = DockStyle.Fill, BackColor = Tema.Glocoloresfondo };
         // Declared first and assigned after, so the lambda can pass itself to each row as the
         // refresh callback.
-        System.Action ridisegna = null!;
+        Action ridisegna = null!;
         // Replaces the whole body on each call, so rows never hold stale key state; must run on
         // the UI thread because it touches controls.
         ridisegna = () =>
         {
             List<ChiaveCritto> chiavi = ArchivioAccesso.Archiviofnz().Elencachiavifnz();
-            List<System.Windows.Forms.Control> righe = new();
+            List<Control> righe = new();
             // An empty list shows a hint row instead of a blank body.
             if (chiavi.Count == 0)
             {
@@ -39,14 +39,14 @@ internal static class SchermataChiavi
             }
             foreach (ChiaveCritto chiave in chiavi)
             {
-                righe.Add(CreaRigaChiave(host, chiave, ridisegna));
+                righe.Add(Crearigachiavefnz(host, chiave, ridisegna));
             }
             Componenti.Svuotafnz(corpoContenitore);
             corpoContenitore.Controls.Add(Componenti.Creacolonnascorrevolefnz(righe));
         };
         ridisegna();
 
-        System.Windows.Forms.Panel intestazione = Componenti.Creaintestazioneschermofnz(
+        Panel intestazione = Componenti.Creaintestazioneschermofnz(
             "Chiavi di cifratura",
             () =>
             {
@@ -56,7 +56,7 @@ internal static class SchermataChiavi
             azionidestra:
             [
                 Componenti.Creapulsantetestofnz("+ Genera coppia", Tema.Glocoloreaccento,
-                    () => DialoghiChiavi.MostraDialogoGenera(host, async (nome, indirizzo) =>
+                    () => DialoghiChiavi.Mostradialogogenerafnz(host, async (nome, indirizzo) =>
                     {
                         (ChiaveCritto Pubblica, ChiaveCritto Privata)? coppia =
                             await MotoreCifratura.Generachiavifnz(nome, indirizzo);
@@ -77,12 +77,12 @@ internal static class SchermataChiavi
                 Componenti.Creapulsantetestofnz("Importa pubblica", Tema.Glocoloretesto,
                     () =>
                     {
-                        using System.Windows.Forms.OpenFileDialog selettore = new()
+                        using OpenFileDialog selettore = new()
                         {
                             Filter = "Chiave pubblica PGP (*.asc;*.pgp;*.gpg)|*.asc;*.pgp;*.gpg|Tutti i file (*.*)|*.*",
                             CheckFileExists = true
                         };
-                        if (selettore.ShowDialog(host) != System.Windows.Forms.DialogResult.OK)
+                        if (selettore.ShowDialog(host) != DialogResult.OK)
                         {
                             return;
                         }
@@ -96,9 +96,9 @@ internal static class SchermataChiavi
                             // user sees no message for this case.
                             try
                             {
-                                dati = await System.IO.File.ReadAllBytesAsync(percorso);
+                                dati = await File.ReadAllBytesAsync(percorso);
                             }
-                            catch (System.Exception eccezione)
+                            catch (Exception eccezione)
                             {
                                 Credenziali.Registralogfnz("SchermataChiavi.Importa", "lettura file", "errore", eccezione.GetType().Name);
                                 return;
@@ -108,14 +108,14 @@ internal static class SchermataChiavi
                             ChiaveCritto? chiave = await MotoreCifratura.Importachiavepubblicafnz(dati, "pgp");
                             if (chiave == null)
                             {
-                                host.BeginInvoke(new System.Action(() =>
+                                host.BeginInvoke(new Action(() =>
                                     Componenti.Mostraavvisofnz(host, "Importa chiave", "File non valido o chiave non riconosciuta.")));
                                 return;
                             }
                             ArchivioAccesso.Archiviofnz().Salvachiavefnz(chiave);
                             // Refreshes on the UI thread only after the key is stored, so the new
                             // row is included.
-                            host.BeginInvoke(new System.Action(ridisegna));
+                            host.BeginInvoke(ridisegna);
                         });
                     })
             ]);
@@ -129,7 +129,7 @@ internal static class SchermataChiavi
     /// Builds one key's block: a title row, a trust toggle and an export button for public keys
     /// only, and a delete button for every key.
     /// </summary>
-    private static System.Windows.Forms.Control CreaRigaChiave(FormPrincipale host, ChiaveCritto chiave, System.Action ridisegna)
+    private static Control Crearigachiavefnz(FormPrincipale host, ChiaveCritto chiave, Action ridisegna)
     {
         ArchivioDb archivio = ArchivioAccesso.Archiviofnz();
         // Privata is compared with 1 and 0 exactly, so a value outside 0 and 1 shows as "pubblica"
@@ -138,14 +138,14 @@ internal static class SchermataChiavi
         // Datascadenza is in Unix milliseconds; zero or a negative value means no expiry suffix.
         // For example, 1700000000000 is shown as a day in November 2023, in local time.
         string scade = chiave.Datascadenza > 0
-            ? ", scade " + System.DateTimeOffset.FromUnixTimeMilliseconds(chiave.Datascadenza).ToLocalTime().ToString("dd/MM/yyyy")
+            ? ", scade " + DateTimeOffset.FromUnixTimeMilliseconds(chiave.Datascadenza).ToLocalTime().ToString("dd/MM/yyyy")
             : "";
         // Falls back to the address when the name is empty.
-        System.Windows.Forms.Panel intestazione = Componenti.Crearigaconiconafnz(
+        Panel intestazione = Componenti.Crearigaconiconafnz(
             (chiave.Nome.Length > 0 ? chiave.Nome : chiave.Indirizzo) + " (" + tipo + scade + ")",
             chiave.Indirizzo,
             colore: chiave.Privata == 1 ? Tema.Glocoloreaccento : Tema.Glocoloretesto);
-        List<System.Windows.Forms.Control> righe = new() { intestazione };
+        List<Control> righe = new() { intestazione };
         if (chiave.Privata == 0)
         {
             righe.Add(Componenti.Creaiconaopzionefnz(
@@ -161,12 +161,12 @@ internal static class SchermataChiavi
                 },
                 true));
         }
-        System.Windows.Forms.FlowLayoutPanel azioni = new()
+        FlowLayoutPanel azioni = new()
         {
-            Dock = System.Windows.Forms.DockStyle.Top,
-            FlowDirection = System.Windows.Forms.FlowDirection.LeftToRight,
+            Dock = DockStyle.Top,
+            FlowDirection = FlowDirection.LeftToRight,
             AutoSize = true,
-            BackColor = System.Drawing.Color.Transparent
+            BackColor = Color.Transparent
         };
         if (chiave.Privata == 0)
         {

@@ -39,7 +39,7 @@ internal static class SchermataEditorRegola
 
         // Assigned an empty body first so the lambda below can refer to itself for the redraws its
         // controls trigger.
-        System.Action ridisegnacorpofnz = () => { };
+        Action ridisegnacorpofnz = () => { };
         ridisegnacorpofnz = () =>
         {
             var contenuto = new List<Control>();
@@ -132,7 +132,7 @@ internal static class SchermataEditorRegola
         {
             // Active state, order and fixed flag carry over from the stored rule; a new rule
             // starts active, last in the order (so Su/Giu can move it) and not fixed.
-            var regolafnz = new Regola
+            var regola = new Regola
             {
                 Id = regolaesistente?.Id ?? 0L,
                 Nome = nome,
@@ -144,7 +144,7 @@ internal static class SchermataEditorRegola
                 Condizioni = condizioni,
                 Azioni = azioni
             };
-            archivio.Salvaregolafnz(regolafnz);
+            archivio.Salvaregolafnz(regola);
             // Goes back only after saving, so the list screen rebuilds from the store and shows
             // the change.
             Navigazione.Indietrofnz();

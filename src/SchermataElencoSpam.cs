@@ -11,7 +11,7 @@ internal static class SchermataElencoSpam {
         var nuovoindirizzo = "";
 
         void ricostruisci() {
-            var contenitore = new List<Control> {
+            var righe = new List<Control> {
                 Componenti.Crearigaconiconafnz("Le mail da questi mittenti vengono spostate automaticamente in Spam, su tutti gli account.", null, false, Tema.Glocoloretestoattenuato),
             };
             var aggiunta = new FlowLayoutPanel { Dock=DockStyle.Top, AutoSize = true, BackColor = Tema.Glocoloresfondo, FlowDirection = FlowDirection.LeftToRight, Padding = new Padding(16, 8, 16, 8) };
@@ -19,18 +19,18 @@ internal static class SchermataElencoSpam {
             // The field is emptied after adding, and the whole list is rebuilt, so the new sender
             // appears at once.
             aggiunta.Controls.Add(Componenti.Creapulsantetestofnz("Aggiungi", Tema.Glocoloreaccento, () => { MotoreRegole.Aggiungimittentespamfnz(nuovoindirizzo); nuovoindirizzo = ""; ricostruisci(); }));
-            contenitore.Add(aggiunta);
+            righe.Add(aggiunta);
             // Each button captures its own loop variable, so Rimuovi acts on the sender shown on
             // that row.
-            foreach (var catturato in MotoreRegole.Elencomittentispamfnz()) {
+            foreach (var mittente in MotoreRegole.Elencomittentispamfnz()) {
                 var azioni = new FlowLayoutPanel { AutoSize = true, BackColor = Color.Transparent, FlowDirection = FlowDirection.LeftToRight };
                 // Removal happens only after the confirm dialog, and the list is rebuilt
                 // afterwards.
-                azioni.Controls.Add(Componenti.Creapulsantetestofnz("Rimuovi", Tema.Glocoloreerrore, () => Componenti.Mostradialogoconfermafnz(host, "Rimuovi mittente", $"\"{catturato}\" non sara' piu' spostato automaticamente in Spam.", "Rimuovi", () => { MotoreRegole.Rimuovimittentespamfnz(catturato); ricostruisci(); })));
-                contenitore.Add(Componenti.Crearigaconiconafnz(catturato, null, false, Tema.Glocoloretesto, azioni));
+                azioni.Controls.Add(Componenti.Creapulsantetestofnz("Rimuovi", Tema.Glocoloreerrore, () => Componenti.Mostradialogoconfermafnz(host, "Rimuovi mittente", $"\"{mittente}\" non sara' piu' spostato automaticamente in Spam.", "Rimuovi", () => { MotoreRegole.Rimuovimittentespamfnz(mittente); ricostruisci(); })));
+                righe.Add(Componenti.Crearigaconiconafnz(mittente, null, false, Tema.Glocoloretesto, azioni));
             }
             Componenti.Svuotafnz(corpocontenitore);
-            corpocontenitore.Controls.Add(Componenti.Creacolonnascorrevolefnz(contenitore));
+            corpocontenitore.Controls.Add(Componenti.Creacolonnascorrevolefnz(righe));
         }
 
         var costruzione = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 2, BackColor = Tema.Glocoloresfondo };

@@ -47,41 +47,41 @@ internal static class SchermataGuida
     /// Builds the Guida screen. At most one chapter is open at a time, and that state is kept in
     /// aperta and shared by the closures below.
     /// </summary>
-    internal static System.Windows.Forms.Control Costruiscifnz(FormPrincipale host)
+    internal static Control Costruiscifnz(FormPrincipale host)
     {
         // Holds the title of the open chapter. It is null when every chapter is closed, which is
         // how the screen starts.
         string? aperta = null;
 
-        System.Windows.Forms.TableLayoutPanel radice = new()
+        TableLayoutPanel radice = new()
         {
-            Dock = System.Windows.Forms.DockStyle.Fill,
+            Dock = DockStyle.Fill,
             ColumnCount = 1,
             RowCount = 2,
             BackColor = Tema.Glocoloresfondo,
         };
-        radice.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Absolute, 68f));
-        radice.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Percent, 100f));
-        System.Windows.Forms.Panel intestazione = Componenti.Creaintestazioneschermofnz("Guida", () =>
+        radice.RowStyles.Add(new RowStyle(SizeType.Absolute, 68f));
+        radice.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
+        Panel intestazione = Componenti.Creaintestazioneschermofnz("Guida", () =>
         {
             Navigazione.Indietrofnz();
             host.Applicaschermatacorrentefnz();
         });
 
-        System.Windows.Forms.Panel corpocontenitore = new()
+        Panel corpocontenitore = new()
         {
-            Dock = System.Windows.Forms.DockStyle.Fill,
+            Dock = DockStyle.Fill,
             BackColor = Tema.Glocoloresfondo,
         };
         // The delegate is declared first, with an empty body, so the lambda assigned next can
         // refer to itself through the section callbacks it creates.
-        System.Action ridisegnacorpofnz = () => { };
+        Action ridisegnacorpofnz = () => { };
         ridisegnacorpofnz = () =>
         {
             // Each toggle throws away all chapters and builds them again from aperta. This is how
             // opening one chapter closes the one that was open before.
             Componenti.Svuotafnz(corpocontenitore);
-            corpocontenitore.Controls.Add(Componenti.Creacolonnascorrevolefnz(CostruiscisezioniguidafnzI()));
+            corpocontenitore.Controls.Add(Componenti.Creacolonnascorrevolefnz(Costruiscisezioniguidafnz()));
         };
         ridisegnacorpofnz();
 
@@ -89,29 +89,27 @@ internal static class SchermataGuida
         radice.Controls.Add(corpocontenitore, 0, 1);
         return radice;
 
-        System.Collections.Generic.List<System.Windows.Forms.Control> CostruiscisezioniguidafnzI()
+        List<Control> Costruiscisezioniguidafnz()
         {
-            System.Collections.Generic.List<System.Windows.Forms.Control> sezioni = new();
+            List<Control> sezioni = new();
             foreach (SezioneGuida sezione in Glosezioniguida)
             {
-                // A local copy for the closures, so each callback keeps its own chapter.
-                SezioneGuida sezionecatturata = sezione;
                 sezioni.Add(Componenti.Creagruppofisarmonicafnz(
-                    sezionecatturata.Titolo,
+                    sezione.Titolo,
                     null,
-                    aperta == sezionecatturata.Titolo,
+                    aperta == sezione.Titolo,
                     () =>
                     {
                         // Tapping the open chapter closes it, and aperta becomes null. Tapping any
                         // other chapter opens it and closes the previous one.
-                        aperta = aperta == sezionecatturata.Titolo ? null : sezionecatturata.Titolo;
+                        aperta = aperta == sezione.Titolo ? null : sezione.Titolo;
                         ridisegnacorpofnz();
                     },
                     () =>
                     {
                         // The content is built by a factory delegate, so the text label is created
                         // only when the group calls for it.
-                        return Componenti.Creaetichettafnz(sezionecatturata.Testo, null, false, Tema.Glocolorenota, System.Windows.Forms.DockStyle.Top, null, null, null, true);
+                        return Componenti.Creaetichettafnz(sezione.Testo, null, false, Tema.Glocolorenota, DockStyle.Top, null, null, null, true);
                     }));
             }
             return sezioni;

@@ -195,7 +195,7 @@ internal static class SchermataImpostazioni
         };
 
         // This is an async lambda held in an Action, so an exception escaping the try would not
-        // reach the caller; that is why the whole body sits in the catch.
+        // reach the caller; that is why the export work sits in a try/catch.
         esportafnz = async formato =>
         {
             // Exports only in an account scope; in the general scope no account has Id 0, so
@@ -218,7 +218,6 @@ internal static class SchermataImpostazioni
                 List<Messaggio> elenco = identificatori
                    .Select(id => archivio.Messaggioperidfnz(id))
                    .Where(m => m != null)
-                   .Select(m => m!)
                    .ToList();
                 // File.Create truncates any existing file; if the export fails partway, a partial
                 // file is left behind.
@@ -237,7 +236,7 @@ internal static class SchermataImpostazioni
             }
         };
 
-        Action apripassword = () =>
+        Action aprisalvacopia = () =>
         {
             // The password is read by the Continua button through this captured variable, which
             // the text field updates as the user types.
@@ -257,7 +256,7 @@ internal static class SchermataImpostazioni
             }, () => { }, true, () => Componenti.Creacampotestofnz("Password (facoltativa)", passwordcopia, v => passwordcopia = v, true, false, null));
         };
 
-        Action apririprista = () =>
+        Action apriripristina = () =>
         {
             using OpenFileDialog selezione = new OpenFileDialog();
             selezione.Filter = "Copia account DorlaFenMail (*.json)|*.json|Tutti i file (*.*)|*.*";
@@ -344,7 +343,7 @@ internal static class SchermataImpostazioni
                     Componenti.Creaiconaopzionefnz(temachiaro, "Tema chiaro", abilitatemachiaro),
                     Componenti.Creaetichettafnz("Tema normale dell'app. Nella schermata di lettura di una mail si puo' comunque cambiarlo al volo solo per quella schermata, col pulsante sole/luna.", null, false, Tema.Glocoloretestoattenuato, DockStyle.Top, new Padding(0, 4, 0, 0), null, null, true)
                 }));
-                gruppo("Salva/ripristina account", "salva copia ripristina da copia", "backupaccount", null, () => Componenti.Creacoppiacampifnz(() => Componenti.Creapulsantepienofnz("Salva copia account...", Tema.Glocolorebottoneprimario, apripassword), () => Componenti.Creapulsantepienofnz("Ripristina da copia...", Tema.Glocolorebottoneprimario, apririprista)));
+                gruppo("Salva/ripristina account", "salva copia ripristina da copia", "backupaccount", null, () => Componenti.Creacoppiacampifnz(() => Componenti.Creapulsantepienofnz("Salva copia account...", Tema.Glocolorebottoneprimario, aprisalvacopia), () => Componenti.Creapulsantepienofnz("Ripristina da copia...", Tema.Glocolorebottoneprimario, apriripristina)));
                 gruppo("Sincronizzazione in background", "intervallo battito sorveglianza soglia blocco giri sync falliti", "sincronizzazione", null, () => Componenti.Creacolonnafnz(new List<Control>
                 {
                     Componenti.Creacoppiacampifnz(() => Componenti.Creacampotestofnz("Intervallo battito (minuti)", intervallobattito, usabattito, false, true, null), () => Componenti.Creacampotestofnz("Intervallo sorveglianza (minuti)", intervallosorveglianza, usasorveglianza, false, true, null)),
@@ -411,36 +410,35 @@ internal static class SchermataImpostazioni
         radice.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
         radice.RowStyles.Add(new RowStyle(SizeType.Absolute, 92f));
 
-        Panel intestazione = Componenti.Creaintestazioneschermofnz("Impostazioni", new Action(() => { Navigazione.Indietrofnz(); host.Applicaschermatacorrentefnz(); }), null, null, new List<Control> { Componenti.Creapulsantetestofnz("Configurazione guidata", Tema.Glocoloreaccento, new Action(() => { Navigazione.Vaifnz(new Schermata.ConfigurazioneGuidata()); host.Applicaschermatacorrentefnz(); })) });
+        Panel intestazione = Componenti.Creaintestazioneschermofnz("Impostazioni", () => { Navigazione.Indietrofnz(); host.Applicaschermatacorrentefnz(); }, null, null, new List<Control> { Componenti.Creapulsantetestofnz("Configurazione guidata", Tema.Glocoloreaccento, () => { Navigazione.Vaifnz(new Schermata.ConfigurazioneGuidata()); host.Applicaschermatacorrentefnz(); }) });
 
         corpocontenitore = new Panel { Dock = DockStyle.Fill, BackColor = Tema.Glocoloresfondo };
 
-        TableLayoutPanel pedestallo = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 2, BackColor = Tema.Glocolorepannello, Padding = new Padding(16, 8, 16, 8) };
-        pedestallo.RowStyles.Add(new RowStyle(SizeType.AutoSize));
-        pedestallo.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
+        TableLayoutPanel piedistallo = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 2, BackColor = Tema.Glocolorepannello, Padding = new Padding(16, 8, 16, 8) };
+        piedistallo.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+        piedistallo.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
         avvisoetichetta = Componenti.Creaetichettafnz("", null, false, Tema.Glocoloreaccento, DockStyle.Fill, new Padding(0, 0, 0, 6), null, null, false);
         avvisoetichetta.Visible = false;
 
         PulsanteArrotondato pulsantesalva = Componenti.Creapulsantepienofnz("Salva", Tema.Glocolorebottoneprimario, salvafnz);
         pulsantesalva.Dock = DockStyle.Fill;
-        pedestallo.Controls.Add(avvisoetichetta, 0, 0);
-        pedestallo.Controls.Add(pulsantesalva, 0, 1);
+        piedistallo.Controls.Add(avvisoetichetta, 0, 0);
+        piedistallo.Controls.Add(pulsantesalva, 0, 1);
 
-        Action ridisegna = () =>
+        // Assigned before the first draw, since the controls built there capture this delegate for
+        // later redraws.
+        ridisegnacorpofnz = () =>
         {
             Componenti.Svuotafnz(corpocontenitore);
             // The controls are rebuilt from the captured variables each time, so their content
             // stays in step with every change of scope, search or open group.
             corpocontenitore.Controls.Add(Componenti.Creacolonnascorrevolefnz(costruiscicorpofnz()));
         };
-        // Assigned before the first draw, since the controls built there capture this delegate for
-        // later redraws.
-        ridisegnacorpofnz = ridisegna;
-        ridisegna();
+        ridisegnacorpofnz();
         radice.Controls.Add(intestazione, 0, 0);
         radice.Controls.Add(corpocontenitore, 0, 1);
-        // Il pedestallo col Salva sta fuori dal contenitore scorrevole, cosi' resta sempre visibile anche quando l'elenco delle impostazioni supera l'altezza della finestra.
-        radice.Controls.Add(pedestallo, 0, 2);
+        // Il piedistallo col Salva sta fuori dal contenitore scorrevole, cosi' resta sempre visibile anche quando l'elenco delle impostazioni supera l'altezza della finestra.
+        radice.Controls.Add(piedistallo, 0, 2);
         return radice;
     }
 }

@@ -1,11 +1,9 @@
-using System.Drawing.Drawing2D;
-using System.Drawing.Printing;
 using System.Windows.Forms;
 
 namespace PrileRix;
 
 // =============================================================================
-// SchermataLista.cs - la schermata principale.
+// SchermataLista.cs - la lista dei messaggi.
 // -----------------------------------------------------------------------------
 // Mostra i messaggi di una cartella (o di tutti gli account se cartellaid=0).
 // Compila la lista a blocchi di 100 elementi per non creare migliaia di
@@ -75,7 +73,7 @@ internal static class SchermataLista
         // The folder counts as fully downloaded when the local count reaches the server total. A
         // zero server total never counts as complete, so in that case the "Scarica tutta la
         // cartella" button still appears.
-        bool cestinoazzerato = cartella != null && cartella.Totaleserver > 0
+        bool cartellacompleta = cartella != null && cartella.Totaleserver > 0
             && archivio.Contamessaggicartellafnz(cartellaid) >= cartella.Totaleserver;
 
         // Pulsanti d'azione in fondo all'intestazione (Cerca, Aggiorna, e
@@ -103,7 +101,7 @@ internal static class SchermataLista
         };
         // Download-all is offered only for a real folder. The unified view (cartellaid 0) has no
         // single folder to fetch.
-        if (cartellaid != 0 && !cestinoazzerato)
+        if (cartellaid != 0 && !cartellacompleta)
         {
             azionicontrollo.Add(Componenti.Creaspaziopulsanteazionefnz());
             azionicontrollo.Add(Componenti.Creapulsanteazionefnz(new AzioneDiretta
@@ -214,7 +212,7 @@ internal static class SchermataLista
         System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 200 };
         // Snapshot of the update counter when the screen is built. The tick compares against it,
         // so a sync that finished before this point does not cause a redraw.
-        int gloaggiornamentoiniziale = Sincronizzazione.Gloaggiornamento;
+        int aggiornamentoiniziale = Sincronizzazione.Gloaggiornamento;
         int cicliinattivoconsecutivi = 0;
         timer.Tick += (_, _) =>
         {
@@ -229,10 +227,10 @@ internal static class SchermataLista
             }
             // The progress colour follows the account currently downloading. An unknown account or
             // a colour of 0 falls back to the note colour.
-            Color colorecigliere = coloriconti.TryGetValue(Sincronizzazione.Gloavanzamentoscarico.Contoid, out int colcig) && colcig != 0
-                ? Color.FromArgb(colcig) : Tema.Glocolorenota;
-            etichettaavanzamento.ForeColor = colorecigliere;
-            barrasincronizzazione.Impostastatofnz(Sincronizzazione.Glosincronizzazioneattiva, colorecigliere);
+            Color coloreavanzamento = coloriconti.TryGetValue(Sincronizzazione.Gloavanzamentoscarico.Contoid, out int coloreconto) && coloreconto != 0
+                ? Color.FromArgb(coloreconto) : Tema.Glocolorenota;
+            etichettaavanzamento.ForeColor = coloreavanzamento;
+            barrasincronizzazione.Impostastatofnz(Sincronizzazione.Glosincronizzazioneattiva, coloreavanzamento);
             etichettaavanzamento.Text = Sincronizzazione.Gloavanzamentoscarico.Incorso
                 ? Utilita.Testoavanzamentoscaricofnz(Sincronizzazione.Gloavanzamentoscarico) : "";
             // Ridisegno solo se per qualche ciclo nessuna sincronizzazione e'
@@ -241,7 +239,7 @@ internal static class SchermataLista
             // Redraw only once no sync has been active for three ticks in a row (about 600 ms) and
             // the update counter has moved since this screen was built. A short gap between two
             // account syncs therefore does not trigger a premature rebuild.
-            if (cicliinattivoconsecutivi >= 3 && Sincronizzazione.Gloaggiornamento != gloaggiornamentoiniziale)
+            if (cicliinattivoconsecutivi >= 3 && Sincronizzazione.Gloaggiornamento != aggiornamentoiniziale)
             {
                 // The timer is stopped and disposed before the redraw, because the redraw builds a
                 // new screen with its own timer.
@@ -264,7 +262,7 @@ internal static class SchermataLista
         bool tutticontrassegnati = selezionemessaggi.Count > 0 && selezionemessaggi.All(m => m.Contrassegnato);
         Panel barra = new Panel { Dock = DockStyle.Top, Height = 40, BackColor = Tema.Glocolorepannello, Padding = new Padding(8, 4, 8, 4) };
         FlowLayoutPanel sinistra = new FlowLayoutPanel { Dock = DockStyle.Left, FlowDirection = FlowDirection.LeftToRight, AutoSize = true, WrapContents = false };
-        IconaBottone annulla = new IconaBottone((g, area, colore) => Icone.Disegnaxfnz(g, area, colore), 24) { Colore = Tema.Glocoloretesto };
+        IconaBottone annulla = new IconaBottone(Icone.Disegnaxfnz, 24) { Colore = Tema.Glocoloretesto };
         annulla.Click += (_, _) => dopoazionefnz();
         sinistra.Controls.Add(annulla);
         Label contatore = Componenti.Creaetichettafnz(selezionemessaggi.Count + " selezionati");
@@ -272,13 +270,13 @@ internal static class SchermataLista
         sinistra.Controls.Add(contatore);
 
         FlowLayoutPanel icone = new FlowLayoutPanel { Dock = DockStyle.Right, FlowDirection = FlowDirection.RightToLeft, AutoSize = true, WrapContents = false };
-        IconaBottone elimina = new IconaBottone((g, area, colore) => Icone.Disegnacestinofnz(g, area, colore), 24) { Colore = Tema.Glocoloretesto };
+        IconaBottone elimina = new IconaBottone(Icone.Disegnacestinofnz, 24) { Colore = Tema.Glocoloretesto };
         Componenti.Applicastileazionefnz(elimina, "elimina");
         elimina.Click += (_, _) => alleliminarefnz();
-        IconaBottone stampa = new IconaBottone((g, area, colore) => Icone.Disegnastampafnz(g, area, colore), 24) { Colore = Tema.Glocoloretesto };
+        IconaBottone stampa = new IconaBottone(Icone.Disegnastampafnz, 24) { Colore = Tema.Glocoloretesto };
         Componenti.Applicastileazionefnz(stampa, "stampa");
         stampa.Click += (_, _) => Stampa.Avviastampafnz(selezionemessaggi.Select(m => m.Id).ToList());
-        IconaBottone spam = new IconaBottone((g, area, colore) => Icone.Disegnaspamfnz(g, area, colore), 24) { Colore = Tema.Glocoloretesto };
+        IconaBottone spam = new IconaBottone(Icone.Disegnaspamfnz, 24) { Colore = Tema.Glocoloretesto };
         Componenti.Applicastileazionefnz(spam, "spam");
         spam.Click += (_, _) =>
         {
@@ -348,13 +346,13 @@ internal static class SchermataLista
         gsup.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100)); // spazio testo del mittente
         gsup.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 12)); // spazio di spunta della firma
         gsup.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, Glolarghezzacolonnadata)); // spazio per data
-        Panel icignonotta = new Panel { Width = 8, Height = 8, Margin = new Padding(0, 6, 0, 0), BackColor = m.Letto ? Color.Transparent : Tema.Glocoloreaccento };
+        Panel pallinononletto = new Panel { Width = 8, Height = 8, Margin = new Padding(0, 6, 0, 0), BackColor = m.Letto ? Color.Transparent : Tema.Glocoloreaccento };
         IconaBottone contrassegno = new IconaBottone((g, area, colore) => Icone.Disegnacontrassegnofnz(g, area, colore, m.Contrassegnato), 16) { Colore = Tema.Glocoloreaccento, Enabled = false, Visible = m.Contrassegnato, Paddinginterno = 0 };
         Label mittente = new Label { Text = (selezionato ? "[x] " : "") + Utilita.Nomebrevemittentefnz(m.Mittente), ForeColor = coloretesto, AutoSize = false, Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft, Font = new Font("Segoe UI", Tema.Glotagliafontnormale, m.Letto ? FontStyle.Regular : FontStyle.Bold), AutoEllipsis = true, UseCompatibleTextRendering = true, BackColor = Color.Transparent };
         Control puntinofirma = VerificaMittente.Creapuntinofnz(verdetto);
         puntinofirma.Margin = new Padding(0, 8, 0, 0);
         Label data = new Label { Text = Utilita.Formatadatabrevefnz(m.Dataora), ForeColor = coloretesto, Font = new Font("Segoe UI", Tema.Glotagliafontnota), AutoSize = false, Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleRight, AutoEllipsis = true, UseCompatibleTextRendering = true, BackColor = Color.Transparent };
-        gsup.Controls.Add(icignonotta, 0, 0);
+        gsup.Controls.Add(pallinononletto, 0, 0);
         gsup.Controls.Add(contrassegno, 1, 0);
         gsup.Controls.Add(mittente, 2, 0);
         gsup.Controls.Add(puntinofirma, 3, 0);
@@ -378,22 +376,21 @@ internal static class SchermataLista
         FontStyle peso = m.Letto ? FontStyle.Regular : FontStyle.Bold;
         return Componenti.Crearigaconswipeeliminafnz(() =>
         {
-            Panel scacchiera = new Panel();
-            scacchiera.BackColor = m.Letto ? Tema.Glocoloresfondo : Tema.Glocolorepannello;
-            scacchiera.Padding = new Padding(14, 8, 14, 8);
-            Panel g = scacchiera;
+            Panel riga = new Panel();
+            riga.BackColor = m.Letto ? Tema.Glocoloresfondo : Tema.Glocolorepannello;
+            riga.Padding = new Padding(14, 8, 14, 8);
             // Controls docked Top stack in reverse order of addition. So preview, then subject,
             // then the top row are added to appear top-row first.
             if (conanteprima)
             {
                 Label anteprima = new Label { Text = m.Anteprima, ForeColor = coloretesto, Dock = DockStyle.Top, Height = righeextra * 16, AutoEllipsis = true, UseCompatibleTextRendering = true, BackColor = Color.Transparent };
-                g.Controls.Add(anteprima);
+                riga.Controls.Add(anteprima);
             }
             Label oggetto = new Label { Text = (m.Conallegati ? "[allegati] " : "") + (m.Oggetto.Length > 0 ? m.Oggetto : "(senza oggetto)"), ForeColor = coloretesto, Font = new Font("Segoe UI", Tema.Glotagliafontnormale, peso), Dock = DockStyle.Top, Height = 22, AutoEllipsis = true, UseCompatibleTextRendering = true, BackColor = Color.Transparent };
-            g.Controls.Add(oggetto);
-            TableLayoutPanel gsup = Crearigasuperioremessaggiofnz(m, coloretesto, selezionato, verdetti.TryGetValue(m.Id, out Verdetto? v14) ? v14 : null);
-            g.Controls.Add(gsup);
-            Componenti.Collegaclicfnz(g, () =>
+            riga.Controls.Add(oggetto);
+            TableLayoutPanel gsup = Crearigasuperioremessaggiofnz(m, coloretesto, selezionato, verdetti.TryGetValue(m.Id, out Verdetto? verdetto) ? verdetto : null);
+            riga.Controls.Add(gsup);
+            Componenti.Collegaclicfnz(riga, () =>
             {
                 if (inselezione)
                 {
@@ -412,7 +409,7 @@ internal static class SchermataLista
                 }
                 host.Applicaschermatacorrentefnz();
             }, null);
-            g.MouseDown += (_, e) =>
+            riga.MouseDown += (_, e) =>
             {
                 // A right click on an already selected message does nothing, so it never deselects
                 // and never rebuilds needlessly.
@@ -422,7 +419,7 @@ internal static class SchermataLista
                     host.Applicaschermatacorrentefnz();
                 }
             };
-            return g;
+            return riga;
         }, () => AzioniMessaggio.Eliminaconannullafnz(host, m, host.Applicaschermatacorrentefnz),
             "Eliminare?", "Il messaggio sara' spostato nel Cestino.", altezza, true);
     }

@@ -70,11 +70,11 @@ internal static class SchermataRegole
         var archivio = ArchivioAccesso.Archiviofnz();
         // An empty name shows as "(senza nome)"; a fixed rule gets " (fissa)" appended, e.g. "Spam
         // (fissa)".
-        var titolofnz = (r.Nome.Length > 0 ? r.Nome : "(senza nome)") + (r.Fissa ? " (fissa)" : "");
-        var descrizionefnz = $"{r.Condizioni.Count} condiz., {r.Azioni.Count} azioni"
+        var titolo = (r.Nome.Length > 0 ? r.Nome : "(senza nome)") + (r.Fissa ? " (fissa)" : "");
+        var descrizione = $"{r.Condizioni.Count} condiz., {r.Azioni.Count} azioni"
                              + (r.Fermazione ? ", blocca catena" : "");
 
-        var riga1 = Componenti.Crearigaconiconafnz(titolofnz, descrizionefnz, colore: Tema.Glocoloretesto);
+        var riga1 = Componenti.Crearigaconiconafnz(titolo, descrizione, colore: Tema.Glocoloretesto);
 
         var riga2 = Componenti.Creaiconaopzionefnz(r.Attiva, "Regola attiva", () =>
         {
@@ -123,8 +123,7 @@ internal static class SchermataRegole
                         ridisegnafnz();
                     })));
         }
-        var riga3 = pulsanti;
 
-        return Componenti.Creacolonnafnz(new List<Control> { riga1, riga2, riga3 });
+        return Componenti.Creacolonnafnz(new List<Control> { riga1, riga2, pulsanti });
     }
 }

@@ -503,11 +503,10 @@ internal static class SchermataRicerca
 
         void Ridisegnacorpofnz()
         {
-            List<Messaggio>? risultati = elenco;
             bool inselezione = selezionati.Count > 0;
             // Only selected ids still present in the current results are passed to the selection
             // bar.
-            List<Messaggio> selezionemessaggi = risultati?.Where(m => selezionati.Contains(m.Id)).ToList() ?? [];
+            List<Messaggio> selezionemessaggi = elenco?.Where(m => selezionati.Contains(m.Id)).ToList() ?? [];
             var tabella = new TableLayoutPanel
             {
                 Dock = DockStyle.Fill,

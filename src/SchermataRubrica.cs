@@ -44,7 +44,7 @@ namespace PrileRix
             {
                 // A new Contatto has Id 0, which the editor treats as "new contact" and uses to
                 // preselect every account.
-                apritoEditorContatto(new Contatto(), null, null, null, "");
+                Aprieditorcontattofnz(new Contatto(), null, null, null, "");
             })}), 0, 0);
 
             // ListView in VirtualMode: le voci si creano su richiesta man mano che la lista scorre; l'unica colonna segue la larghezza del controllo
@@ -75,12 +75,12 @@ namespace PrileRix
                 // on every redraw; changing the list without updating the size would go out of
                 // range.
                 Contatto contatto = elencocontatti[e.ItemIndex];
-                e.Item = new ListViewItem(Etichettacontattofnz(contatto)) { ForeColor = contoContattoColore(contatto, conti, associazionicontatti) };
+                e.Item = new ListViewItem(Etichettacontattofnz(contatto)) { ForeColor = Colorecontattofnz(contatto, conti, associazionicontatti) };
             };
             listarubrica.MouseDoubleClick += delegate (object? mittente, MouseEventArgs e)
             {
                 ListViewItem? item = listarubrica.HitTest(e.Location).Item;
-                if (item != null) apritoEditorDaVarIndirizzo(elencocontatti[item.Index]);
+                if (item != null) Scrivialcontattofnz(elencocontatti[item.Index]);
             };
             ContextMenuStrip menucontestocontatto = new ContextMenuStrip();
             Componenti.Applicatemamenufnz(menucontestocontatto);
@@ -97,7 +97,7 @@ namespace PrileRix
                 // The menu is rebuilt on each right-click so its items are bound to the contact
                 // that was just hit.
                 menucontestocontatto.Items.Clear();
-                menucontestocontatto.Items.Add("Modifica", null, delegate { apritoEditorContatto(contattoselezionato, null, null, null, ""); });
+                menucontestocontatto.Items.Add("Modifica", null, delegate { Aprieditorcontattofnz(contattoselezionato, null, null, null, ""); });
                 menucontestocontatto.Items.Add("Elimina", null, delegate
                 {
                     Componenti.Mostradialogoconfermafnz(host, "Elimina contatto", "Eliminare dalla rubrica " + (contattoselezionato.Nome.Length > 0 ? contattoselezionato.Nome : contattoselezionato.Indirizzo) + "?", "Elimina", delegate
@@ -173,9 +173,9 @@ namespace PrileRix
                     foreach (Contatto contattopiuusato in piuusati)
                     {
                         string etichetta = Etichettacontattofnz(contattopiuusato);
-                        Label riga = Componenti.Creaetichettafnz(etichetta, null, false, contoContattoColore(contattopiuusato, conti, associazionicontatti), DockStyle.Top, new Padding(0, 2, 0, 2), null, null, true);
+                        Label riga = Componenti.Creaetichettafnz(etichetta, null, false, Colorecontattofnz(contattopiuusato, conti, associazionicontatti), DockStyle.Top, new Padding(0, 2, 0, 2), null, null, true);
                         riga.Cursor = Cursors.Hand;
-                        riga.Click += delegate (object? mittente, EventArgs e) { apritoEditorDaVarIndirizzo(contattopiuusato); };
+                        riga.Click += delegate (object? mittente, EventArgs e) { Scrivialcontattofnz(contattopiuusato); };
                         pannellopiuusati.Controls.Add(riga);
                     }
                 }
@@ -188,7 +188,7 @@ namespace PrileRix
             radice.Controls.Add(corpocontenitore, 0, 2);
             return radice;
 
-            void apritoEditorDaVarIndirizzo(Contatto contatto)
+            void Scrivialcontattofnz(Contatto contatto)
             {
                 // Writing a message needs an account: the draft is always created on the first
                 // account in the list.
@@ -208,7 +208,7 @@ namespace PrileRix
                 host.Applicaschermatacorrentefnz();
             }
 
-            void apritoEditorContatto(Contatto contatto, List<long>? contiselezionatipreimpostato = null, string? nomepreimpostato = null, string? indirizzopreimpostato = null, string erroreiniziale = "")
+            void Aprieditorcontattofnz(Contatto contatto, List<long>? contiselezionatipreimpostato = null, string? nomepreimpostato = null, string? indirizzopreimpostato = null, string erroreiniziale = "")
             {
                 // Priority order: the choices carried over after a save error, then the saved
                 // associations for an existing contact, then every account for a new contact.
@@ -227,7 +227,7 @@ namespace PrileRix
                         if (errore.Length == 0) { ridisegnacorpofnz(); return; }
                         // On error the dialog reopens with the values typed so far and the error,
                         // so nothing the user entered is lost.
-                        apritoEditorContatto(contatto, contiselezionati, nomecampo, indirizzocampo, errore);
+                        Aprieditorcontattofnz(contatto, contiselezionati, nomecampo, indirizzocampo, errore);
                     })
                 }, delegate { }, true, delegate
                 {
@@ -259,7 +259,7 @@ namespace PrileRix
         }
 
         /// <summary>Colore del primo account associato al contatto che abbia un colore impostato, altrimenti il colore normale del testo.</summary>
-        private static Color contoContattoColore(Contatto contatto, List<Account> conti, Dictionary<long, List<long>> associazionicontatti)
+        private static Color Colorecontattofnz(Contatto contatto, List<Account> conti, Dictionary<long, List<long>> associazionicontatti)
         {
             // A contact with no associations gets an empty list and so the normal text colour.
             List<long> contiassociati = associazionicontatti.GetValueOrDefault(contatto.Id, new List<long>());

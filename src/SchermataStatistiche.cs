@@ -13,7 +13,7 @@ internal static class SchermataStatistiche
     /// fills the rest. The data is read once, when the screen is built, so the figures do not
     /// refresh while the screen stays open.
     /// </summary>
-    internal static System.Windows.Forms.Control Costruiscifnz(FormPrincipale host, long contoid)
+    internal static Control Costruiscifnz(FormPrincipale host, long contoid)
     {
         ArchivioDb archivio = ArchivioAccesso.Archiviofnz();
         // May return null when no account has this id. That case is handled below with a message,
@@ -24,18 +24,18 @@ internal static class SchermataStatistiche
         // accounts show the same value here.
         long spazio = archivio.Spaziooccupatofnz();
 
-        System.Windows.Forms.TableLayoutPanel radice = new()
+        TableLayoutPanel radice = new()
         {
-            Dock = System.Windows.Forms.DockStyle.Fill,
+            Dock = DockStyle.Fill,
             ColumnCount = 1,
             RowCount = 2,
             BackColor = Tema.Glocoloresfondo,
         };
         // Row 0 has a fixed 68-pixel height for the header. Row 1 takes all the remaining height
         // for the body.
-        radice.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Absolute, 68f));
-        radice.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Percent, 100f));
-        System.Windows.Forms.Panel intestazione = Componenti.Creaintestazioneschermofnz("Statistiche", () =>
+        radice.RowStyles.Add(new RowStyle(SizeType.Absolute, 68f));
+        radice.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
+        Panel intestazione = Componenti.Creaintestazioneschermofnz("Statistiche", () =>
         {
             // The back action first moves navigation back, then asks the host to show whatever
             // screen is now current. Swapping the two calls would redraw the screen being left.
@@ -43,75 +43,75 @@ internal static class SchermataStatistiche
             host.Applicaschermatacorrentefnz();
         });
 
-        System.Windows.Forms.Control corpo;
+        Control corpo;
         if (account == null)
         {
-            corpo = Componenti.Creaetichettafnz("Account non trovato.", colore: Tema.Glocoloretestoattenuato, dock: System.Windows.Forms.DockStyle.Top, padding: new System.Windows.Forms.Padding(16));
+            corpo = Componenti.Creaetichettafnz("Account non trovato.", colore: Tema.Glocoloretestoattenuato, dock: DockStyle.Top, padding: new Padding(16));
         }
         else
         {
             // A zero Colore means the account has no colour of its own, so the normal text colour
             // is used. Any other value is turned into a colour by Tema.
-            System.Drawing.Color coloreaccount = account.Colore != 0 ? Tema.Coloreaccountfnz(account.Colore) : Tema.Glocoloretesto;
+            Color coloreaccount = account.Colore != 0 ? Tema.Coloreaccountfnz(account.Colore) : Tema.Glocoloretesto;
 
-            System.Windows.Forms.FlowLayoutPanel testoaccount = new()
+            FlowLayoutPanel testoaccount = new()
             {
-                FlowDirection = System.Windows.Forms.FlowDirection.TopDown,
+                FlowDirection = FlowDirection.TopDown,
                 WrapContents = false,
                 AutoSize = true,
-                Dock = System.Windows.Forms.DockStyle.Top,
-                BackColor = System.Drawing.Color.Transparent,
+                Dock = DockStyle.Top,
+                BackColor = Color.Transparent,
             };
-            testoaccount.Controls.Add(new System.Windows.Forms.Label
+            testoaccount.Controls.Add(new Label
             {
                 Text = account.Nome,
                 AutoSize = true,
-                Font = new System.Drawing.Font("Segoe UI", Tema.Glotagliafonttitologrande, System.Drawing.FontStyle.Bold),
+                Font = new Font("Segoe UI", Tema.Glotagliafonttitologrande, FontStyle.Bold),
                 ForeColor = coloreaccount,
-                BackColor = System.Drawing.Color.Transparent,
+                BackColor = Color.Transparent,
             });
             // The address line is shown only when it differs from the name. This avoids printing
             // the same text twice when the account has no separate display name.
             if (account.Nome != account.Indirizzo)
             {
-                testoaccount.Controls.Add(new System.Windows.Forms.Label
+                testoaccount.Controls.Add(new Label
                 {
                     Text = account.Indirizzo,
                     AutoSize = true,
-                    Font = new System.Drawing.Font("Segoe UI", Tema.Glotagliafontmedia),
+                    Font = new Font("Segoe UI", Tema.Glotagliafontmedia),
                     ForeColor = coloreaccount,
-                    BackColor = System.Drawing.Color.Transparent,
+                    BackColor = Color.Transparent,
                 });
             }
 
-            System.Windows.Forms.FlowLayoutPanel testostatistiche = new()
+            FlowLayoutPanel testostatistiche = new()
             {
-                FlowDirection = System.Windows.Forms.FlowDirection.TopDown,
+                FlowDirection = FlowDirection.TopDown,
                 WrapContents = false,
                 AutoSize = true,
-                Dock = System.Windows.Forms.DockStyle.Top,
-                BackColor = System.Drawing.Color.Transparent,
+                Dock = DockStyle.Top,
+                BackColor = Color.Transparent,
             };
             // The third argument is empty, so this tile shows no note line.
             testostatistiche.Controls.Add(Tesserastatisticafnz(conteggio.ToString(), "mail totali", "", Tema.Glocoloreaccento));
             // A transparent 1x10 panel acts as a vertical gap between the two tiles.
-            testostatistiche.Controls.Add(new System.Windows.Forms.Panel { Width = 1, Height = 10, BackColor = System.Drawing.Color.Transparent });
+            testostatistiche.Controls.Add(new Panel { Width = 1, Height = 10, BackColor = Color.Transparent });
             // The note makes clear that this figure covers every account.
             testostatistiche.Controls.Add(Tesserastatisticafnz(Stampa.Formatadimensionefnz(spazio), "spazio occupato", "intero archivio locale, tutti gli account", Tema.Glocoloreok));
 
-            corpo = Componenti.Creacolonnafnz(new System.Collections.Generic.List<System.Windows.Forms.Control>
+            corpo = Componenti.Creacolonnafnz(new List<Control>
             {
                 Riquadrostatisticafnz("Account", testoaccount),
                 Riquadrostatisticafnz("Archivio locale", testostatistiche),
             });
             // The padding is set after the column is built, so it replaces any padding the column
             // already had.
-            corpo.Padding = new System.Windows.Forms.Padding(16);
+            corpo.Padding = new Padding(16);
         }
 
-        System.Windows.Forms.Panel corpocontenitore = new()
+        Panel corpocontenitore = new()
         {
-            Dock = System.Windows.Forms.DockStyle.Fill,
+            Dock = DockStyle.Fill,
             BackColor = Tema.Glocoloresfondo,
         };
         // The body sits inside a scrolling column, so the boxes can still be reached when the
@@ -127,14 +127,14 @@ internal static class SchermataStatistiche
     /// Builds a panel box with a rounded border, an upper-case title and the given content stacked
     /// under the title.
     /// </summary>
-    private static System.Windows.Forms.Panel Riquadrostatisticafnz(string titolo, System.Windows.Forms.Control contenuto)
+    private static Panel Riquadrostatisticafnz(string titolo, Control contenuto)
     {
-        System.Windows.Forms.Panel radice = new()
+        Panel radice = new()
         {
-            Dock = System.Windows.Forms.DockStyle.Top,
+            Dock = DockStyle.Top,
             AutoSize = true,
-            Margin = new System.Windows.Forms.Padding(0, 0, 0, 12),
-            Padding = new System.Windows.Forms.Padding(14),
+            Margin = new Padding(0, 0, 0, 12),
+            Padding = new Padding(14),
             BackColor = Tema.Glocolorepannello,
         };
         // The border is drawn again on every paint using the current size, so it follows AutoSize
@@ -142,30 +142,30 @@ internal static class SchermataStatistiche
         radice.Paint += (_, e) =>
         {
             e.Graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
-            using System.Drawing.Pen pennarettangolo = new(Tema.Glocoloreseparatore);
+            using Pen pennarettangolo = new(Tema.Glocoloreseparatore);
             // Width and height are reduced by 1 so the right and bottom edges of the outline fall
             // inside the panel and are not clipped.
-            using System.Drawing.Drawing2D.GraphicsPath forma = Forme.Rettangoloarrotondatofnz(new System.Drawing.Rectangle(0, 0, radice.Width - 1, radice.Height - 1), 10);
+            using System.Drawing.Drawing2D.GraphicsPath forma = Forme.Rettangoloarrotondatofnz(new Rectangle(0, 0, radice.Width - 1, radice.Height - 1), Tema.Gloraggio);
             e.Graphics.DrawPath(pennarettangolo, forma);
         };
 
         // FlowLayout verticale: titolo e contenuto si impilano senza sovrapporsi.
-        System.Windows.Forms.FlowLayoutPanel colonna = new()
+        FlowLayoutPanel colonna = new()
         {
-            FlowDirection = System.Windows.Forms.FlowDirection.TopDown,
+            FlowDirection = FlowDirection.TopDown,
             WrapContents = false,
             AutoSize = true,
-            Dock = System.Windows.Forms.DockStyle.Top,
-            BackColor = System.Drawing.Color.Transparent,
+            Dock = DockStyle.Top,
+            BackColor = Color.Transparent,
         };
-        colonna.Controls.Add(new System.Windows.Forms.Label
+        colonna.Controls.Add(new Label
         {
             Text = titolo.ToUpperInvariant(),
             AutoSize = true,
-            Font = new System.Drawing.Font("Segoe UI", Tema.Glotagliafontnotamedia, System.Drawing.FontStyle.Bold),
+            Font = new Font("Segoe UI", Tema.Glotagliafontnotamedia, FontStyle.Bold),
             ForeColor = Tema.Glocolorenota,
-            BackColor = System.Drawing.Color.Transparent,
-            Margin = new System.Windows.Forms.Padding(0, 0, 0, 8),
+            BackColor = Color.Transparent,
+            Margin = new Padding(0, 0, 0, 8),
         });
         colonna.Controls.Add(contenuto);
         radice.Controls.Add(colonna);
@@ -176,50 +176,50 @@ internal static class SchermataStatistiche
     /// Builds one statistic tile: a large value, a label, and an optional note. An empty nota
     /// leaves the note out.
     /// </summary>
-    private static System.Windows.Forms.Panel Tesserastatisticafnz(string valore, string etichetta, string nota, System.Drawing.Color colore)
+    private static Panel Tesserastatisticafnz(string valore, string etichetta, string nota, Color colore)
     {
-        System.Windows.Forms.Panel radice = new()
+        Panel radice = new()
         {
-            Dock = System.Windows.Forms.DockStyle.Top,
+            Dock = DockStyle.Top,
             AutoSize = true,
-            Padding = new System.Windows.Forms.Padding(12),
+            Padding = new Padding(12),
             BackColor = Tema.Glocoloreareascura,
         };
 
-        System.Windows.Forms.FlowLayoutPanel testo = new()
+        FlowLayoutPanel testo = new()
         {
-            FlowDirection = System.Windows.Forms.FlowDirection.TopDown,
+            FlowDirection = FlowDirection.TopDown,
             WrapContents = false,
             AutoSize = true,
-            BackColor = System.Drawing.Color.Transparent,
+            BackColor = Color.Transparent,
         };
-        testo.Controls.Add(new System.Windows.Forms.Label
+        testo.Controls.Add(new Label
         {
             Text = valore,
             AutoSize = true,
-            Font = new System.Drawing.Font("Segoe UI", Tema.Glotagliafontstatistica, System.Drawing.FontStyle.Bold),
+            Font = new Font("Segoe UI", Tema.Glotagliafontstatistica, FontStyle.Bold),
             ForeColor = colore,
-            BackColor = System.Drawing.Color.Transparent,
+            BackColor = Color.Transparent,
         });
-        testo.Controls.Add(new System.Windows.Forms.Label
+        testo.Controls.Add(new Label
         {
             Text = etichetta,
             AutoSize = true,
-            Font = new System.Drawing.Font("Segoe UI", Tema.Glotagliafontmedia),
+            Font = new Font("Segoe UI", Tema.Glotagliafontmedia),
             ForeColor = Tema.Glocoloretesto,
-            BackColor = System.Drawing.Color.Transparent,
+            BackColor = Color.Transparent,
         });
         // The note is added only when it is non-empty.
         if (nota.Length > 0)
         {
-            testo.Controls.Add(new System.Windows.Forms.Label
+            testo.Controls.Add(new Label
             {
                 Text = nota,
                 AutoSize = true,
-                MaximumSize = new System.Drawing.Size(380, 0),
-                Font = new System.Drawing.Font("Segoe UI", Tema.Glotagliafontnotamedia),
+                MaximumSize = new Size(380, 0),
+                Font = new Font("Segoe UI", Tema.Glotagliafontnotamedia),
                 ForeColor = Tema.Glocolorenota,
-                BackColor = System.Drawing.Color.Transparent,
+                BackColor = Color.Transparent,
             });
         }
         radice.Controls.Add(testo);
