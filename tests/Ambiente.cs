@@ -22,8 +22,13 @@ public abstract class Ambiente : IDisposable
         Gloimpostazioniiniziali ??= campi.ToDictionary(f => f, f => f.GetValue(null));
         foreach (var coppia in Gloimpostazioniiniziali) coppia.Key.SetValue(null, coppia.Value);
         FieldInfo archivio = typeof(ArchivioAccesso).GetField("gloarchivio", statici)!;
-        (archivio.GetValue(null) as ArchivioDb)?.Chiudifnz();
-        archivio.SetValue(null, null);
+        // Sul thread dell'interfaccia: un timer lasciato da un test prima non crea un secondo archivio nel frattempo.
+        Ui.Esegui(() =>
+        {
+            (archivio.GetValue(null) as ArchivioDb)?.Chiudifnz();
+            archivio.SetValue(null, null);
+            ArchivioAccesso.Archiviofnz();
+        });
         Navigazione.Glopilaschemi.RemoveRange(1, Navigazione.Glopilaschemi.Count - 1);
         ((List<long>)typeof(SchermataLista).GetField("Gloselezionati", statici)!.GetValue(null)!).Clear();
         CifraturaCredenziali.Inizializzacifraturacredenzialifnz();
