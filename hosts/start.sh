@@ -161,7 +161,9 @@ newaliases 2>/dev/null || true
 postfix start >/dev/null 2>&1 || postfix reload >/dev/null 2>&1
 
 # --- DNS: TXT records of posta.test (SPF, DKIM, DMARC); the revoked domain has an empty DKIM key ----------------
+# Any other name under .test does not exist (NXDOMAIN), as a public resolver answers for a real domain.
 dnsmasq --no-resolv --no-hosts --listen-address=127.0.0.1 --bind-interfaces --port=53 --pid-file="$STATO/run/dnsmasq.pid" \
+  --local=/test/ \
   --txt-record="$DOMINIO,v=spf1 ip4:127.0.0.1 -all" \
   --txt-record="sel1._domainkey.$DOMINIO,v=DKIM1; k=rsa; p=$DKIM_P" \
   --txt-record="_dmarc.$DOMINIO,v=DMARC1; p=reject" \

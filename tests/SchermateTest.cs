@@ -311,16 +311,31 @@ public class SchermateTest : Ambiente
             Ui.Clic(Ui.Trova<Button>(finestra, "Verifica a fondo il mittente"));
             Ui.Attendi(() => Archivio.Verdettopermessaggiofnz(firmato.Id)?.Modalita == "B", 60000);
             Ui.Attendi(() => Ui.Tutti(finestra).Any(c => c is Label && c.Text == "Mittente verificato"));
-            // Nessun server DNS risponde: non e' un record mancante, e il pulsante torna a disposizione.
+            // Nessun server DNS risponde, poi uno risponde solo SERVFAIL (senza rete): non e' un record mancante, e il
+            // pulsante torna a disposizione.
             int porta = DnsLeggero.Glodnsporta, attesa = DnsLeggero.Glodnstimeoutms;
-            (DnsLeggero.Glodnsporta, DnsLeggero.Glodnstimeoutms) = (9, 300);
-            try
+            using var servfail = new System.Net.Sockets.UdpClient(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 0));
+            _ = Task.Run(async () =>
             {
-                Ui.Clic(Ui.Trova<Button>(finestra, "Verifica a fondo il mittente"));
-                Ui.Attendi(() => Ui.Tutti(finestra).Any(c => c is Button && c.Text == "Verifica a fondo il mittente" && c.Enabled), 60000);
+                while (true)
+                {
+                    var domanda = await servfail.ReceiveAsync();
+                    byte[] dati = domanda.Buffer;
+                    (dati[2], dati[3]) = ((byte)(dati[2] | 0x80), (byte)((dati[3] & 0xF0) | 2));
+                    await servfail.SendAsync(dati, dati.Length, domanda.RemoteEndPoint);
+                }
+            });
+            foreach (int portadns in new[] { 9, ((System.Net.IPEndPoint)servfail.Client.LocalEndPoint).Port })
+            {
+                (DnsLeggero.Glodnsporta, DnsLeggero.Glodnstimeoutms) = (portadns, 300);
+                try
+                {
+                    Ui.Clic(Ui.Trova<Button>(finestra, "Verifica a fondo il mittente"));
+                    Ui.Attendi(() => Ui.Tutti(finestra).Any(c => c is Button && c.Text == "Verifica a fondo il mittente" && c.Enabled), 60000);
+                }
+                finally { (DnsLeggero.Glodnsporta, DnsLeggero.Glodnstimeoutms) = (porta, attesa); }
+                Assert.Contains(Ui.Tutti(finestra), c => c is Label && c.Text == "Mittente verificato");
             }
-            finally { (DnsLeggero.Glodnsporta, DnsLeggero.Glodnstimeoutms) = (porta, attesa); }
-            Assert.Contains(Ui.Tutti(finestra), c => c is Label && c.Text == "Mittente verificato");
         });
         Assert.Equal(VerificaMittente.Livelloverde, Archivio.Verdettopermessaggiofnz(firmato.Id).Livello);
     }
