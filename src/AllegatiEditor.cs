@@ -48,18 +48,18 @@ internal static class AllegatiEditor
       {
         return;
       }
-      // The confirmation runs later. It writes the text captured here, so edits made while the
-      // dialog is open are replaced.
+      // The link is marked as seen before the user answers, so declining does not bring the prompt
+      // back, nor does the next probe while the dialog is open.
+      setultimo(testoappunti);
+      // The confirmation runs later. It writes the text as it is then, so edits made while the
+      // dialog is open are kept.
       Componenti.Mostradialogoconfermafnz(host, "Link CreaLink", "Inserire nella mail il link copiato?\n" + testoappunti, "Inserisci nella mail", () =>
       {
-        settesto(testo.TrimEnd() + "\n" + testoappunti + "\n");
+        settesto(gettesto().TrimEnd() + "\n" + testoappunti + "\n");
         // Once a link is inserted, every pending-link row is cleared, not only the one for this
         // file.
         b.Inattesalink.Clear();
       });
-      // The link is marked as seen before the user answers, so declining does not bring the prompt
-      // back.
-      setultimo(testoappunti);
     }
     catch (Exception)
     {

@@ -198,12 +198,14 @@ internal static class LettoreHtml
                 }
                 catch (Exception e)
                 {
-                    // A failed download is only logged; the screen is still reapplied below, and
-                    // it will show the placeholder again if the body is still missing.
+                    // A failed download is only logged, and the placeholder stays.
                     Credenziali.Registralogfnz("LettoreHtml", "scaricocorpo", "errore", e.GetType().Name);
                 }
                 var superiore = Navigazione.Glopilaschemi[^1];
-                if (superiore is Schermata.Lettura lettura && lettura.Messaggioid == messaggioid)
+                // The screen is reapplied only once the body is in the archive: rebuilt without it,
+                // it would start the download again, and again for as long as it stays open.
+                if (superiore is Schermata.Lettura lettura && lettura.Messaggioid == messaggioid
+                    && archivio.Messaggioperidfnz(messaggioid)?.Scaricato == true)
                 {
                     host.Applicaschermatacorrentefnz();
                 }

@@ -77,9 +77,18 @@ public class InvioTest : Ambiente
             Ui.Attendi(() => aperto.ElapsedMilliseconds > 4700);
             Ui.Clic(Ui.Trova<Button>(finestra, "Invia"));
             Ui.Attendi(() => Navigazione.Glopilaschemi.Count == 1, 60000);
+            // Chi lascia l'editor mentre la mail parte la salva nelle bozze, e l'invio riuscito ve la toglie.
+            Navigazione.Vaifnz(new Schermata.Editor(0, bruno.Id));
+            finestra.Applicaschermatacorrentefnz();
+            Ui.Trova<TextBox>(finestra, "A").Text = "carla@posta.test";
+            Ui.Trova<TextBox>(finestra, "Oggetto").Text = "Uscendo " + oggetto;
+            Ui.Clic(Ui.Trova<Button>(finestra, "Invia"));
+            Ui.Clic(Ui.Trova<Control>(finestra, "Indietro"));
+            Ui.Attendi(() => Archivio.Elencabozzefnz().Count == 0, 30000);
             finestra.Close();
         });
         Attendiconsegna(carla, oggetto);
+        Attendiconsegna(carla, "Uscendo " + oggetto);
         Assert.Empty(Archivio.Elencabozzefnz());
     }
 

@@ -120,14 +120,36 @@ public class RaccordiTest : Ambiente
         Assert.Contains(Convert.ToBase64String(casuale, 0, 57), copiato);
     }
 
+    [Fact]
+    public void Nel_lettore_il_corpo_che_non_si_scarica_lascia_l_attesa_senza_riprovare_di_continuo()
+    {
+        Messaggio m = Mailsenzaserver("", "", false);
+        FormPrincipale finestra = null!;
+        Ui.Esegui(() =>
+        {
+            finestra = Ui.Finestra();
+            Navigazione.Vaifnz(new Schermata.Lettura(m.Id));
+            finestra.Applicaschermatacorrentefnz();
+        });
+        // Il lettore resta aperto col suo thread libero; il server non risponde: un tentativo, non uno dopo l'altro.
+        Thread.Sleep(3000);
+        string registro = File.ReadAllText(Path.Combine(Cartella, "PrileRix", "log", "log_PrileRix.json"));
+        Ui.Esegui(() =>
+        {
+            Assert.NotNull(Ui.Trova<Label>(finestra, "Scaricamento del messaggio in corso..."));
+            finestra.Close();
+        });
+        Assert.Single(System.Text.RegularExpressions.Regex.Matches(registro, "\"azione\":\"scaricocorpo\"").Cast<object>());
+    }
+
     /// <summary>Una mail gia' in archivio col suo corpo, di un account senza server raggiungibile.</summary>
-    private static Messaggio Mailsenzaserver(string corpotesto, string corpohtml)
+    private static Messaggio Mailsenzaserver(string corpotesto, string corpohtml, bool scaricato = true)
     {
         var dora = new Account { Nome = "dora", Indirizzo = "dora@altrove.test", Imaphost = "127.0.0.1", Imapporta = 1, Smtphost = "127.0.0.1", Smtpporta = 1 };
         dora.Id = Archivio.Salvacontofnz(dora);
         long inbox = Archivio.Salvacartellafnz(new Cartella { Contoid = dora.Id, Nome = "INBOX", Nomevisibile = "Posta in arrivo", Tipo = "INBOX" });
         var m = new Messaggio { Contoid = dora.Id, Cartellaid = inbox, Uid = 1, Messageid = "<l1@altrove.test>", Mittente = "banca@altrove.test", Oggetto = "Verifica",
-            Corpotesto = corpotesto, Corpohtml = corpohtml, Scaricato = true, Letto = true };
+            Corpotesto = corpotesto, Corpohtml = corpohtml, Scaricato = scaricato, Letto = true };
         m.Id = Archivio.Inseriscimessaggiofnz(m);
         return m;
     }
