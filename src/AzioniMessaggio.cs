@@ -173,8 +173,10 @@ internal static class AzioniMessaggio
         // original folder would be lost.
         Cartella? cartellaoriginale = archivio.Cartellaperidfnz(m.Cartellaid);
         // Deletions from the trash or from spam cannot be undone. A folder that is not found also
-        // makes the deletion final.
-        bool annullabile = cartellaoriginale != null && cartellaoriginale.Tipo != "CESTINO" && cartellaoriginale.Tipo != "SPAM";
+        // makes the deletion final, and so does an account without a trash, where the message is
+        // deleted at once.
+        bool annullabile = cartellaoriginale != null && cartellaoriginale.Tipo != "CESTINO" && cartellaoriginale.Tipo != "SPAM"
+            && archivio.Cartellapertipofnz(m.Contoid, "CESTINO") != null;
         Eliminamessaggioserverfnz(m);
         ridisegnafnz();
         if (!annullabile)
@@ -313,12 +315,12 @@ internal static class AzioniMessaggio
             // uno quando l'utente li apre.
             string cartella = Path.Combine(Archivio.Cartelladatifnz(), "allegati", messaggioid.ToString());
             // Characters not allowed in Windows file names become underscores. For example,
-            // "a/b:c.pdf" becomes "a_b_c.pdf". A later part with the same name in one message gets
-            // its position in front, so each keeps its own file.
+            // "a/b:c.pdf" becomes "a_b_c.pdf". A later part with the same name in one message, in any
+            // case as Windows file names are, gets its position in front, so each keeps its own file.
             string nomepulito = Regex.Replace(nomeallegato, "[\\\\/:*?\"<>|]", "_");
             Directory.CreateDirectory(cartella);
             percorsolocale = Path.Combine(cartella, nomepulito);
-            if (r.Allegati.Any(x => x.Percorsolocale == percorsolocale)) percorsolocale = Path.Combine(cartella, (r.Allegati.Count + 1) + "_" + nomepulito);
+            if (r.Allegati.Any(x => string.Equals(x.Percorsolocale, percorsolocale, StringComparison.OrdinalIgnoreCase))) percorsolocale = Path.Combine(cartella, (r.Allegati.Count + 1) + "_" + nomepulito);
             File.WriteAllBytes(percorsolocale, contenuto);
         }
         catch (Exception ex)
@@ -734,7 +736,7 @@ internal static class AzioniMessaggio
         string nomepulito = Regex.Replace(al.Nome, "[\\\\/:*?\"<>|]", "_");
         string percorso = Path.Combine(cartella, nomepulito);
         // Another attachment of the message with the same name keeps its file: this one gets its own.
-        if (archivio.Elencaallegatifnz(m.Id).Any(x => x.Id != al.Id && x.Percorsolocale == percorso)) percorso = Path.Combine(cartella, al.Id + "_" + nomepulito);
+        if (archivio.Elencaallegatifnz(m.Id).Any(x => x.Id != al.Id && string.Equals(x.Percorsolocale, percorso, StringComparison.OrdinalIgnoreCase))) percorso = Path.Combine(cartella, al.Id + "_" + nomepulito);
         Account conto = archivio.Contoperidfnz(m.Contoid) ?? throw new Exception("contoid " + m.Contoid + " non trovato");
         Cartella cartellamsg = archivio.Cartellaperidfnz(m.Cartellaid) ?? throw new Exception("cartellaid " + m.Cartellaid + " non trovata");
         string passwordpulita = await Credenziali.Passwordcontofnz(conto);

@@ -84,6 +84,7 @@ internal static class Ricerca
         var cartelletotali = conti.Sum(c => Cartelledacercarefnz(c.Id).Count);
         var cartellefatte = 0;
         alprogresso?.Invoke(cartellefatte, cartelletotali, 0, 0);
+        Exception? erroreconto = null;
         foreach (var conto in conti)
         {
             // Both the cancel callback and the result cap are checked before each account and
@@ -191,6 +192,7 @@ internal static class Ricerca
                 // An account that could not be reached counts its folders as done, so progress still reaches the total.
                 cartellefatte += Cartelledacercarefnz(conto.Id).Count;
                 alprogresso?.Invoke(cartellefatte, cartelletotali, 0, 0);
+                erroreconto = ekc;
             }
             finally
             {
@@ -199,6 +201,9 @@ internal static class Ricerca
                 if (imap is not null) { try { imap.Dispose(); } catch (Exception) { } }
             }
         }
+        // An account that could not be searched is reported once the others are done: its results
+        // are not "none".
+        if (erroreconto is not null) throw erroreconto;
         return trovati;
     }
 

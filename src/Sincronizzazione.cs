@@ -468,9 +468,10 @@ internal static class Sincronizzazione
 			foreach (IMessageSummary r in riassunti
 				.OrderByDescending(x => x.Index))
 			{
+				Messaggio? m = null;
 				try
 				{
-					Messaggio m = Costruiscimessaggiofnz(a.Id, k.Id, r);
+					m = Costruiscimessaggiofnz(a.Id, k.Id, r);
 					// The backlog can contain UIDs above the stored top, for example on a first
 					// sync. Raising the top here keeps the next new-mail fetch from downloading
 					// them again.
@@ -498,6 +499,14 @@ internal static class Sincronizzazione
 				}
 				catch (Exception eMessaggio)
 				{
+					// A message the archive did not take keeps the top below its UID, so the next
+					// new-mail fetch asks for it again; the ones above it come back too and are
+					// rejected as already present. The blocks go down, so nothing after it raises
+					// the top again.
+					if (m != null)
+					{
+						k.Ultimouid = Math.Min(k.Ultimouid, m.Uid - 1);
+					}
 					Credenziali.Registralogfnz(
 						nameof(Scaricaarretratocartellafnz), "messaggio",
 						"errore", eMessaggio.GetType().Name);

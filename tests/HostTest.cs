@@ -45,21 +45,26 @@ public class HostTest : Ambiente
     public async Task Una_mail_nuova_che_l_archivio_non_prende_torna_alla_sincronizzazione_dopo()
     {
         Account bruno = Conto("bruno"), carla = Conto("carla");
-        await Sincronizzazione.Sincronizzaaccountfnz(carla.Id);
         var archivio = ArchivioAccesso.Archiviofnz();
         string codice = Guid.NewGuid().ToString("N");
+        List<string> Oggetti() => archivio.Elencamessaggifnz(archivio.Cartellapertipofnz(carla.Id, "INBOX").Id, 1000, 0).Select(m => m.Oggetto).ToList();
+        // L'archivio rifiuta le "respinto", come farebbe un database occupato: alla prima sincronizzazione, che scarica
+        // a ritroso, e poi tra le nuove; la "accolto" entra.
+        await Invio.Inviamessaggiofnz(bruno, new Bozza { A = "carla@posta.test", Oggetto = "Arrivo respinto prima " + codice, Testo = "zero" }, null);
+        Attendiconsegna(carla, "Arrivo respinto prima " + codice);
+        archivio.Eseguifnz("CREATE TRIGGER occupato BEFORE INSERT ON messaggi WHEN NEW.oggetto LIKE 'Arrivo respinto%' BEGIN SELECT RAISE(ABORT, 'database occupato'); END");
+        await Sincronizzazione.Sincronizzaaccountfnz(carla.Id);
+        Assert.DoesNotContain("Arrivo respinto prima " + codice, Oggetti());
         await Invio.Inviamessaggiofnz(bruno, new Bozza { A = "carla@posta.test", Oggetto = "Arrivo respinto " + codice, Testo = "uno" }, null);
         Attendiconsegna(carla, "Arrivo respinto " + codice);
         await Invio.Inviamessaggiofnz(bruno, new Bozza { A = "carla@posta.test", Oggetto = "Arrivo accolto " + codice, Testo = "due" }, null);
         Attendiconsegna(carla, "Arrivo accolto " + codice);
-        // L'archivio rifiuta la prima, come farebbe un database occupato; la seconda entra.
-        archivio.Eseguifnz("CREATE TRIGGER occupato BEFORE INSERT ON messaggi WHEN NEW.oggetto LIKE 'Arrivo respinto%' BEGIN SELECT RAISE(ABORT, 'database occupato'); END");
         await Sincronizzazione.Sincronizzaaccountfnz(carla.Id);
-        List<string> Oggetti() => archivio.Elencamessaggifnz(archivio.Cartellapertipofnz(carla.Id, "INBOX").Id, 1000, 0).Select(m => m.Oggetto).ToList();
         Assert.DoesNotContain("Arrivo respinto " + codice, Oggetti());
         Assert.Contains("Arrivo accolto " + codice, Oggetti());
         archivio.Eseguifnz("DROP TRIGGER occupato");
         await Sincronizzazione.Sincronizzaaccountfnz(carla.Id);
+        Assert.Contains("Arrivo respinto prima " + codice, Oggetti());
         Assert.Contains("Arrivo respinto " + codice, Oggetti());
         Assert.Single(Oggetti(), o => o == "Arrivo accolto " + codice);
     }
@@ -159,6 +164,20 @@ public class HostTest : Ambiente
         Assert.Equal(0, Sulserver(carla, "Trash", oggetto));
         Sincronizzazione.Sincronizzaaccountfnz(carla.Id).Wait();
         Assert.Single(archivio.Elencacartellefnz(carla.Id).SelectMany(k => archivio.Elencamessaggifnz(k.Id, 1000, 0)), x => x.Oggetto == oggetto);
+        // Senza cestino la mail si elimina subito: nessun Annulla, che non la riporterebbe.
+        var dora = new Account { Nome = "dora", Indirizzo = "dora@altrove.test", Imaphost = "127.0.0.1", Imapporta = 1, Smtphost = "127.0.0.1", Smtpporta = 1 };
+        dora.Id = archivio.Salvacontofnz(dora);
+        long inbox = archivio.Salvacartellafnz(new Cartella { Contoid = dora.Id, Nome = "INBOX", Nomevisibile = "Posta in arrivo", Tipo = "INBOX" });
+        long senzacestino = archivio.Inseriscimessaggiofnz(new Messaggio { Contoid = dora.Id, Cartellaid = inbox, Uid = 1, Messageid = "<d1@altrove.test>", Oggetto = "Senza cestino", Scaricato = true });
+        Ui.Esegui(() =>
+        {
+            FormPrincipale finestra = Ui.Finestra();
+            Navigazione.Vaifnz(new Schermata.Lettura(senzacestino));
+            finestra.Applicaschermatacorrentefnz();
+            Ui.Clic(Ui.Trova<Control>(finestra, "Elimina"));
+            Assert.DoesNotContain(Ui.Tutti(finestra), c => c is Button && c.Text == "Annulla");
+            finestra.Close();
+        });
     }
 
     [Fact]

@@ -345,6 +345,8 @@ public class SchermateTest : Ambiente
     {
         Account anna = Conto("anna"), bruno = Conto("bruno");
         Sincronizzazione.Sincronizzaaccountfnz(anna.Id).Wait();
+        // Un account il cui server non risponde: la ricerca lo dice, e non lo conta tra quelli senza risultati.
+        Archivio.Salvacontofnz(new Account { Nome = "dora", Indirizzo = "dora@altrove.test", Imaphost = "127.0.0.1", Imapporta = 1, Smtphost = "127.0.0.1", Smtpporta = 1 });
         string parola = "ricerca" + Guid.NewGuid().ToString("N").Substring(0, 10);
         Invio.Inviamessaggiofnz(bruno, new Bozza { A = "anna@posta.test", Oggetto = "Solo sul server " + parola, Testo = "testo" }, null).Wait();
         Attendiconsegna(anna, parola);
@@ -354,6 +356,7 @@ public class SchermateTest : Ambiente
             Ui.Clic(Ui.Trova<RadioButton>(finestra, "Solo online"));
             Ui.Clic(Ui.Trova<Button>(finestra, "Cerca"));
             Ui.Attendi(() => Ui.Tutti(finestra).Any(c => c is Label && c.Text == "Solo sul server " + parola) && !Ui.Tutti(finestra).Any(c => c is Button && c.Text == "Ferma"), 60000);
+            Assert.Contains(Ui.Tutti(finestra), c => c is Label && c.Text.StartsWith("Ricerca interrotta da un errore (Ricerca online non riuscita"));
         });
         Assert.Contains(Archivio.Elencamessaggifnz(Archivio.Cartellapertipofnz(anna.Id, "INBOX").Id, 500, 0), m => m.Oggetto == "Solo sul server " + parola);
     }
