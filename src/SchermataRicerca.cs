@@ -60,6 +60,9 @@ internal static class SchermataRicerca
         var esito = "";
         List<Messaggio>? elenco = null;
         var selezionati = new List<long>();
+        // Deleted from the results: a search still running leaves them out when it reloads the list. Each
+        // delete assigns a new list, so the search thread always reads a whole one.
+        List<long> eliminati = [];
 
         var contenitoreradice = new Panel { Dock = DockStyle.Fill, BackColor = Tema.Glocoloresfondo };
 
@@ -137,7 +140,7 @@ internal static class SchermataRicerca
                     // The whole list is reloaded from the archive on every new id, not appended,
                     // so the order is whatever the archive returns for the id set, and the live
                     // list and the final one share the same ordering.
-                    elenco = archivio.Elencamessaggiliteperidfnz(ids.ToList());
+                    elenco = archivio.Elencamessaggiliteperidfnz(ids.Except(eliminati).ToList());
                     // The criteria panel collapses as soon as the first result appears, to make
                     // room for the list; it stays open if nothing is found.
                     if (formaaperta) formaaperta = false;
@@ -190,7 +193,7 @@ internal static class SchermataRicerca
                 }
                 // Final rebuild after the loop, also needed when no id was ever added, so elenco
                 // becomes an empty list and "Nessun risultato." appears instead of nothing.
-                elenco = archivio.Elencamessaggiliteperidfnz(ids.ToList());
+                elenco = archivio.Elencamessaggiliteperidfnz(ids.Except(eliminati).ToList());
                 trovati = ids.Count;
                 // A stop takes precedence over an online error when both happened.
                 esito = fermarichiesta ? "fermata" : erroreonline.Length > 0 ? "errore" : "completata";
@@ -241,6 +244,7 @@ internal static class SchermataRicerca
             totalemailonline = 0;
             elenco = null;
             selezionati.Clear();
+            eliminati = [];
             formaaperta = true;
             // Indices are filtered against the option list defensively; if none remain, the search
             // falls back to all accounts.
@@ -521,9 +525,11 @@ internal static class SchermataRicerca
                 tabella.Controls.Add(SchermataLista.Creabarraselezionefnz(host, selezionemessaggi, () =>
                 {
                     // Deletion works on the snapshot taken at this redraw, then takes the deleted
-                    // messages off the results and clears the selection.
+                    // messages off the results, also for a search still running, and clears the
+                    // selection.
                     foreach (Messaggio m in selezionemessaggi) AzioniMessaggio.Eliminamessaggioserverfnz(m);
                     elenco = elenco?.Where(m => !selezionati.Contains(m.Id)).ToList();
+                    eliminati = [.. eliminati, .. selezionati];
                     selezionati.Clear();
                     Ridisegnacorpofnz();
                 }, () =>

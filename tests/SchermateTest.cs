@@ -252,23 +252,33 @@ public class SchermateTest : Ambiente
     {
         Account anna = Conto("anna");
         Sincronizzazione.Sincronizzaaccountfnz(anna.Id).Wait();
-        // Una mail di un account senza server raggiungibile, da eliminare senza toccare il server.
-        var dora = new Account { Nome = "dora", Indirizzo = "dora@altrove.test", Imaphost = "127.0.0.1", Imapporta = 1, Smtphost = "127.0.0.1", Smtpporta = 1 };
+        // Una mail di un account il cui server accetta e tace, finche' il test non lo chiude: la ricerca online resta
+        // in corso e l'eliminazione non tocca il server.
+        var silenzioso = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        silenzioso.Start();
+        var accolti = new System.Collections.Concurrent.ConcurrentBag<System.Net.Sockets.TcpClient>();
+        _ = Task.Run(async () => { while (true) accolti.Add(await silenzioso.AcceptTcpClientAsync()); });
+        var dora = new Account { Nome = "dora", Indirizzo = "dora@altrove.test", Imaphost = "127.0.0.1", Imapporta = ((System.Net.IPEndPoint)silenzioso.LocalEndpoint).Port, Smtphost = "127.0.0.1", Smtpporta = 1 };
         dora.Id = Archivio.Salvacontofnz(dora);
         long inbox = Archivio.Salvacartellafnz(new Cartella { Contoid = dora.Id, Nome = "INBOX", Nomevisibile = "Posta in arrivo", Tipo = "INBOX" });
+        Archivio.Salvacartellafnz(new Cartella { Contoid = dora.Id, Nome = "Trash", Nomevisibile = "Cestino", Tipo = "CESTINO" });
         Archivio.Inseriscimessaggiofnz(new Messaggio { Contoid = dora.Id, Cartellaid = inbox, Uid = 1, Messageid = "<g1@altrove.test>", Mittente = "vivaio@altrove.test",
             Oggetto = "Offerta del vivaio", Corpotesto = "Un girasole in regalo.", Scaricato = true });
         Sullaschermata(new Schermata.Ricerca(), finestra =>
         {
             Ui.Trova<TextBox>(finestra, "Testo da cercare").Text = "girasole";
-            Ui.Clic(Ui.Trova<RadioButton>(finestra, "Solo locale"));
             Ui.Clic(Ui.Trova<Button>(finestra, "Cerca"));
-            Ui.Attendi(() => Ui.Tutti(finestra).Any(c => c is Label && c.Text == "Riunione di lunedi") && !Ui.Tutti(finestra).Any(c => c is Button && c.Text == "Ferma"));
+            Ui.Attendi(() => Ui.Tutti(finestra).Any(c => c is Label && c.Text == "Riunione di lunedi") && !accolti.IsEmpty);
             Assert.DoesNotContain(Ui.Tutti(finestra), c => c is Label && c.Text == "Notiziario di dicembre");
-            // Eliminata dalla barra di selezione, la mail esce dai risultati.
+            // Eliminata dalla barra di selezione mentre la ricerca e' in corso, la mail esce dai risultati e non vi torna.
+            Assert.Contains(Ui.Tutti(finestra), c => c is ProgressBar);
             typeof(Control).GetMethod("OnMouseDown", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!
                 .Invoke(Ui.Trova<Label>(finestra, "Offerta del vivaio"), new object[] { new MouseEventArgs(MouseButtons.Right, 1, 5, 5, 0) });
             Ui.Clic(Ui.Trova<Control>(finestra, "Elimina"));
+            Assert.DoesNotContain(Ui.Tutti(finestra), c => c is Label && c.Text == "Offerta del vivaio");
+            silenzioso.Stop();
+            foreach (var accolto in accolti) accolto.Close();
+            Ui.Attendi(() => !Ui.Tutti(finestra).Any(c => c is ProgressBar), 60000);
             Assert.DoesNotContain(Ui.Tutti(finestra), c => c is Label && c.Text == "Offerta del vivaio");
             Assert.Contains(Ui.Tutti(finestra), c => c is Label && c.Text == "Riunione di lunedi");
         });
