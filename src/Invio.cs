@@ -205,10 +205,19 @@ internal static class Invio
         Cartella? inviata = conto.Salvainviata ? archivio.Cartellapertipofnz(conto.Id, "SENT") : null;
         if (inviata != null)
         {
-            using var imap = await Connessioni.Connettiimapfnz(conto, password);
-            IMailFolder cartella = await imap.GetFolderAsync(inviata.Nome);
-            await cartella.AppendAsync(messaggio, MessageFlags.Seen);
-            await imap.DisconnectAsync(true);
+            // The mail has already gone: a copy that Inviata does not take is only logged, so the send
+            // does not fail and is not made again.
+            try
+            {
+                using var imap = await Connessioni.Connettiimapfnz(conto, password);
+                IMailFolder cartella = await imap.GetFolderAsync(inviata.Nome);
+                await cartella.AppendAsync(messaggio, MessageFlags.Seen);
+                await imap.DisconnectAsync(true);
+            }
+            catch (Exception eccezione)
+            {
+                Credenziali.Registralogfnz("Inviamessaggiofnz", "copia in Inviata", "errore", eccezione.GetType().Name);
+            }
         }
         foreach (MailboxAddress d in tutti)
             archivio.Incrementafrequenzainviofnz(d.Address.ToLowerInvariant(), d.Name ?? "");

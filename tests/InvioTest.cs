@@ -173,6 +173,12 @@ public class InvioTest : Ambiente
         Assert.True(await InvioProgrammato.Inviamailprogrammatafnz(ripresa));
         Attendiconsegna(carla, oggetto);
         Assert.Single(Arrivati(carla), m => m.Oggetto == oggetto);
+        // Inviata sparita dal server: la mail e' partita, e la riga non torna in attesa per ripartire.
+        Archivio.Eseguifnz("UPDATE cartelle SET nome = 'Sparita' WHERE tipo = 'SENT'");
+        string senzacopia = "Senza copia " + Guid.NewGuid().ToString("N");
+        InvioProgrammato.Programmamailfnz(new Bozza { Contoid = bruno.Id, A = "carla@posta.test", Oggetto = senzacopia, Testo = "una volta" }, 0, DateTimeOffset.Now);
+        Assert.True(await InvioProgrammato.Inviamailprogrammatafnz(Archivio.Elencaprogrammatefnz().Single(p => p.Id != riga.Id)));
+        Attendiconsegna(carla, senzacopia);
     }
 
     [Fact]
