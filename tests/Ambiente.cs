@@ -78,6 +78,26 @@ public abstract class Ambiente : IDisposable
         conto.Id = ArchivioAccesso.Archiviofnz().Salvacontofnz(conto);
         return conto;
     }
+
+    /// <summary>Un account il cui server non si raggiunge (o, con la porta data, uno che il test tiene), salvato nell'archivio.</summary>
+    internal static Account Contosenzaserver(int imapporta = 1)
+    {
+        var dora = new Account { Nome = "dora", Indirizzo = "dora@altrove.test", Imaphost = "127.0.0.1", Imapporta = imapporta, Smtphost = "127.0.0.1", Smtpporta = 1 };
+        dora.Id = ArchivioAccesso.Archiviofnz().Salvacontofnz(dora);
+        return dora;
+    }
+
+    /// <summary>Una mail gia' in archivio col suo corpo, di un account senza server raggiungibile.</summary>
+    internal static Messaggio Mailsenzaserver(string corpotesto, string corpohtml, bool scaricato = true)
+    {
+        ArchivioDb archivio = ArchivioAccesso.Archiviofnz();
+        Account dora = Contosenzaserver();
+        long inbox = archivio.Salvacartellafnz(new Cartella { Contoid = dora.Id, Nome = "INBOX", Nomevisibile = "Posta in arrivo", Tipo = "INBOX" });
+        var m = new Messaggio { Contoid = dora.Id, Cartellaid = inbox, Uid = 1, Messageid = "<l1@altrove.test>", Mittente = "banca@altrove.test", Oggetto = "Verifica",
+            Corpotesto = corpotesto, Corpohtml = corpohtml, Scaricato = scaricato, Letto = true };
+        m.Id = archivio.Inseriscimessaggiofnz(m);
+        return m;
+    }
 }
 
 /// <summary>Un solo thread dell'interfaccia per tutti i test che creano controlli, con la sua coda dei messaggi.</summary>

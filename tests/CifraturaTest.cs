@@ -112,8 +112,7 @@ public class CifraturaTest : Ambiente
     public void La_firma_in_chiaro_con_una_riga_col_trattino_vale_e_senza_la_chiave_del_mittente_non_e_verificabile()
     {
         // Un account senza server raggiungibile: la mail e' gia' in archivio.
-        var dora = new Account { Nome = "dora", Indirizzo = "dora@altrove.test", Imaphost = "127.0.0.1", Imapporta = 1, Smtphost = "127.0.0.1", Smtpporta = 1 };
-        dora.Id = Archivio.Salvacontofnz(dora);
+        Account dora = Contosenzaserver();
         string firmato = Firmainchiaro(Chiavidi(dora), "Ciao Irene,\n\nci vediamo domani.\n-- \nDora");
         Assert.Contains("\r\n- -- \r\n", firmato);
         Assert.Contains("Firma valida e chiave fidata.", Verificadallettore(dora, "Dora <dora@altrove.test>", firmato));

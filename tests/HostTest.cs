@@ -165,10 +165,7 @@ public class HostTest : Ambiente
         Sincronizzazione.Sincronizzaaccountfnz(carla.Id).Wait();
         Assert.Single(archivio.Elencacartellefnz(carla.Id).SelectMany(k => archivio.Elencamessaggifnz(k.Id, 1000, 0)), x => x.Oggetto == oggetto);
         // Senza cestino la mail si elimina subito: nessun Annulla, che non la riporterebbe.
-        var dora = new Account { Nome = "dora", Indirizzo = "dora@altrove.test", Imaphost = "127.0.0.1", Imapporta = 1, Smtphost = "127.0.0.1", Smtpporta = 1 };
-        dora.Id = archivio.Salvacontofnz(dora);
-        long inbox = archivio.Salvacartellafnz(new Cartella { Contoid = dora.Id, Nome = "INBOX", Nomevisibile = "Posta in arrivo", Tipo = "INBOX" });
-        long senzacestino = archivio.Inseriscimessaggiofnz(new Messaggio { Contoid = dora.Id, Cartellaid = inbox, Uid = 1, Messageid = "<d1@altrove.test>", Oggetto = "Senza cestino", Scaricato = true });
+        long senzacestino = Mailsenzaserver("Senza cestino", "").Id;
         Ui.Esegui(() =>
         {
             FormPrincipale finestra = Ui.Finestra();

@@ -142,18 +142,6 @@ public class RaccordiTest : Ambiente
         Assert.Single(System.Text.RegularExpressions.Regex.Matches(registro, "\"azione\":\"scaricocorpo\"").Cast<object>());
     }
 
-    /// <summary>Una mail gia' in archivio col suo corpo, di un account senza server raggiungibile.</summary>
-    private static Messaggio Mailsenzaserver(string corpotesto, string corpohtml, bool scaricato = true)
-    {
-        var dora = new Account { Nome = "dora", Indirizzo = "dora@altrove.test", Imaphost = "127.0.0.1", Imapporta = 1, Smtphost = "127.0.0.1", Smtpporta = 1 };
-        dora.Id = Archivio.Salvacontofnz(dora);
-        long inbox = Archivio.Salvacartellafnz(new Cartella { Contoid = dora.Id, Nome = "INBOX", Nomevisibile = "Posta in arrivo", Tipo = "INBOX" });
-        var m = new Messaggio { Contoid = dora.Id, Cartellaid = inbox, Uid = 1, Messageid = "<l1@altrove.test>", Mittente = "banca@altrove.test", Oggetto = "Verifica",
-            Corpotesto = corpotesto, Corpohtml = corpohtml, Scaricato = scaricato, Letto = true };
-        m.Id = Archivio.Inseriscimessaggiofnz(m);
-        return m;
-    }
-
     /// <summary>Apre la mail nel lettore e aspetta che la pagina mostri le sue parti.</summary>
     private static List<Label> Apriinlettore(FormPrincipale finestra, Messaggio m)
     {

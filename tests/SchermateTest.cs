@@ -258,8 +258,7 @@ public class SchermateTest : Ambiente
         silenzioso.Start();
         var accolti = new System.Collections.Concurrent.ConcurrentBag<System.Net.Sockets.TcpClient>();
         _ = Task.Run(async () => { while (true) accolti.Add(await silenzioso.AcceptTcpClientAsync()); });
-        var dora = new Account { Nome = "dora", Indirizzo = "dora@altrove.test", Imaphost = "127.0.0.1", Imapporta = ((System.Net.IPEndPoint)silenzioso.LocalEndpoint).Port, Smtphost = "127.0.0.1", Smtpporta = 1 };
-        dora.Id = Archivio.Salvacontofnz(dora);
+        Account dora = Contosenzaserver(((System.Net.IPEndPoint)silenzioso.LocalEndpoint).Port);
         long inbox = Archivio.Salvacartellafnz(new Cartella { Contoid = dora.Id, Nome = "INBOX", Nomevisibile = "Posta in arrivo", Tipo = "INBOX" });
         Archivio.Salvacartellafnz(new Cartella { Contoid = dora.Id, Nome = "Trash", Nomevisibile = "Cestino", Tipo = "CESTINO" });
         Archivio.Inseriscimessaggiofnz(new Messaggio { Contoid = dora.Id, Cartellaid = inbox, Uid = 1, Messageid = "<g1@altrove.test>", Mittente = "vivaio@altrove.test",
@@ -356,7 +355,7 @@ public class SchermateTest : Ambiente
         Account anna = Conto("anna"), bruno = Conto("bruno");
         Sincronizzazione.Sincronizzaaccountfnz(anna.Id).Wait();
         // Un account il cui server non risponde: la ricerca lo dice, e non lo conta tra quelli senza risultati.
-        Archivio.Salvacontofnz(new Account { Nome = "dora", Indirizzo = "dora@altrove.test", Imaphost = "127.0.0.1", Imapporta = 1, Smtphost = "127.0.0.1", Smtpporta = 1 });
+        Contosenzaserver();
         string parola = "ricerca" + Guid.NewGuid().ToString("N").Substring(0, 10);
         Invio.Inviamessaggiofnz(bruno, new Bozza { A = "anna@posta.test", Oggetto = "Solo sul server " + parola, Testo = "testo" }, null).Wait();
         Attendiconsegna(anna, parola);
