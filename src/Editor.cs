@@ -132,6 +132,9 @@ internal static class Editor
             pulsanteinvia.Text = "Invio...";
             pulsanteinvia.Enabled = false;
 
+            // The id is read before the async launch. It is deleted only after a successful send,
+            // so a failed send keeps the draft.
+            long idbozza = b.Id;
             // Su successo la navigazione torna alle Mail e parte la sincronizzazione
             // dell'account. Su errore si resta nell'editor per correggere e riprovare.
             AzioniMessaggio.Lanciasicurofnz("Editor.Invia", async () =>
@@ -139,11 +142,9 @@ internal static class Editor
                 try
                 {
                     await Invio.Inviamessaggiofnz(conto, b, null);
-                    // The draft is deleted only after a successful send, so a failed send keeps it.
-                    // Its id is read now: leaving the editor during the send saves the draft, and a
-                    // new mail gets its id only then. An id of 0 means it was never saved, because
-                    // it was empty, so there is nothing to delete.
-                    if (b.Id != 0) { archivio.Eliminabozzafnz(b.Id); }
+                    // An id of 0 means the draft was never saved, because it was empty, so there
+                    // is nothing to delete.
+                    if (idbozza != 0) { archivio.Eliminabozzafnz(idbozza); }
                     long contoidinviato = conto.Id;
                     // La sincronizzazione parte a invio concluso, in un lancio separato.
                     AzioniMessaggio.Lanciasicurofnz("Editor.Sincronizza", async () =>
@@ -194,8 +195,8 @@ internal static class Editor
         void Indietrofnz()
         {
             // The draft is saved before leaving, so going back keeps the work. An empty draft is
-            // still skipped.
-            Salvaautomaticofnz();
+            // still skipped, and so is one being sent, as for the autosave.
+            if (!inviando) { Salvaautomaticofnz(); }
             Navigazione.Indietrofnz();
             host.Applicaschermatacorrentefnz();
         }

@@ -77,7 +77,7 @@ public class InvioTest : Ambiente
             Ui.Attendi(() => aperto.ElapsedMilliseconds > 4700);
             Ui.Clic(Ui.Trova<Button>(finestra, "Invia"));
             Ui.Attendi(() => Navigazione.Glopilaschemi.Count == 1, 60000);
-            // Chi lascia l'editor mentre la mail parte la salva nelle bozze, e l'invio riuscito ve la toglie.
+            // Chi lascia l'editor mentre la mail parte non la salva nelle bozze, dove resterebbe dopo l'invio.
             Navigazione.Vaifnz(new Schermata.Editor(0, bruno.Id));
             finestra.Applicaschermatacorrentefnz();
             Ui.Trova<TextBox>(finestra, "A").Text = "carla@posta.test";
