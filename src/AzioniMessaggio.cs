@@ -637,6 +637,9 @@ internal static class AzioniMessaggio
         Sincronizzazione.Gloaggiornamento++;
     }
 
+    /// <summary>Inizio del testo che Scaricasorgentefnz restituisce al posto del sorgente quando non lo scarica.</summary>
+    internal static string Gloerroresorgente = "[Impossibile recuperare il sorgente: ";
+
     /// <summary>Scarica dal server il sorgente completo di un messaggio (o solo le sue
     /// intestazioni) come testo. In caso di errore restituisce un testo che lo descrive.</summary>
     internal static async Task<string> Scaricasorgentefnz(Messaggio m, bool soloheader = false)
@@ -679,7 +682,7 @@ internal static class AzioniMessaggio
         {
             // Errors come back as readable text rather than an exception, so the caller can show
             // them directly.
-            return "[Impossibile recuperare il sorgente: " + Credenziali.Traducierrorefnz(ex) + "]";
+            return Gloerroresorgente + Credenziali.Traducierrorefnz(ex) + "]";
         }
     }
 

@@ -723,8 +723,8 @@ internal static class DnsLeggero
                 byte[] dati = await Credenziali.Eseguiconriprovefnz(Glodnstentativi, Glodnsattesainiziale, Glodnsattesamassima,
                     "Interrogadnsfnz", () => Interrogaudpfnz(server, domanda));
                 // Solo NOERROR o NXDOMAIN dicono se il record c'e'; SERVFAIL o REFUSED (un resolver che non
-                // raggiunge la rete) non sono una risposta
-                risposta |= (dati[3] & 0x0F) is 0 or 3;
+                // raggiunge la rete) non sono una risposta, ne' lo e' una troncata (TC: oltre i 512 byte dell'UDP)
+                risposta |= (dati[2] & 0x02) == 0 && (dati[3] & 0x0F) is 0 or 3;
                 List<string> risultato = Analizzarispostadnsfnz(dati, tipo);
                 if (risultato.Count > 0)
                 {

@@ -320,23 +320,25 @@ public class SchermateTest : Ambiente
             Ui.Clic(Ui.Trova<Button>(finestra, "Verifica a fondo il mittente"));
             Ui.Attendi(() => Archivio.Verdettopermessaggiofnz(firmato.Id)?.Modalita == "B", 60000);
             Ui.Attendi(() => Ui.Tutti(finestra).Any(c => c is Label && c.Text == "Mittente verificato"));
-            // Nessun server DNS risponde, poi uno risponde solo SERVFAIL (senza rete): non e' un record mancante, e il
-            // pulsante torna a disposizione.
+            // Nessun server DNS risponde, poi uno risponde solo SERVFAIL (senza rete), poi una risposta troncata (oltre i
+            // 512 byte): non e' un record mancante, e il pulsante torna a disposizione.
             int porta = DnsLeggero.Glodnsporta, attesa = DnsLeggero.Glodnstimeoutms;
-            using var servfail = new System.Net.Sockets.UdpClient(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 0));
+            using var finto = new System.Net.Sockets.UdpClient(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 0));
+            (int terzo, int quarto) bandiere = (0, 0);
             _ = Task.Run(async () =>
             {
                 while (true)
                 {
-                    var domanda = await servfail.ReceiveAsync();
+                    var domanda = await finto.ReceiveAsync();
                     byte[] dati = domanda.Buffer;
-                    (dati[2], dati[3]) = ((byte)(dati[2] | 0x80), (byte)((dati[3] & 0xF0) | 2));
-                    await servfail.SendAsync(dati, dati.Length, domanda.RemoteEndPoint);
+                    (dati[2], dati[3]) = ((byte)(dati[2] | bandiere.terzo), (byte)((dati[3] & 0xF0) | bandiere.quarto));
+                    await finto.SendAsync(dati, dati.Length, domanda.RemoteEndPoint);
                 }
             });
-            foreach (int portadns in new[] { 9, ((System.Net.IPEndPoint)servfail.Client.LocalEndPoint).Port })
+            int portafinta = ((System.Net.IPEndPoint)finto.Client.LocalEndPoint).Port;
+            foreach ((int portadns, int terzo, int quarto) in new[] { (9, 0, 0), (portafinta, 0x80, 2), (portafinta, 0x82, 0) })
             {
-                (DnsLeggero.Glodnsporta, DnsLeggero.Glodnstimeoutms) = (portadns, 300);
+                (DnsLeggero.Glodnsporta, DnsLeggero.Glodnstimeoutms, bandiere) = (portadns, 300, (terzo, quarto));
                 try
                 {
                     Ui.Clic(Ui.Trova<Button>(finestra, "Verifica a fondo il mittente"));
@@ -345,6 +347,13 @@ public class SchermateTest : Ambiente
                 finally { (DnsLeggero.Glodnsporta, DnsLeggero.Glodnstimeoutms) = (porta, attesa); }
                 Assert.Contains(Ui.Tutti(finestra), c => c is Label && c.Text == "Mittente verificato");
             }
+            // Le intestazioni che non si scaricano (server irraggiungibile) non sono una mail senza firma: il verdetto resta.
+            Account irraggiungibile = Archivio.Contoperidfnz(anna.Id)!;
+            irraggiungibile.Imapporta = 1;
+            Archivio.Salvacontofnz(irraggiungibile);
+            Ui.Clic(Ui.Trova<Button>(finestra, "Verifica a fondo il mittente"));
+            Ui.Attendi(() => Ui.Tutti(finestra).Any(c => c is Button && c.Text == "Verifica a fondo il mittente" && c.Enabled), 60000);
+            Assert.Contains(Ui.Tutti(finestra), c => c is Label && c.Text == "Mittente verificato");
         });
         Assert.Equal(VerificaMittente.Livelloverde, Archivio.Verdettopermessaggiofnz(firmato.Id).Livello);
     }
