@@ -442,6 +442,14 @@ partial class ArchivioDb
         string indir = indirizzo.Trim().ToLowerInvariant();
         if (indir.Length == 0) return "Indirizzo obbligatorio.";
         if (!Rubrica.Indirizzovalidofnz(indir)) return "Indirizzo non valido.";
+        // The address is UNIQUE: one already held by another contact is refused here, not by the database.
+        using (SqliteCommand esistente = Connessione.CreateCommand())
+        {
+            esistente.CommandText = "SELECT COUNT(*) FROM contatti WHERE indirizzo=@indirizzo AND id<>@id";
+            esistente.Parameters.AddWithValue("@indirizzo", indir);
+            esistente.Parameters.AddWithValue("@id", id);
+            if (Convert.ToInt64(esistente.ExecuteScalar()) > 0) return "Indirizzo gia' presente in rubrica.";
+        }
         long risultato = id;
         if (id == 0)
         {

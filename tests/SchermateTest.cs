@@ -49,6 +49,15 @@ public class SchermateTest : Ambiente
             Ui.Clic(Ui.Trova<Button>(finestra, "Nuovo contatto"));
             var elenco = Ui.Tutti(finestra).OfType<ListView>().Single();
             Ui.Attendi(() => elenco.VirtualListSize == 1);
+            // Lo stesso indirizzo per un altro contatto riapre la finestra col motivo, e il programma resta aperto.
+            string motivo = "";
+            Ui.Rispondi("Salva", dialogo =>
+            {
+                Ui.Trova<TextBox>(dialogo, "Indirizzo").Text = "DORA@posta.test";
+                Ui.Rispondi("Annulla", d => motivo = string.Join("|", Ui.Tutti(d).OfType<Label>().Select(l => l.Text)));
+            });
+            Ui.Clic(Ui.Trova<Button>(finestra, "Nuovo contatto"));
+            Assert.Contains("Indirizzo gia' presente in rubrica.", motivo);
         });
         Contatto contatto = Assert.Single(Archivio.Elencacontattifnz());
         Assert.Equal(("dora@posta.test", "Dora Neri", "manuale"), (contatto.Indirizzo, contatto.Nome, contatto.Provenienza));
