@@ -161,6 +161,9 @@ internal static class Editor
                     Credenziali.Registralogfnz("Editor", "invio", "errore", ecc.GetType().Name);
                     errore = Credenziali.Traducierrorefnz(ecc);
                     invioesito = 2;
+                    // Whoever has already left the editor does not see the error: the mail stays in the
+                    // drafts, as leaving would have saved it.
+                    if (radice.Parent == null) { Salvaautomaticofnz(); }
                 }
             });
         }
@@ -195,8 +198,8 @@ internal static class Editor
         void Indietrofnz()
         {
             // The draft is saved before leaving, so going back keeps the work. An empty draft is
-            // still skipped, and so is one being sent, as for the autosave.
-            if (!inviando) { Salvaautomaticofnz(); }
+            // still skipped, and so is one being sent, as for the autosave, unless its send failed.
+            if (!inviando || invioesito == 2) { Salvaautomaticofnz(); }
             Navigazione.Indietrofnz();
             host.Applicaschermatacorrentefnz();
         }
@@ -270,8 +273,16 @@ internal static class Editor
                     indiceconto, v =>
                     {
                         // The body carries the signature of the account it was written from: it changes with the sender.
-                        string vecchiafirma = Invio.Testofirmamailfnz(conti[indiceconto]);
-                        if (vecchiafirma.Length > 0) { testo = testo.Replace(vecchiafirma, Invio.Testofirmamailfnz(conti[v])); }
+                        string vecchiafirma = Invio.Testofirmamailfnz(conti[indiceconto]), nuovafirma = Invio.Testofirmamailfnz(conti[v]);
+                        if (vecchiafirma.Length > 0) { testo = testo.Replace(vecchiafirma, nuovafirma); }
+                        // Without an old one, the new signature goes where the body field puts it: before the
+                        // forwarded or quoted part, or at the end.
+                        else if (nuovafirma.Length > 0)
+                        {
+                            int posizione = testo.IndexOf(Invio.Gloseparatoreinoltro, StringComparison.Ordinal);
+                            if (posizione < 0) { posizione = testo.IndexOf(Invio.Gloattribuzionerisposta, StringComparison.Ordinal); }
+                            testo = posizione >= 0 ? testo.Insert(posizione, nuovafirma) : testo + nuovafirma;
+                        }
                         indiceconto = v; ridisegnacorpofnz();
                     }));
                 // Senza una chiave privata per l'account la firma e la cifratura non

@@ -85,11 +85,19 @@ public class InvioTest : Ambiente
             Ui.Clic(Ui.Trova<Button>(finestra, "Invia"));
             Ui.Clic(Ui.Trova<Control>(finestra, "Indietro"));
             Ui.Attendi(() => Archivio.Elencabozzefnz().Count == 0, 30000);
+            // Se pero' l'invio non riesce (il server rifiuta un altro dominio), la mail resta nelle bozze.
+            Navigazione.Vaifnz(new Schermata.Editor(0, bruno.Id));
+            finestra.Applicaschermatacorrentefnz();
+            Ui.Trova<TextBox>(finestra, "A").Text = "dora@altrove.test";
+            Ui.Trova<TextBox>(finestra, "Oggetto").Text = "Respinta " + oggetto;
+            Ui.Clic(Ui.Trova<Button>(finestra, "Invia"));
+            Ui.Clic(Ui.Trova<Control>(finestra, "Indietro"));
+            Ui.Attendi(() => Archivio.Elencabozzefnz().Count == 1, 30000);
             finestra.Close();
         });
         Attendiconsegna(carla, oggetto);
         Attendiconsegna(carla, "Uscendo " + oggetto);
-        Assert.Empty(Archivio.Elencabozzefnz());
+        Assert.Equal("Respinta " + oggetto, Invio.Bozzadadbfnz(Assert.Single(Archivio.Elencabozzefnz())).Oggetto);
     }
 
     [Fact]
@@ -185,6 +193,7 @@ public class InvioTest : Ambiente
     public void L_editor_programma_la_mail_dall_account_scelto_in_Da_con_la_sua_firma()
     {
         Account bruno = Conto("bruno"), carla = Conto("carla");
+        Conto("anna");
         (bruno.Firma, carla.Firma) = ("Bruno Bianchi", "Carla Rossi");
         Archivio.Salvacontofnz(bruno);
         Archivio.Salvacontofnz(carla);
@@ -194,6 +203,8 @@ public class InvioTest : Ambiente
             FormPrincipale finestra = Ui.Finestra();
             Navigazione.Vaifnz(new Schermata.Editor(id, bruno.Id));
             finestra.Applicaschermatacorrentefnz();
+            // Da Bruno ad Anna, senza firma, la firma di Bruno esce dal corpo; da Anna a Carla vi entra quella di Carla.
+            Ui.Clic(Ui.Trova<RadioButton>(finestra, "anna"));
             Ui.Clic(Ui.Trova<RadioButton>(finestra, "carla"));
             Ui.Rispondi("Programma");
             Ui.Clic(Ui.Trova<Button>(finestra, "Programma"));
