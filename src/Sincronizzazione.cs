@@ -576,6 +576,12 @@ internal static class Sincronizzazione
 		}
 		finally
 		{
+			// A first sync that ended before any message takes the server's top as its own, so the
+			// next one does not fetch the whole folder as new mail; the backlog brings it in.
+			if (primasync && k.Ultimouid == 0 && cartella.UidNext is UniqueId prossimo)
+			{
+				k.Ultimouid = prossimo.Id - 1;
+			}
 			// Il punto raggiunto si salva comunque, cosi' il ciclo
 			// successivo riprende invece di ripartire da capo.
 			archivio.Aggiornaultimouidfnz(k.Id, uidvalidity, k.Ultimouid);

@@ -67,6 +67,19 @@ public class HostTest : Ambiente
         Assert.Contains("Arrivo respinto prima " + codice, Oggetti());
         Assert.Contains("Arrivo respinto " + codice, Oggetti());
         Assert.Single(Oggetti(), o => o == "Arrivo accolto " + codice);
+        // Una prima sincronizzazione che cade prima di ogni mail (la cartella si chiude) non lascia al controllo dopo
+        // tutta la cartella come posta nuova, con le sue regole e notifiche.
+        Account anna = Conto("anna");
+        long idinbox = archivio.Salvacartellafnz(new Cartella { Contoid = anna.Id, Nome = "INBOX", Nomevisibile = "Posta in arrivo", Tipo = "INBOX" });
+        using (var imap = await Connessioni.Connettiimapfnz(anna, "password-anna"))
+        {
+            await imap.Inbox.OpenAsync(MailKit.FolderAccess.ReadOnly);
+            await imap.Inbox.CloseAsync();
+            await Assert.ThrowsAnyAsync<Exception>(() => Sincronizzazione.Sincronizzacartellaapertafnz(anna, archivio.Cartellaperidfnz(idinbox)!, imap.Inbox));
+        }
+        Assert.Empty((await Sincronizzazione.Controllacontofnz(anna)).Nuovi);
+        await Sincronizzazione.Sincronizzaaccountfnz(anna.Id);
+        Assert.Contains(archivio.Elencamessaggifnz(idinbox, 1000, 0), m => m.Oggetto == "Riunione di lunedi");
     }
 
     [Fact]
