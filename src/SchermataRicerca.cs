@@ -106,10 +106,11 @@ internal static class SchermataRicerca
                     timer.Dispose();
                     return;
                 }
-                // Redraw before checking inesecuzione, so the tick after the search ends still
-                // paints the final list and outcome.
+                // inesecuzione is read before the redraw, so the tick after the search ends still
+                // paints the final list and outcome, also when the search ends during a redraw.
+                bool finita = !inesecuzione;
                 Ridisegnacorpofnz();
-                if (!inesecuzione)
+                if (finita)
                 {
                     timer.Stop();
                     timer.Dispose();
