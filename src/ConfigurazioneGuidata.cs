@@ -344,9 +344,10 @@ internal static class ConfigurazioneGuidata
                 };
                 if (usaoauthms)
                 {
-                    conto.Tokenaccessocifrato = tokenaccessotemp;
-                    conto.Tokenrefreshcifrato = tokenrefreshtemp;
-                    conto.Tokenscadenza = tokenscadenzatemp;
+                    // The tested tokens, renewed by the test if they had expired.
+                    conto.Tokenaccessocifrato = contotest.Tokenaccessocifrato;
+                    conto.Tokenrefreshcifrato = contotest.Tokenrefreshcifrato;
+                    conto.Tokenscadenza = contotest.Tokenscadenza;
                 }
                 else
                 {

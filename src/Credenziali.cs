@@ -275,8 +275,8 @@ internal static class Credenziali
         // lifetime.
         a.Tokenscadenza = adesso + durata * 1000;
         // The account is saved at once so a rotated refresh token is not lost if the program
-        // stops.
-        ArchivioAccesso.Archiviofnz().Salvacontofnz(a);
+        // stops. One still being tested (id 0) is not in the archive: its caller saves the tokens.
+        if (a.Id != 0) ArchivioAccesso.Archiviofnz().Salvacontofnz(a);
         Registralogfnz("Tokenaccessovalidofnz", "rinnovo token Microsoft", "ok", a.Indirizzo);
         return accesso;
     }

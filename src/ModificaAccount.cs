@@ -728,11 +728,12 @@ internal static class ModificaAccount
 
 				{
 
-					conto.Tokenaccessocifrato = tokenaccessotemp!;
+					// The tested tokens, renewed by the test if they had expired.
+					conto.Tokenaccessocifrato = contotest.Tokenaccessocifrato;
 
-					conto.Tokenrefreshcifrato = tokenrefreshtemp!;
+					conto.Tokenrefreshcifrato = contotest.Tokenrefreshcifrato;
 
-					conto.Tokenscadenza = tokenscadenzatemp;
+					conto.Tokenscadenza = contotest.Tokenscadenza;
 
 				}
 

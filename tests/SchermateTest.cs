@@ -236,6 +236,17 @@ public class SchermateTest : Ambiente
         });
         Account franco = Assert.Single(Archivio.Elencacontifnz());
         Assert.Equal(("oauth2microsoft", "outlook.office365.com", "smtp-mail.outlook.com", 587), (franco.Tipoaccesso, franco.Imaphost, franco.Smtphost, franco.Smtpporta));
+        // Col token scaduto, la prova del modulo dell'account lo rinnova: il conto tiene i token nuovi e non ne nasce un secondo.
+        franco.Tokenscadenza = 0;
+        Archivio.Salvacontofnz(franco);
+        Sullaschermata(new Schermata.ModificaAccount(franco.Id), finestra =>
+        {
+            Ui.Clic(Ui.Trova<Button>(finestra, "Testa e salva"));
+            Ui.Attendi(() => Navigazione.Glopilaschemi[^1] is not Schermata.ModificaAccount, 60000);
+        });
+        Assert.Single(Archivio.Elencacontifnz());
+        franco = Archivio.Contoperidfnz(franco.Id)!;
+        Assert.NotEqual(0, franco.Tokenscadenza);
         string oggetto = "Da Outlook " + Guid.NewGuid().ToString("N");
         Invio.Inviamessaggiofnz(franco, new Bozza { A = "anna@posta.test", Oggetto = oggetto, Testo = "ciao" }, null).Wait();
         Attendiconsegna(Conto("anna"), oggetto);
