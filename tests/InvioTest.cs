@@ -77,22 +77,21 @@ public class InvioTest : Ambiente
             Ui.Attendi(() => aperto.ElapsedMilliseconds > 4700);
             Ui.Clic(Ui.Trova<Button>(finestra, "Invia"));
             Ui.Attendi(() => Navigazione.Glopilaschemi.Count == 1, 60000);
-            // Chi lascia l'editor mentre la mail parte non la salva nelle bozze, dove resterebbe dopo l'invio.
-            Navigazione.Vaifnz(new Schermata.Editor(0, bruno.Id));
-            finestra.Applicaschermatacorrentefnz();
-            Ui.Trova<TextBox>(finestra, "A").Text = "carla@posta.test";
-            Ui.Trova<TextBox>(finestra, "Oggetto").Text = "Uscendo " + oggetto;
-            Ui.Clic(Ui.Trova<Button>(finestra, "Invia"));
-            Ui.Clic(Ui.Trova<Control>(finestra, "Indietro"));
-            Ui.Attendi(() => Archivio.Elencabozzefnz().Count == 0, 30000);
-            // Se pero' l'invio non riesce (il server rifiuta un altro dominio), la mail resta nelle bozze.
-            Navigazione.Vaifnz(new Schermata.Editor(0, bruno.Id));
-            finestra.Applicaschermatacorrentefnz();
-            Ui.Trova<TextBox>(finestra, "A").Text = "dora@altrove.test";
-            Ui.Trova<TextBox>(finestra, "Oggetto").Text = "Respinta " + oggetto;
-            Ui.Clic(Ui.Trova<Button>(finestra, "Invia"));
-            Ui.Clic(Ui.Trova<Control>(finestra, "Indietro"));
-            Ui.Attendi(() => Archivio.Elencabozzefnz().Count == 1, 30000);
+            // Una mail nuova inviata e l'editor lasciato subito, finche' le bozze sono quante attese.
+            void Inviaeesci(string destinatario, string oggettomail, int bozze)
+            {
+                Navigazione.Vaifnz(new Schermata.Editor(0, bruno.Id));
+                finestra.Applicaschermatacorrentefnz();
+                Ui.Trova<TextBox>(finestra, "A").Text = destinatario;
+                Ui.Trova<TextBox>(finestra, "Oggetto").Text = oggettomail;
+                Ui.Clic(Ui.Trova<Button>(finestra, "Invia"));
+                Ui.Clic(Ui.Trova<Control>(finestra, "Indietro"));
+                Ui.Attendi(() => Archivio.Elencabozzefnz().Count == bozze, 30000);
+            }
+            // Chi lascia l'editor mentre la mail parte non la salva nelle bozze, dove resterebbe dopo l'invio; se pero'
+            // l'invio non riesce (il server rifiuta un altro dominio), la mail resta nelle bozze.
+            Inviaeesci("carla@posta.test", "Uscendo " + oggetto, 0);
+            Inviaeesci("dora@altrove.test", "Respinta " + oggetto, 1);
             finestra.Close();
         });
         Attendiconsegna(carla, oggetto);
