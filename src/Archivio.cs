@@ -1,16 +1,8 @@
-using Microsoft.Data.Sqlite;
-
 namespace PrileRix;
 
 // Costanti e percorsi dell'archivio locale.
 internal static class Archivio
 {
-    /// <summary>
-    /// Order of the columns used for message lists; readers that go by position depend on this
-    /// order.
-    /// </summary>
-    internal const string Glocolonnelista = "id,contoid,cartellaid,uid,messageid,mittente,destinatari,cc,oggetto,dataora,letto,contrassegnato,conallegati,anteprima,scaricato,dimensione";
-
     // Cartella dei dati dell'app: %APPDATA%\PrileRix (il profilo utente se APPDATA manca),
     // creata se non esiste ancora.
     internal static string Cartelladatifnz()

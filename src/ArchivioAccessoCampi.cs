@@ -76,7 +76,7 @@ internal static class ArchivioAccessoCampi
         Tokenaccessografocifrato = Testocolfnz(c, "tokenaccessografocifrato"),
         Tokenrefreshgrafocifrato = Testocolfnz(c, "tokenrefreshgrafocifrato"),
         Tokenscadenzagrafo = Numerocolfnz(c, "tokenscadenzagrafo"),
-        Cifraturastandard = string.IsNullOrEmpty(Testocolfnz(c, "cifraturastandard")) ? "nessuno" : Testocolfnz(c, "cifraturastandard"),
+        Cifraturastandard = string.IsNullOrEmpty(Testocolfnz(c, "cifraturastandard")) ? MotoreCifratura.Glostandardnessuno : Testocolfnz(c, "cifraturastandard"),
         Cifraturafirmaauto = (int)Numerocolfnz(c, "cifraturafirmaauto"),
         Cifraturacifraauto = (int)Numerocolfnz(c, "cifraturacifraauto"),
         Cifraturachiaveid = Testocolfnz(c, "cifraturachiaveid"),

@@ -1,4 +1,3 @@
-using MailKit;
 using Microsoft.Data.Sqlite;
 
 namespace PrileRix;

@@ -1,4 +1,3 @@
-using MailKit;
 using Microsoft.Data.Sqlite;
 
 namespace PrileRix;
@@ -450,7 +449,7 @@ partial class ArchivioDb
             c.CommandText = "INSERT INTO programmate(contoid,datainvio,stato,tentativi,messageid,notificato,dati) VALUES(@contoid,@datainvio,@stato,0,'',0,@dati)";
             c.Parameters.AddWithValue("@contoid", contoid);
             c.Parameters.AddWithValue("@datainvio", datainvio);
-            c.Parameters.AddWithValue("@stato", "inattesa");
+            c.Parameters.AddWithValue("@stato", InvioProgrammato.Glostatiinattesa);
             c.Parameters.AddWithValue("@dati", dati);
             c.ExecuteNonQuery();
         }
@@ -469,7 +468,7 @@ partial class ArchivioDb
             Id = r.GetInt64(r.GetOrdinal("id")),
             Contoid = r.GetInt64(r.GetOrdinal("contoid")),
             Datainvio = r.GetInt64(r.GetOrdinal("datainvio")),
-            Stato = r.IsDBNull(r.GetOrdinal("stato")) ? "inattesa" : r.GetString(r.GetOrdinal("stato")),
+            Stato = r.IsDBNull(r.GetOrdinal("stato")) ? InvioProgrammato.Glostatiinattesa : r.GetString(r.GetOrdinal("stato")),
             Tentativi = r.GetInt32(r.GetOrdinal("tentativi")),
             Messageid = r.IsDBNull(r.GetOrdinal("messageid")) ? "" : r.GetString(r.GetOrdinal("messageid")),
             Notificato = r.GetInt64(r.GetOrdinal("notificato")) != 0,

@@ -1,6 +1,4 @@
-using MailKit;
 using Microsoft.Data.Sqlite;
-using MimeKit;
 
 namespace PrileRix;
 

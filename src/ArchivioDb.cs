@@ -1,7 +1,4 @@
-using System.Text.Json;
-using MailKit;
 using Microsoft.Data.Sqlite;
-using MimeKit.Cryptography;
 
 namespace PrileRix;
 
@@ -236,7 +233,7 @@ partial class ArchivioDb
     }
 
     // ---------- Messaggi ----------
-    // Inserisce; ignora le duplicazioni (cartella + uid o messageid). Restituisce l'id.
+    // Inserisce il messaggio e ne restituisce l'id; un doppione (stessa cartella e uid) viene ignorato e restituisce -1.
     internal long Inseriscimessaggiofnz(Messaggio m)
     {
         // Cerca eventuale copia presente in sola lista (uid negativo, caricata dalla ricerca):
@@ -316,14 +313,14 @@ partial class ArchivioDb
         if (inserito > 0)
         {
             m.Id = inserito;
-            using SqliteCommand r = Connessione.CreateCommand();
+            using SqliteCommand ricerca = Connessione.CreateCommand();
             // docid is set to the message id so that the search MATCH subqueries and deletes by
             // docid line up with messaggi.id.
-            r.CommandText = "INSERT INTO ricerca(docid,mittente,destinatari,oggetto,corpo) VALUES(@docid,@mittente,@destinatari,@oggetto,@corpo)";
-            r.Parameters.AddWithValue("@docid", inserito); r.Parameters.AddWithValue("@mittente", m.Mittente);
-            r.Parameters.AddWithValue("@destinatari", m.Destinatari + " " + m.Cc);
-            r.Parameters.AddWithValue("@oggetto", m.Oggetto); r.Parameters.AddWithValue("@corpo", m.Corpotesto);
-            r.ExecuteNonQuery();
+            ricerca.CommandText = "INSERT INTO ricerca(docid,mittente,destinatari,oggetto,corpo) VALUES(@docid,@mittente,@destinatari,@oggetto,@corpo)";
+            ricerca.Parameters.AddWithValue("@docid", inserito); ricerca.Parameters.AddWithValue("@mittente", m.Mittente);
+            ricerca.Parameters.AddWithValue("@destinatari", m.Destinatari + " " + m.Cc);
+            ricerca.Parameters.AddWithValue("@oggetto", m.Oggetto); ricerca.Parameters.AddWithValue("@corpo", m.Corpotesto);
+            ricerca.ExecuteNonQuery();
         }
         return inserito;
     }

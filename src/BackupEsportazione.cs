@@ -1,6 +1,5 @@
 using System.Security.Cryptography;
 using System.Text;
-using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.Data.Sqlite;
 
@@ -187,8 +186,7 @@ internal static class BackupEsportazione
                 account.Suoneriauri = oggetto["suoneriauri"]?.GetValue<string>() ?? "";
                 account.Colore = oggetto["colore"]?.GetValue<int>() ?? 0;
                 account.Sincronizzatuttecartelle = oggetto["sincronizzatuttecartelle"]?.GetValue<bool>() ?? true;
-                var idNuovo = archivio.Salvacontofnz(account);
-                mappaconti[oggetto["id"]?.GetValue<long>() ?? 0] = idNuovo;
+                mappaconti[oggetto["id"]?.GetValue<long>() ?? 0] = archivio.Salvacontofnz(account);
                 ricreati.Add(account);
             }
             foreach (var nodo in radice["impostazioni"]!.AsArray())

@@ -319,7 +319,7 @@ internal class RichiestaAutorizzazioneMs
 /// Chiave crittografica del keyring.
 internal class ChiaveCritto
 {
-    public string Tipo = "pgp";
+    public string Tipo = MotoreCifratura.Glostandardpgp;
     public long Id;
     public string Impronta = "";
     public string Nome = "";

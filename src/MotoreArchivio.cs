@@ -39,11 +39,10 @@ internal static class MotoreArchivio
         Gloavanzamentoarchivio = new AvanzamentoArchivio { Attivo = true, Fatte = 0, Totali = totale };
         Sincronizzazione.Gloaggiornamento++;
 
-        foreach (var par in cartelle)
+        foreach (var (accid, cartid) in cartelle)
         {
             if (Gloarchiviofermarichiesta) break;  // richiesta di interruzione dall'interfaccia.
 
-            long accid = par.AccountId, cartid = par.CartellaId;
             // A failure on one folder is logged and still counts as done, so the progress reaches
             // the total.
             try { await Sincronizzazione.Scaricacartellacompletafnz(accid, cartid); }

@@ -8,22 +8,19 @@ namespace PrileRix
         /// </summary>
         internal static long Dimensionedbfnz()
         {
-            string percorso = Path.Combine(Archivio.Cartelladatifnz(), "dorlafenmail.db");
-            return new FileInfo(percorso).Length;
+            return new FileInfo(Path.Combine(Archivio.Cartelladatifnz(), "dorlafenmail.db")).Length;
         }
 
         internal static long Dimensioneallegatifnz()
         {
-            string percorso = Path.Combine(Archivio.Cartelladatifnz(), "allegati");
-            DirectoryInfo cartella = new DirectoryInfo(percorso);
+            DirectoryInfo cartella = new DirectoryInfo(Path.Combine(Archivio.Cartelladatifnz(), "allegati"));
             // A missing folder counts as zero bytes rather than throwing.
             return !cartella.Exists ? 0 : cartella.GetFiles("*", SearchOption.AllDirectories).Sum(f => f.Length);
         }
 
         internal static long Dimensionelogfnz()
         {
-            string percorso = Path.Combine(Archivio.Cartelladatifnz(), "log");
-            DirectoryInfo cartella = new DirectoryInfo(percorso);
+            DirectoryInfo cartella = new DirectoryInfo(Path.Combine(Archivio.Cartelladatifnz(), "log"));
             return !cartella.Exists ? 0 : cartella.GetFiles("*", SearchOption.AllDirectories).Sum(f => f.Length);
         }
 
@@ -46,8 +43,7 @@ namespace PrileRix
                     idesistenti.Add(r.GetInt64(0));
                 }
             }
-            string percorso = Path.Combine(Archivio.Cartelladatifnz(), "allegati");
-            DirectoryInfo root = new DirectoryInfo(percorso);
+            DirectoryInfo root = new DirectoryInfo(Path.Combine(Archivio.Cartelladatifnz(), "allegati"));
             int cartellerimosse = 0;
             long bytesliberati = 0L;
             if (root.Exists)
@@ -70,10 +66,9 @@ namespace PrileRix
 
         internal static void Eseguivacuumfnz()
         {
-            ArchivioDb archivio = ArchivioAccesso.Archiviofnz();
             // VACUUM rewrites the whole database file and can take long on large stores; callers
             // run it off the UI thread.
-            archivio.Eseguifnz("VACUUM");
+            ArchivioAccesso.Archiviofnz().Eseguifnz("VACUUM");
         }
     }
 }

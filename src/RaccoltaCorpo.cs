@@ -1,5 +1,3 @@
-using MimeKit;
-
 namespace PrileRix;
 
 /// <summary>
@@ -12,6 +10,6 @@ internal class RaccoltaCorpo
     /// <summary>
     /// Inline images keyed by identifier; adding a duplicate key throws.
     /// </summary>
-    internal System.Collections.Generic.Dictionary<string, string> Immagini = new();
-    internal System.Collections.Generic.List<Allegato> Allegati = new();
+    internal Dictionary<string, string> Immagini = new();
+    internal List<Allegato> Allegati = new();
 }
