@@ -188,7 +188,7 @@ internal static class AnalisiSospetta
             foreach (string link in Estrailinkhtmlfnz(m.Corpohtml).Concat(Estrailinktestofnz(m.Corpotesto)).Distinct())
             {
                 var v = Controllalinkfnz(link);
-                if (v.Livello > 0) verdetti.Add(v);
+                if (v.Livello > VerificaMittente.Livelloverde) verdetti.Add(v);
             }
         }
 
@@ -201,7 +201,7 @@ internal static class AnalisiSospetta
                 // before they are combined with the link verdicts.
                 var v = VerificaMittente.Unisciverdettifnz(new List<Verdetto>
                     { Controllanomeallegatofnz(a.Nome), Controllatipomimefnz(a.Tipomime) });
-                if (v.Livello > 0) verdetti.Add(v);
+                if (v.Livello > VerificaMittente.Livelloverde) verdetti.Add(v);
             }
         }
 
@@ -209,7 +209,7 @@ internal static class AnalisiSospetta
         Verdetto finale = verdetti.Count == 0 ? new Verdetto() : VerificaMittente.Unisciverdettifnz(verdetti);
         // Level 0 is stored as an empty string, which the decoder turns back into the empty
         // verdict.
-        string semaforo = finale.Livello == 0 ? "" : Verdettoasemaforofnz(finale);
+        string semaforo = finale.Livello == VerificaMittente.Livelloverde ? "" : Verdettoasemaforofnz(finale);
         archivio.Impostasemaforofnz(m.Id, semaforo);
     }
 }

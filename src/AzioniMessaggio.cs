@@ -1,10 +1,6 @@
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
 using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Threading.Tasks;
 using MailKit;
 using MimeKit;
 using Windows.UI.Notifications;
@@ -129,8 +125,7 @@ internal static class AzioniMessaggio
         long cartellaidorigine = m.Cartellaid;
         long uidorigine = m.Uid;
         Cartella? sorgente = archivio.Cartellaperidfnz(m.Cartellaid);
-        // A message already in the trash, or one whose folder is not found, is not moved again.
-        // Deleting it locally is the final step.
+        // A message already in the trash is not moved again: deleting it locally is the final step.
         if (sorgente != null && sorgente.Tipo == "CESTINO")
         {
             archivio.Eliminamessaggiolocalefnz(m.Id);
@@ -282,16 +277,16 @@ internal static class AzioniMessaggio
         string cidbase = (p.ContentId ?? "").Trim().TrimStart('<').TrimEnd('>');
         // A part that is neither MimePart nor MessagePart ends up with empty content.
         byte[] contenuto = Array.Empty<byte>();
-        if (p is MimePart mparte)
+        if (p is MimePart partemime)
         {
             using var ms = new MemoryStream();
-            mparte.Content?.DecodeTo(ms);
+            partemime.Content?.DecodeTo(ms);
             contenuto = ms.ToArray();
         }
-        else if (p is MessagePart mpart)
+        else if (p is MessagePart partemessaggio)
         {
             using var ms = new MemoryStream();
-            mpart.Message.WriteTo(ms);
+            partemessaggio.Message.WriteTo(ms);
             contenuto = ms.ToArray();
         }
 
@@ -360,7 +355,7 @@ internal static class AzioniMessaggio
     /// <summary>Scarica il corpo del messaggio direttamente da una cartella IMAP già
     /// aperta su un client già connesso (quello del ciclo di scarico, così si evita
     /// una connessione nuova per ogni messaggio).</summary>
-    internal static async Task Scaricacorpodafolderfnz(IMailFolder cartella, Messaggio m)
+    internal static async Task Scaricacorpodacartellafnz(IMailFolder cartella, Messaggio m)
     {
         ArchivioDb archivio = ArchivioAccesso.Archiviofnz();
         MimeMessage mime;
@@ -471,7 +466,7 @@ internal static class AzioniMessaggio
             store = await Connessioni.Connettiimapfnz(conto, passwordpulita, false);
             aperta = await store.GetFolderAsync(cartella.Nome);
             await aperta.OpenAsync(FolderAccess.ReadOnly);
-            await Scaricacorpodafolderfnz(aperta, m);
+            await Scaricacorpodacartellafnz(aperta, m);
         }
         catch (Exception ex)
         {
@@ -564,7 +559,7 @@ internal static class AzioniMessaggio
                         // A failure on one message is logged and the loop goes on with the next.
                         try
                         {
-                            await Scaricacorpodafolderfnz(aperta, m);
+                            await Scaricacorpodacartellafnz(aperta, m);
                         }
                         catch (Exception ex)
                         {

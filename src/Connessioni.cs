@@ -1,4 +1,3 @@
-using MailKit;
 using MailKit.Net.Imap;
 using MailKit.Net.Smtp;
 using MailKit.Security;
@@ -44,7 +43,7 @@ namespace PrileRix
         public string Tokenaccessografocifrato = "";
         public string Tokenrefreshgrafocifrato = "";
         public long Tokenscadenzagrafo = 0L;
-        public string Cifraturastandard = "nessuno";
+        public string Cifraturastandard = MotoreCifratura.Glostandardnessuno;
         public int Cifraturafirmaauto = 1;
         public int Cifraturacifraauto = 1;
         public string Cifraturachiaveid = "";
@@ -201,13 +200,13 @@ namespace PrileRix
         /// Returns the server's SIZE limit in bytes, or 0 when the extension is absent, zero, or
         /// reading it fails.
         /// </summary>
-        internal static long Leggilimitesmtpfnz(SmtpClient t)
+        internal static long Leggilimitesmtpfnz(SmtpClient smtp)
         {
             try
             {
-                if (t.Capabilities.HasFlag(SmtpCapabilities.Size) && t.MaxSize > 0)
+                if (smtp.Capabilities.HasFlag(SmtpCapabilities.Size) && smtp.MaxSize > 0)
                 {
-                    return t.MaxSize;
+                    return smtp.MaxSize;
                 }
                 return 0L;
             }

@@ -1,7 +1,6 @@
 using MailKit;
 using MailKit.Net.Imap;
 using MailKit.Search;
-using MimeKit;
 using MimeKit.Utils;
 
 namespace PrileRix;
@@ -16,7 +15,7 @@ internal class Programmata
     /// <summary>
     /// Holds one of the Glostati* constants of InvioProgrammato.
     /// </summary>
-    public string Stato = "inattesa";
+    public string Stato = InvioProgrammato.Glostatiinattesa;
     public string Messageid = "";
     public string Dati = "";      // bozza in JSON
     public bool Notificato;
@@ -95,28 +94,28 @@ internal static class InvioProgrammato
             Inrispostaa = b.Inrispostaa, Riferimenti = b.Riferimenti, Firmapgp = b.Firmapgp, Cifrapgp = b.Cifrapgp,
         };
         copia.Allegati.AddRange(Copiaallegatiperprogrammazionefnz(b));
-        var adb = ArchivioAccesso.Archiviofnz();
-        adb.Salvaprogrammatafnz(b.Contoid, datainvio.ToUnixTimeMilliseconds(), Invio.Bozzajsonfnz(copia));
+        var archivio = ArchivioAccesso.Archiviofnz();
+        archivio.Salvaprogrammatafnz(b.Contoid, datainvio.ToUnixTimeMilliseconds(), Invio.Bozzajsonfnz(copia));
         // The original draft is deleted only after the scheduled row has been saved. An id of 0
         // means there is no stored draft to remove.
-        if (idbozzaoriginale != 0) adb.Eliminabozzafnz(idbozzaoriginale);
+        if (idbozzaoriginale != 0) archivio.Eliminabozzafnz(idbozzaoriginale);
     }
 
     /// <summary>Controlla se la cartella Inviata del conto contiene gia' un messaggio con quel Message-Id.</summary>
     private static async Task<bool> Giamessaggioinviatofnz(Account conto, string messageid)
     {
-        var adb = ArchivioAccesso.Archiviofnz();
-        var cartella = adb.Cartellapertipofnz(conto.Id, "SENT");
+        var archivio = ArchivioAccesso.Archiviofnz();
+        var cartella = archivio.Cartellapertipofnz(conto.Id, "SENT");
         if (cartella == null) return false;
         ImapClient? imap = null;
         try
         {
             var password = await Credenziali.Passwordcontofnz(conto);
             imap = await Connessioni.Connettiimapfnz(conto, password, false);
-            var sent = await imap.GetFolderAsync(cartella.Nome);
-            await sent.OpenAsync(FolderAccess.ReadOnly);
-            var uid = await sent.SearchAsync(SearchQuery.HeaderContains("Message-Id", messageid));
-            return uid.Count > 0;
+            var inviata = await imap.GetFolderAsync(cartella.Nome);
+            await inviata.OpenAsync(FolderAccess.ReadOnly);
+            var trovati = await inviata.SearchAsync(SearchQuery.HeaderContains("Message-Id", messageid));
+            return trovati.Count > 0;
         }
         catch (Exception ex) { Credenziali.Registralogfnz(nameof(Giamessaggioinviatofnz), "ricerca Message-Id", "errore", ex.GetType().Name); return false; }
         finally { try { imap?.Dispose(); } catch (Exception) { } }
@@ -181,10 +180,10 @@ internal static class InvioProgrammato
     /// Message-Id salvato mantiene il riprovo idempotente.</summary>
     internal static void Recuperainvioprogrammatoaavviofnz()
     {
-        var adb = ArchivioAccesso.Archiviofnz();
+        var archivio = ArchivioAccesso.Archiviofnz();
         // Only rows left in "ininvio" are reset. Rows that are waiting, sent, failed or cancelled
         // are left untouched.
-        foreach (var p in adb.Elencaprogrammatefnz().Where(x => x.Stato == Glostatiininvio))
-            adb.Aggiornastatoprogrammatafnz(p.Id, Glostatiinattesa);
+        foreach (var p in archivio.Elencaprogrammatefnz().Where(x => x.Stato == Glostatiininvio))
+            archivio.Aggiornastatoprogrammatafnz(p.Id, Glostatiinattesa);
     }
 }

@@ -7,7 +7,6 @@ using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Math;
 using Org.BouncyCastle.Security;
 using System.Text;
-using System.Linq;
 
 namespace PrileRix;
 
@@ -258,12 +257,12 @@ internal static class MotoreCifratura
                 using MemoryStream encStream = new MemoryStream();
                 // The encrypted packet holds the literal packet, header included, so it is written in
                 // partial-length chunks; only the literal packet declares msgBytes.Length.
-                using (Stream cifOpnStr = cifraGen.Open(encStream, new byte[1 << 16]))
+                using (Stream flussocifrato = cifraGen.Open(encStream, new byte[1 << 16]))
                 {
                     PgpLiteralDataGenerator literalGen = new PgpLiteralDataGenerator();
-                    using (Stream litOpnStr = literalGen.Open(cifOpnStr, PgpLiteralData.Binary, "", msgBytes.Length, DateTime.UtcNow))
+                    using (Stream flussoletterale = literalGen.Open(flussocifrato, PgpLiteralData.Binary, "", msgBytes.Length, DateTime.UtcNow))
                     {
-                        litOpnStr.Write(msgBytes, 0, msgBytes.Length);
+                        flussoletterale.Write(msgBytes, 0, msgBytes.Length);
                     }
                 }
 
@@ -329,13 +328,13 @@ internal static class MotoreCifratura
                 // an error.
                 if (sigList == null || sigList.Count == 0) return ("rosso", "firmanonvalida");
 
-                PgpSignature firEl = sigList[0];
+                PgpSignature primafirma = sigList[0];
                 PgpPublicKeyRing ring = new PgpPublicKeyRing(new MemoryStream(chiaveDb.Materialecifrato));
                 PgpPublicKey pub = ring.GetPublicKey();
 
-                firEl.InitVerify(pub);
-                firEl.Update(Encoding.UTF8.GetBytes(corpo));
-                if (!firEl.Verify()) return ("rosso", "firmanonvalida");
+                primafirma.InitVerify(pub);
+                primafirma.Update(Encoding.UTF8.GetBytes(corpo));
+                if (!primafirma.Verify()) return ("rosso", "firmanonvalida");
 
                 // Expiry is checked only after the signature itself verifies. An expired key turns
                 // a valid signature red, not yellow.
@@ -435,11 +434,11 @@ internal static class MotoreCifratura
         // Lower-casing makes the marker search case-insensitive. The signed-message marker is
         // tested before the plain message marker, because their texts differ only after "begin
         // pgp".
-        string b = (m.Corpotesto + " " + m.Corpohtml).ToLowerInvariant();
-        if (b.Contains("-----begin pgp signed message-----")) return "pgp-firma";
-        if (b.Contains("-----begin pgp message-----")) return "pgp-cifra";
-        if (b.Contains("application/pkcs7-signature")) return "smime-firma";
-        if (b.Contains("application/pkcs7-mime")) return "smime-cifra";
+        string testo = (m.Corpotesto + " " + m.Corpohtml).ToLowerInvariant();
+        if (testo.Contains("-----begin pgp signed message-----")) return "pgp-firma";
+        if (testo.Contains("-----begin pgp message-----")) return "pgp-cifra";
+        if (testo.Contains("application/pkcs7-signature")) return "smime-firma";
+        if (testo.Contains("application/pkcs7-mime")) return "smime-cifra";
         return "";
     }
 

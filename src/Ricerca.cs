@@ -1,7 +1,6 @@
 using MailKit;
 using MailKit.Net.Imap;
 using MailKit.Search;
-using MimeKit;
 
 namespace PrileRix;
 
@@ -186,13 +185,13 @@ internal static class Ricerca
                     }
                 }
             }
-            catch (Exception ekc)
+            catch (Exception econto)
             {
-                Credenziali.Registralogfnz("Cercaonlinefnz", $"account {conto.Id}", "errore", ekc.GetType().Name);
+                Credenziali.Registralogfnz("Cercaonlinefnz", $"account {conto.Id}", "errore", econto.GetType().Name);
                 // An account that could not be reached counts its folders as done, so progress still reaches the total.
                 cartellefatte += Cartelledacercarefnz(conto.Id).Count;
                 alprogresso?.Invoke(cartellefatte, cartelletotali, 0, 0);
-                erroreconto = ekc;
+                erroreconto = econto;
             }
             finally
             {

@@ -778,15 +778,15 @@ internal static class Sincronizzazione
 								}
 								finito = true;
 							}
-							catch (Exception perCartella)
+							catch (Exception eCartella)
 							{
 								Credenziali.Registralogfnz(
 									nameof(Sincronizzaaccountfnz), k.Nome,
-									"errore", perCartella.GetType().Name);
+									"errore", eCartella.GetType().Name);
 								// A folder that no longer exists ends the retries for that folder.
 								// Any other error disposes the client and tries again, up to
 								// Glogirisyncfallitimassimi times.
-								if (perCartella is FolderNotFoundException)
+								if (eCartella is FolderNotFoundException)
 								{
 									finito = true;
 								}
@@ -875,8 +875,8 @@ internal static class Sincronizzazione
 		}
 	}
 
-	// Controllo rapido di un account: le azioni in coda e poi la sola INBOX,
-	// senza arretrato. Le altre cartelle restano al giro normale.
+	// Controllo rapido di un account: le azioni in coda e poi la sola INBOX, senza arretrato
+	// (un solo blocco alla prima sincronizzazione). Le altre cartelle restano al giro normale.
 	internal static async Task<EsitoSync> Controllacontofnz(Account a)
 	{
 		ImapClient? imap = null;
@@ -1328,11 +1328,11 @@ internal static class Sincronizzazione
 						// connection.
 						await Riconciliareesistentifnz(a, k, cartella);
 					}
-					catch (Exception perCartella)
+					catch (Exception eCartella)
 					{
 						Credenziali.Registralogfnz(
 							nameof(Riconciliatuttecartellefnz), k.Nome,
-							"errore", perCartella.GetType().Name);
+							"errore", eCartella.GetType().Name);
 					}
 					finally
 					{

@@ -433,7 +433,7 @@ internal static class VerificaMittente
             Padding = new Padding(14, 2, 14, 6),
         };
 
-        var estpunto = new FlowLayoutPanel {
+        var rigaesito = new FlowLayoutPanel {
             FlowDirection = FlowDirection.LeftToRight,
             AutoSize = true,
             WrapContents = false,
@@ -456,9 +456,9 @@ internal static class VerificaMittente
             null,
             false);
         lab.Padding = new Padding(0, 2, 0, 0);
-        estpunto.Controls.Add(puntoEtich);
-        estpunto.Controls.Add(lab);
-        r.Controls.Add(estpunto);
+        rigaesito.Controls.Add(puntoEtich);
+        rigaesito.Controls.Add(lab);
+        r.Controls.Add(rigaesito);
 
         if (verdetto is not null && verdetto.Motivi.Count > 0)
         {
