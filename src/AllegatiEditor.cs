@@ -138,10 +138,10 @@ internal static class AllegatiEditor
       {
         // The zip works on a copy made before the background task starts, so the list is not read
         // while it might change.
-        var daazippare = b.Allegati.ToList();
+        var dazippare = b.Allegati.ToList();
         try
         {
-          var zippato = await Task.Run(() => Invio.Zippaallegatifnz(daazippare));
+          var zippato = await Task.Run(() => Invio.Zippaallegatifnz(dazippare));
           // The list is replaced only after the zip succeeds. On failure the original attachments
           // stay and only the exception type is logged.
           b.Allegati.Clear();
@@ -159,7 +159,7 @@ internal static class AllegatiEditor
     {
       // The loops go over copies, so removing while the UI is built does not break the
       // enumeration.
-      intero.Controls.Add(Componenti.Crearigaconiconafnz(a.Nome, Stampa.Formatadimensionefnz(a.Dimensione), false, null, Componenti.Creapulsantetestofnz("Rimuovi", Tema.Glocoloreerrore, () =>
+      intero.Controls.Add(Componenti.Crearigaelencofnz(a.Nome, Stampa.Formatadimensionefnz(a.Dimensione), false, null, Componenti.Creapulsantetestofnz("Rimuovi", Tema.Glocoloreerrore, () =>
       {
         _ = b.Allegati.Remove(a);
         ridisegnacorpofnz();
@@ -167,7 +167,7 @@ internal static class AllegatiEditor
     }
     foreach (var attesa in b.Inattesalink.ToList())
     {
-      intero.Controls.Add(Componenti.Crearigaconiconafnz("In attesa del link CreaLink: " + attesa, null, false, null, Componenti.Creapulsantetestofnz("Rimuovi", Tema.Glocoloreerrore, () =>
+      intero.Controls.Add(Componenti.Crearigaelencofnz("In attesa del link CreaLink: " + attesa, null, false, null, Componenti.Creapulsantetestofnz("Rimuovi", Tema.Glocoloreerrore, () =>
       {
         _ = b.Inattesalink.Remove(attesa);
         ridisegnacorpofnz();

@@ -113,7 +113,7 @@ internal static class AllegatiLettura
             // link.
             string url = link[i];
             // Rows are numbered from 1 in display order.
-            yield return Componenti.Crearigaconiconafnz("Link CreaLink " + (i + 1), null, false, null, null, () => Tema.Apriurlfnz(url));
+            yield return Componenti.Crearigaelencofnz("Link CreaLink " + (i + 1), null, false, null, null, () => Tema.Apriurlfnz(url));
         }
     }
 

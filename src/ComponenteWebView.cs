@@ -114,8 +114,7 @@ internal static class ComponenteWebView
 
         // Plain text is HTML-encoded so characters such as < show as text. A null body becomes an
         // empty page.
-        string testocodificato = System.Net.WebUtility.HtmlEncode(corpotesto ?? "");
-        return "<html><head><style>" + Colorecssfnz(chiaro) + "</style></head><body><pre>" + testocodificato + "</pre></body></html>";
+        return "<html><head><style>" + Colorecssfnz(chiaro) + "</style></head><body><pre>" + System.Net.WebUtility.HtmlEncode(corpotesto ?? "") + "</pre></body></html>";
     }
 
     // Crea il controllo di lettura del messaggio: un contenitore con un'etichetta di caricamento finché il
@@ -208,9 +207,9 @@ internal static class ComponenteWebView
         {
             Verdetto verdetto = web ? AnalisiSospetta.Controllalinkfnz(url)
                 : new Verdetto { Livello = VerificaMittente.Livellogiallo, Motivi = { "Non e' un indirizzo web: puo' aprire un file o un programma del computer" } };
-            // Any level above 0 asks for confirmation. The link opens only from the "Apri
+            // Any level above green asks for confirmation. The link opens only from the "Apri
             // comunque" button.
-            if (verdetto.Livello > 0)
+            if (verdetto.Livello > VerificaMittente.Livelloverde)
             {
                 Componenti.Mostradialogoconfermafnz(proprietario.FindForm(), "Link sospetto", "Il link presenta elementi sospetti:\n\n- " + string.Join("\n- ", verdetto.Motivi) + "\n\nAprirlo comunque?", "Apri comunque", () => Tema.Apriurlfnz(url));
                 return;

@@ -382,7 +382,7 @@ internal static class Componenti
     }
 
     /// <summary>Opzione a spunta: cambia da sola il suo stato e poi chiama alclic.</summary>
-    internal static Control Creaiconaopzionefnz(bool attivo, string etichetta, Action alclic, bool abilitato = true)
+    internal static Control Creaopzioneaspuntafnz(bool attivo, string etichetta, Action alclic, bool abilitato = true)
     {
         var opzione = new CheckBox
         {
@@ -466,7 +466,7 @@ internal static class Componenti
     internal static Control Creacontrollodoppiolivellofnz(string etichetta, bool personalizzato, Action<bool> alcambio, Func<Control> campo)
     {
         var colonna = Colonnacampofnz("");
-        var spunta = (CheckBox)Creaiconaopzionefnz(personalizzato, "Personalizza per questo account: " + etichetta, () => { });
+        var spunta = (CheckBox)Creaopzioneaspuntafnz(personalizzato, "Personalizza per questo account: " + etichetta, () => { });
         spunta.Click += (_, _) => alcambio(spunta.Checked);
         Control interno = campo();
         interno.Enabled = personalizzato;
@@ -563,7 +563,7 @@ internal static class Componenti
     }
 
     /// <summary>Riga di elenco: titolo, sottotitolo sotto, un accessorio a destra e il clic sulla riga.</summary>
-    internal static Panel Crearigaconiconafnz(string titolo, string? sottotitolo = null, bool grassetto = false, Color? colore = null,
+    internal static Panel Crearigaelencofnz(string titolo, string? sottotitolo = null, bool grassetto = false, Color? colore = null,
         Control? accessorio = null, Action? alclic = null, bool separatore = true)
     {
         var riga = new Panel { Dock = DockStyle.Top, Height = string.IsNullOrEmpty(sottotitolo) ? 40 : 54, BackColor = Color.Transparent, Padding = new Padding(4, 4, 4, 4), Margin = Padding.Empty };
@@ -625,7 +625,7 @@ internal static class Componenti
             distintivo.Controls.Add(freccia);
             accessorio = distintivo;
         }
-        Panel intestazione = Crearigaconiconafnz(titolo, sottotitolo, true, colore, accessorio, alcommuta);
+        Panel intestazione = Crearigaelencofnz(titolo, sottotitolo, true, colore, accessorio, alcommuta);
         intestazione.BackColor = Tema.Glocolorepannello;
         intestazione.Margin = new Padding(0, 4, 0, 0);
         gruppo.Add(intestazione);
@@ -681,7 +681,7 @@ internal static class Componenti
     }
 
     /// <summary>Schermata intera con un titolo, un messaggio e il ritorno indietro.</summary>
-    internal static Control Creaschermamessaggiofnz(FormPrincipale host, string titolo, string messaggio)
+    internal static Control Creaschermatamessaggiofnz(FormPrincipale host, string titolo, string messaggio)
     {
         var radice = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 2, BackColor = Tema.Glocoloresfondo };
         radice.RowStyles.Add(new RowStyle(SizeType.Absolute, 68));

@@ -113,7 +113,7 @@ internal static class ConfigurazioneGuidata
                     break;
                 case 8:
                     elementi.Add(Titolopassofnz("Vuoi sincronizzare tutte le cartelle della casella?"));
-                    elementi.Add(Componenti.Creaiconaopzionefnz(sincronizzatutte, "Sincronizza tutte le cartelle",
+                    elementi.Add(Componenti.Creaopzioneaspuntafnz(sincronizzatutte, "Sincronizza tutte le cartelle",
                         () => { sincronizzatutte = !sincronizzatutte; ridisegna(); }, true));
                     // The folder chooser needs a saved account id. Without one, turning off "sync
                     // all" only records the flag.

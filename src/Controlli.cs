@@ -159,7 +159,7 @@ internal class BarraSincronizzazione : Control
         BackColor = Tema.Glocoloresfondo;
     }
 
-    /// <summary>Chiamata a ogni giro del timer della lista: ridipinge solo se attiva o se lo stato cambia.</summary>
+    /// <summary>Chiamata a ogni giro del timer della schermata (lista o principale): ridipinge solo se attiva o se lo stato cambia.</summary>
     internal void Impostastatofnz(bool attiva, Color colore)
     {
         if (!attiva && !this.attiva) return;

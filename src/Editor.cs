@@ -1,9 +1,4 @@
-using System;
-using System.Collections.Generic;
-using System.Drawing;
-using System.Linq;
 using System.Text.RegularExpressions;
-using System.Windows.Forms;
 
 namespace PrileRix;
 
@@ -145,11 +140,10 @@ internal static class Editor
                     // An id of 0 means the draft was never saved, because it was empty, so there
                     // is nothing to delete.
                     if (idbozza != 0) { archivio.Eliminabozzafnz(idbozza); }
-                    long contoidinviato = conto.Id;
                     // La sincronizzazione parte a invio concluso, in un lancio separato.
                     AzioniMessaggio.Lanciasicurofnz("Editor.Sincronizza", async () =>
                     {
-                        await Sincronizzazione.Sincronizzaaccountfnz(contoidinviato);
+                        await Sincronizzazione.Sincronizzaaccountfnz(conto.Id);
                     });
                     // The background task only sets this code and errore and never touches
                     // controls. The polling timer reads the code on the UI thread and does the
@@ -291,9 +285,9 @@ internal static class Editor
                 // La cifratura si accende solo dopo l'avviso che spiega che l'oggetto
                 // resta in chiaro.
                 righe.Add(Componenti.Creacoppiacampifnz(
-                    () => Componenti.Creaiconaopzionefnz(firmapgp, "Firma PGP",
+                    () => Componenti.Creaopzioneaspuntafnz(firmapgp, "Firma PGP",
                         () => { firmapgp = !firmapgp; ridisegnacorpofnz(); }, hapgp),
-                    () => Componenti.Creaiconaopzionefnz(cifrapgp, "Cifra PGP",
+                    () => Componenti.Creaopzioneaspuntafnz(cifrapgp, "Cifra PGP",
                         () => { if (!cifrapgp) { Componenti.Mostradialogoconfermafnz(host, "Cifratura PGP", "L'oggetto della mail non viene cifrato e resta leggibile dal server. Attivare comunque la cifratura del corpo?", "Attiva", () => { cifrapgp = true; ridisegnacorpofnz(); }); } else { cifrapgp = false; ridisegnacorpofnz(); } }, hapgp)));
                 if (!hapgp)
                 {

@@ -58,7 +58,7 @@ internal class FormPrincipale : Form
             return;
         }
         Schermata cima;
-        lock (Navigazione.Glopilaschemi) cima = Navigazione.Glopilaschemi[^1];
+        lock (Navigazione.Glopilaschermate) cima = Navigazione.Glopilaschermate[^1];
         Control nuovo = cima switch
         {
             Schermata.Account => SchermataAccount.Costruiscifnz(this),

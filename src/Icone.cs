@@ -1,5 +1,3 @@
-using System;
-using System.Drawing;
 using System.Drawing.Drawing2D;
 
 namespace PrileRix
@@ -103,16 +101,16 @@ namespace PrileRix
             // For a = (0, 0, 20, 20): centre (10, 10), radius 10, giving px ≈ 18.66 and py = 5.
             float px = centroX + raggio * (float)Math.Cos(angoloPunta);
             float py = centroY + raggio * (float)Math.Sin(angoloPunta);
-            float larghezzaPunta = raggio * 0.65f, lunghezzaPunta = raggio * 0.4f;
+            float lunghezzaPunta = raggio * 0.65f, semilarghezzaPunta = raggio * 0.4f;
             // (−sin, cos) is the tangent in the direction the arc is drawn, and (cos, sin) is the
             // outward radial direction. The base of the head is pushed along the tangent and
             // spread radially.
             float dirX = -(float)Math.Sin(angoloPunta), dirY = (float)Math.Cos(angoloPunta);
             float perpX = (float)Math.Cos(angoloPunta), perpY = (float)Math.Sin(angoloPunta);
-            // The two base corners sit larghezzaPunta along the tangent and ±lunghezzaPunta across
+            // The two base corners sit lunghezzaPunta along the tangent and ±semilarghezzaPunta across
             // it. With radius 10 that is 6.5 along and ±4 across.
-            PointF punta1 = new PointF(px + dirX * larghezzaPunta + perpX * lunghezzaPunta, py + dirY * larghezzaPunta + perpY * lunghezzaPunta);
-            PointF punta2 = new PointF(px + dirX * larghezzaPunta - perpX * lunghezzaPunta, py + dirY * larghezzaPunta - perpY * lunghezzaPunta);
+            PointF punta1 = new PointF(px + dirX * lunghezzaPunta + perpX * semilarghezzaPunta, py + dirY * lunghezzaPunta + perpY * semilarghezzaPunta);
+            PointF punta2 = new PointF(px + dirX * lunghezzaPunta - perpX * semilarghezzaPunta, py + dirY * lunghezzaPunta - perpY * semilarghezzaPunta);
             using var spazzola = new SolidBrush(colore);
             using var freccia = new GraphicsPath();
             freccia.AddLine(new PointF(px, py), punta1);

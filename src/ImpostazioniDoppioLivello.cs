@@ -154,7 +154,7 @@ internal static class ImpostazioniDoppioLivello
             Etichettadoppiofnz("massimomessaggi"), valoriint.GetValueOrDefault("massimomessaggi", 200), 50, 5000, 50, "mail", true,
             v => { valoriint["massimomessaggi"] = v; ridisegnafnz(); });
 
-        Control Iconaopzione(string chiave) => Componenti.Creaiconaopzionefnz(
+        Control Opzioneaspunta(string chiave) => Componenti.Creaopzioneaspuntafnz(
             valoribool.GetValueOrDefault(chiave, false), Etichettadoppiofnz(chiave), () => { valoribool[chiave] = !valoribool[chiave]; }, true);
 
         Control Selettoresogliamb() => Componenti.Creaselettorenumericofnz(
@@ -213,7 +213,7 @@ internal static class ImpostazioniDoppioLivello
             List<Control> righe = new()
             {
                 Componenti.Creacoppiacampifnz(() => ControlloDoppioLivello("giornicopia", Selettoregiorni), () => ControlloDoppioLivello("mbmassimi", Selettoremb)),
-                Componenti.Creacoppiacampifnz(() => ControlloDoppioLivello("massimomessaggi", Selettoremessaggi), () => ControlloDoppioLivello("corpoauto", () => Iconaopzione("corpoauto"))),
+                Componenti.Creacoppiacampifnz(() => ControlloDoppioLivello("massimomessaggi", Selettoremessaggi), () => ControlloDoppioLivello("corpoauto", () => Opzioneaspunta("corpoauto"))),
             };
             // The full-history download needs a specific account, so the button is shown only in
             // account mode.
@@ -223,14 +223,14 @@ internal static class ImpostazioniDoppioLivello
 
         // Come si presenta il messaggio
         Aggiungigruppo("Visualizzazione mail", "mostra immagini remote righe anteprima lista", "visualizzazione", () =>
-            Componenti.Creacoppiacampifnz(() => ControlloDoppioLivello("mostraimmagini", () => Iconaopzione("mostraimmagini")), () => ControlloDoppioLivello("righeanteprima", () => Campoint("righeanteprima"))));
+            Componenti.Creacoppiacampifnz(() => ControlloDoppioLivello("mostraimmagini", () => Opzioneaspunta("mostraimmagini")), () => ControlloDoppioLivello("righeanteprima", () => Campoint("righeanteprima"))));
 
         // Verifica del mittente
         Aggiungigruppo("Sicurezza del mittente", "verifica spf dkim dmarc mittenti fidati aggiuntivi domini", "sicurezzamittente", () =>
         {
             List<Control> righe = new();
             righe.Add(Componenti.Creaetichettafnz("Verifica SPF, DKIM e DMARC di chi invia le mail", dock: DockStyle.Top, colore: Tema.Glocoloretestoattenuato));
-            righe.Add(Componenti.Creacoppiacampifnz(() => ControlloDoppioLivello("verificaattiva", () => Iconaopzione("verificaattiva")), () => ControlloDoppioLivello("verificamodobauto", () => Iconaopzione("verificamodobauto"))));
+            righe.Add(Componenti.Creacoppiacampifnz(() => ControlloDoppioLivello("verificaattiva", () => Opzioneaspunta("verificaattiva")), () => ControlloDoppioLivello("verificamodobauto", () => Opzioneaspunta("verificamodobauto"))));
             righe.Add(ControlloDoppioLivello("verificasogliamb", Selettoresogliamb));
             // Trusted senders have only a general value, so the field appears only in general mode
             // and writes straight to the setting.

@@ -54,16 +54,16 @@ internal static class IntestazioneLettura
         // An empty recipient list shows "-"; an empty Cc hides its row altogether.
         var rigaA = Componenti.Crearigacampoespandibilefnz("A", m.Destinatari.Length > 0 ? m.Destinatari : "-", Campoespansofnz("A"), () => Invertecampofnz("A"));
         Panel? rigaCc = m.Cc.Length > 0 ? Componenti.Crearigacampoespandibilefnz("Cc", m.Cc, Campoespansofnz("Cc"), () => Invertecampofnz("Cc")) : null;
-        var rigaData = Componenti.Crearigaconiconafnz("Data", Stampa.Formatadatalungafnz(m.Dataora));
+        var rigaData = Componenti.Crearigaelencofnz("Data", Stampa.Formatadatalungafnz(m.Dataora));
         // Only the attachment sizes are summed here.
         long dimAllegati = ArchivioAccesso.Archiviofnz().Elencaallegatifnz(m.Id).Sum(al => al.Dimensione);
         // The text size is the message size minus the attachments, floored at 0. For example,
         // 10000 total with 12000 of attachments gives 0, not a negative value.
         long dimTesti = Math.Max(0, m.Dimensione - dimAllegati);
         // The attachment part is added only when it is larger than zero.
-        var rigaPeso = Componenti.Crearigaconiconafnz("Peso", Stampa.Formatadimensionefnz(dimTesti) + (dimAllegati > 0 ? " (+" + Stampa.Formatadimensionefnz(dimAllegati) + " allegati)" : ""));
+        var rigaPeso = Componenti.Crearigaelencofnz("Peso", Stampa.Formatadimensionefnz(dimTesti) + (dimAllegati > 0 ? " (+" + Stampa.Formatadimensionefnz(dimAllegati) + " allegati)" : ""));
         // Pulsante "Mostra tutti i campi" piegabile: Message-ID
-        var tutti = Componenti.Creagruppofisarmonicafnz("Mostra tutti i campi", null, aperto, () => { Glocompletiaperti[m.Id] = !aperto; ridisegnasidebarfnz(); }, () => Componenti.Creacolonnafnz([Componenti.Crearigaconiconafnz("Message-ID", m.Messageid.Length > 0 ? m.Messageid : "-")]));
+        var tutti = Componenti.Creagruppofisarmonicafnz("Mostra tutti i campi", null, aperto, () => { Glocompletiaperti[m.Id] = !aperto; ridisegnasidebarfnz(); }, () => Componenti.Creacolonnafnz([Componenti.Crearigaelencofnz("Message-ID", m.Messageid.Length > 0 ? m.Messageid : "-")]));
         // The order of this list is the top-to-bottom order of the header rows.
         var elementi = new List<Control> { etichettaOggetto, rigaDa, rigaA };
         if (rigaCc != null) elementi.Add(rigaCc);

@@ -11,7 +11,7 @@ internal static class LettoreHtml
         var corrente = archivio.Messaggioperidfnz(messaggioid);
         if (corrente is null)
         {
-            return Componenti.Creaschermamessaggiofnz(host, "Messaggio non trovato",
+            return Componenti.Creaschermatamessaggiofnz(host, "Messaggio non trovato",
                 "Il messaggio non e' (ancora) presente. Puo' essere in corso di scaricamento: attendi la sincronizzazione e riprova, oppure e' stato eliminato nel frattempo.");
         }
         // A session override, when set, wins over the saved preference; it is cleared when leaving
@@ -105,7 +105,7 @@ internal static class LettoreHtml
             // Async work may finish after the user has moved on; redraw only if this same message
             // is still the top screen, since the closures hold controls of a screen that may be
             // gone.
-            var superiore = Navigazione.Glopilaschemi[^1];
+            var superiore = Navigazione.Glopilaschermate[^1];
             if (superiore is Schermata.Lettura lettura && lettura.Messaggioid == messaggioid)
             {
                 ridisegnasinistrafnz();
@@ -204,7 +204,7 @@ internal static class LettoreHtml
                     // A failed download is only logged, and the placeholder stays.
                     Credenziali.Registralogfnz("LettoreHtml", "scaricocorpo", "errore", e.GetType().Name);
                 }
-                var superiore = Navigazione.Glopilaschemi[^1];
+                var superiore = Navigazione.Glopilaschermate[^1];
                 // The screen is reapplied only once the body is in the archive: rebuilt without it,
                 // it would start the download again, and again for as long as it stays open.
                 if (superiore is Schermata.Lettura lettura && lettura.Messaggioid == messaggioid
@@ -260,7 +260,7 @@ internal static class LettoreHtml
         };
     }
 
-    private static void Mostramenuspostafnz(FormPrincipale host, Messaggio m, Action chiusuraschemafnz)
+    private static void Mostramenuspostafnz(FormPrincipale host, Messaggio m, Action chiusuraschermatafnz)
     {
         // The folder the message is already in is excluded from the targets.
         var cartelle = ArchivioAccesso.Archiviofnz().Elencacartellefnz(m.Contoid).Where(c => c.Id != m.Cartellaid).ToList();
@@ -277,14 +277,14 @@ internal static class LettoreHtml
             voce.Click += (_, _) =>
             {
                 AzioniMessaggio.Spostamessaggiofnz(m, cartella);
-                chiusuraschemafnz();
+                chiusuraschermatafnz();
             };
             menu.Items.Add(voce);
         }
         menu.Show(Cursor.Position);
     }
 
-    private static void Eseguiazionefnz(FormPrincipale host, Messaggio m, string azione, Action ridisegnasidebarfnz, Action chiusuraschemafnz)
+    private static void Eseguiazionefnz(FormPrincipale host, Messaggio m, string azione, Action ridisegnasidebarfnz, Action chiusuraschermatafnz)
     {
         switch (azione)
         {
@@ -312,7 +312,7 @@ internal static class LettoreHtml
             case "spam":
                 if (AzioniMessaggio.Azionespamfnz(m))
                 {
-                    chiusuraschemafnz();
+                    chiusuraschermatafnz();
                 }
                 else
                 {
@@ -320,18 +320,18 @@ internal static class LettoreHtml
                 }
                 break;
             case "sposta":
-                Mostramenuspostafnz(host, m, chiusuraschemafnz);
+                Mostramenuspostafnz(host, m, chiusuraschermatafnz);
                 break;
             case "elimina":
                 if (Impostazioni.Glorichiedeconfermaelimina)
                 {
                     Componenti.Mostradialogoconfermafnz(host, "Elimina",
                         "Eliminare questo messaggio? Viene spostato nel Cestino, se presente.",
-                        "Elimina", () => AzioniMessaggio.Eliminaconannullafnz(host, m, chiusuraschemafnz));
+                        "Elimina", () => AzioniMessaggio.Eliminaconannullafnz(host, m, chiusuraschermatafnz));
                 }
                 else
                 {
-                    AzioniMessaggio.Eliminaconannullafnz(host, m, chiusuraschemafnz);
+                    AzioniMessaggio.Eliminaconannullafnz(host, m, chiusuraschermatafnz);
                 }
                 break;
             case "sorgente":
@@ -367,7 +367,7 @@ internal static class LettoreHtml
         }
     }
 
-    private static Control? Creabarraazionifnz(FormPrincipale host, Messaggio m, Action ridisegnasidebarfnz, Action chiusuraschemafnz)
+    private static Control? Creabarraazionifnz(FormPrincipale host, Messaggio m, Action ridisegnasidebarfnz, Action chiusuraschermatafnz)
     {
         var chiavi = Impostazioni.Chiaviazioniletturafnz();
         var ordine = Impostazioni.Analizzaordinefnz(Impostazioni.Glordineazionilettura, chiavi);
@@ -392,7 +392,7 @@ internal static class LettoreHtml
                 Chiave = chiave,
                 Etichetta = Etichettaazionefnz(chiave, true)!,
                 Icona = Iconaazionefnz(chiave, m)!,
-                Onclic = () => Eseguiazionefnz(host, m, chiave, ridisegnasidebarfnz, chiusuraschemafnz),
+                Onclic = () => Eseguiazionefnz(host, m, chiave, ridisegnasidebarfnz, chiusuraschermatafnz),
             };
             // Keys in the direct list become buttons; the rest go into the overflow menu, keeping
             // the configured order in both.

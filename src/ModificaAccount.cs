@@ -313,13 +313,13 @@ internal static class ModificaAccount
 
 			));
 
-			controlli.Add(Componenti.Creaiconaopzionefnz(salvainviata, "Salva copia inviati sul server", () => salvainviata = !salvainviata));
+			controlli.Add(Componenti.Creaopzioneaspuntafnz(salvainviata, "Salva copia inviati sul server", () => salvainviata = !salvainviata));
 
 			controlli.Add(Componenti.Creacampofirmahtmlfnz("Firma", firma, v => firma = v));
 
-			controlli.Add(Componenti.Creaiconaopzionefnz(notifiche, "Notifiche nuovi messaggi", () => notifiche = !notifiche));
+			controlli.Add(Componenti.Creaopzioneaspuntafnz(notifiche, "Notifiche nuovi messaggi", () => notifiche = !notifiche));
 
-			controlli.Add(Componenti.Creaiconaopzionefnz(sincronizzatuttecartelle, "Sincronizza tutte le cartelle", () =>
+			controlli.Add(Componenti.Creaopzioneaspuntafnz(sincronizzatuttecartelle, "Sincronizza tutte le cartelle", () =>
 
 			{
 

@@ -49,8 +49,8 @@ internal static class ModificaAccountSezioni
         // is set.
         if (cifraturastandard != MotoreCifratura.Glostandardnessuno)
         {
-            controlli.Add(Componenti.Creaiconaopzionefnz(cifraturafirmaauto, "Firma automaticamente i messaggi in uscita", commutafirmaautofnz));
-            controlli.Add(Componenti.Creaiconaopzionefnz(cifraturacifraauto, "Cifra automaticamente quando possibile", commutacifraautofnz));
+            controlli.Add(Componenti.Creaopzioneaspuntafnz(cifraturafirmaauto, "Firma automaticamente i messaggi in uscita", commutafirmaautofnz));
+            controlli.Add(Componenti.Creaopzioneaspuntafnz(cifraturacifraauto, "Cifra automaticamente quando possibile", commutacifraautofnz));
 
             // Le chiavi PRIVATE del motore scelto: solo quelle hanno senso per firmare e decifrare.
             List<ChiaveCritto> propriechiavi = archivio.Elencachiavifnz().Where(k => k.Privata == 1 && k.Tipo == cifraturastandard).ToList();

@@ -6,26 +6,26 @@ namespace PrileRix;
 /// </summary>
 internal static class Navigazione
 {
-    internal static readonly List<Schermata> Glopilaschemi = new() { new Schermata.Principale() };
+    internal static readonly List<Schermata> Glopilaschermate = new() { new Schermata.Principale() };
 
     /// <summary>Apre una schermata; una uguale a quella in cima (uguaglianza dei record) non si ripete.</summary>
     internal static void Vaifnz(Schermata schermata)
     {
-        lock (Glopilaschemi) if (!Glopilaschemi[^1].Equals(schermata)) Glopilaschemi.Add(schermata);
+        lock (Glopilaschermate) if (!Glopilaschermate[^1].Equals(schermata)) Glopilaschermate.Add(schermata);
     }
 
     internal static void Indietrofnz()
     {
-        lock (Glopilaschemi) if (Glopilaschemi.Count > 1) Glopilaschemi.RemoveAt(Glopilaschemi.Count - 1);
+        lock (Glopilaschermate) if (Glopilaschermate.Count > 1) Glopilaschermate.RemoveAt(Glopilaschermate.Count - 1);
     }
 
     /// <summary>Sostituisce la cima; sulla sola radice aggiunge, cosi' Principale resta.</summary>
     internal static void Sostituiscifnz(Schermata schermata)
     {
-        lock (Glopilaschemi)
+        lock (Glopilaschermate)
         {
-            if (Glopilaschemi.Count > 1) Glopilaschemi[^1] = schermata;
-            else Glopilaschemi.Add(schermata);
+            if (Glopilaschermate.Count > 1) Glopilaschermate[^1] = schermata;
+            else Glopilaschermate.Add(schermata);
         }
     }
 }

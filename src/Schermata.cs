@@ -1,7 +1,5 @@
 namespace PrileRix;
 
-using System.Collections.Generic;
-
 /// <summary>
 /// Closed set of navigation targets: each nested sealed record carries only what its screen needs
 /// to open, and record value equality lets two destinations with the same arguments compare equal.
@@ -12,10 +10,7 @@ internal abstract record Schermata {
 
  internal sealed record Account(): Schermata;
 
- /// <summary>
- /// Tipounificato defaults to null when omitted.
- /// </summary>
- internal sealed record Lista(long Contoid, long Cartellaid, string Tipounificato = null): Schermata;
+ internal sealed record Lista(long Contoid, long Cartellaid): Schermata;
 
  internal sealed record Lettura(long Messaggioid, List<long> Contestoids = null): Schermata;
 

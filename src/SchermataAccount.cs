@@ -209,7 +209,7 @@ namespace PrileRix
             // column is never empty.
             if (elenco.Count == 0)
             {
-                righe.Add(Componenti.Crearigaconiconafnz("Nessun account. Tocca Aggiungi per collegare una casella di posta.",
+                righe.Add(Componenti.Crearigaelencofnz("Nessun account. Tocca Aggiungi per collegare una casella di posta.",
                     null, false, Tema.Glocoloretestoattenuato, null, null, false));
             }
             else

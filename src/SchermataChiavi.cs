@@ -34,7 +34,7 @@ internal static class SchermataChiavi
             // An empty list shows a hint row instead of a blank body.
             if (chiavi.Count == 0)
             {
-                righe.Add(Componenti.Crearigaconiconafnz("Nessuna chiave. Genera una coppia o importa una chiave pubblica.",
+                righe.Add(Componenti.Crearigaelencofnz("Nessuna chiave. Genera una coppia o importa una chiave pubblica.",
                     colore: Tema.Glocoloretestoattenuato));
             }
             foreach (ChiaveCritto chiave in chiavi)
@@ -141,14 +141,14 @@ internal static class SchermataChiavi
             ? ", scade " + DateTimeOffset.FromUnixTimeMilliseconds(chiave.Datascadenza).ToLocalTime().ToString("dd/MM/yyyy")
             : "";
         // Falls back to the address when the name is empty.
-        Panel intestazione = Componenti.Crearigaconiconafnz(
+        Panel intestazione = Componenti.Crearigaelencofnz(
             (chiave.Nome.Length > 0 ? chiave.Nome : chiave.Indirizzo) + " (" + tipo + scade + ")",
             chiave.Indirizzo,
             colore: chiave.Privata == 1 ? Tema.Glocoloreaccento : Tema.Glocoloretesto);
         List<Control> righe = new() { intestazione };
         if (chiave.Privata == 0)
         {
-            righe.Add(Componenti.Creaiconaopzionefnz(
+            righe.Add(Componenti.Creaopzioneaspuntafnz(
                 chiave.Livellofiducia != 0,
                 "Chiave fidata",
                 () =>

@@ -52,7 +52,7 @@ internal static class SchermataEditorRegola
                 new List<Color> { Tema.Glocoloretesto, Tema.Glocoloretesto },
                 combinazioneindice,
                 v => { combinazioneindice = v; ridisegnacorpofnz(); }));
-            contenuto.Add(Componenti.Creaiconaopzionefnz(fermazione,
+            contenuto.Add(Componenti.Creaopzioneaspuntafnz(fermazione,
                 "Ferma le regole successive se questa scatta", () => { fermazione = !fermazione; ridisegnacorpofnz(); }));
 
             contenuto.Add(Componenti.Creaetichettafnz("Condizioni", colore: Tema.Glocoloreaccento,
@@ -81,7 +81,7 @@ internal static class SchermataEditorRegola
                 pulsanti.Controls.Add(
                     Componenti.Creapulsantetestofnz("Rimuovi", Tema.Glocoloreerrore,
                         () => { condizioni.RemoveAt(catturato); ridisegnacorpofnz(); }));
-                contenuto.Add(Componenti.Crearigaconiconafnz(EtichetteRegole.Descrizionecondizionefnz(condizioni[i]),
+                contenuto.Add(Componenti.Crearigaelencofnz(EtichetteRegole.Descrizionecondizionefnz(condizioni[i]),
                     colore: Tema.Glocoloretesto, accessorio: pulsanti));
             }
             contenuto.Add(Componenti.Creapulsantetestofnz("+ Condizione", Tema.Glocoloreaccento,
@@ -112,7 +112,7 @@ internal static class SchermataEditorRegola
                 pulsanti.Controls.Add(
                     Componenti.Creapulsantetestofnz("Rimuovi", Tema.Glocoloreerrore,
                         () => { azioni.RemoveAt(catturato); ridisegnacorpofnz(); }));
-                contenuto.Add(Componenti.Crearigaconiconafnz(EtichetteRegole.Descrizioneazionefnz(azioni[i]),
+                contenuto.Add(Componenti.Crearigaelencofnz(EtichetteRegole.Descrizioneazionefnz(azioni[i]),
                     colore: Tema.Glocoloretesto, accessorio: pulsanti));
             }
             contenuto.Add(Componenti.Creapulsantetestofnz("+ Azione", Tema.Glocoloreaccento,

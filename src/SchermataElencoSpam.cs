@@ -12,7 +12,7 @@ internal static class SchermataElencoSpam {
 
         void ricostruisci() {
             var righe = new List<Control> {
-                Componenti.Crearigaconiconafnz("Le mail da questi mittenti vengono spostate automaticamente in Spam, su tutti gli account.", null, false, Tema.Glocoloretestoattenuato),
+                Componenti.Crearigaelencofnz("Le mail da questi mittenti vengono spostate automaticamente in Spam, su tutti gli account.", null, false, Tema.Glocoloretestoattenuato),
             };
             var aggiunta = new FlowLayoutPanel { Dock=DockStyle.Top, AutoSize = true, BackColor = Tema.Glocoloresfondo, FlowDirection = FlowDirection.LeftToRight, Padding = new Padding(16, 8, 16, 8) };
             aggiunta.Controls.Add(Componenti.Creacampotestofnz("Nuovo mittente", nuovoindirizzo, v => nuovoindirizzo = v));
@@ -27,7 +27,7 @@ internal static class SchermataElencoSpam {
                 // Removal happens only after the confirm dialog, and the list is rebuilt
                 // afterwards.
                 azioni.Controls.Add(Componenti.Creapulsantetestofnz("Rimuovi", Tema.Glocoloreerrore, () => Componenti.Mostradialogoconfermafnz(host, "Rimuovi mittente", $"\"{mittente}\" non sara' piu' spostato automaticamente in Spam.", "Rimuovi", () => { MotoreRegole.Rimuovimittentespamfnz(mittente); ricostruisci(); })));
-                righe.Add(Componenti.Crearigaconiconafnz(mittente, null, false, Tema.Glocoloretesto, azioni));
+                righe.Add(Componenti.Crearigaelencofnz(mittente, null, false, Tema.Glocoloretesto, azioni));
             }
             Componenti.Svuotafnz(corpocontenitore);
             corpocontenitore.Controls.Add(Componenti.Creacolonnascorrevolefnz(righe));

@@ -332,15 +332,15 @@ internal static class SchermataImpostazioni
                 }));
                 gruppo("Eliminazione messaggi", "richiedi conferma, durata avviso annulla", "eliminazione", null, () => Componenti.Creacolonnafnz(new List<Control>
                 {
-                    Componenti.Creaiconaopzionefnz(richiedeconfermaelimina, "Richiedi conferma prima di eliminare", abilitaconferma),
+                    Componenti.Creaopzioneaspuntafnz(richiedeconfermaelimina, "Richiedi conferma prima di eliminare", abilitaconferma),
                     Componenti.Creaselettorenumericofnz("Avviso \"Annulla\" dopo eliminazione (secondi)", durataavvisoannullaeliminazionesec, 1, 60, 1, "secondi", false, usadurataavviso)
                 }));
                 gruppo("Suggerimenti indirizzi", "indirizzi piu usati A Cc Ccn rubrica", "suggerimentiindirizzi", null, () => Componenti.Creaselettorenumericofnz("Quanti indirizzi suggerire", numerosuggerimentiindirizzi, 1, 6, 1, "", false, usanumerosuggerimenti));
-                gruppo("Notifiche push", "notifiche push attive", "notifichepush", null, () => Componenti.Creaiconaopzionefnz(notifichepushattive, "Notifiche push attive", abilitapush));
-                gruppo("Chiusura finestra", "il pulsante X riduce a icona nel tray invece di chiudere", "chiusurafinestra", null, () => Componenti.Creaiconaopzionefnz(pulsantechiusuraminimizza, "Il pulsante X riduce a icona nel tray invece di chiudere", abilitachiusura));
+                gruppo("Notifiche push", "notifiche push attive", "notifichepush", null, () => Componenti.Creaopzioneaspuntafnz(notifichepushattive, "Notifiche push attive", abilitapush));
+                gruppo("Chiusura finestra", "il pulsante X riduce a icona nel tray invece di chiudere", "chiusurafinestra", null, () => Componenti.Creaopzioneaspuntafnz(pulsantechiusuraminimizza, "Il pulsante X riduce a icona nel tray invece di chiudere", abilitachiusura));
                 gruppo("Aspetto", "tema chiaro scuro", "aspetto", null, () => Componenti.Creacolonnafnz(new List<Control>
                 {
-                    Componenti.Creaiconaopzionefnz(temachiaro, "Tema chiaro", abilitatemachiaro),
+                    Componenti.Creaopzioneaspuntafnz(temachiaro, "Tema chiaro", abilitatemachiaro),
                     Componenti.Creaetichettafnz("Tema normale dell'app. Nella schermata di lettura di una mail si puo' comunque cambiarlo al volo solo per quella schermata, col pulsante sole/luna.", null, false, Tema.Glocoloretestoattenuato, DockStyle.Top, new Padding(0, 4, 0, 0), null, null, true)
                 }));
                 gruppo("Salva/ripristina account", "salva copia ripristina da copia", "backupaccount", null, () => Componenti.Creacoppiacampifnz(() => Componenti.Creapulsantepienofnz("Salva copia account...", Tema.Glocolorebottoneprimario, aprisalvacopia), () => Componenti.Creapulsantepienofnz("Ripristina da copia...", Tema.Glocolorebottoneprimario, apriripristina)));
@@ -352,7 +352,7 @@ internal static class SchermataImpostazioni
                 }));
                 gruppo("Invio programmato", "attiva invio programmato soglia ritardo recupero tentativi intervallo", "inviodifferito", null, () => Componenti.Creacolonnafnz(new List<Control>
                 {
-                    Componenti.Creaiconaopzionefnz(inviodifferitoattivo, "Attiva invio programmato", abilitainvio),
+                    Componenti.Creaopzioneaspuntafnz(inviodifferitoattivo, "Attiva invio programmato", abilitainvio),
                     Componenti.Creacoppiacampifnz(() => Componenti.Creacampotestofnz("Soglia ritardo recupero (minuti)", inviodifferitosoglia, usainviosoglia, false, true, null), () => Componenti.Creacampotestofnz("Tentativi prima di fallire", inviodifferitotentativi, usainviotentativi, false, true, null)),
                     Componenti.Creacampotestofnz("Intervallo tra tentativi (minuti)", inviodifferitointervallo, usainviointervallo, false, true, null)
                 }));
@@ -365,24 +365,24 @@ internal static class SchermataImpostazioni
                 });
                 gruppo("Link e allegati sospetti", "analisi link allegati sospetti ip porte typosquatting estensioni eseguibili", "linkeallegati", null, () => Componenti.Creacolonnafnz(new List<Control>
                 {
-                    Componenti.Creaiconaopzionefnz(analisilinkattiva, "Analisi link sospetti nelle mail ricevute", abilitalink),
+                    Componenti.Creaopzioneaspuntafnz(analisilinkattiva, "Analisi link sospetti nelle mail ricevute", abilitalink),
                     Componenti.Creaetichettafnz("Controlla IP diretti, porte insolite, nomi simili a siti noti (typosquatting). Solo analisi locale.", null, false, Tema.Glocoloretestoattenuato, DockStyle.Top, new Padding(0, 0, 0, 6), null, null, true),
-                    Componenti.Creaiconaopzionefnz(analisiallegatiattiva, "Analisi allegati sospetti nelle mail ricevute", abilitaallegati),
+                    Componenti.Creaopzioneaspuntafnz(analisiallegatiattiva, "Analisi allegati sospetti nelle mail ricevute", abilitaallegati),
                     Componenti.Creaetichettafnz("Segnala estensioni eseguibili (.exe, .bat, .ps1...) e doppie estensioni ingannevoli.", null, false, Tema.Glocoloretestoattenuato, DockStyle.Top, null, null, null, true)
                 }));
                 gruppo("Regole automatiche e archivio", "applica regole mail arrivo archivio illimitato conserva cestino giorni gestisci regole", "regolearchivio", null, () => Componenti.Creacolonnafnz(new List<Control>
                 {
-                    Componenti.Creaiconaopzionefnz(regoleattive, "Applica le regole alle mail in arrivo", abilitaregole),
-                    Componenti.Creaiconaopzionefnz(archivioillimitatoattivo, "Archivio illimitato attivo (ignora il massimo messaggi per cartella)", abilitaillimitato),
+                    Componenti.Creaopzioneaspuntafnz(regoleattive, "Applica le regole alle mail in arrivo", abilitaregole),
+                    Componenti.Creaopzioneaspuntafnz(archivioillimitatoattivo, "Archivio illimitato attivo (ignora il massimo messaggi per cartella)", abilitaillimitato),
                     Componenti.Creaselettorenumericofnz("Conserva cestino per (giorni)", periodoconservazionecestitogiorni, 1, 365, 1, "giorni", false, usaperiodocestino),
                     GruppoRegoleArchivio.Costruiscibottonifnz(host, ridisegnacorpofnz)
                 }));
                 gruppo("Cifratura e firma (PGP)", "cifratura firma pgp password chiave scadenza fiducia gestisci chiavi", "cifratura", null, () => Componenti.Creacolonnafnz(new List<Control>
                 {
-                    Componenti.Creaiconaopzionefnz(cifraturaattiva, "Cifratura/firma PGP attiva", abilitacifratura),
+                    Componenti.Creaopzioneaspuntafnz(cifraturaattiva, "Cifratura/firma PGP attiva", abilitacifratura),
                     Componenti.Creaselettorenumericofnz("Tempo memorizzazione password chiave (secondi)", cifraturapasswordmemoriasec, 0, 3600, 60, "secondi", false, usamemoriapassword),
                     Componenti.Creaselettorenumericofnz("Preavviso scadenza chiave (giorni)", cifraturapreavvisoscadenzagiorni, 1, 365, 1, "giorni", false, usapreavvisoscadenza),
-                    Componenti.Creaiconaopzionefnz(cifraturafiduciapredefinita != 0, "Fidati automaticamente delle chiavi pubbliche importate", alternafiducia),
+                    Componenti.Creaopzioneaspuntafnz(cifraturafiduciapredefinita != 0, "Fidati automaticamente delle chiavi pubbliche importate", alternafiducia),
                     Componenti.Creapulsantepienofnz("Gestisci chiavi...", Tema.Glocolorebottoneprimario, apriChiavi)
                 }));
                 gruppo("Spazio e manutenzione", "spazio occupato disco pulizia allegati orfani vacuum", "spaziomanutenzione", null, () => GruppoSpazioManutenzione.Costruiscifnz(host));

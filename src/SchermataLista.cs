@@ -133,7 +133,7 @@ internal static class SchermataLista
         List<Control> righe = new List<Control>();
         if (messaggi.Count == 0)
         {
-            righe.Add(Componenti.Crearigaconiconafnz("Nessun messaggio.", null, colore: Tema.Glocoloretestoattenuato));
+            righe.Add(Componenti.Crearigaelencofnz("Nessun messaggio.", null, colore: Tema.Glocoloretestoattenuato));
         }
         else
         {

@@ -16,7 +16,7 @@ internal static class SchermataPrincipale
     /// <summary>Riga di una voce con la sua icona a sinistra e, se ci sono, le mail da leggere.</summary>
     private static Control Rigavocefnz(string titolo, string? sottotitolo, int nonlette, Color colore, Action<Graphics, Rectangle, Color> icona, Action alclic)
     {
-        Panel riga = Componenti.Crearigaconiconafnz(titolo + (nonlette > 0 ? "  (" + nonlette + ")" : ""), sottotitolo, nonlette > 0, colore, null, alclic);
+        Panel riga = Componenti.Crearigaelencofnz(titolo + (nonlette > 0 ? "  (" + nonlette + ")" : ""), sottotitolo, nonlette > 0, colore, null, alclic);
         var disegno = new IconaBottone(icona, 20) { Dock = DockStyle.Left, Width = 36, Colore = colore };
         disegno.Click += (_, _) => alclic();
         // Aggiunta per ultima, si aggancia a sinistra prima del testo che riempie il resto.
@@ -55,7 +55,7 @@ internal static class SchermataPrincipale
         int nonletteinarrivo = conti.Select(c => archivio.Cartellapertipofnz(c.Id, "INBOX")).Where(k => k != null).Sum(k => archivio.Contanonlettifnz(k!.Id));
         righe.Add(Rigavocefnz("Posta in arrivo di tutti gli account", null, nonletteinarrivo, Tema.Glocoloreaccento, Icone.Disegnacasafnz, () => Vaifnz(host, new Schermata.Lista(0, 0))));
         if (conti.Count == 0)
-            righe.Add(Componenti.Crearigaconiconafnz("Nessun account. Tocca Account per collegare una casella di posta.", null, false, Tema.Glocoloretestoattenuato, null, null, false));
+            righe.Add(Componenti.Crearigaelencofnz("Nessun account. Tocca Account per collegare una casella di posta.", null, false, Tema.Glocoloretestoattenuato, null, null, false));
         foreach (Account conto in conti)
         {
             Color colore = conto.Colore != 0 ? Tema.Coloreaccountfnz(conto.Colore) : Tema.Glocoloretesto;

@@ -29,7 +29,7 @@ internal static class SchermataRegole
             // An empty store still yields one placeholder row, so the scroll column is never built
             // from an empty list.
             if (regole.Count == 0)
-                righe.Add(Componenti.Crearigaconiconafnz("Nessuna regola. Usa \"+ Nuova\" per crearne una.",
+                righe.Add(Componenti.Crearigaelencofnz("Nessuna regola. Usa \"+ Nuova\" per crearne una.",
                     colore: Tema.Glocoloretestoattenuato));
             foreach (var r in regole)
                 righe.Add(Crearigaregolafnz(host, r, regole, Ricarica));
@@ -74,9 +74,9 @@ internal static class SchermataRegole
         var descrizione = $"{r.Condizioni.Count} condiz., {r.Azioni.Count} azioni"
                              + (r.Fermazione ? ", blocca catena" : "");
 
-        var riga1 = Componenti.Crearigaconiconafnz(titolo, descrizione, colore: Tema.Glocoloretesto);
+        var riga1 = Componenti.Crearigaelencofnz(titolo, descrizione, colore: Tema.Glocoloretesto);
 
-        var riga2 = Componenti.Creaiconaopzionefnz(r.Attiva, "Regola attiva", () =>
+        var riga2 = Componenti.Creaopzioneaspuntafnz(r.Attiva, "Regola attiva", () =>
         {
             // The rule object is flipped in place and saved at once; the redraw then rereads the
             // store.

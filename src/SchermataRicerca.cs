@@ -287,11 +287,11 @@ internal static class SchermataRicerca
                     [Tema.Glocoloreaccento, Tema.Glocoloreaccento, Tema.Glocoloreaccento], modo,
                     v => { modo = v; Ridisegnacorpofnz(); })));
             righe.Add(Componenti.Creacoppiacampifnz(
-                () => Componenti.Creaiconaopzionefnz(operatoreor, "Operatore OR tra le parole (invece di AND)", () => { operatoreor = !operatoreor; Ridisegnacorpofnz(); }, true),
-                () => Componenti.Creaiconaopzionefnz(esatta, "Corrispondenza esatta (solo parola intera)", () => { esatta = !esatta; Ridisegnacorpofnz(); }, true)));
+                () => Componenti.Creaopzioneaspuntafnz(operatoreor, "Operatore OR tra le parole (invece di AND)", () => { operatoreor = !operatoreor; Ridisegnacorpofnz(); }, true),
+                () => Componenti.Creaopzioneaspuntafnz(esatta, "Corrispondenza esatta (solo parola intera)", () => { esatta = !esatta; Ridisegnacorpofnz(); }, true)));
             righe.Add(Componenti.Creacoppiacampifnz(
-                () => Componenti.Creaiconaopzionefnz(conallegati, "Solo messaggi con allegati", () => { conallegati = !conallegati; Ridisegnacorpofnz(); }, true),
-                () => Componenti.Creaiconaopzionefnz(nonlette, "Solo messaggi non letti", () => { nonlette = !nonlette; Ridisegnacorpofnz(); }, true)));
+                () => Componenti.Creaopzioneaspuntafnz(conallegati, "Solo messaggi con allegati", () => { conallegati = !conallegati; Ridisegnacorpofnz(); }, true),
+                () => Componenti.Creaopzioneaspuntafnz(nonlette, "Solo messaggi non letti", () => { nonlette = !nonlette; Ridisegnacorpofnz(); }, true)));
             righe.Add(Componenti.Creaetichettafnz("Ambito:", null, false, Tema.Glocoloretestoattenuato, DockStyle.Top, new Padding(0, 10, 0, 0), null, null, false));
             foreach (var gruppo in gruppiambitoconto)
             {
@@ -307,7 +307,7 @@ internal static class SchermataRicerca
                 {
                     List<Control> voci =
                     [
-                        Componenti.Creaiconaopzionefnz(indiciambito.Contains(gruppo.indiceapertura), opzioni[gruppo.indiceapertura].Etichetta, () =>
+                        Componenti.Creaopzioneaspuntafnz(indiciambito.Contains(gruppo.indiceapertura), opzioni[gruppo.indiceapertura].Etichetta, () =>
                         {
                             Alternaambitofnz(gruppo.indiceapertura);
                             Ridisegnacorpofnz();
@@ -315,7 +315,7 @@ internal static class SchermataRicerca
                     ];
                     foreach (int indice in gruppo.indici)
                     {
-                        voci.Add(Componenti.Creaiconaopzionefnz(indiciambito.Contains(indice), opzioni[indice].Etichetta, () =>
+                        voci.Add(Componenti.Creaopzioneaspuntafnz(indiciambito.Contains(indice), opzioni[indice].Etichetta, () =>
                         {
                             Alternaambitofnz(indice);
                             Ridisegnacorpofnz();
@@ -492,7 +492,7 @@ internal static class SchermataRicerca
             {
                 if (risultati.Count == 0)
                 {
-                    righe.Add(Componenti.Crearigaconiconafnz("Nessun risultato.", null, false, Tema.Glocoloretestoattenuato, null, null, false));
+                    righe.Add(Componenti.Crearigaelencofnz("Nessun risultato.", null, false, Tema.Glocoloretestoattenuato, null, null, false));
                 }
                 else
                 {

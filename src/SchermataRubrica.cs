@@ -243,7 +243,7 @@ namespace PrileRix
                         controlli.Add(Componenti.Creaetichettafnz("Associa a quale account:", null, false, null, DockStyle.Top, new Padding(0, 8, 0, 0), null, null, false));
                         foreach (Account contocatturato in conti)
                         {
-                            controlli.Add(Componenti.Creaiconaopzionefnz(contiselezionati.Contains(contocatturato.Id), contocatturato.Nome, delegate
+                            controlli.Add(Componenti.Creaopzioneaspuntafnz(contiselezionati.Contains(contocatturato.Id), contocatturato.Nome, delegate
                             {
                                 // The click toggles the account in the shared list that the Salva
                                 // button reads.

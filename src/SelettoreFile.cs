@@ -39,7 +39,7 @@ internal static class SelettoreFile
         }
     }
 
-    // Copia un file già esistente sul percorso scelto (export di messaggi .eml e allegati), con lo stesso
+    // Copia un file già esistente sul percorso scelto (gli allegati scaricati), con lo stesso
     // avviso standard in caso di errore.
     internal static bool Copiafilefnz(IWin32Window? proprietario, string percorsoorigine, string percorsodestinazione)
     {

@@ -1,13 +1,6 @@
-using System;
-using System.Collections.Generic;
-using System.Drawing;
 using System.Globalization;
-using System.IO;
-using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Threading.Tasks;
-using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
 
 namespace PrileRix
@@ -205,7 +198,7 @@ namespace PrileRix
                 if (precedente != null)
                 {
                     try { precedente.Close(); }
-                    catch (Exception chiudError) { Credenziali.Registralogfnz("Stampa.Avviastampafnz", "chiusura finestra precedente", "errore", chiudError.GetType().Name); }
+                    catch (Exception errorechiusura) { Credenziali.Registralogfnz("Stampa.Avviastampafnz", "chiusura finestra precedente", "errore", errorechiusura.GetType().Name); }
                 }
                 await webview.EnsureCoreWebView2Async(ambiente);
                 // The document keeps the mail's own HTML, so scripts are turned off here as well

@@ -1,12 +1,6 @@
-using System;
-using System.Collections.Generic;
 using System.Diagnostics;
-using System.Drawing;
-using System.IO;
-using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Windows.Forms;
 
 namespace PrileRix;
 
@@ -259,7 +253,7 @@ internal static class Tema
     /// <summary>
     /// Reads the fixed palettes directly, independent of which theme is currently active.
     /// </summary>
-    internal static (Color Bg, Color Fg, Color Accento, Color Bordo) Coloricontenutofnz(bool chiaro)
+    internal static (Color Sfondo, Color Testo, Color Accento, Color Bordo) Coloricontenutofnz(bool chiaro)
     {
         return chiaro
             ? (Glocoloresfondochiaro, Glocoloretestochiaro, Glocoloreaccentochiaro, Glocoloreseparatorechiaro)

@@ -29,7 +29,7 @@ public abstract class Ambiente : IDisposable
             archivio.SetValue(null, null);
             ArchivioAccesso.Archiviofnz();
         });
-        Navigazione.Glopilaschemi.RemoveRange(1, Navigazione.Glopilaschemi.Count - 1);
+        Navigazione.Glopilaschermate.RemoveRange(1, Navigazione.Glopilaschermate.Count - 1);
         ((List<long>)typeof(SchermataLista).GetField("Gloselezionati", statici)!.GetValue(null)!).Clear();
         CifraturaCredenziali.Inizializzacifraturacredenzialifnz();
         MotoreRegole.Assicuraregolaspamfnz();

@@ -14,10 +14,10 @@ public class FinestraTest : Ambiente
         {
             FormPrincipale finestra = Ui.Finestra();
             finestra.Avviafondofnz();
-            Assert.Equal(new Schermata.ConfigurazioneGuidata(), Navigazione.Glopilaschemi[^1]);
+            Assert.Equal(new Schermata.ConfigurazioneGuidata(), Navigazione.Glopilaschermate[^1]);
             Assert.NotNull(Ui.Trova<Label>(finestra, "Benvenuto: qual e' il tuo indirizzo email?"));
             Ui.Clic(Ui.Trova<Control>(finestra, "Indietro"));
-            Assert.Equal(new Schermata.Principale(), Assert.Single(Navigazione.Glopilaschemi));
+            Assert.Equal(new Schermata.Principale(), Assert.Single(Navigazione.Glopilaschermate));
             finestra.Close();
         });
     }
@@ -36,7 +36,7 @@ public class FinestraTest : Ambiente
             Assert.NotNull(Ui.Trova<Label>(finestra, "Posta in arrivo di tutti gli account  (" + nonlette + ")"));
             Assert.NotNull(Ui.Trova<Label>(finestra, "Cestino"));
             Ui.Clic(Ui.Trova<Label>(finestra, inbox.Nomevisibile + "  (" + nonlette + ")"));
-            Assert.Equal(new Schermata.Lista(anna.Id, inbox.Id), Navigazione.Glopilaschemi[^1]);
+            Assert.Equal(new Schermata.Lista(anna.Id, inbox.Id), Navigazione.Glopilaschermate[^1]);
             Assert.NotNull(Ui.Trova<Label>(finestra, "Riunione di lunedi"));
             finestra.Close();
         });
@@ -75,7 +75,7 @@ public class FinestraTest : Ambiente
         Ui.Esegui(() =>
         {
             toast.Attiva();
-            Ui.Attendi(() => Navigazione.Glopilaschemi[^1] is Schermata.Lettura l && l.Messaggioid == arrivato.Id);
+            Ui.Attendi(() => Navigazione.Glopilaschermate[^1] is Schermata.Lettura l && l.Messaggioid == arrivato.Id);
             finestra.Close();
         });
     }

@@ -170,7 +170,7 @@ public class HostTest : Ambiente
             Ui.Attendi(() => archivio.Elencoazionipendentifnz(carla.Id).Count == 0);
             Ui.Clic(Ui.Trova<Button>(finestra, "Annulla"));
             Ui.Attendi(() => archivio.Elencoazionipendentifnz(carla.Id).Count == 0);
-            Assert.Equal(new Schermata.Lista(carla.Id, m.Cartellaid), Navigazione.Glopilaschemi[^1]);
+            Assert.Equal(new Schermata.Lista(carla.Id, m.Cartellaid), Navigazione.Glopilaschermate[^1]);
             finestra.Close();
         });
         Assert.Equal(1, Sulserver(carla, "INBOX", oggetto));

@@ -44,7 +44,7 @@ public class InvioTest : Ambiente
         }
         long id = Archivio.Salvabozzafnz(0, bruno.Id, Invio.Bozzajsonfnz(bozza));
 
-        Inviadaleditor(bruno, id, _ => Navigazione.Glopilaschemi.Count == 1);
+        Inviadaleditor(bruno, id, _ => Navigazione.Glopilaschermate.Count == 1);
 
         Assert.Null(Archivio.Bozzaperidfnz(id));
         Attendiconsegna(carla, oggetto);
@@ -76,7 +76,7 @@ public class InvioTest : Ambiente
             // Il salvataggio automatico scatta 5 secondi dopo l'apertura: l'invio parte poco prima e lo attraversa.
             Ui.Attendi(() => aperto.ElapsedMilliseconds > 4700);
             Ui.Clic(Ui.Trova<Button>(finestra, "Invia"));
-            Ui.Attendi(() => Navigazione.Glopilaschemi.Count == 1, 60000);
+            Ui.Attendi(() => Navigazione.Glopilaschermate.Count == 1, 60000);
             // Una mail nuova inviata e l'editor lasciato subito, finche' le bozze sono quante attese.
             void Inviaeesci(string destinatario, string oggettomail, int bozze)
             {
@@ -207,7 +207,7 @@ public class InvioTest : Ambiente
             Ui.Clic(Ui.Trova<RadioButton>(finestra, "carla"));
             Ui.Rispondi("Programma");
             Ui.Clic(Ui.Trova<Button>(finestra, "Programma"));
-            Assert.Single(Navigazione.Glopilaschemi);
+            Assert.Single(Navigazione.Glopilaschermate);
             finestra.Close();
         });
         Programmata riga = Assert.Single(Archivio.Elencaprogrammatefnz());

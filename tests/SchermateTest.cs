@@ -75,7 +75,7 @@ public class SchermateTest : Ambiente
             Ui.Rispondi("OK", d => Ui.Trova<TextBox>(d, "Nome cartella di destinazione").Text = "Archivio");
             Ui.Clic(Ui.Trova<Button>(finestra, "+ Azione"));
             Ui.Clic(Ui.Trova<Button>(finestra, "Salva"));
-            Assert.Equal(new Schermata.Regole(), Navigazione.Glopilaschemi[^1]);
+            Assert.Equal(new Schermata.Regole(), Navigazione.Glopilaschermate[^1]);
             // La regola nuova viene dopo quella fissa dello spam e si puo' spostare sopra.
             Ui.Clic(Ui.Trova<Button>(Ui.Trova<Label>(finestra, "Da Bruno").Parent.Parent.Parent, "Su"));
         });
@@ -118,7 +118,7 @@ public class SchermateTest : Ambiente
             typeof(Control).GetMethod("OnMouseDown", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!
                 .Invoke(oggetto, new object[] { new MouseEventArgs(MouseButtons.Right, 1, 5, 5, 0) });
             Ui.Clic(oggetto);
-            Assert.Equal(lista, Navigazione.Glopilaschemi[^1]);
+            Assert.Equal(lista, Navigazione.Glopilaschermate[^1]);
             Assert.NotNull(Ui.Trova<Label>(finestra, "1 selezionati"));
         });
     }
@@ -184,7 +184,7 @@ public class SchermateTest : Ambiente
         {
             var riga = (TableLayoutPanel)Ui.Trova<Label>(finestra, "anna@posta.test").Parent.Parent;
             Ui.Clic(((Control)riga.GetControlFromPosition(2, 0)).Controls.OfType<IconaBottone>().Single());
-            Assert.Equal(new Schermata.Statistiche(anna.Id), Navigazione.Glopilaschemi[^1]);
+            Assert.Equal(new Schermata.Statistiche(anna.Id), Navigazione.Glopilaschermate[^1]);
             Label valore = Ui.Trova<Label>(finestra, "mail totali").Parent.Controls.OfType<Label>().First();
             Assert.Equal(totale.ToString(), valore.Text);
         });
@@ -210,7 +210,7 @@ public class SchermateTest : Ambiente
             Ui.Trova<TextBox>(finestra, "Password").Text = "password-anna";
             Ui.Clic(Ui.Trova<Button>(finestra, "Avanti"));
             Finisciguidata(finestra);
-            Assert.Single(Navigazione.Glopilaschemi);
+            Assert.Single(Navigazione.Glopilaschermate);
             Ui.Attendi(() => !Sincronizzazione.Glosincronizzazioneattiva && Archivio.Cartellapertipofnz(Archivio.Elencacontifnz()[0].Id, "INBOX") != null, 60000);
         });
         Account conto = Assert.Single(Archivio.Elencacontifnz());
@@ -242,7 +242,7 @@ public class SchermateTest : Ambiente
         Sullaschermata(new Schermata.ModificaAccount(franco.Id), finestra =>
         {
             Ui.Clic(Ui.Trova<Button>(finestra, "Testa e salva"));
-            Ui.Attendi(() => Navigazione.Glopilaschemi[^1] is not Schermata.ModificaAccount, 60000);
+            Ui.Attendi(() => Navigazione.Glopilaschermate[^1] is not Schermata.ModificaAccount, 60000);
         });
         Assert.Single(Archivio.Elencacontifnz());
         franco = Archivio.Contoperidfnz(franco.Id)!;
