@@ -143,7 +143,7 @@ internal static class ConfigurazioneGuidata
         Panel corpocontenitore = new Panel { Dock = DockStyle.Fill, BackColor = Tema.Glocoloresfondo };
         Panel pannelloazione = new Panel { Dock = DockStyle.Fill, BackColor = Tema.Glocolorepannello, Padding = new Padding(16, 8, 16, 8) };
 
-        Panel ridisegnaazionefnz()
+        Panel Costruisciazionefnz()
         {
             Panel fila = new Panel { Dock = DockStyle.Fill, BackColor = Color.Transparent };
             // Every step except the last offers "Salta tutto". It leaves the wizard, and whatever
@@ -193,7 +193,7 @@ internal static class ConfigurazioneGuidata
                 Action azione = passo switch
                 {
                     1 => AvantiIndirizzofnz,
-                    2 => () => { AvantiPasswordfnz(host, archivio, indirizzo, password); },
+                    2 => () => { AvantiPasswordfnz(archivio, indirizzo, password); },
                     5 => () => { Impostazioni.Glosuoneriagenerale = suonoscelta; Impostazioni.Salvaimpostazionifnz(); passo = 6; ridisegna(); },
                     7 => () => { Impostazioni.Glofirmagenerale = firmascelta; Impostazioni.Salvaimpostazionifnz(); passo = 8; ridisegna(); },
                     8 => () => { if (contoidcreato != null) { archivio.Impostasincronizzatuttecartellefnz(contoidcreato.Value, sincronizzatutte); } passo = 9; ridisegna(); },
@@ -217,7 +217,7 @@ internal static class ConfigurazioneGuidata
             Componenti.Svuotafnz(corpocontenitore);
             corpocontenitore.Controls.Add(Componenti.Creacolonnascorrevolefnz(elementicorpofnz()));
             Componenti.Svuotafnz(pannelloazione);
-            pannelloazione.Controls.Add(ridisegnaazionefnz());
+            pannelloazione.Controls.Add(Costruisciazionefnz());
         }
 
         void Esci()
@@ -243,7 +243,7 @@ internal static class ConfigurazioneGuidata
 
         // This is async void because it is called as a button action. Every failure must be caught
         // here, so the catch below returns the user to step 2 with a message.
-        async void AvantiPasswordfnz(FormPrincipale padre, ArchivioDb archivio, string indirizzo, string password)
+        async void AvantiPasswordfnz(ArchivioDb archivio, string indirizzo, string password)
         {
             // With OAuth there is no password to check. Otherwise a password made only of spaces
             // counts as empty.

@@ -3,22 +3,22 @@ namespace PrileRix;
 internal static class EtichetteRegole {
 
     /// <summary>
-    /// Campinomi and Campicodici are parallel lists: the label at index i belongs to the stored
+    /// Glocampinomi and Glocampicodici are parallel lists: the label at index i belongs to the stored
     /// code at index i, so both must be reordered or extended together.
     /// </summary>
-    internal static readonly List<string> Campinomi = new() { "Mittente", "Destinatario", "CC", "Oggetto", "Corpo", "Account", "Dimensione", "Data", "Semaforo", "Allegato" };
-    internal static readonly List<string> Campicodici = new() { "MITTENTE", "DESTINATARIO", "CC", "OGGETTO", "CORPO", "ACCOUNT", "DIMENSIONE", "DATA", "SEMAFORO", "ALLEGATO" };
+    internal static readonly List<string> Glocampinomi = new() { "Mittente", "Destinatario", "CC", "Oggetto", "Corpo", "Account", "Dimensione", "Data", "Semaforo", "Allegato" };
+    internal static readonly List<string> Glocampicodici = new() { "MITTENTE", "DESTINATARIO", "CC", "OGGETTO", "CORPO", "ACCOUNT", "DIMENSIONE", "DATA", "SEMAFORO", "ALLEGATO" };
     /// <summary>
-    /// Operatorinomi and Operatoricodici pair by index in the same way; the dialog below builds its
+    /// Glooperatorinomi and Glooperatoricodici pair by index in the same way; the dialog below builds its
     /// eight neutral colours to match this count.
     /// </summary>
-    internal static readonly List<string> Operatorinomi = new() { "Contiene", "Non contiene", "Uguale a", "Inizia con", "Finisce con", "Espressione regolare", "Maggiore di", "Minore di" };
-    internal static readonly List<string> Operatoricodici = new() { "CONTIENE", "NON_CONTIENE", "UGUALE", "INIZIA_CON", "FINISCE_CON", "REGEX", "MAGGIORE", "MINORE" };
+    internal static readonly List<string> Glooperatorinomi = new() { "Contiene", "Non contiene", "Uguale a", "Inizia con", "Finisce con", "Espressione regolare", "Maggiore di", "Minore di" };
+    internal static readonly List<string> Glooperatoricodici = new() { "CONTIENE", "NON_CONTIENE", "UGUALE", "INIZIA_CON", "FINISCE_CON", "REGEX", "MAGGIORE", "MINORE" };
     /// <summary>
-    /// Azioninomi and Azionicodici pair by index; the action dialog expects six entries.
+    /// Gloazioninomi and Gloazionicodici pair by index; the action dialog expects six entries.
     /// </summary>
-    internal static readonly List<string> Azioninomi = new() { "Sposta in cartella", "Segna come letto", "Segna importante", "Etichetta", "Elimina", "Inoltra a" };
-    internal static readonly List<string> Azionicodici = new() { "SPOSTA", "SEGNA_LETTO", "SEGNA_IMPORTANTE", "ETICHETTA", "ELIMINA", "INOLTRA" };
+    internal static readonly List<string> Gloazioninomi = new() { "Sposta in cartella", "Segna come letto", "Segna importante", "Etichetta", "Elimina", "Inoltra a" };
+    internal static readonly List<string> Gloazionicodici = new() { "SPOSTA", "SEGNA_LETTO", "SEGNA_IMPORTANTE", "ETICHETTA", "ELIMINA", "INOLTRA" };
 
     /// <summary>
     /// An unknown code is shown as it stands instead of failing, so rules saved with codes not in
@@ -34,14 +34,14 @@ internal static class EtichetteRegole {
     /// contiene "offerta".
     /// </summary>
     internal static string Descrizionecondizionefnz(CondizioneRegola c)
-        => $"{Etichettaperfnz(Campicodici, Campinomi, c.Campo)} {Etichettaperfnz(Operatoricodici, Operatorinomi, c.Operatore).ToLowerInvariant()} \"{c.Valore}\"";
+        => $"{Etichettaperfnz(Glocampicodici, Glocampinomi, c.Campo)} {Etichettaperfnz(Glooperatoricodici, Glooperatorinomi, c.Operatore).ToLowerInvariant()} \"{c.Valore}\"";
 
     /// <summary>
     /// ETICHETTA reads as "aggiungi" only when Valore1 is exactly "importante"; any other value
     /// reads as "rimuovi".
     /// </summary>
     internal static string Descrizioneazionefnz(AzioneRegola az) {
-        var nome = Etichettaperfnz(Azionicodici, Azioninomi, az.Tipo);
+        var nome = Etichettaperfnz(Gloazionicodici, Gloazioninomi, az.Tipo);
         return az.Tipo switch {
             "SPOSTA" => $"{nome}: {az.Valore1}",
             "INOLTRA" => $"{nome}: {az.Valore1}",
@@ -53,8 +53,8 @@ internal static class EtichetteRegole {
     internal static void Mostradialogocondizionefnz(IWin32Window proprietario, CondizioneRegola iniziale, Action<CondizioneRegola> alconferma) {
         // An unknown stored code falls back to index 0, so confirming the dialog rewrites that
         // condition with the first field or operator.
-        var campoindice = Math.Max(0, Campicodici.IndexOf(iniziale.Campo));
-        var operatoreindice = Math.Max(0, Operatoricodici.IndexOf(iniziale.Operatore));
+        var campoindice = Math.Max(0, Glocampicodici.IndexOf(iniziale.Campo));
+        var operatoreindice = Math.Max(0, Glooperatoricodici.IndexOf(iniziale.Operatore));
         var valore = iniziale.Valore;
         using var finestra = new Form { Text = "Condizione", FormBorderStyle = FormBorderStyle.FixedDialog, StartPosition = FormStartPosition.CenterParent, MaximizeBox = false, MinimizeBox = false, ShowInTaskbar = false, BackColor = Tema.Glocoloresfondo, Width = 420, Height = 340 };
         TableLayoutPanel corpo;
@@ -70,8 +70,8 @@ internal static class EtichetteRegole {
             // operators, 10 fields).
             var colorineutri8 = new List<Color> { Tema.Glocoloretesto, Tema.Glocoloretesto, Tema.Glocoloretesto, Tema.Glocoloretesto, Tema.Glocoloretesto, Tema.Glocoloretesto, Tema.Glocoloretesto, Tema.Glocoloretesto };
             var colorineutri10 = new List<Color> { Tema.Glocoloretesto, Tema.Glocoloretesto, Tema.Glocoloretesto, Tema.Glocoloretesto, Tema.Glocoloretesto, Tema.Glocoloretesto, Tema.Glocoloretesto, Tema.Glocoloretesto, Tema.Glocoloretesto, Tema.Glocoloretesto };
-            corpo.Controls.Add(Componenti.Creasceltacoloratafnz("Campo", Campinomi, colorineutri10, campoindice, nuovo => { campoindice = nuovo; ricostruisci(); }), 0, 0);
-            corpo.Controls.Add(Componenti.Creasceltacoloratafnz("Operatore", Operatorinomi, colorineutri8, operatoreindice, nuovo => { operatoreindice = nuovo; ricostruisci(); }), 0, 1);
+            corpo.Controls.Add(Componenti.Creasceltacoloratafnz("Campo", Glocampinomi, colorineutri10, campoindice, nuovo => { campoindice = nuovo; ricostruisci(); }), 0, 0);
+            corpo.Controls.Add(Componenti.Creasceltacoloratafnz("Operatore", Glooperatorinomi, colorineutri8, operatoreindice, nuovo => { operatoreindice = nuovo; ricostruisci(); }), 0, 1);
             corpo.Controls.Add(Componenti.Creacampotestofnz("Valore", valore, v => valore = v), 0, 2);
         }
 
@@ -86,11 +86,11 @@ internal static class EtichetteRegole {
         finestra.ShowDialog(proprietario);
         // The callback runs only after OK; Id and Regolaid are carried over so the caller can tell
         // which stored condition is being replaced.
-        if (confermato) { alconferma(new CondizioneRegola { Id = iniziale.Id, Regolaid = iniziale.Regolaid, Campo = Campicodici[campoindice], Operatore = Operatoricodici[operatoreindice], Valore = valore }); }
+        if (confermato) { alconferma(new CondizioneRegola { Id = iniziale.Id, Regolaid = iniziale.Regolaid, Campo = Glocampicodici[campoindice], Operatore = Glooperatoricodici[operatoreindice], Valore = valore }); }
     }
 
     internal static void Mostradialogoazionefnz(IWin32Window proprietario, AzioneRegola iniziale, Action<AzioneRegola> alconferma) {
-        var tipoindice = Math.Max(0, Azionicodici.IndexOf(iniziale.Tipo));
+        var tipoindice = Math.Max(0, Gloazionicodici.IndexOf(iniziale.Tipo));
         var valore1 = iniziale.Valore1;
         using var finestra = new Form { Text = "Azione", FormBorderStyle = FormBorderStyle.FixedDialog, StartPosition = FormStartPosition.CenterParent, MaximizeBox = false, MinimizeBox = false, ShowInTaskbar = false, BackColor = Tema.Glocoloresfondo, Width = 420, Height = 300 };
         TableLayoutPanel corpo;
@@ -99,15 +99,15 @@ internal static class EtichetteRegole {
             Componenti.Svuotafnz(corpo);
             corpo.RowStyles.Clear();
             // Only actions that need a value get a second row; the rest have just the type picker.
-            var righe = Azionicodici[tipoindice] is "SPOSTA" or "INOLTRA" or "ETICHETTA" ? 2 : 1;
+            var righe = Gloazionicodici[tipoindice] is "SPOSTA" or "INOLTRA" or "ETICHETTA" ? 2 : 1;
             corpo.RowCount = righe;
             for (var indice = 0; indice < righe; indice++) { corpo.RowStyles.Add(new RowStyle(SizeType.AutoSize)); }
             var colorineutri6 = new List<Color> { Tema.Glocoloretesto, Tema.Glocoloretesto, Tema.Glocoloretesto, Tema.Glocoloretesto, Tema.Glocoloretesto, Tema.Glocoloretesto };
             var colorineutri2 = new List<Color> { Tema.Glocoloretesto, Tema.Glocoloretesto };
             // Switching type empties valore1, so a folder name is not kept as a forwarding address
             // or as a flag value.
-            corpo.Controls.Add(Componenti.Creasceltacoloratafnz("Tipo azione", Azioninomi, colorineutri6, tipoindice, nuovo => { tipoindice = nuovo; valore1 = ""; ricostruisci(); }), 0, 0);
-            switch (Azionicodici[tipoindice]) {
+            corpo.Controls.Add(Componenti.Creasceltacoloratafnz("Tipo azione", Gloazioninomi, colorineutri6, tipoindice, nuovo => { tipoindice = nuovo; valore1 = ""; ricostruisci(); }), 0, 0);
+            switch (Gloazionicodici[tipoindice]) {
                 case "SPOSTA":
                     corpo.Controls.Add(Componenti.Creacampotestofnz("Nome cartella di destinazione", valore1, v => valore1 = v), 0, 1);
                     break;
@@ -132,6 +132,6 @@ internal static class EtichetteRegole {
         finestra.Controls.Add(bottoni);
         finestra.ShowDialog(proprietario);
         // Valore2 is not edited here and is passed through unchanged.
-        if (confermato) { alconferma(new AzioneRegola { Id = iniziale.Id, Regolaid = iniziale.Regolaid, Tipo = Azionicodici[tipoindice], Valore1 = valore1, Valore2 = iniziale.Valore2 }); }
+        if (confermato) { alconferma(new AzioneRegola { Id = iniziale.Id, Regolaid = iniziale.Regolaid, Tipo = Gloazionicodici[tipoindice], Valore1 = valore1, Valore2 = iniziale.Valore2 }); }
     }
 }

@@ -14,8 +14,8 @@ namespace PrileRix
                 host.Applicaschermatacorrentefnz();
             });
 
-            // The click handler is attached separately because it must read the label and progress
-            // state declared after the button.
+            // The button gets an empty action here and its click handler below: a click starts the
+            // run or, while one runs, only asks it to stop.
             PulsanteArrotondato pulsantearchivio = Componenti.Creapulsantepienofnz("Avvia archivio illimitato", Tema.Glocolorebottoneprimario, () => { });
             Label etichettaarchivio = Componenti.Creaetichettafnz("", colore: Tema.Glocoloretestoattenuato, dock: DockStyle.Top, margine: new Padding(0, 4, 0, 8));
             pulsantearchivio.Click += (_, _) =>

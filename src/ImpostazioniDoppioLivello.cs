@@ -1,5 +1,3 @@
-using System.Windows.Forms;
-
 namespace PrileRix;
 
 /// <summary>
@@ -109,7 +107,7 @@ internal static class ImpostazioniDoppioLivello
     // Costruisce i quattro gruppi a fisarmonica della pagina, in modalita' generale o account.
     // Restituisce anche quanti gruppi corrispondono alla ricerca, se una ricerca e' attiva.
     internal static (Control contenitore, int trovati) Costruiscisezionefnz(
-        FormPrincipale host, long ambitoid, string? gruppoaperto, Action<string> altoggle,
+        FormPrincipale host, long ambitoid, string? gruppoaperto, Action<string> commutagruppofnz,
         Dictionary<string, int> valoriint, Dictionary<string, bool> valoribool, Dictionary<string, bool> personalizza,
         Action ridisegnafnz, string? ricerca)
     {
@@ -134,7 +132,7 @@ internal static class ImpostazioniDoppioLivello
             // While searching, every matching group opens so the matches are visible; gruppoaperto
             // is ignored until the search is cleared.
             bool aperto = !string.IsNullOrWhiteSpace(ricerca) ? true : gruppoaperto == chiave;
-            righefiltrate.Add(Componenti.Creagruppofisarmonicafnz(titolo, default, aperto, () => altoggle(chiave), costruiscicontenuto));
+            righefiltrate.Add(Componenti.Creagruppofisarmonicafnz(titolo, default, aperto, () => commutagruppofnz(chiave), costruiscicontenuto));
         }
 
         Control Campoint(string chiave) => Componenti.Creacampotestofnz(
@@ -177,7 +175,7 @@ internal static class ImpostazioniDoppioLivello
         }
 
         // Chiede conferma e scarica per intero ogni cartella sincronizzata dell'account.
-        void Scaricatuttastorico()
+        void Scaricapostastoricafnz()
         {
             var archivio = ArchivioAccesso.Archiviofnz();
             var conto = archivio.Contoperidfnz(ambitoid);
@@ -217,7 +215,7 @@ internal static class ImpostazioniDoppioLivello
             };
             // The full-history download needs a specific account, so the button is shown only in
             // account mode.
-            if (ambitoid != 0) righe.Add(Componenti.Creapulsantetestofnz("Scarica tutta la posta storica di questo account", Tema.Glocoloreaccento, Scaricatuttastorico));
+            if (ambitoid != 0) righe.Add(Componenti.Creapulsantetestofnz("Scarica tutta la posta storica di questo account", Tema.Glocoloreaccento, Scaricapostastoricafnz));
             return Componenti.Creacolonnafnz(righe);
         });
 

@@ -198,13 +198,13 @@ internal static class ModificaAccount
 
 			controlli.Add(Componenti.Creacampotestofnz("Nome utente", utente, v => utente = v, autocompletamento: "username"));
 
-			var ist = provider != null ? provider.Istruzioni : RiconoscimentoProvider.Gloistruzionipasswordappgenerica;
+			var istruzioni = provider != null ? provider.Istruzioni : RiconoscimentoProvider.Gloistruzionipasswordappgenerica;
 
-			if (ist.Length > 0)
+			if (istruzioni.Length > 0)
 
 			{
 
-				controlli.Add(Componenti.Creaetichettafnz(ist, null, false, Tema.Glocoloretestoattenuato, DockStyle.Top, new Padding(0, 8, 0, 0), null, null, true));
+				controlli.Add(Componenti.Creaetichettafnz(istruzioni, null, false, Tema.Glocoloretestoattenuato, DockStyle.Top, new Padding(0, 8, 0, 0), null, null, true));
 
 			}
 
@@ -494,9 +494,7 @@ internal static class ModificaAccount
 
 			}
 
-			var p = RiconoscimentoProvider.Riconosciproviderfnz(indirizzo);
-
-			provider = p;
+			provider = RiconoscimentoProvider.Riconosciproviderfnz(indirizzo);
 
 
 
@@ -504,23 +502,23 @@ internal static class ModificaAccount
 
 			var dominio = at >= 0 ? indirizzo[(at + 1)..] : "";
 
-			if (p != null)
+			if (provider != null)
 
 			{
 
-				imaphost = p.Imaphost;
+				imaphost = provider.Imaphost;
 
-				imapporta = p.Imapporta.ToString();
+				imapporta = provider.Imapporta.ToString();
 
-				imapsicurezza = p.Imapsicurezza;
+				imapsicurezza = provider.Imapsicurezza;
 
-				smtphost = p.Smtphost;
+				smtphost = provider.Smtphost;
 
-				smtpporta = p.Smtpporta.ToString();
+				smtpporta = provider.Smtpporta.ToString();
 
-				smtpsicurezza = p.Smtpsicurezza;
+				smtpsicurezza = provider.Smtpsicurezza;
 
-				salvainviata = p.Salvainviata;
+				salvainviata = provider.Salvainviata;
 
 			}
 

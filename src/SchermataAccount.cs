@@ -1,8 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.Drawing;
-using System.Windows.Forms;
-
 namespace PrileRix
 {
     /// <summary>
@@ -73,11 +68,11 @@ namespace PrileRix
             riga.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
 
             // Frecce per riordinare, impilate, in una colonna stretta a sinistra.
-            TableLayoutPanel mucchioRighe = new TableLayoutPanel();
-            mucchioRighe.Dock = DockStyle.Fill; mucchioRighe.ColumnCount = 1; mucchioRighe.RowCount = 2;
-            mucchioRighe.BackColor = Color.Transparent;
-            mucchioRighe.RowStyles.Add(new RowStyle(SizeType.Percent, 50));
-            mucchioRighe.RowStyles.Add(new RowStyle(SizeType.Percent, 50));
+            TableLayoutPanel colonnafrecce = new TableLayoutPanel();
+            colonnafrecce.Dock = DockStyle.Fill; colonnafrecce.ColumnCount = 1; colonnafrecce.RowCount = 2;
+            colonnafrecce.BackColor = Color.Transparent;
+            colonnafrecce.RowStyles.Add(new RowStyle(SizeType.Percent, 50));
+            colonnafrecce.RowStyles.Add(new RowStyle(SizeType.Percent, 50));
             // The up arrow is enabled only when indice > 0, and the down arrow only when indice <
             // elenco.Count - 1. With a single account both are disabled; with three, the middle
             // one has both enabled.
@@ -95,16 +90,16 @@ namespace PrileRix
             });
             su.Anchor = AnchorStyles.None; giu.Anchor = AnchorStyles.None;
             su.Width = 24; su.Height = 24; giu.Width = 24; giu.Height = 24;
-            mucchioRighe.Controls.Add(su, 0, 0);
-            mucchioRighe.Controls.Add(giu, 0, 1);
+            colonnafrecce.Controls.Add(su, 0, 0);
+            colonnafrecce.Controls.Add(giu, 0, 1);
 
             // Mentre le frecce sono a un lato, la colonna al centro apre il conto per
             // modificarlo: tocco o clic del mouse. Indirizzo e nome impilati dentro.
-            TableLayoutPanel mucchio = new TableLayoutPanel();
-            mucchio.Dock = DockStyle.Fill; mucchio.ColumnCount = 1; mucchio.RowCount = 2;
-            mucchio.Padding = new Padding(10, 0, 8, 0); mucchio.BackColor = Color.Transparent;
-            mucchio.RowStyles.Add(new RowStyle(SizeType.AutoSize));
-            mucchio.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+            TableLayoutPanel colonnacentrale = new TableLayoutPanel();
+            colonnacentrale.Dock = DockStyle.Fill; colonnacentrale.ColumnCount = 1; colonnacentrale.RowCount = 2;
+            colonnacentrale.Padding = new Padding(10, 0, 8, 0); colonnacentrale.BackColor = Color.Transparent;
+            colonnacentrale.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+            colonnacentrale.RowStyles.Add(new RowStyle(SizeType.AutoSize));
             Label indirizzo = new Label
             {
                 Text = conto.Indirizzo,
@@ -116,7 +111,7 @@ namespace PrileRix
                 BackColor = Color.Transparent,
                 Font = new Font("Segoe UI", Tema.Glotagliafontnormale)
             };
-            mucchio.Controls.Add(indirizzo, 0, 0);
+            colonnacentrale.Controls.Add(indirizzo, 0, 0);
             // The name row is added only for a non-empty name. The second AutoSize row then stays
             // empty and the address fills the cell on its own.
             if (conto.Nome.Length > 0)
@@ -132,12 +127,12 @@ namespace PrileRix
                     BackColor = Color.Transparent,
                     Font = new Font("Segoe UI", Tema.Glotagliafontnota)
                 };
-                mucchio.Controls.Add(nome, 0, 1);
+                colonnacentrale.Controls.Add(nome, 0, 1);
             }
 
             // Collega il clic alla colonna al centro, cosi un tocco in quella cella apre
             // il conto. Le frecce e i pulsanti a destra restano fuori, con i loro propri clic.
-            Componenti.Collegaclicfnz(mucchio, delegate
+            Componenti.Collegaclicfnz(colonnacentrale, delegate
             {
                 Navigazione.Vaifnz(new Schermata.ModificaAccount(conto.Id));
                 host.Applicaschermatacorrentefnz();
@@ -172,8 +167,8 @@ namespace PrileRix
             azioni.Controls.Add(elimina);
             azioni.Controls.Add(statistiche);
 
-            riga.Controls.Add(mucchioRighe, 0, 0);
-            riga.Controls.Add(mucchio, 1, 0);
+            riga.Controls.Add(colonnafrecce, 0, 0);
+            riga.Controls.Add(colonnacentrale, 1, 0);
             riga.Controls.Add(azioni, 2, 0);
             return riga;
         }

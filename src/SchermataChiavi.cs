@@ -105,11 +105,11 @@ internal static class SchermataChiavi
                             }
                             // A null result covers both unparseable data and a key that isn't
                             // recognised; no key is saved then.
-                            ChiaveCritto? chiave = await MotoreCifratura.Importachiavepubblicafnz(dati, "pgp");
+                            ChiaveCritto? chiave = await MotoreCifratura.Importachiavepubblicafnz(dati, MotoreCifratura.Glostandardpgp);
                             if (chiave == null)
                             {
-                                host.BeginInvoke(new Action(() =>
-                                    Componenti.Mostraavvisofnz(host, "Importa chiave", "File non valido o chiave non riconosciuta.")));
+                                host.BeginInvoke(() =>
+                                    Componenti.Mostraavvisofnz(host, "Importa chiave", "File non valido o chiave non riconosciuta."));
                                 return;
                             }
                             ArchivioAccesso.Archiviofnz().Salvachiavefnz(chiave);

@@ -1,17 +1,9 @@
-using System;
-using System.Collections.Generic;
-using System.Drawing;
-using System.Linq;
-using System.Windows.Forms;
-
 namespace PrileRix;
 
 // Schermata Editor regola: compone o modifica una regola con condizioni e azioni libere.
 internal static class SchermataEditorRegola
 {
-	// nome, combinazione, fermazione, condizioni, azioni (liste mutabili)
-
-	// regolaid 0 if nuovo
+	// regolaid 0 per una regola nuova
 	internal static Control Costruiscifnz(FormPrincipale host, long regolaid)
 	{
         var archivio = ArchivioAccesso.Archiviofnz();

@@ -1,12 +1,5 @@
 namespace PrileRix;
 
-using System;
-using System.Collections.Generic;
-using System.Drawing;
-using System.IO;
-using System.Linq;
-using System.Windows.Forms;
-
 /// <summary>Schermata impostazioni: gruppi ripiegabili con ricerca, ambito generale o per account, e un solo pulsante Salva.</summary>
 internal static class SchermataImpostazioni
 {

@@ -1,5 +1,3 @@
-using System.Windows.Forms;
-
 namespace PrileRix;
 
 // =============================================================================
@@ -139,7 +137,7 @@ internal static class SchermataLista
         {
             foreach (Messaggio m in messaggi)
             {
-                righe.Add(Crearigamessaggiofnz(host, messaggi, m, cartellaid, coloriconti, cacherighe, inselezione, chiavelista, verdetti));
+                righe.Add(Crearigamessaggiofnz(host, messaggi, m, cartellaid, coloriconti, cacherighe, inselezione, verdetti));
             }
             // A full block (count equal to the limit) suggests more messages may exist, so the
             // "more" button is shown. With exactly 100 messages in total, it appears once and then
@@ -363,7 +361,7 @@ internal static class SchermataLista
     // Una riga messaggio: riga superiore, oggetto ed eventuale anteprima (fino
     // a tre righe). Il clic apre il messaggio o, in selezione, lo seleziona;
     // il tasto destro avvia la selezione; lo scorrimento lo elimina.
-    private static Control Crearigamessaggiofnz(FormPrincipale host, List<Messaggio> messaggi, Messaggio m, long cartellaid, Dictionary<long, int> coloriconti, Dictionary<long, int> cacherighe, bool inselezione, string chiavelista, Dictionary<long, Verdetto> verdetti)
+    private static Control Crearigamessaggiofnz(FormPrincipale host, List<Messaggio> messaggi, Messaggio m, long cartellaid, Dictionary<long, int> coloriconti, Dictionary<long, int> cacherighe, bool inselezione, Dictionary<long, Verdetto> verdetti)
     {
         bool selezionato = Gloselezionati.Contains(m.Id);
         // Colore per conto: nella posta in arrivo unificata ogni account
@@ -403,8 +401,8 @@ internal static class SchermataLista
                 }
                 else
                 {
-                    // The reading screen receives the Ids of the loaded list in display order,
-                    // presumably for moving between messages.
+                    // The reading screen receives the Ids of the loaded list in display order, so
+                    // the reader can move to the previous or next message.
                     Navigazione.Vaifnz(new Schermata.Lettura(m.Id, messaggi.Select(x => x.Id).ToList()));
                 }
                 host.Applicaschermatacorrentefnz();

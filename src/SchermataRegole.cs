@@ -1,9 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.Drawing;
-using System.Linq;
-using System.Windows.Forms;
-
 namespace PrileRix;
 
 // Schermata Regole: l'elenco delle regole di filtro; "Modifica" apre l'editor della
@@ -74,9 +68,9 @@ internal static class SchermataRegole
         var descrizione = $"{r.Condizioni.Count} condiz., {r.Azioni.Count} azioni"
                              + (r.Fermazione ? ", blocca catena" : "");
 
-        var riga1 = Componenti.Crearigaelencofnz(titolo, descrizione, colore: Tema.Glocoloretesto);
+        var rigatitolo = Componenti.Crearigaelencofnz(titolo, descrizione, colore: Tema.Glocoloretesto);
 
-        var riga2 = Componenti.Creaopzioneaspuntafnz(r.Attiva, "Regola attiva", () =>
+        var rigaattiva = Componenti.Creaopzioneaspuntafnz(r.Attiva, "Regola attiva", () =>
         {
             // The rule object is flipped in place and saved at once; the redraw then rereads the
             // store.
@@ -124,6 +118,6 @@ internal static class SchermataRegole
                     })));
         }
 
-        return Componenti.Creacolonnafnz(new List<Control> { riga1, riga2, pulsanti });
+        return Componenti.Creacolonnafnz(new List<Control> { rigatitolo, rigaattiva, pulsanti });
     }
 }

@@ -1,9 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.Drawing;
-using System.Linq;
-using System.Windows.Forms;
-
 namespace PrileRix
 {
     /// <summary>Rubrica contatti: cerca, filtro per nome o indirizzo, clic su un contatto per aprire l'editor gia' compilato, aggiungi nuovo contatto a mano.</summary>
@@ -241,14 +235,14 @@ namespace PrileRix
                     if (conti.Count > 1)
                     {
                         controlli.Add(Componenti.Creaetichettafnz("Associa a quale account:", null, false, null, DockStyle.Top, new Padding(0, 8, 0, 0), null, null, false));
-                        foreach (Account contocatturato in conti)
+                        foreach (Account conto in conti)
                         {
-                            controlli.Add(Componenti.Creaopzioneaspuntafnz(contiselezionati.Contains(contocatturato.Id), contocatturato.Nome, delegate
+                            controlli.Add(Componenti.Creaopzioneaspuntafnz(contiselezionati.Contains(conto.Id), conto.Nome, delegate
                             {
                                 // The click toggles the account in the shared list that the Salva
                                 // button reads.
-                                if (contiselezionati.Contains(contocatturato.Id)) contiselezionati.Remove(contocatturato.Id);
-                                else contiselezionati.Add(contocatturato.Id);
+                                if (contiselezionati.Contains(conto.Id)) contiselezionati.Remove(conto.Id);
+                                else contiselezionati.Add(conto.Id);
                             }, true));
                         }
                     }
