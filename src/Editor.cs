@@ -250,6 +250,16 @@ internal static class Editor
             form.Controls.SetChildIndex(nuova, posizione);
         }
 
+        // The signature goes before the forwarding separator, or failing that before the reply
+        // attribution. For example, "Hi" + separator + rest becomes "Hi" + signature + separator +
+        // rest. With neither present, it goes at the end.
+        string Inseriscifirmafnz(string contenuto, string firma)
+        {
+            int posizione = contenuto.IndexOf(Invio.Gloseparatoreinoltro, StringComparison.Ordinal);
+            if (posizione < 0) { posizione = contenuto.IndexOf(Invio.Gloattribuzionerisposta, StringComparison.Ordinal); }
+            return posizione >= 0 ? contenuto.Insert(posizione, firma) : contenuto + firma;
+        }
+
         // Intestazioni, oggetto, allegati, testo e anteprima della firma.
         List<Control> Costruisciformfnz()
         {
@@ -269,14 +279,8 @@ internal static class Editor
                         // The body carries the signature of the account it was written from: it changes with the sender.
                         string vecchiafirma = Invio.Testofirmamailfnz(conti[indiceconto]), nuovafirma = Invio.Testofirmamailfnz(conti[v]);
                         if (vecchiafirma.Length > 0) { testo = testo.Replace(vecchiafirma, nuovafirma); }
-                        // Without an old one, the new signature goes where the body field puts it: before the
-                        // forwarded or quoted part, or at the end.
-                        else if (nuovafirma.Length > 0)
-                        {
-                            int posizione = testo.IndexOf(Invio.Gloseparatoreinoltro, StringComparison.Ordinal);
-                            if (posizione < 0) { posizione = testo.IndexOf(Invio.Gloattribuzionerisposta, StringComparison.Ordinal); }
-                            testo = posizione >= 0 ? testo.Insert(posizione, nuovafirma) : testo + nuovafirma;
-                        }
+                        // Without an old one, the new signature goes where the body field puts it.
+                        else if (nuovafirma.Length > 0) { testo = Inseriscifirmafnz(testo, nuovafirma); }
                         indiceconto = v; ridisegnacorpofnz();
                     }));
                 // Senza una chiave privata per l'account la firma e la cifratura non
@@ -334,15 +338,8 @@ internal static class Editor
             {
                 // With no signature marker, the text is copied as is.
                 if (firmamarcatore.Length == 0) { testo = campotesto.Text; return; }
-                string contenuto = campotesto.Text;
-                // The marker is put back before the forwarding separator, or failing that before
-                // the reply attribution. For example, "Hi" + separator + rest becomes "Hi" +
-                // marker + separator + rest. With neither present, the marker goes at the end.
-                int posizione = contenuto.IndexOf(Invio.Gloseparatoreinoltro, StringComparison.Ordinal);
-                if (posizione < 0) { posizione = contenuto.IndexOf(Invio.Gloattribuzionerisposta, StringComparison.Ordinal); }
-                testo = posizione >= 0
-                    ? contenuto.Substring(0, posizione) + firmamarcatore + contenuto.Substring(posizione)
-                    : contenuto + firmamarcatore;
+                // The marker is put back where the signature goes.
+                testo = Inseriscifirmafnz(campotesto.Text, firmamarcatore);
             };
             // The cursor is moved to position 0 with retries, because the control may not be able
             // to take focus until it is laid out.
