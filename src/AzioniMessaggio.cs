@@ -633,7 +633,7 @@ internal static class AzioniMessaggio
     }
 
     /// <summary>Inizio del testo che Scaricasorgentefnz restituisce al posto del sorgente quando non lo scarica.</summary>
-    internal static string Gloerroresorgente = "[Impossibile recuperare il sorgente: ";
+    private const string Gloerroresorgente = "[Impossibile recuperare il sorgente: ";
 
     /// <summary>Scarica dal server il sorgente completo di un messaggio (o solo le sue
     /// intestazioni) come testo. In caso di errore restituisce un testo che lo descrive.</summary>
@@ -679,6 +679,14 @@ internal static class AzioniMessaggio
             // them directly.
             return Gloerroresorgente + Credenziali.Traducierrorefnz(ex) + "]";
         }
+    }
+
+    /// <summary>Scarica le sole intestazioni per la verifica del mittente. Quelle che non si scaricano
+    /// non danno un verdetto: il testo d'errore al loro posto non ne ha, quindi qui diventa un'eccezione.</summary>
+    internal static async Task<string> Scaricaintestazionifnz(Messaggio m)
+    {
+        string sorgente = await Scaricasorgentefnz(m, true);
+        return sorgente.StartsWith(Gloerroresorgente, StringComparison.Ordinal) ? throw new IOException(sorgente) : sorgente;
     }
 
     /// <summary>Scarica i byte MIME completi dell'e-mail per salvarli in un file .eml.</summary>

@@ -129,9 +129,7 @@ internal static class LettoreHtml
             verificaavviata = true;
             AzioniMessaggio.Lanciasicurofnz("LettoreHtml.Verificamittentefnz", async () =>
             {
-                var sorgente = await AzioniMessaggio.Scaricasorgentefnz(corrente, true);
-                // Headers that could not be downloaded give no verdict: the error text in their place has none.
-                if (sorgente.StartsWith(AzioniMessaggio.Gloerroresorgente, StringComparison.Ordinal)) { throw new IOException(sorgente); }
+                var sorgente = await AzioniMessaggio.Scaricaintestazionifnz(corrente);
                 verdettocorrente = VerificaMittente.Verificaleggerafnz(corrente.Mittente, sorgente);
                 // The light verdict is saved first so it survives even if the deep check below
                 // fails or never ends.
@@ -169,8 +167,7 @@ internal static class LettoreHtml
             {
                 try
                 {
-                    var sorgente = await AzioniMessaggio.Scaricasorgentefnz(corrente, true);
-                    if (sorgente.StartsWith(AzioniMessaggio.Gloerroresorgente, StringComparison.Ordinal)) { throw new IOException(sorgente); }
+                    var sorgente = await AzioniMessaggio.Scaricaintestazionifnz(corrente);
                     verdettocorrente = await VerificaMittente.Verificaafondofnz(corrente.Mittente, sorgente);
                 }
                 // A failed download or check leaves the verdict as it was, and the button can be pressed again.
