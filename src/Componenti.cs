@@ -656,10 +656,10 @@ internal static class Componenti
         int partenza = -1;
         void Collega(Control c)
         {
-            c.MouseDown += (_, e) => { if (e.Button == MouseButtons.Left) { partenza = Cursor.Position.X; Glotrascinamento = false; } };
+            c.MouseDown += (_, e) => { if (e.Button.HasFlag(MouseButtons.Left)) { partenza = Cursor.Position.X; Glotrascinamento = false; } };
             c.MouseMove += (_, e) =>
             {
-                if (partenza < 0 || e.Button != MouseButtons.Left) return;
+                if (partenza < 0 || !e.Button.HasFlag(MouseButtons.Left)) return;
                 int spostamento = Cursor.Position.X - partenza;
                 if (Math.Abs(spostamento) > 8) Glotrascinamento = true;
                 if (Glotrascinamento) riga.Left = spostamento;
@@ -668,6 +668,8 @@ internal static class Componenti
             {
                 if (partenza < 0) return;
                 partenza = -1;
+                // Il clic di questa pressione e' gia' arrivato (prima del MouseUp): i prossimi aprono le righe.
+                Glotrascinamento = false;
                 bool oltre = Math.Abs(riga.Left) > fondo.Width / 3;
                 riga.Left = 0;
                 if (!oltre) return;

@@ -106,20 +106,45 @@ public class SchermateTest : Ambiente
     }
 
     [Fact]
-    public void Il_tasto_destro_sull_oggetto_di_una_riga_la_seleziona_senza_aprirla()
+    public void Il_tasto_destro_sull_oggetto_di_una_riga_la_seleziona_senza_aprirla_e_poi_la_riga_trascinata_va_nel_cestino()
     {
-        Account anna = Conto("anna");
-        Sincronizzazione.Sincronizzaaccountfnz(anna.Id).Wait();
-        var lista = new Schermata.Lista(anna.Id, Archivio.Cartellapertipofnz(anna.Id, "INBOX").Id);
+        Account carla = Conto("carla"), bruno = Conto("bruno");
+        string trascinare = "Da trascinare " + Guid.NewGuid().ToString("N");
+        Invio.Inviamessaggiofnz(bruno, new Bozza { A = "carla@posta.test", Oggetto = trascinare, Testo = "nel cestino" }, null).Wait();
+        Attendiconsegna(carla, trascinare);
+        Sincronizzazione.Sincronizzaaccountfnz(carla.Id).Wait();
+        var lista = new Schermata.Lista(carla.Id, Archivio.Cartellapertipofnz(carla.Id, "INBOX").Id);
+        Cartella cestino = Archivio.Cartellapertipofnz(carla.Id, "CESTINO");
+        void Evento(Control c, string metodo, MouseButtons tasti) =>
+            typeof(Control).GetMethod(metodo, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!
+                .Invoke(c, new object[] { new MouseEventArgs(tasti, 1, 5, 5, 0) });
         Sullaschermata(lista, finestra =>
         {
             // Come fa il tasto destro: MouseDown del destro, poi Click.
-            Label oggetto = Ui.Trova<Label>(finestra, "Riunione di lunedi");
-            typeof(Control).GetMethod("OnMouseDown", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!
-                .Invoke(oggetto, new object[] { new MouseEventArgs(MouseButtons.Right, 1, 5, 5, 0) });
+            Label oggetto = Ui.Trova<Label>(finestra, trascinare);
+            Evento(oggetto, "OnMouseDown", MouseButtons.Right);
             Ui.Clic(oggetto);
             Assert.Equal(lista, Navigazione.Glopilaschermate[^1]);
-            Assert.NotNull(Ui.Trova<Label>(finestra, "1 selezionati"));
+            Ui.Clic(Ui.Trova<Label>(finestra, "1 selezionati").Parent.Controls[0]);
+            // Sotto Mono, dopo la selezione col destro, ogni evento porta anche il destro: il trascinamento col sinistro
+            // parte lo stesso, e il suo clic (che arriva prima del MouseUp) non apre la mail.
+            Label trascinata = Ui.Trova<Label>(finestra, trascinare);
+            long id = Archivio.Elencamessaggifnz(lista.Cartellaid, 100, 0).Single(m => m.Oggetto == trascinare).Id;
+            Point partenza = trascinata.PointToScreen(new Point(5, 5));
+            Cursor.Position = partenza;
+            Evento(trascinata, "OnMouseDown", MouseButtons.Left | MouseButtons.Right);
+            Cursor.Position = new Point(partenza.X + finestra.Width / 2, partenza.Y);
+            Evento(trascinata, "OnMouseMove", MouseButtons.Left | MouseButtons.Right);
+            Ui.Clic(trascinata);
+            Ui.Rispondi("Elimina");
+            Evento(trascinata, "OnMouseUp", MouseButtons.Left | MouseButtons.Right);
+            Assert.Equal(lista, Navigazione.Glopilaschermate[^1]);
+            Assert.Equal(cestino.Id, Archivio.Messaggioperidfnz(id).Cartellaid);
+            Ui.Attendi(() => Archivio.Elencoazionipendentifnz(carla.Id).Count == 0, 30000);
+            // Tornati alla home, una cartella si apre al primo clic.
+            Ui.Clic(Ui.Trova<Control>(finestra, "Indietro"));
+            Ui.Clic(Ui.Tutti(finestra).OfType<Label>().First(l => l.Text.StartsWith("Cestino")));
+            Assert.Equal(new Schermata.Lista(carla.Id, cestino.Id), Navigazione.Glopilaschermate[^1]);
         });
     }
 
