@@ -286,6 +286,7 @@ internal static class Editor
                 // Senza una chiave privata per l'account la firma e la cifratura non
                 // possono partire: si mostrano spente e con l'avviso sotto.
                 bool hapgp = indiceconto < conti.Count && archivio.Chiaveprivataperaccountfnz(conti[indiceconto].Id) != null;
+                if (!hapgp) { firmapgp = false; cifrapgp = false; }
                 // La cifratura si accende solo dopo l'avviso che spiega che l'oggetto
                 // resta in chiaro.
                 righe.Add(Componenti.Creacoppiacampifnz(

@@ -33,7 +33,7 @@ public class CifraturaTest : Ambiente
     }
 
     [Fact]
-    public void Una_mail_firmata_e_cifrata_si_decifra_e_una_solo_firmata_mostra_il_corpo_e_la_firma_regge()
+    public void Una_mail_firmata_e_cifrata_si_decifra_e_una_solo_firmata_mostra_il_corpo_e_la_firma_regge_e_da_un_account_senza_chiave_parte_in_chiaro()
     {
         Account bruno = Conto("bruno"), carla = Conto("carla");
         Chiavidi(bruno);
@@ -62,6 +62,28 @@ public class CifraturaTest : Ambiente
         var firma = new MemoryStream();
         ((MimePart)firmato[1]).Content.DecodeTo(firma);
         Assert.Equal(("verde", ""), MotoreCifratura.Verificafirmaingressofnz(Encoding.ASCII.GetString(parte.ToArray()), Encoding.ASCII.GetString(firma.ToArray()), "bruno@posta.test").Result);
+
+        // Iniziata da bruno, che firma e cifra da se', e spedita da anna, che non ha chiavi: parte e arriva in chiaro.
+        bruno.Cifraturastandard = MotoreCifratura.Glostandardpgp;
+        Archivio.Salvacontofnz(bruno);
+        Conto("anna");
+        string inchiaro = "In chiaro " + Guid.NewGuid().ToString("N");
+        Ui.Esegui(() =>
+        {
+            FormPrincipale finestra = Ui.Finestra();
+            Navigazione.Vaifnz(new Schermata.Editor(0, bruno.Id));
+            finestra.Applicaschermatacorrentefnz();
+            Assert.True(Ui.Trova<CheckBox>(finestra, "Firma PGP").Checked);
+            Ui.Clic(Ui.Trova<RadioButton>(finestra, "anna"));
+            Ui.Trova<TextBox>(finestra, "A").Text = "carla@posta.test";
+            Ui.Trova<TextBox>(finestra, "Oggetto").Text = inchiaro;
+            Ui.Clic(Ui.Trova<Button>(finestra, "Invia"));
+            Ui.Attendi(() => Navigazione.Glopilaschermate.Count == 1, 60000);
+            finestra.Close();
+        });
+        Messaggio c = Arrivato(carla, inchiaro);
+        Assert.Contains("anna@posta.test", c.Mittente);
+        Assert.DoesNotContain("pgp-signature", AzioniMessaggio.Scaricasorgentefnz(c).Result);
     }
 
     /// <summary>Il testo firmato in chiaro come lo scrive un programma PGP: le righe che iniziano con "-" escono come "- -".</summary>
