@@ -79,6 +79,16 @@ public abstract class Ambiente : IDisposable
         return conto;
     }
 
+    /// <summary>Una mail nuova da bruno a carla, gia' sincronizzata nella posta in arrivo di carla.</summary>
+    internal static Messaggio Mailacarla(Account bruno, Account carla, string oggetto)
+    {
+        Invio.Inviamessaggiofnz(bruno, new Bozza { A = "carla@posta.test", Oggetto = oggetto, Testo = "ripensamento" }, null).Wait();
+        Attendiconsegna(carla, oggetto);
+        Sincronizzazione.Sincronizzaaccountfnz(carla.Id).Wait();
+        var archivio = ArchivioAccesso.Archiviofnz();
+        return archivio.Elencamessaggifnz(archivio.Cartellapertipofnz(carla.Id, "INBOX").Id, 500, 0).Single(m => m.Oggetto == oggetto);
+    }
+
     /// <summary>Un account il cui server non si raggiunge (o, con la porta data, uno che il test tiene), salvato nell'archivio.</summary>
     internal static Account Contosenzaserver(int imapporta = 1)
     {
@@ -152,6 +162,10 @@ internal static class Ui
 
     internal static void Clic(Control controllo) =>
         typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(controllo, new object[] { EventArgs.Empty });
+
+    /// <summary>Un evento del mouse (OnMouseDown, OnMouseMove, OnMouseUp) coi tasti dati, come lo manda il sistema.</summary>
+    internal static void Mouse(Control controllo, string evento, MouseButtons tasti) =>
+        typeof(Control).GetMethod(evento, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(controllo, new object[] { new MouseEventArgs(tasti, 1, 5, 5, 0) });
 
     /// <summary>
     /// Prepara la risposta al prossimo dialogo modale: quando compare, compila e poi preme il pulsante col testo dato.

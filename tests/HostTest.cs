@@ -132,16 +132,6 @@ public class HostTest : Ambiente
         Assert.Null((await Connessioni.Testaconnessionefnz(conto, nuovo)).erroremesso);
     }
 
-    /// <summary>Una mail nuova da bruno a carla, gia' sincronizzata nella posta in arrivo di carla.</summary>
-    private static Messaggio Mailacarla(Account bruno, Account carla, string oggetto)
-    {
-        Invio.Inviamessaggiofnz(bruno, new Bozza { A = "carla@posta.test", Oggetto = oggetto, Testo = "ripensamento" }, null).Wait();
-        Attendiconsegna(carla, oggetto);
-        Sincronizzazione.Sincronizzaaccountfnz(carla.Id).Wait();
-        var archivio = ArchivioAccesso.Archiviofnz();
-        return archivio.Elencamessaggifnz(archivio.Cartellapertipofnz(carla.Id, "INBOX").Id, 500, 0).Single(m => m.Oggetto == oggetto);
-    }
-
     private static int Sulserver(Account conto, string cartella, string oggetto, bool sololetti = false)
     {
         using var imap = Connessioni.Connettiimapfnz(conto, "password-" + conto.Nome).Result;

@@ -109,37 +109,30 @@ public class SchermateTest : Ambiente
     public void Il_tasto_destro_sull_oggetto_di_una_riga_la_seleziona_senza_aprirla_e_poi_la_riga_trascinata_va_nel_cestino()
     {
         Account carla = Conto("carla"), bruno = Conto("bruno");
-        string trascinare = "Da trascinare " + Guid.NewGuid().ToString("N");
-        Invio.Inviamessaggiofnz(bruno, new Bozza { A = "carla@posta.test", Oggetto = trascinare, Testo = "nel cestino" }, null).Wait();
-        Attendiconsegna(carla, trascinare);
-        Sincronizzazione.Sincronizzaaccountfnz(carla.Id).Wait();
+        Messaggio trascinare = Mailacarla(bruno, carla, "Da trascinare " + Guid.NewGuid().ToString("N"));
         var lista = new Schermata.Lista(carla.Id, Archivio.Cartellapertipofnz(carla.Id, "INBOX").Id);
         Cartella cestino = Archivio.Cartellapertipofnz(carla.Id, "CESTINO");
-        void Evento(Control c, string metodo, MouseButtons tasti) =>
-            typeof(Control).GetMethod(metodo, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!
-                .Invoke(c, new object[] { new MouseEventArgs(tasti, 1, 5, 5, 0) });
         Sullaschermata(lista, finestra =>
         {
             // Come fa il tasto destro: MouseDown del destro, poi Click.
-            Label oggetto = Ui.Trova<Label>(finestra, trascinare);
-            Evento(oggetto, "OnMouseDown", MouseButtons.Right);
+            Label oggetto = Ui.Trova<Label>(finestra, trascinare.Oggetto);
+            Ui.Mouse(oggetto, "OnMouseDown", MouseButtons.Right);
             Ui.Clic(oggetto);
             Assert.Equal(lista, Navigazione.Glopilaschermate[^1]);
             Ui.Clic(Ui.Trova<Label>(finestra, "1 selezionati").Parent.Controls[0]);
             // Sotto Mono, dopo la selezione col destro, ogni evento porta anche il destro: il trascinamento col sinistro
             // parte lo stesso, e il suo clic (che arriva prima del MouseUp) non apre la mail.
-            Label trascinata = Ui.Trova<Label>(finestra, trascinare);
-            long id = Archivio.Elencamessaggifnz(lista.Cartellaid, 100, 0).Single(m => m.Oggetto == trascinare).Id;
+            Label trascinata = Ui.Trova<Label>(finestra, trascinare.Oggetto);
             Point partenza = trascinata.PointToScreen(new Point(5, 5));
             Cursor.Position = partenza;
-            Evento(trascinata, "OnMouseDown", MouseButtons.Left | MouseButtons.Right);
+            Ui.Mouse(trascinata, "OnMouseDown", MouseButtons.Left | MouseButtons.Right);
             Cursor.Position = new Point(partenza.X + finestra.Width / 2, partenza.Y);
-            Evento(trascinata, "OnMouseMove", MouseButtons.Left | MouseButtons.Right);
+            Ui.Mouse(trascinata, "OnMouseMove", MouseButtons.Left | MouseButtons.Right);
             Ui.Clic(trascinata);
             Ui.Rispondi("Elimina");
-            Evento(trascinata, "OnMouseUp", MouseButtons.Left | MouseButtons.Right);
+            Ui.Mouse(trascinata, "OnMouseUp", MouseButtons.Left | MouseButtons.Right);
             Assert.Equal(lista, Navigazione.Glopilaschermate[^1]);
-            Assert.Equal(cestino.Id, Archivio.Messaggioperidfnz(id).Cartellaid);
+            Assert.Equal(cestino.Id, Archivio.Messaggioperidfnz(trascinare.Id).Cartellaid);
             Ui.Attendi(() => Archivio.Elencoazionipendentifnz(carla.Id).Count == 0, 30000);
             // Tornati alla home, una cartella si apre al primo clic.
             Ui.Clic(Ui.Trova<Control>(finestra, "Indietro"));
@@ -316,8 +309,7 @@ public class SchermateTest : Ambiente
             Assert.DoesNotContain(Ui.Tutti(finestra), c => c is Label && c.Text == "Notiziario di dicembre");
             // Eliminata dalla barra di selezione mentre la ricerca e' in corso, la mail esce dai risultati e non vi torna.
             Assert.Contains(Ui.Tutti(finestra), c => c is ProgressBar);
-            typeof(Control).GetMethod("OnMouseDown", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!
-                .Invoke(Ui.Trova<Label>(finestra, "Offerta del vivaio"), new object[] { new MouseEventArgs(MouseButtons.Right, 1, 5, 5, 0) });
+            Ui.Mouse(Ui.Trova<Label>(finestra, "Offerta del vivaio"), "OnMouseDown", MouseButtons.Right);
             Ui.Clic(Ui.Trova<Control>(finestra, "Elimina"));
             Assert.DoesNotContain(Ui.Tutti(finestra), c => c is Label && c.Text == "Offerta del vivaio");
             silenzioso.Stop();
@@ -340,8 +332,7 @@ public class SchermateTest : Ambiente
         Sullaschermata(new Schermata.Lista(anna.Id, inbox.Id), finestra =>
         {
             Control riga = Ui.Trova<Label>(finestra, "Notiziario di dicembre").Parent;
-            typeof(Control).GetMethod("OnMouseDown", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!
-                .Invoke(riga, new object[] { new MouseEventArgs(MouseButtons.Right, 1, 5, 5, 0) });
+            Ui.Mouse(riga, "OnMouseDown", MouseButtons.Right);
             Assert.NotNull(Ui.Trova<Label>(finestra, "1 selezionati"));
             Ui.Clic(Ui.Trova<Control>(finestra, "Stampa"));
             Ui.Attendi(() => Microsoft.Web.WebView2.Core.CoreWebView2.Stampate.Count > stampe, 30000);
